@@ -1,0 +1,9 @@
+using System.Buffers.Binary;
+using Jaw.Core.Identity;
+using Jaw.Media.Audio;
+using Jaw.Media.Calling;
+
+namespace Jaw.Bots;
+
+/// A voice frame: one participant speaking — their Opus packet and their identity.
+public sealed record VoiceFrame(UserId Speaker, byte[] Opus);

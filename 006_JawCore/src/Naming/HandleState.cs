@@ -1,0 +1,13 @@
+namespace Jaw.Core.Naming;
+
+// The state of a handle claim as a node knows it.
+public enum HandleState
+{
+    /// <summary>
+    /// Numbered by declaration order; inserting a member renumbers the ones after it.
+    /// </summary>
+    Free,
+    Pending,
+    Held,
+    Locked
+}

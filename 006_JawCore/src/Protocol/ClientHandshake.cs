@@ -1,0 +1,323 @@
+using System.Formats.Cbor;
+using System.Security.Cryptography;
+using Jaw.Core.Crypto;
+using Jaw.Core.Identity;
+using Jaw.Core.Records;
+
+namespace Jaw.Core.Protocol;
+
+/// <summary>
+/// The handshake between a client device and a node. The client proves it
+/// holds its device key on behalf of a user identity; the node proves it
+/// holds the key its node record names. Both sides sign the same input,
+/// each under its own role.
+///
+/// jaw/client-handshake/v1.
+///
+/// Shapes, one body per frame:
+///   client → node (hello):
+///     array(4)[ array(n)[ints], client user key bytes, client device key
+///     bytes, client nonce ]
+///   node → client (hello):
+///     array(4)[ array(n)[ints], node record bytes, bytes(0), node nonce ]
+///   both ways:
+///     auth:     array(1)[ signature over the shared signing input ]
+/// </summary>
+public sealed record ClientHandshakeResult(
+    UserId User, PublicKey DeviceKey, NodeRecord Node, int ProtocolVersion);
+
+public sealed class ClientHandshake
+{
+    public const string Domain = "jaw/client-handshake/v1";
+    public const int NonceLength = 32;
+
+    private readonly ClientHandshakeRole _role;
+    private readonly SigningKeyPair _ownKey;
+    private readonly NodeRecord? _ownNodeRecord;
+    private readonly UserId? _user;
+    private readonly NodeId? _expectedNode;             // the node the client means to reach
+    private readonly IReadOnlyList<int> _versions;
+    /// <summary>
+    /// A fresh nonce per instance ties each signature to this one exchange, so an object serves a
+    /// single handshake.
+    /// </summary>
+    private readonly byte[] _ownNonce = RandomNumberGenerator.GetBytes(NonceLength);
+
+    /// <summary>
+    /// Stage runs 0 (new), 1 (hello sent), 2 (auth sent), 3 (done); -1 marks a failed handshake,
+    /// after which every step is refused.
+    /// </summary>
+    private int _stage;
+    private byte[]? _peerNonce;
+    private UserId? _peerUser;
+    private PublicKey? _peerDeviceKey;
+    private NodeRecord? _peerNodeRecord;
+    private int _version;
+
+    private ClientHandshake(ClientHandshakeRole role, SigningKeyPair ownKey,
+        NodeRecord? ownNodeRecord, UserId? user, NodeId? expectedNode, IReadOnlyList<int>? versions)
+    {
+        _role = role;
+        _ownKey = ownKey;
+        _ownNodeRecord = ownNodeRecord;
+        _user = user;
+        _expectedNode = expectedNode;
+        _versions = versions ?? ProtocolVersion.Supported;
+    }
+
+    public static ClientHandshake ForClient(UserId user, SigningKeyPair deviceKey,
+        NodeId? expectedNode = null, IReadOnlyList<int>? versions = null)
+    {
+        ArgumentNullException.ThrowIfNull(user);
+        ArgumentNullException.ThrowIfNull(deviceKey);
+        return new ClientHandshake(ClientHandshakeRole.Client, deviceKey, null,
+            user, expectedNode, versions);
+    }
+
+    public static ClientHandshake ForNode(SigningKeyPair nodeKey, NodeRecord nodeRecord,
+        IReadOnlyList<int>? versions = null)
+    {
+        ArgumentNullException.ThrowIfNull(nodeKey);
+        ArgumentNullException.ThrowIfNull(nodeRecord);
+        // A node may only present its own record; the client later checks the auth against the
+        // record's key.
+        if (nodeRecord.Id.Key != nodeKey.PublicKey)
+            throw new ArgumentException("Node record does not belong to this key.", nameof(nodeRecord));
+        return new ClientHandshake(ClientHandshakeRole.Node, nodeKey, nodeRecord, null, null, versions);
+    }
+
+    public byte[] CreateHello()
+    {
+        Expect(0);
+        var w = new CborWriter(CborConformanceMode.Canonical);
+        w.WriteStartArray(4);
+        w.WriteStartArray(_versions.Count);
+        foreach (var v in _versions) w.WriteInt32(v);
+        w.WriteEndArray();
+        if (_role == ClientHandshakeRole.Client)
+        {
+            w.WriteByteString(_user!.Key.Bytes);
+            w.WriteByteString(_ownKey.PublicKey.Bytes);
+        }
+        else
+        {
+            w.WriteByteString(_ownNodeRecord!.Encode());
+            // The node hello keeps four slots to share one shape with the client's; the third is
+            // an empty byte string.
+            w.WriteByteString(ReadOnlySpan<byte>.Empty);
+        }
+        w.WriteByteString(_ownNonce);
+        w.WriteEndArray();
+        _stage = 1;
+        return w.Encode();
+    }
+
+    public byte[] ReceiveHello(byte[] body)
+    {
+        Expect(1);
+        int[] versions;
+        try
+        {
+            var r = new CborReader(body, CborConformanceMode.Canonical);
+            r.ReadStartArray();
+            var n = r.ReadStartArray()
+                ?? throw Fail("Indefinite arrays are not allowed.");
+            // More than 64 versions is refused before the array is allocated.
+            if (n > 64) throw Fail("Too many protocol versions.");
+            versions = new int[n];
+            for (var i = 0; i < n; i++) versions[i] = r.ReadInt32();
+            r.ReadEndArray();
+            var a = r.ReadByteString();
+            var b = r.ReadByteString();
+            _peerNonce = r.ReadByteString();
+            r.ReadEndArray();
+            if (_role == ClientHandshakeRole.Node)
+            {
+                _peerUser = new UserId(new PublicKey(a));
+                _peerDeviceKey = new PublicKey(b);
+            }
+            else
+            {
+                _peerNodeRecord = NodeRecord.Decode(a);
+            }
+        }
+        catch (Exception ex) when (ex is CborContentException or OverflowException
+            or InvalidOperationException or FormatException or ArgumentException)
+        {
+            throw Fail("Malformed hello.");
+        }
+        // The nonce length is checked after parsing, since a short nonce would weaken the binding
+        // of both signatures.
+        if (_peerNonce.Length != NonceLength) throw Fail("Bad nonce length.");
+
+        if (_role == ClientHandshakeRole.Client)
+        {
+            // The record's signature is checked before its key is trusted to verify the node's
+            // auth.
+            if (!_peerNodeRecord!.VerifySignature()) throw Fail("Node record has an invalid signature.");
+            // Only when the caller named a node; otherwise any node with a valid record is
+            // accepted.
+            if (_expectedNode is not null && _peerNodeRecord.Id != _expectedNode)
+            {
+                _stage = -1;
+                throw new HandshakeException("This is not the node we meant to connect to.")
+                {
+                    UnexpectedNode = _peerNodeRecord.Id,
+                };
+            }
+        }
+
+        // Both sides pick the highest version they share, e.g. {1,2,3} and {2,3,4} give 3, so each
+        // signs the same number without another round trip.
+        _version = _versions.Intersect(versions).DefaultIfEmpty(-1).Max();
+        if (_version < 0)
+        {
+            _stage = -1;
+            throw new HandshakeException(ProtocolVersion.Mismatch(_versions, versions,
+                _role == ClientHandshakeRole.Client))
+            {
+                IsVersionMismatch = true,
+            };
+        }
+
+        // The signature covers the agreed version and both nonces, so a downgraded version list or
+        // a replayed auth fails verification.
+        var sig = _ownKey.Sign(SigningInput(_role));
+        var w = new CborWriter(CborConformanceMode.Canonical);
+        w.WriteStartArray(1);
+        w.WriteByteString(sig);
+        w.WriteEndArray();
+        _stage = 2;
+        return w.Encode();
+    }
+
+    public ClientHandshakeResult ReceiveAuth(byte[] body)
+    {
+        Expect(2);
+        byte[] sig;
+        try
+        {
+            var r = new CborReader(body, CborConformanceMode.Canonical);
+            r.ReadStartArray();
+            sig = r.ReadByteString();
+            r.ReadEndArray();
+        }
+        catch (Exception ex) when (ex is CborContentException or OverflowException or InvalidOperationException)
+        {
+            throw Fail("Malformed auth.");
+        }
+
+        // Each side verifies the other's role label, so a party's own auth echoed back never
+        // passes.
+        var signer = _role == ClientHandshakeRole.Client
+            ? ClientHandshakeRole.Node : ClientHandshakeRole.Client;
+        // The client checks against the key in the node record, the node against the device key
+        // the client sent in its hello.
+        var signerKey = _role == ClientHandshakeRole.Client
+            ? _peerNodeRecord!.Id.Key : _peerDeviceKey!;
+        if (!SigningKeyPair.Verify(signerKey, SigningInput(signer), sig))
+            throw Fail("The other side failed to prove it holds its key.");
+
+        _stage = 3;
+        return _role == ClientHandshakeRole.Client
+            ? new ClientHandshakeResult(_user!, _ownKey.PublicKey, _peerNodeRecord!, _version)
+            : new ClientHandshakeResult(_peerUser!, _peerDeviceKey!, _ownNodeRecord!, _version);
+    }
+
+    /// <summary>
+    /// Verifies a complete relayed node authentication — the client and node hellos
+    /// exactly as they came from the streams, plus the node's auth — returning the
+    /// node record that was proven. Null for anything not in order: lengths, versions,
+    /// record, signatures.
+    /// </summary>
+    public static NodeRecord? VerifyRelayedNodeAuth(byte[] clientHello, byte[] nodeHello, byte[] nodeAuth)
+    {
+        ArgumentNullException.ThrowIfNull(clientHello);
+        ArgumentNullException.ThrowIfNull(nodeHello);
+        ArgumentNullException.ThrowIfNull(nodeAuth);
+        try
+        {
+            var (cVersions, user, device, cNonce) = ReadHello(clientHello);
+            // The node hello's third slot is ignored, as the live node does not read it either.
+            var (nVersions, recordBytes, _, nNonce) = ReadHello(nodeHello);
+            var record = NodeRecord.Decode(recordBytes);
+            if (cNonce.Length != NonceLength || nNonce.Length != NonceLength
+                || !record.VerifySignature()) return null;
+            // The version is recomputed from both hellos exactly as each live side does, so the
+            // input matches what the node signed.
+            var version = cVersions.Intersect(nVersions).DefaultIfEmpty(-1).Max();
+            if (version < 0) return null;
+            // The auth is parsed only after cheaper checks pass; any parse error ends as null
+            // through the catch below.
+            var r = new CborReader(nodeAuth, CborConformanceMode.Canonical);
+            r.ReadStartArray();
+            var sig = r.ReadByteString();
+            r.ReadEndArray();
+            var input = BuildSigningInput(ClientHandshakeRole.Node, new UserId(new PublicKey(user)),
+                new PublicKey(device), record.Id, cNonce, nNonce, version);
+            // Only the node's signature is checked here; the client's auth is not part of a
+            // relayed proof.
+            return SigningKeyPair.Verify(record.Id.Key, input, sig) ? record : null;
+        }
+        catch (Exception ex) when (ex is CborContentException or OverflowException
+            or InvalidOperationException or FormatException or ArgumentException)
+        { return null; }
+    }
+
+    private static (int[] versions, byte[] user, byte[] device, byte[] nonce) ReadHello(byte[] body)
+    {
+        var r = new CborReader(body, CborConformanceMode.Canonical);
+        r.ReadStartArray();
+        var n = r.ReadStartArray() ?? throw new FormatException("Indefinite arrays are not allowed.");
+        if (n > 64) throw new FormatException("Too many protocol versions.");
+        var versions = new int[n];
+        for (var i = 0; i < n; i++) versions[i] = r.ReadInt32();
+        r.ReadEndArray();
+        var user = r.ReadByteString();
+        var device = r.ReadByteString();
+        var nonce = r.ReadByteString();
+        r.ReadEndArray();
+        return (versions, user, device, nonce);
+    }
+
+    private void Expect(int stage)
+    {
+        // Each step may run once and only in order; a repeat or skipped step throws rather than
+        // changing state.
+        if (_stage != stage) throw new InvalidOperationException("Handshake step called out of order.");
+    }
+
+    private HandshakeException Fail(string reason)
+    {
+        // Fail marks the object dead before returning the exception, so the caller's throw leaves
+        // nothing to resume.
+        _stage = -1;
+        return new HandshakeException(reason);
+    }
+
+    private byte[] SigningInput(ClientHandshakeRole signer)
+    {
+        var (user, device, node, clientNonce, nodeNonce) = _role == ClientHandshakeRole.Client
+            ? (_user!, _ownKey.PublicKey, _peerNodeRecord!.Id, _ownNonce, _peerNonce!)
+            : (_peerUser!, _peerDeviceKey!, _ownNodeRecord!.Id, _peerNonce!, _ownNonce);
+        return BuildSigningInput(signer, user, device, node, clientNonce, nodeNonce, _version);
+    }
+
+    private static byte[] BuildSigningInput(ClientHandshakeRole signer, UserId user, PublicKey device,
+        NodeId node, byte[] clientNonce, byte[] nodeNonce, int version)
+    {
+        var body = new CborWriter(CborConformanceMode.Canonical);
+        body.WriteStartArray(7);
+        // The role text makes a client signature and a node signature over the same fields differ.
+        body.WriteTextString(signer == ClientHandshakeRole.Client ? "client" : "node");
+        body.WriteByteString(user.Key.Bytes);
+        body.WriteByteString(device.Bytes);
+        body.WriteByteString(node.Key.Bytes);
+        body.WriteByteString(clientNonce);
+        body.WriteByteString(nodeNonce);
+        body.WriteInt32(version);
+        body.WriteEndArray();
+        // The domain string separates these signatures from any other signed by the same keys.
+        return RecordEncoding.SigningInput(Domain, body.Encode());
+    }
+}

@@ -1,0 +1,5 @@
+namespace Jaw.Core.Rooms;
+
+public sealed partial class RoomState
+{
+}
