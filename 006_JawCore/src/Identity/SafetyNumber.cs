@@ -21,8 +21,8 @@ public static class SafetyNumber
         ArgumentNullException.ThrowIfNull(local);
         ArgumentNullException.ThrowIfNull(remote);
         return Compute(
-            local.Key.Bytes, Encoding.UTF8.GetBytes(local.ToString()),
-            remote.Key.Bytes, Encoding.UTF8.GetBytes(remote.ToString()),
+            local.Key.Bytes, System.Text.Encoding.UTF8.GetBytes(local.ToString()),
+            remote.Key.Bytes, System.Text.Encoding.UTF8.GetBytes(remote.ToString()),
             Iterations);
     }
 

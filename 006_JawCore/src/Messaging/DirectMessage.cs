@@ -16,7 +16,7 @@ namespace Jaw.Core.Messaging;
 /// a <see cref="DirectMessageKind.Edit"/> or <see cref="DirectMessageKind.Delete"/> names the
 /// original it changes, and is itself a signed message. Older versions still verify.
 /// </summary>
-public sealed record DirectMessage
+public sealed partial record DirectMessage
 {
     public const string Domain = "jaw/direct-message/v2";
     public const string DomainV1 = "jaw/direct-message/v1";

@@ -27,7 +27,7 @@ public static class HandleProofOfWork
     /// The salt is fixed and derived from the domain, so every node computes the same hash for the
     /// same input and nonce.
     /// </summary>
-    private static readonly byte[] Salt = SHA256.HashData(Encoding.UTF8.GetBytes(Domain)).AsSpan(0, 16).ToArray();
+    private static readonly byte[] Salt = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Domain)).AsSpan(0, 16).ToArray();
 
     /// <summary>The Argon2id cost of one try.</summary>
     public static VaultParameters Parameters { get; } = new(256, 1, 1);

@@ -272,7 +272,7 @@ public sealed class HandleRegistry
     }
 
     private static byte[] Point(string key, NameFamily family) =>
-        SHA256.HashData(RecordEncoding.SigningInput(family.WitnessSetDomain, Encoding.UTF8.GetBytes(key)));
+        SHA256.HashData(RecordEncoding.SigningInput(family.WitnessSetDomain, System.Text.Encoding.UTF8.GetBytes(key)));
 
     private static byte[] Xor(byte[] a, ReadOnlySpan<byte> b)
     {

@@ -9,5 +9,9 @@ public enum HandleState
     Free,
     Pending,
     Held,
-    Locked
+    Locked,
+    Contested,
+    Confirmed,
+    /// <summary>No claim: the same state as <see cref="Free"/>.</summary>
+    Unclaimed = Free
 }

@@ -6,7 +6,7 @@ namespace Jaw.Core.NodeApps;
 /// <summary>
 /// A signed request from the app's session to its node.
 /// </summary>
-public sealed record AppRequest
+public sealed partial record AppRequest
 {
     /// <summary>
     /// Each signature uses its own domain string, so a signature made for one purpose cannot be

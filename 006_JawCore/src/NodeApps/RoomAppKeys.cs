@@ -148,7 +148,7 @@ public static class RoomAppKeys
         var expanded = new byte[32];
         var hkdf = new HkdfBytesGenerator(new Sha256Digest());
         hkdf.Init(
-            new HkdfParameters(key, salt, Encoding.UTF8.GetBytes(info)));
+            new HkdfParameters(key, salt, System.Text.Encoding.UTF8.GetBytes(info)));
         hkdf.GenerateBytes(expanded, 0, expanded.Length);
         try
         {

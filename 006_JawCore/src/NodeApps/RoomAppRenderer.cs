@@ -3,9 +3,6 @@ namespace Jaw.Core.NodeApps;
 /// <summary>A run of text sharing one styling.</summary>
 public sealed record TextSpan(string Text, TextStyle Style = TextStyle.Plain);
 
-/// <summary>One selectable option for a choice screen element.</summary>
-public sealed record ChoiceOption(string Value, string Label);
-
 /// <summary>An element of the screen tree a room app renders for a member.</summary>
 public abstract record ScreenElement;
 

@@ -514,7 +514,7 @@ public sealed record Screen(string Title, ScreenElement Root)
                 Add(KId, x => x.WriteTextString(b.Id));
                 Opt(KText, b.Text);
                 // The default style is left out, and the reader maps a missing style to 0.
-                if (b.Style != ButtonStyle.Default)
+                if (b.Style != ButtonStyle.Normal)
                 {
                     Add(KStyle, x => x.WriteInt32((int)b.Style));
                 }

@@ -10,7 +10,7 @@ namespace Jaw.Core.Objects;
 /// One signed step in a room's (or stream's) chain of headers.
 /// The header's hash is the hash of its encoded bytes, signature included.
 /// </summary>
-public sealed record ObjectHeader
+public sealed partial record ObjectHeader
 {
     public const string Domain = "jaw/object-header/v3";
 

@@ -25,7 +25,7 @@ public static class ObjectKeys
         ArgumentNullException.ThrowIfNull(stateEpoch);
         var seed = new byte[32];
         var hkdf = new HkdfBytesGenerator(new Sha256Digest());
-        hkdf.Init(new HkdfParameters(stateEpoch.Key, id.Bytes.ToArray(), Encoding.UTF8.GetBytes(WriteKeyInfo)));
+        hkdf.Init(new HkdfParameters(stateEpoch.Key, id.Bytes.ToArray(), System.Text.Encoding.UTF8.GetBytes(WriteKeyInfo)));
         hkdf.GenerateBytes(seed, 0, seed.Length);
         // The seed is zeroed whether or not Import succeeds, so no copy of the derived secret
         // outlives this call.

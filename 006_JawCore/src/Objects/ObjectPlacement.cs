@@ -14,7 +14,7 @@ public static class ObjectPlacement
     public static byte[] PointOf(SealedObjectId id)
     {
         ArgumentNullException.ThrowIfNull(id);
-        var domain = Encoding.UTF8.GetBytes(Domain);
+        var domain = System.Text.Encoding.UTF8.GetBytes(Domain);
         var input = new byte[domain.Length + id.Bytes.Length];
         domain.CopyTo(input.AsSpan(0, domain.Length));
         id.Bytes.CopyTo(input.AsSpan(domain.Length));

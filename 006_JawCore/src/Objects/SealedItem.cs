@@ -7,31 +7,6 @@ using Org.BouncyCastle.Crypto.Parameters;
 
 namespace Jaw.Core.Objects;
 
-/// <summary>What an item is — and what an item's body opens as.</summary>
-public enum SealedItemType
-{
-    /// <summary>Encrypted application content.</summary>
-    Encrypted = 0,
-    /// <summary>Encrypted application state.</summary>
-    EncryptedState = 3,
-    /// <summary>Unencrypted group-key request.</summary>
-    KeyRequest = 2,
-    /// <summary>The group's header as an item: an unencrypted ObjectHeader.</summary>
-    Header = 1,
-
-    /// <summary>Encrypted application content timestamped at the node that stored it;
-    /// the stored copy may carry a <see cref="SealedItemReceipt"/>.</summary>
-    TimedEncrypted = 4,
-    /// <summary>The state form of <see cref="TimedEncrypted"/>.</summary>
-    TimedEncryptedState = 5,
-
-    /// <summary>Like <see cref="TimedEncrypted"/>, but carrying a 64-byte write signature
-    /// by the item's author.</summary>
-    SignedTimedEncrypted = 6,
-    /// <summary>The state form of <see cref="SignedTimedEncrypted"/>.</summary>
-    SignedTimedEncryptedState = 7,
-}
-
 /// <summary>
 /// One object item on the wire: encrypted application content, an encrypted state change,
 /// a group-key request, or the object's header.
@@ -308,7 +283,7 @@ public sealed record SealedItem(SealedItemType Type, SealedObjectId Room,
         var hkdf = new HkdfBytesGenerator(new Sha256Digest());
         // Salting with the room id gives each room a different item key even under the same epoch
         // key.
-        hkdf.Init(new HkdfParameters(epoch.Key, room.Bytes.ToArray(), Encoding.UTF8.GetBytes(MessageInfo)));
+        hkdf.Init(new HkdfParameters(epoch.Key, room.Bytes.ToArray(), System.Text.Encoding.UTF8.GetBytes(MessageInfo)));
         hkdf.GenerateBytes(cipherKey);
         var aad = new CborWriter(CborConformanceMode.Canonical);
         // EncryptedState adds its type so that a state body cannot be opened as a plain message;

@@ -148,7 +148,7 @@ public sealed class PeerHandshake
         // Picks the highest version both sides list; -1 stands in when the intersection is empty,
         // which the next line turns into a mismatch failure.
         var agreed = _supportedVersions.Intersect(peerVersions).DefaultIfEmpty(-1).Max();
-        if (agreed < 0) throw Fail(ProtocolVersion.Mismatch(_supportedVersions, peerVersions));
+        if (agreed < 0) throw Fail(ProtocolVersion.Mismatch(_supportedVersions, peerVersions, weAreClient: false));
         _version = agreed;
         _peerNonce = peerNonce;
 

@@ -21,7 +21,7 @@ public static class SearchMatch
     /// <summary>
     /// A search query's words: lower-cased and split like names are.
     /// </summary>
-    public static string[] Words(string query, char[] separators) => (query ?? "").ToLowerInvariant().Split(separators, StringSplitOptions.RemoveEmptyEntries);
+    public static string[] Words(string query, params char[] separators) => (query ?? "").ToLowerInvariant().Split(separators, StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>
     /// Whether a query's words come to two characters or fewer in all — short enough that every match is prefix-only: a lone "o" or "g" ranks everything, and draws no other words into the selection.

@@ -18,7 +18,7 @@ namespace Jaw.Core.Rooms;
 /// RoomOwnershipRecords that show the publisher owns the room. <see cref="PublisherDevice"/>
 /// signs a v2 listing.
 /// </summary>
-public sealed record RoomListing : ISignedRecord<SealedObjectId>
+public sealed partial record RoomListing : ISignedRecord<SealedObjectId>
 {
     public const string Domain = "jaw/room-listing/v1";
     public const string DomainV2 = "jaw/room-listing/v2";

@@ -80,19 +80,19 @@ public sealed record RoomOwnershipRecord
     public bool IsWellFormed =>
         Nonce.Length == 48
         && Enum.IsDefined(Change)
-        && (Change is OwnershipChange.Transfer or OwnershipChange.Restore or OwnershipChange.Snapshot
+        && (Change is OwnershipChange.Enact or OwnershipChange.Cancel or OwnershipChange.Snapshot
             ? Ref.Length == 32
             : (Change == OwnershipChange.Grant)
                 ? (Ref.Length is 0 or 32) // 0 = genesis; 32 = continuation
                 : Ref.Length == 0)
         && Keep.Count <= MaxKept
         && Keep.All(k => k.Length == 32)
-        // Grant and Revoke name an owner other than the author; Recuse and RevokeAll
-        // name the author themselves; any other change ignores the target.
+        // Grant and Remove name an owner other than the author; StepDown names the author
+        // themselves; any other change ignores the target.
         && Change switch
         {
-            OwnershipChange.Grant or OwnershipChange.Revoke => Target != Author,
-            OwnershipChange.Recuse or OwnershipChange.RevokeAll => Target == Author,
+            OwnershipChange.Grant or OwnershipChange.Remove => Target != Author,
+            OwnershipChange.StepDown => Target == Author,
             _ => true,
         };
 

@@ -42,4 +42,8 @@ public enum RoomPermissions : uint
                     | EditFiles | DeleteFiles | ManageFiles | Connect | Speak | EmbedApps,
     /// <summary>Every permission.</summary>
     All = 0xFFFFFu | Administrator,
+    /// <summary>The bits a role or channel grant may carry.</summary>
+    Supported = All,
+    /// <summary>The bits a room-wide user grant may carry: all but Administrator, which only a role hands out.</summary>
+    UnassignableChannel = All & ~Administrator,
 }

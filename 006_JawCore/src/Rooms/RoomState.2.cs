@@ -1,4 +1,3 @@
-using Jaw.Core.Codec;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
@@ -307,7 +306,7 @@ public sealed partial class RoomState
         foreach (var accepted in _accepted.ToList())
         {
             if (!Covers(coverage, covered, accepted)
-                && accepted.Event.Kind is not (RoomEventKind.Create or RoomEventKind.Snapshot or RoomEventKind.Checkpoint)
+                && accepted.Event.Kind is not (RoomEventKind.Create or RoomEventKind.Snapshot)
                 && RoomSeal.IsStateKind(accepted.Event.Kind) && Allows(accepted.Event))
                 Apply(accepted.Event);
         }

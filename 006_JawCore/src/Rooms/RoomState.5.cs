@@ -105,7 +105,7 @@ public sealed partial class RoomState
             w.WriteByteString(p.Key.Key.Bytes);
             WriteList(w, p.Value, static (a, x) =>
             {
-                a.WriteStartArray(2); a.WriteUInt64(x.Since); a.WriteUInt64(x.After); a.WriteEndArray();
+                a.WriteStartArray(2); a.WriteUInt64(x.Begin); a.WriteUInt64(x.End); a.WriteEndArray();
             });
             w.WriteEndArray();
         });
@@ -232,8 +232,15 @@ public sealed partial class RoomState
         // The output is always Begin, then Parts indexed from 0, then End. Begin and End carry
         // index 0 and an empty payload.
         List<RoomEvent> events = [SnapshotEvent(SnapshotStage.Begin, 0, [])];
-        events.AddRange(parts.Select((p, i) => SnapshotEvent(SnapshotStage.Part, i, p)));
+        events.AddRange(parts.Select((p, i) => SnapshotEvent(SnapshotStage.Data, i, p)));
         events.Add(SnapshotEvent(SnapshotStage.End, 0, []));
         return [.. events];
+
+        RoomEvent SnapshotEvent(SnapshotStage stage, int index, byte[] payload) =>
+            RoomEvent.Sign(draft with
+            {
+                Kind = RoomEventKind.Snapshot, SnapshotStage = stage, SnapshotId = id,
+                SnapshotPart = index, SnapshotParts = parts.Count, SnapshotData = payload,
+            }, device);
     }
 }

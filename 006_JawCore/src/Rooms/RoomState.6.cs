@@ -186,11 +186,23 @@ public sealed partial class RoomState
             : countingWeight.Level > disagreeingWeight.Level
                 || (countingWeight.Level == disagreeingWeight.Level && countingWeight.Top > disagreeingWeight.Top);
         return new SnapshotStanding(snapshot, countingAuthors, disagreeingAuthors, counts);
+
+        // The highest file authority among the authors, and how many of them hold it.
+        (int Level, int Top) Weight(List<UserId> authors)
+        {
+            var levels = authors.Select(a => FileAuthority(a, channel)).ToList();
+            var level = levels.DefaultIfEmpty(-1).Max();
+            return (level, levels.Count(l => l == level));
+        }
+
+        // The viewer has no more authority over the channel's files than the author.
+        bool HeldByEveryone(UserId author, UserId viewer) =>
+            FileAuthority(viewer, channel) <= FileAuthority(author, channel);
     }
 
     private void NoteWorktree(RoomEvent e, bool beforeBase)
     {
-        if (e.Kind is not (RoomEventKind.WorktreeOperations or RoomEventKind.WorktreeCheckpoint or
+        if (e.Kind is not (RoomEventKind.WorktreeChange or RoomEventKind.TextEdit or
             RoomEventKind.VersionLabel or RoomEventKind.TextSplit) ||
             !_worktrees.ContainsKey(e.Channel)) return;
         // Events before the base are logged as fully allowed when the author was a member at that
@@ -199,7 +211,7 @@ public sealed partial class RoomState
         {
             if (WasMember(e.Author, e.Lamport))
                 Log(e.Channel).Add(
-                    new WorktreeLogEntry(e, Allowed: true, AllowsDelete: true, AllowsFileDelete: true));
+                    new WorktreeLogEntry(e, MayEdit: true, MayDelete: true, MayManage: true));
             return;
         }
         // After the base, the log entry takes the author's current edit, delete and manage-files
@@ -255,7 +267,7 @@ public sealed partial class RoomState
                 if (encoded is null || !encoded.Hash().AsSpan().SequenceEqual(snapshot.DataHash)) continue;
                 // Events already covered by the snapshot are left out of the replay, since they
                 // are part of its data.
-                var rebased = Worktree.Replay(encoded, WorktreeLog(channel), e => !Covers(snapshot.Coverage, e));
+                var rebased = Jaw.Core.Worktrees.Worktree.Replay(encoded, WorktreeLog(channel), e => !Covers(snapshot.Coverage, e));
                 // If the replay fails, older snapshots are not tried, and the worktree and base
                 // stay as they were.
                 if (rebased is null) break;

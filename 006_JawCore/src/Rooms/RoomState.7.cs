@@ -2,7 +2,6 @@ using System.Formats.Cbor;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.NodeApps;
-using Jaw.Core.Rooms.Retention;
 
 namespace Jaw.Core.Rooms;
 

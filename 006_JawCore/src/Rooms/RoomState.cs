@@ -3,7 +3,6 @@ using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.NodeApps;
 using Jaw.Core.Objects;
-using Jaw.Core.Streams;
 using Jaw.Core.Worktrees;
 
 namespace Jaw.Core.Rooms;

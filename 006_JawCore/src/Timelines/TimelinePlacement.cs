@@ -29,7 +29,7 @@ public static class TimelinePlacement
         ArgumentNullException.ThrowIfNull(author);
         // Prefixing the domain tag keeps this point apart from other hashes of the same author
         // key; for example, a 20-byte tag plus a 32-byte key hashes 52 input bytes.
-        var context = Encoding.UTF8.GetBytes(Domain);
+        var context = System.Text.Encoding.UTF8.GetBytes(Domain);
         ReadOnlySpan<byte> key = author.Key.Bytes;
         var input = new byte[context.Length + key.Length];
         context.CopyTo(input, 0);

@@ -235,7 +235,7 @@ public static class SFrame
     {
         // Byte count equals char count only because the label text is ASCII.
         var label = new byte[text.Length + 8 + 2];
-        Encoding.ASCII.GetBytes(text.AsSpan(), label);
+        System.Text.Encoding.ASCII.GetBytes(text.AsSpan(), label);
         // The KID is always written as a full 8 bytes here, unlike the minimal header encoding.
         BinaryPrimitives.WriteUInt64BigEndian(label.AsSpan(text.Length), kid);
         BinaryPrimitives.WriteUInt16BigEndian(label.AsSpan(text.Length + 8), CipherSuite);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Jaw.Core.Immutable;
 
 namespace Jaw.Core.Worktrees;
 

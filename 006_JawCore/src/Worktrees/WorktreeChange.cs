@@ -25,7 +25,7 @@ public sealed record WorktreeChange(WorktreeOp Op, byte[] Item, WorktreeItemType
     /// at the ends. Dots anywhere else are fine.
     public static bool IsValidName(string name) =>
         name is { Length: > 0 } and not ("." or "..") &&
-        Encoding.UTF8.GetByteCount(name) <= MaxNameBytes &&
+        System.Text.Encoding.UTF8.GetByteCount(name) <= MaxNameBytes &&
         name.Trim() == name &&
         !name.Any(c => c is '/' or '\\' || char.IsControl(c));
 
