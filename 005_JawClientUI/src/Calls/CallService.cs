@@ -10,7 +10,7 @@ using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.VoiceMessages;
+using static Jaw.Core.Protocol.VoiceMessages;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 using Jaw.Core.Voice;

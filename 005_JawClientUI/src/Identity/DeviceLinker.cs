@@ -3,7 +3,7 @@ using Jaw.Client.UI.Messaging;
 using Jaw.Client.UI.Network;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
-using Jaw.Core.Protocol.ClientMessages;
+using static Jaw.Core.Protocol.ClientMessages;
 using Jaw.Core.Records;
 
 namespace Jaw.Client.UI.Identity;

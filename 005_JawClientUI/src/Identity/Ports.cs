@@ -26,3 +26,8 @@ public interface IQrScanner
     /// </summary>
     ValueTask<string?> ScanAsync();
 }
+/// <summary>パニック用の端末の消去。</summary>
+public interface IDeviceWipe
+{
+    ValueTask WipeAsync();
+}

@@ -1,6 +1,6 @@
 using Jaw.Client.UI.Network;
 using Jaw.Core.Identity;
-using Jaw.Core.Protocol.ClientMessages;
+using static Jaw.Core.Protocol.ClientMessages;
 using Jaw.Core.Records;
 
 namespace Jaw.Client.UI.Identity;

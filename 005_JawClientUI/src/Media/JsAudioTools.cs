@@ -129,27 +129,3 @@ public sealed class JsAudioTools(IJSRuntime js) : IAudioTools, IAsyncDisposable
         _module ??= await js.InvokeAsync<IJSObjectReference>(
             "import", "./_content/Jaw.Client.UI/jaw-audio.js");
 }
-
-#pragma warning disable CS8618 // deserialized from a JSON string
-/// <summary>
-/// Shape of the JSON the script's devices call returns; any field may be absent, so all are
-/// nullable.
-/// </summary>
-internal sealed class DeviceList
-{
-    public JsDevice[]? Inputs { get; set; }
-    public JsDevice[]? Outputs { get; set; }
-    public string? Input { get; set; }
-    public string? Output { get; set; }
-    /// <summary>
-    /// Absent in the JSON means false, so the device names are treated as hidden.
-    /// </summary>
-    public bool Named { get; set; }
-    public string? Problem { get; set; }
-}
-
-internal sealed class JsDevice
-{
-    public string? Id { get; set; }
-    public string? Label { get; set; }
-}

@@ -10,7 +10,7 @@ public sealed class JsMediaTools(IJSRuntime js) : IMediaTools, IAsyncDisposable
 
     private IJSObjectReference? _module;
 
-    public async Task<(byte[] Thumbnail, int Width, int Height)?> PreviewAsync(byte[] image, string mimeType)
+    public async Task<(byte[] Png, int Width, int Height)?> PreviewAsync(byte[] image, string mimeType)
     {
         ArgumentNullException.ThrowIfNull(image);
         // Non-image types get no preview rather than an error.
@@ -29,7 +29,7 @@ public sealed class JsMediaTools(IJSRuntime js) : IMediaTools, IAsyncDisposable
         return (thumb, width, height);
     }
 
-    public async Task<(byte[] Thumbnail, int Width, int Height)?> SmallPreviewAsync(
+    public async Task<(byte[] Bytes, int Width, int Height)?> SmallPreviewAsync(
         byte[] image, string? mimeType, int maxSide, int maxBytes)
     {
         ArgumentNullException.ThrowIfNull(image);

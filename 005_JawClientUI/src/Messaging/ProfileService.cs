@@ -4,8 +4,8 @@ using Jaw.Core;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.Profiles;
-using Jaw.Core.Protocol.ClientMessages;
-using Jaw.Core.Protocol.ProfileMessages;
+using static Jaw.Core.Protocol.ClientMessages;
+using static Jaw.Core.Protocol.ProfileMessages;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 

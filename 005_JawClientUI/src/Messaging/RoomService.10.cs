@@ -1,17 +1,14 @@
 namespace Jaw.Client.UI.Messaging;
 
 using Jaw.Client.UI.Network;
-using Jaw.Client.UI.Voice;
 using Jaw.Client.UI.Worktrees;
 using Jaw.Core.Crypto;
 using Jaw.Core.Encoding;
-using Jaw.Core.Calls;
 using Jaw.Core.Files;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
-using Jaw.Core.Wire;
 using Jaw.Core.Worktrees;
 using System.Security.Cryptography;
 using System.Text;
@@ -267,9 +264,9 @@ public sealed partial class RoomService : IDisposable
         try { extended = file.EncryptAgain(content); }
         catch (ArgumentException) { return null; }
         foreach (var segment in extended)
-            if (!(await bon!.PutPieceAsync(content.Length, segment)).Ok) return null;
+            if (!(await _connection!.PutPieceAsync(content.Length, segment)).Ok) return null;
         // The home node goes last; only the latest four hosts are kept.
-        var home = bon!.Node;
+        var home = _connection!.Node;
         // Without a home node the hosts are kept as they are; otherwise a duplicate home entry is
         // removed before it is appended.
         var hosts = home is null ? file.Hosts.ToList()

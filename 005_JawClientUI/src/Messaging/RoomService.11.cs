@@ -1,5 +1,4 @@
 using Jaw.Client.UI.Network;
-using Jaw.Core.Abuse;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.NodeApps;
@@ -42,7 +41,7 @@ public sealed partial class RoomService : IDisposable
         var entry = new RoomEntry(initialId);
         var firstEpoch = NewEpoch(1, EpochKind.Events);
         entry.AddEpochs([firstEpoch], Me);
-        if (bon.Node is { } genesisHost) entry.AddHosts([genesisHost.Id]);
+        if (_connection.Node is { } genesisHost) entry.AddHosts([genesisHost.Id]);
 
         // The header names the epoch-1 write key, and this block disposes that key once the header
         // is trusted.
@@ -64,7 +63,7 @@ public sealed partial class RoomService : IDisposable
         }
         finally { _gate.Release(); }
 
-        await bon.HostRoomAsync(initialId, entry.Hosts);
+        await _connection.HostRoomAsync(initialId, entry.Hosts);
         // The header is posted before the genesis event.
         if (entry.Header is { } hdr) await PostHeaderAsync(entry, hdr);
         await PostAsync(entry, genesis);

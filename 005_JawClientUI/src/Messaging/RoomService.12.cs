@@ -4,7 +4,7 @@ using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.RoomMessages;
+using static Jaw.Core.Protocol.RoomMessages;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 using Directory = Jaw.Core.Protocol.RoomMessages.Directory;
@@ -35,7 +35,7 @@ public sealed partial class RoomService
             ?? (user == Me && epochs.Any(e => e.Kind == EpochKind.Key) ? entry.CurrentControlSeed() : null);
         // This node goes first, missing ids are removed and duplicates collapse, leaving at most
         // 16 hosts.
-        var hosts = entry.Hosts.Prepend(_network.Node?.Id).OfType<NodeId>().Distinct().Take(16).ToList();
+        var hosts = entry.Hosts.Prepend(_connection.Node?.Id).OfType<NodeId>().Distinct().Take(16).ToList();
 
         var member = entry.State?.KeyMembers.GetValueOrDefault(user);
         if (member is not null)
@@ -103,7 +103,7 @@ public sealed partial class RoomService
                     batch.Add(device, DeliveryKind.Grant, grant.EncodeSigned(), chunk);
                     continue;
                 }
-                await _network.DeliverAsync(user, device.DeviceKey, grant.Seal(device));
+                await _connection.DeliverAsync(user, device.DeviceKey, grant.Seal(device));
             }
 
             if (sendState)
@@ -151,6 +151,6 @@ public sealed partial class RoomService
 
     public async Task<Directory> ListRoomsAsync()
     {
-        return (await _network.ListRoomsAsync()).Directory;
+        return (await _connection.ListRoomsAsync()).Directory;
     }
 }

@@ -4,13 +4,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Jaw.Client.UI.Calls;
 using Jaw.Client.UI.Files;
-using Jaw.Core.Calls;
-using Jaw.Core.Contacts;
 using Jaw.Core.Crypto;
-using Jaw.Core.Federation;
 using Jaw.Core.Files;
-using Jaw.Core.Friends;
-using Jaw.Client.UI.Notifications;
 using Jaw.Core.Identity;
 using Jaw.Core.Messaging;
 using Jaw.Core.Objects;
@@ -233,7 +228,7 @@ public sealed partial class RoomService : IDisposable
         // Assemble alone.
         for (int i = 0; i < file.PieceHashes.Count; i++)
         {
-            byte[]? piece = await _pieces.GetPieceAsync(file.PieceHashes[i], file.Hosts);
+            byte[]? piece = await _connection.GetPieceAsync(file.PieceHashes[i], file.Hosts);
 
             // One missing or undecryptable piece abandons the whole file, and nothing is cached.
             if (piece == null || !file.TryDecryptPiece(i, piece, out byte[] plain))

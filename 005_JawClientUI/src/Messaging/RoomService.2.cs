@@ -6,7 +6,7 @@ using Jaw.Core.Files;
 using Jaw.Core.Identity;
 using Jaw.Core.NodeApps;
 using Jaw.Core.Objects;
-using Jaw.Core.Protocol.LiveMessages;
+using static Jaw.Core.Protocol.LiveMessages;
 using Jaw.Core.Rooms;
 using Jaw.Core.Worktrees;
 
@@ -196,7 +196,7 @@ public sealed partial class RoomService : IDisposable
     /// 0 means none was stated.</summary>
     public async Task<long> MaxFileBytesAsync()
     {
-        var limits = await bon.GetFileLimitsAsync();
+        var limits = await _connection.GetFileLimitsAsync();
         // A negative limit from the node is reported as 0, which means no limit was stated.
         return limits is null ? 0 : Math.Max(0L, limits.MaxFileBytes);
     }
@@ -209,7 +209,7 @@ public sealed partial class RoomService : IDisposable
         // go through the room log.
         if (kind is not (RoomEventKind.AppState or RoomEventKind.EditText or RoomEventKind.Cursor))
             return "Only typing, cursors and app changes are sent live.";
-        if (!bon.Supports("live-rooms"))
+        if (!_connection.Supports("live-rooms"))
             return "Your node doesn't pass on live editing yet.";
         var entry = _rooms.GetValueOrDefault(room);
         if (entry is null || entry.State is not { } state) return "You don't have this room's keys yet.";
@@ -235,7 +235,7 @@ public sealed partial class RoomService : IDisposable
         var item = RoomSeal.Seal(e, epoch, false, writeKey is not null, writeKey).Encode();
         // 4096 is the size limit for a sealed live item, checked after encoding.
         if (item.Length > 4096) return "Too large to send live.";
-        var reply = await bon.PostLiveAsync(room, item);
+        var reply = await _connection.PostLiveAsync(room, item);
         return reply.Ok ? null : reply.Message;
     }
 
@@ -307,7 +307,7 @@ public sealed partial class RoomService : IDisposable
         var entry = _rooms.GetValueOrDefault(room);
         // Only a device holding the identity key can sign an ownership change.
         if (entry?.State is not { } state
-            || (boo.Device?.IdentityKey) is not { } master)
+            || (_identity.Device?.IdentityKey) is not { } master)
             return "Cancel it from your main device.";
         var removal = state.Removal(removalId);
         if (removal is null || removal.Cancelled || !state.Senior(Me, removal.Record.Author))
@@ -322,7 +322,7 @@ public sealed partial class RoomService : IDisposable
     private async Task EnactDueRemovalsAsync(RoomEntry entry, RoomState state)
     {
         // Only an owner holding the main key may enact a removal.
-        if (!state.IsOwner(Me) || boo.Device?.IdentityKey is not { } master) return;
+        if (!state.IsOwner(Me) || _identity.Device?.IdentityKey is not { } master) return;
         // ToList takes a copy, because posting in the loop can replace entry.State.
         foreach (var (pending, _) in state.PendingRemovals.Where(p => p.Item2 <= DateTimeOffset.UtcNow).ToList())
         {
@@ -340,7 +340,7 @@ public sealed partial class RoomService : IDisposable
     /// enough changes have built up, or at once when forced. Owners only.</summary>
     private async Task SnapshotIfDueAsync(RoomEntry entry, RoomState state, bool force = false)
     {
-        if (!state.IsOwner(Me) || boo.Device?.IdentityKey is not { } master || !bon.Supports("room-owners")) return;
+        if (!state.IsOwner(Me) || _identity.Device?.IdentityKey is not { } master || !_connection.Supports("room-owners")) return;
         // Counts only state-changing events newer than the last snapshot's Lamport value, not
         // counting snapshots themselves. With no snapshot yet, every such event counts.
         var since = state.LastSnapshot?.Item2 ?? 0;
@@ -397,7 +397,7 @@ public sealed partial class RoomService : IDisposable
         }, master);
         // The record points at the first part's SnapshotId. Purging comes after publishing, so
         // covered events are removed only once the snapshot is recorded.
-        await bon.PublishRoomOwnershipAsync(signature);
+        await _connection.PublishRoomOwnershipAsync(signature);
         await PurgeCoveredStateAsync(entry);
     }
 }

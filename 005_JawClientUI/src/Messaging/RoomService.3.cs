@@ -4,14 +4,13 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Jaw.Core.Codec;
 using Jaw.Core.Files;
 using Jaw.Core.Identity;
 using Jaw.Core.Crypto;
 using Jaw.Core.Links;
 using Jaw.Core.Objects;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.FileMessages;
+using static Jaw.Core.Protocol.FileMessages;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 
@@ -53,7 +52,7 @@ public sealed partial class RoomService : IDisposable
     /// </summary>
     private async Task PurgeDeletedAsync(RoomEntry entry, RoomState state)
     {
-        if (!state.IsOwner(Me) || !bon.Supports("room-purge"))
+        if (!state.IsOwner(Me) || !_connection.Supports("room-purge"))
         {
             return;
         }
@@ -88,13 +87,13 @@ public sealed partial class RoomService : IDisposable
         var records = state.OwnershipRecords;
         // OwnershipShared counts records already published, so only the tail past that count is
         // sent; the list is copied before the awaits.
-        if (!state.IsOwner(Me) || records.Count <= entry.OwnershipShared || !bon.Supports("room-owners"))
+        if (!state.IsOwner(Me) || records.Count <= entry.OwnershipShared || !_connection.Supports("room-owners"))
         {
             return;
         }
         foreach (var record in records.Skip(entry.OwnershipShared).ToList())
         {
-            await bon.PublishRoomOwnershipAsync(record);
+            await _connection.PublishRoomOwnershipAsync(record);
         }
         // Set only after every publish succeeds; if one throws, the whole tail is sent again next
         // time.
@@ -105,7 +104,7 @@ public sealed partial class RoomService : IDisposable
     private (RoomEntry, RoomState, SigningKeyPair)? OwnershipSetup(SealedObjectId room)
     {
         if (_rooms.GetValueOrDefault(room) is not { State: { } state } entry || !state.IsOwner(Me)
-            || boo.Device?.IdentityKey is not { } master)
+            || _identity.Device?.IdentityKey is not { } master)
         {
             return null;
         }
@@ -129,9 +128,9 @@ public sealed partial class RoomService : IDisposable
         // The record goes to the host only after the room event is posted, so the host never holds
         // ownership that the room has not seen.
         var error = await PostEventAsync(entry, RoomEventKind.Ownership, e => e with { OwnershipRecord = record.Encode() });
-        if (error is null && bon.Supports("room-owners"))
+        if (error is null && _connection.Supports("room-owners"))
         {
-            await bon.PublishRoomOwnershipAsync(record);
+            await _connection.PublishRoomOwnershipAsync(record);
         }
         return error;
     }
@@ -159,7 +158,7 @@ public sealed partial class RoomService : IDisposable
         byte[] data, byte[] thumbnail, int width, int height, Action<int, int>? progress)
     {
         ArgumentNullException.ThrowIfNull(data);
-        var limits = await bon.GetFileLimitsAsync();
+        var limits = await _connection.GetFileLimitsAsync();
         if (limits is null)
         {
             return (null, "Your node doesn't accept files yet.");
@@ -181,7 +180,7 @@ public sealed partial class RoomService : IDisposable
         // stay on the node and no attachment is returned.
         for (var i = 0; i < pieces.Count; i++)
         {
-            var reply = await bon.PutPieceAsync(data.Length, pieces[i]);
+            var reply = await _connection.PutPieceAsync(data.Length, pieces[i]);
             if (!reply.Ok)
             {
                 return (null, reply.Message);
@@ -199,7 +198,7 @@ public sealed partial class RoomService : IDisposable
         var file = new FileAttachment(safe.Length > 0 ? safe[..Math.Min(safe.Length, 200)] : "file",
             (mimeType ?? "")[..Math.Min((mimeType ?? "").Length, MaxDirectRequests)], data.LongLength,
             key, [.. pieces.Select(SHA256.HashData)], thumbnail.Length <= 24576 ? thumbnail : [], width, height,
-            [.. (bon.Node is { } node ? [node.Id] : Array.Empty<NodeId>())]);
+            [.. (_connection.Node is { } node ? [node.Id] : Array.Empty<NodeId>())]);
         // The plain bytes are kept locally under the attachment's first piece hash plus piece
         // count, so the sender can show the file without fetching it back.
         _files[FileKey(file)] = data;
@@ -342,7 +341,7 @@ public sealed partial class RoomService : IDisposable
         {
             return "Only the room's owners can remove items from its nodes.";
         }
-        if (!bon.Supports("room-purge") || (proof.Count > 0 && !bon.Supports("room-owners")))
+        if (!_connection.Supports("room-purge") || (proof.Count > 0 && !_connection.Supports("room-owners")))
         {
             return "Your home node can't remove room items for you yet.";
         }
@@ -355,7 +354,7 @@ public sealed partial class RoomService : IDisposable
                 Room = room, Creator = state.Creator, Nonce = state.CreationNonce, Device = Device.DeviceKey.PublicKey,
                 Owner = proof.Count > 0 ? Me : null, Proof = proof, Items = batch, IssuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
             }, Device.DeviceKey);
-            var reply = await bon.PurgeRoomItemsAsync(claim);
+            var reply = await _connection.PurgeRoomItemsAsync(claim);
             if (!reply.Ok)
             {
                 return reply.Message;

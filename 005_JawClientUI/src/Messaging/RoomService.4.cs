@@ -331,7 +331,7 @@ public sealed partial class RoomService : IDisposable
 	/// Searches the connected node's room listings.
 	/// </summary>
 	public async Task<IReadOnlyList<RoomListing>> SearchAsync(string? query)
-		=> (await bon.SearchRoomsAsync(query)).Directory?.Listings ?? [];
+		=> (await _connection.SearchRoomsAsync(query)).Directory?.Listings ?? [];
 
 	/// <summary>
 	/// Changes a room's name, topic, description and tags, and republishes its listing. Only for someone allowed to change room settings.
@@ -405,7 +405,7 @@ public sealed partial class RoomService : IDisposable
 	/// </summary>
 	public async Task<string?> PinAsync(SealedObjectId room, bool pinned)
 	{
-		NodeReply reply = await bon.PinRoomAsync(room, pinned);
+		NodeReply reply = await _connection.PinRoomAsync(room, pinned);
 		return reply.Ok ? null : reply.Message;
 	}
 

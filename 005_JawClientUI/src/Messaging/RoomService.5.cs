@@ -41,8 +41,8 @@ public sealed partial class RoomService : IDisposable
         if (entry.Header is not null && writeKey is null) return "You don't have this room's current keys yet.";
 
         var item = RoomSeal.Seal(signed, epoch,
-            epoch.Kind == EpochKind.GroupState && RoomSeal.IsStateKind(signed.Kind) && bon.Supports("state-items"),
-            writeKey is not null || bon.Supports("timed-items"), writeKey);
+            epoch.Kind == EpochKind.GroupState && RoomSeal.IsStateKind(signed.Kind) && _connection.Supports("state-items"),
+            writeKey is not null || _connection.Supports("timed-items"), writeKey);
         // Own items are recorded as seen before posting, so the echo from the node is not handled
         // as a new item. These records stay in place even if the post fails.
         entry.SeenItems.TryAdd(Convert.ToHexString(item.Id), 0);
@@ -55,14 +55,14 @@ public sealed partial class RoomService : IDisposable
             entry.Originals.TryAdd(Convert.ToHexString(signed.Id), item.Encode());
         }
 
-        NodeReply reply = await bon.PostRoomItemAsync(item);
+        NodeReply reply = await _connection.PostRoomItemAsync(item);
 
         // Each rejection branch is allowed while attempt is below 3, so one event is posted at
         // most four times. The header chain is restated because the node it was just hosted on may
         // lack it.
         if (!reply.Ok && reply.Message == "Ask this node to host the room first." && attempt < 3)
         {
-            await bon.HostRoomAsync(entry.Id, entry.Hosts);
+            await _connection.HostRoomAsync(entry.Id, entry.Hosts);
             if (entry.Header is not null) await PostHeaderChainAsync(entry);
             return await PostAsync(entry, signed, attempt + 1, sealWith);
         }
@@ -92,7 +92,7 @@ public sealed partial class RoomService : IDisposable
                 await PostHeaderChainAsync(entry);
                 // The same sealed item is posted once more without recursion, and whatever that
                 // reply is gets returned.
-                reply = await bon.PostRoomItemAsync(item);
+                reply = await _connection.PostRoomItemAsync(item);
             }
             else
             {
@@ -108,7 +108,7 @@ public sealed partial class RoomService : IDisposable
     private async Task PostHeaderChainAsync(RoomEntry entry)
     {
         foreach (var header in entry.HeaderChain())
-            await bon.PostRoomItemAsync(SealedItem.ForHeader(header));
+            await _connection.PostRoomItemAsync(SealedItem.ForHeader(header));
     }
 
     /// <summary>Asked only by a member, and at most once a minute.</summary>
@@ -161,7 +161,7 @@ public sealed partial class RoomService : IDisposable
     private async Task PostHeaderAsync(RoomEntry entry, ObjectHeader header)
     {
         entry.TakeHeader(header);
-        await bon.PostRoomItemAsync(SealedItem.ForHeader(header));
+        await _connection.PostRoomItemAsync(SealedItem.ForHeader(header));
     }
 
     /// <summary>Whether a user may hold an epoch: any group-state epoch, a direct room's partner, or whoever

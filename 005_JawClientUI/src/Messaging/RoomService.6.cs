@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Network;
-using Jaw.Core.Contacts;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;

@@ -3,7 +3,7 @@ using Jaw.Client.UI.Network;
 using Jaw.Core.Bots;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
-using Jaw.Core.Protocol.RoomMessages;
+using static Jaw.Core.Protocol.RoomMessages;
 using Jaw.Core.Rooms;
 
 namespace Jaw.Client.UI.Messaging;
@@ -144,12 +144,12 @@ public sealed partial class RoomService : IDisposable
     /// <summary>Hosts a room on the node and brings it up to date.</summary>
     private async Task FollowAsync(RoomEntry entry)
     {
-        if (bon.State != ConnectionState.Registered || IsDirectRequest(entry))
+        if (_connection.State != ConnectionState.Registered || IsDirectRequest(entry))
         {
             return;
         }
 
-        await bon.HostRoomAsync(entry.Id, entry.Hosts);
+        await _connection.HostRoomAsync(entry.Id, entry.Hosts);
         // Cleared before syncing so that only headers arriving in this sync count; if none comes
         // back, the node lacks the header chain and it's posted again.
         entry.SawNodeHeader = false;
@@ -180,7 +180,7 @@ public sealed partial class RoomService : IDisposable
     /// </summary>
     private async Task SyncAsync(RoomEntry entry)
     {
-        entry.NodeOwners ??= await bon.GetRoomOwnersAsync(entry.Id);
+        entry.NodeOwners ??= await _connection.GetRoomOwnersAsync(entry.Id);
 
         ulong from = 0;
         int pages = 0;
@@ -188,7 +188,7 @@ public sealed partial class RoomService : IDisposable
         // repeating the same cursor can't loop forever.
         while (pages < 200)
         {
-            Items? page = (await bon.FetchRoomAsync(entry.Id, from)).RoomItems;
+            Items? page = (await _connection.FetchRoomAsync(entry.Id, from)).RoomItems;
             if (page is null)
             {
                 break;
@@ -208,7 +208,7 @@ public sealed partial class RoomService : IDisposable
         // time, so a room whose gaps the node can't fill doesn't trigger a restore on every sync.
         if (entry.Epochs.Count > 0 && HasGaps(entry) && _restoreAsked.TryAdd(entry.Id, true))
         {
-            await bon.RestoreRoomHistoryAsync(entry.Id, 1024);
+            await _connection.RestoreRoomHistoryAsync(entry.Id, 1024);
         }
     }
 
@@ -234,7 +234,7 @@ public sealed partial class RoomService : IDisposable
 
     private void OnConnectionChanged()
     {
-        if (bon.State == ConnectionState.Registered && _started)
+        if (_connection.State == ConnectionState.Registered && _started)
         {
             _ = Task.Run(async () =>
             {
@@ -253,7 +253,7 @@ public sealed partial class RoomService : IDisposable
     /// </summary>
     private async Task ProcessAsync(SealedObjectId room, IReadOnlyList<byte[]> entries)
     {
-        if (!_rooms.TryGetValue(room, out RoomEntry? entry) || boo.Device == null)
+        if (!_rooms.TryGetValue(room, out RoomEntry? entry) || _identity.Device == null)
         {
             return;
         }

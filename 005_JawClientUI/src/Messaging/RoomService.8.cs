@@ -7,7 +7,7 @@ using Jaw.Core.Identity;
 using Jaw.Core.Objects;
 using Jaw.Core.Profiles;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.ClientMessages;
+using static Jaw.Core.Protocol.ClientMessages;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 
@@ -102,14 +102,14 @@ public sealed partial class RoomService : IDisposable
             return;
 
         // Freshest knowledge of who hosts it.
-        var network = await bon.GetRoomHostsAsync(entry.Id);
+        var network = await _connection.GetRoomHostsAsync(entry.Id);
         // Hosts reported by the network are merged into those already known before the list is
         // built.
         entry.AddHosts(network);
         // This node goes first when known; nulls are dropped, duplicates removed, and the list is
         // capped at 16.
         var hosts = entry.Hosts
-            .Prepend(bon.Node?.Id).OfType<NodeId>().Distinct().Take(16).ToList();
+            .Prepend(_connection.Node?.Id).OfType<NodeId>().Distinct().Take(16).ToList();
 
         // Sequence is a millisecond timestamp so each later listing outranks the earlier one,
         // while IssuedAt is in seconds.
@@ -125,7 +125,7 @@ public sealed partial class RoomService : IDisposable
         RoomListing listing;
         // The v2 format lets a non-creator owner publish by carrying proof of ownership; the older
         // format needs the creator's identity.
-        if (bon.Supports("room-listings-v2"))
+        if (_connection.Supports("room-listings-v2"))
         {
             // The creator needs no proof; any other owner must present a chain of ownership
             // records.
@@ -137,12 +137,12 @@ public sealed partial class RoomService : IDisposable
                 return;
 
             PictureRef? picture = null;
-            if (state.Picture is { Length: > 0 } image && bon.Supports("profiles"))
+            if (state.Picture is { Length: > 0 } image && _connection.Supports("profiles"))
             {
                 var candidate = PictureRef.For(image);
                 // A picture already uploaded in this session is not sent again; the listing refers
                 // to it only once the node holds it.
-                if (_uploadedPictures.ContainsKey(candidate.Name) || (await bon.PutPictureAsync(image)).Ok)
+                if (_uploadedPictures.ContainsKey(candidate.Name) || (await _connection.PutPictureAsync(image)).Ok)
                 {
                     _uploadedPictures.TryAdd(candidate.Name, 0);
                     picture = candidate;
@@ -155,7 +155,7 @@ public sealed partial class RoomService : IDisposable
         else
             return;
 
-        await bon.PublishListingAsync(listing);
+        await _connection.PublishListingAsync(listing);
     }
 
     /// <summary>
@@ -187,7 +187,7 @@ public sealed partial class RoomService : IDisposable
             return (cached.Record, cached.Devices);
 
         // On a failed lookup the cache is left untouched rather than cleared.
-        var lookup = (await bon.LookupAsync(user)).Lookup;
+        var lookup = (await _connection.LookupAsync(user)).Lookup;
         if (lookup is not null)
         {
             // The fetch time is recorded so the entry expires ten minutes later.
@@ -214,12 +214,12 @@ public sealed partial class RoomService : IDisposable
         // Each purpose gets its own protector, keeping data saved under one purpose apart from the
         // others.
         using var protector = Protector(purpose);
-        await bop.SaveAsync(purpose + ":" + key, protector.Protect(data));
+        await _store.SaveAsync(purpose + ":" + key, protector.Protect(data));
     }
 
     /// <summary>The single key of a <see cref="SavePrivateAsync"/> namespace, forgotten.</summary>
     public ValueTask DeletePrivateAsync(string purpose, string key)
-        => bop.DeleteAsync(purpose + ":" + key);
+        => _store.DeleteAsync(purpose + ":" + key);
 
     private LocalDataProtector Protector(string purpose = "rooms")
     {
@@ -238,13 +238,13 @@ public sealed partial class RoomService : IDisposable
         try
         {
             using var protector = Protector();
-            await bop.SaveAsync(StoreKey, protector.Protect(plaintext));
+            await _store.SaveAsync(StoreKey, protector.Protect(plaintext));
         }
         finally { CryptographicOperations.ZeroMemory(plaintext); }
         // Key givers are sealed under their own purpose and stored under a separate key from the
         // rooms.
         using var giversProtector = Protector(KeyGiversPurpose);
-        await bop.SaveAsync(KeyGiversKey, giversProtector.Protect(ExportKeyGivers()));
+        await _store.SaveAsync(KeyGiversKey, giversProtector.Protect(ExportKeyGivers()));
     }
 
     private byte[] ExportKeyGivers()
@@ -276,10 +276,10 @@ public sealed partial class RoomService : IDisposable
         ArgumentNullException.ThrowIfNull(rooms);
         using var protector = Protector();
         // Imported rooms replace the stored rooms directly.
-        await bop.SaveAsync(StoreKey, protector.Protect(rooms));
+        await _store.SaveAsync(StoreKey, protector.Protect(rooms));
 
         // Old key-giver rows are removed because they describe rooms that have just been replaced.
-        await bop.DeleteAsync(KeyGiversKey);
+        await _store.DeleteAsync(KeyGiversKey);
     }
 
     public byte[] Export()
@@ -361,10 +361,10 @@ public sealed partial class RoomService : IDisposable
 
     public void Dispose()
     {
-        bon.RoomItemsPushed -= OnPushed;
-        bon.LivePushed -= OnLivePushed;
-        bon.TemporaryPushed -= OnTemporaryPushed;
-        bon.Changed -= OnConnectionChanged;
+        _connection.RoomItemsPushed -= OnPushed;
+        _connection.LivePushed -= OnLivePushed;
+        _connection.TemporaryPushed -= OnTemporaryPushed;
+        _connection.Changed -= OnConnectionChanged;
         _gate.Dispose();
         _processing.Dispose();
         _takingEntries.Dispose();

@@ -6,7 +6,6 @@ using Jaw.Core.Identity;
 using Jaw.Core.Messaging;
 using Jaw.Core.Objects;
 using Jaw.Core.Rooms;
-using Jaw.Core.Transforms;
 using Jaw.Core.Worktrees;
 
 namespace Jaw.Client.UI.Messaging;
@@ -284,7 +283,7 @@ public sealed partial class RoomService : IDisposable
     public async Task<int> CheckTemporaryAsync(SealedObjectId room)
     {
         ArgumentNullException.ThrowIfNull(room);
-        if (boo.Device == null || !bon.Supports("temporary-entries") || Get(room) == null)
+        if (_identity.Device == null || !_connection.Supports("temporary-entries") || Get(room) == null)
         {
             return 0;
         }
@@ -296,7 +295,7 @@ public sealed partial class RoomService : IDisposable
         }
         for (var page = 0; page < MaxTemporaryPages; page++)
         {
-            var (entries, next) = await bon.FetchTemporaryEntriesAsync(room, after);
+            var (entries, next) = await _connection.FetchTemporaryEntriesAsync(room, after);
             // The server's cursor went backwards, so restart from the beginning; nothing is taken
             // from this page and the loop fetches again from zero.
             if (next < after)
@@ -326,7 +325,7 @@ public sealed partial class RoomService : IDisposable
     {
         ArgumentNullException.ThrowIfNull(room);
         ArgumentNullException.ThrowIfNull(entries);
-        if (boo.Device is not { } device || Get(room) is not { } entry)
+        if (_identity.Device is not { } device || Get(room) is not { } entry)
         {
             return 0;
         }
@@ -355,7 +354,7 @@ public sealed partial class RoomService : IDisposable
                 }
                 // The entry is collected as soon as it opens, before any handler claims it;
                 // unclaimed content lives on only in the in-memory queue.
-                await bon.CollectTemporaryEntryAsync(e.CollectWith(open.Pickup));
+                await _connection.CollectTemporaryEntryAsync(e.CollectWith(open.Pickup));
                 opened.Add(open.Content);
             }
         }

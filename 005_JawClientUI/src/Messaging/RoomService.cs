@@ -1,11 +1,10 @@
 using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Network;
-using Jaw.Core.Bytes;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.RoomMessages;
+using static Jaw.Core.Protocol.RoomMessages;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 

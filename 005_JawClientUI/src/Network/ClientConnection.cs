@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using Jaw.Core.Bots;
 using Jaw.Core.Identity;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.ClientMessages;
-using Jaw.Core.Protocol.MailboxMessages;
-using Jaw.Core.Protocol.HandleMessages;
-using Jaw.Core.Protocol.RoomMessages;
-using Jaw.Core.Protocol.FileMessages;
-using Jaw.Core.Protocol.ReleaseMessages;
-using Jaw.Core.Protocol.NodeSettingsMessages;
+using static Jaw.Core.Protocol.ClientMessages;
+using static Jaw.Core.Protocol.MailboxMessages;
+using static Jaw.Core.Protocol.HandleMessages;
+using static Jaw.Core.Protocol.RoomMessages;
+using static Jaw.Core.Protocol.FileMessages;
+using static Jaw.Core.Protocol.ReleaseMessages;
+using static Jaw.Core.Protocol.NodeSettingsMessages;
 
 namespace Jaw.Client.UI.Network;
 
@@ -21,7 +21,7 @@ public sealed record NodeReply(
     LookupResult? Lookup = null,
     IReadOnlyList<MailboxMessages.Item>? Mailbox = null,
     Result? Handle = null,
-    Items? RoomItems = null,
+    RoomMessages.Items? RoomItems = null,
     Jaw.Core.Protocol.RoomMessages.Directory? Directory = null,
     IReadOnlySet<string>? Features = null,
     bool StaleDevices = false,

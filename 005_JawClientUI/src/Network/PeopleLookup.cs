@@ -1,8 +1,7 @@
 using System.Security.Cryptography;
 using Jaw.Core.Identity;
 using Jaw.Core.Naming;
-using Jaw.Core.Protocol.HandleMessages;
-using Jaw.Shared;
+using static Jaw.Core.Protocol.HandleMessages;
 
 namespace Jaw.Client.UI.Network;
 

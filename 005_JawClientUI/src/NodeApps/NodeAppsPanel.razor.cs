@@ -2,7 +2,7 @@ using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Messaging;
 using Jaw.Client.UI.Network;
 using Jaw.Core.NodeApps;
-using Jaw.Core.NodeApps.NodeAppMessages;
+using static Jaw.Core.NodeApps.NodeAppMessages;
 using Jaw.Core.Naming;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -2,7 +2,7 @@ using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Network;
 using Jaw.Core.Identity;
 using Jaw.Core.Naming;
-using Jaw.Core.Protocol.HandleMessages;
+using static Jaw.Core.Protocol.HandleMessages;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

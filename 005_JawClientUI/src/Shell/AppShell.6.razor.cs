@@ -9,7 +9,7 @@ using Jaw.Core.Identity;
 using Jaw.Core.Messaging;
 using Jaw.Core.Naming;
 using Jaw.Core.Objects;
-using Jaw.Core.Protocol.HandleMessages;
+using static Jaw.Core.Protocol.HandleMessages;
 using Jaw.Core.Rooms;
 using Microsoft.JSInterop;
 using Microsoft.AspNetCore.Components;

@@ -1,12 +1,9 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Jaw.Client.UI.Contracts;
 using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Messaging;
-using Jaw.Core.Codec;
 using Jaw.Core.Identity;
-using Jaw.Core.Invites;
 using Jaw.Core.Objects;
 using Jaw.Core.Rooms;
 

@@ -2,7 +2,7 @@ using Jaw.Client.UI.Messaging;
 using Jaw.Client.UI.Network;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
-using Jaw.Core.Protocol.RoomMessages;
+using static Jaw.Core.Protocol.RoomMessages;
 using Jaw.Core.Rooms;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -1,4 +1,3 @@
-using Jaw.Core.Diagnostics;
 
 namespace Jaw.Client.UI.Shell;
 

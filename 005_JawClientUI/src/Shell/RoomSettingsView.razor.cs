@@ -5,7 +5,7 @@ using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.NodeApps;
 using Jaw.Core.Objects;
-using Jaw.Core.Objects.TemporaryMessages;
+using static Jaw.Core.Objects.TemporaryMessages;
 using Jaw.Core.Rooms;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

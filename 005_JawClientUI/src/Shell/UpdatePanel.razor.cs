@@ -1,6 +1,6 @@
 using Jaw.Client.UI.Network;
 using Jaw.Client.UI.Updates;
-using Jaw.Core.Protocol.ReleaseMessages;
+using static Jaw.Core.Protocol.ReleaseMessages;
 using Microsoft.AspNetCore.Components;
 
 namespace Jaw.Client.UI.Shell;

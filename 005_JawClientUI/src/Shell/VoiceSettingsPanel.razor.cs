@@ -1,5 +1,5 @@
 using Jaw.Client.UI.Network;
-using Jaw.Core.Protocol.VoiceMessages;
+using static Jaw.Core.Protocol.VoiceMessages;
 using Microsoft.AspNetCore.Components;
 
 namespace Jaw.Client.UI.Shell;

@@ -15,7 +15,7 @@ public sealed record SyncSettings(string Folder, SyncDownloads Downloads, IReadO
         // A kept id wins over the policy, so under a text-only policy a kept binary entry still
         // downloads.
         return AlwaysKeep.Contains(entry.Id)
-            || Downloads == SyncDownloads.All
+            || Downloads == SyncDownloads.Everything
             || (Downloads == SyncDownloads.TextOnly && entry.IsText);
     }
 
