@@ -91,6 +91,62 @@ public sealed partial record RoomHistoryRequest
     public byte[] EncodeSigned()
         => RecordEncoding.Envelope(EncodePayload(), Signature);
 
+    /// <summary>
+    /// Reads a signed request, offering it as <paramref name="request"/> only when it is
+    /// addressed to <paramref name="ownDeviceKey"/> and the asker device's signature holds.
+    /// </summary>
+    public static bool TryDecodeSigned(byte[] signedObject, PublicKey ownDeviceKey, out RoomHistoryRequest? request)
+    {
+        ArgumentNullException.ThrowIfNull(signedObject);
+        ArgumentNullException.ThrowIfNull(ownDeviceKey);
+        request = null;
+        try
+        {
+            var decoded = Decode(signedObject);
+            // A validly signed request for another device is refused, so it cannot be forwarded
+            // and answered elsewhere.
+            if (decoded.ResponderDevice != ownDeviceKey || !decoded.VerifySignature())
+                return false;
+            request = decoded;
+            return true;
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
+    }
+
+    private static RoomHistoryRequest Decode(ReadOnlyMemory<byte> data)
+    {
+        try
+        {
+            var (payload, signature) = RecordEncoding.OpenEnvelope(data);
+            var cbor = RecordEncoding.NewReader(payload);
+            // The field count must match EncodePayload exactly.
+            if (cbor.ReadStartArray() != 9)
+                throw new FormatException("Wrong field count.");
+            var request = new RoomHistoryRequest
+            {
+                Room = new SealedObjectId(cbor.ReadByteString()),
+                Channel = cbor.ReadTextString(),
+                Before = cbor.ReadInt64(),
+                RequestId = cbor.ReadByteString(),
+                Asker = new UserId(new PublicKey(cbor.ReadByteString())),
+                AskerDevice = new PublicKey(cbor.ReadByteString()),
+                Responder = new UserId(new PublicKey(cbor.ReadByteString())),
+                ResponderDevice = new PublicKey(cbor.ReadByteString()),
+                SentAt = cbor.ReadInt64(),
+                Signature = signature,
+            };
+            cbor.ReadEndArray();
+            return request;
+        }
+        catch (Exception e) when (e is CborContentException or OverflowException or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed history request.", e);
+        }
+    }
+
     private byte[] EncodePayload()
     {
         var cbor = RecordEncoding.NewWriter();

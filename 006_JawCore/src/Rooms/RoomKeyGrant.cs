@@ -270,6 +270,69 @@ public sealed partial record RoomKeyGrant
         }
     }
 
+    /// <summary>
+    /// Reads a signed grant as <see cref="EncodeSigned"/> wrote it: 9 fields, or 10 with a
+    /// control seed. Grantee and signature are checked by the callers.
+    /// </summary>
+    private static RoomKeyGrant Decode(ReadOnlyMemory<byte> data)
+    {
+        try
+        {
+            (byte[] payload, byte[] signature) = RecordEncoding.OpenEnvelope(data);
+            CborReader reader = RecordEncoding.NewReader(payload);
+            // Any count other than 10 is read as v1, and the final ReadEndArray rejects a count
+            // that matches neither.
+            bool v2 = RecordEncoding.ReadArrayLength(reader) == 10;
+            SealedObjectId room = new(reader.ReadByteString());
+            int epochCount = RecordEncoding.ReadArrayLength(reader);
+            // The caps Create keeps are checked before allocating, so a forged count cannot force
+            // a large list.
+            if (epochCount > MaxEpochs)
+            {
+                throw new FormatException("Too many epochs.");
+            }
+
+            List<EpochKey> epochs = new(epochCount);
+            for (int i = 0; i < epochCount; i++)
+            {
+                epochs.Add(EpochKey.Read(reader));
+            }
+
+            reader.ReadEndArray();
+            byte[] createEvent = reader.ReadByteString();
+            int hostCount = RecordEncoding.ReadArrayLength(reader);
+            if (hostCount > MaxHosts)
+            {
+                throw new FormatException("Too many hosts.");
+            }
+
+            List<NodeId> hosts = new(hostCount);
+            for (int i = 0; i < hostCount; i++)
+            {
+                hosts.Add(new NodeId(new PublicKey(reader.ReadByteString())));
+            }
+
+            reader.ReadEndArray();
+            RoomKeyGrant grant = new()
+            {
+                Room = room, Epochs = epochs, CreateEvent = createEvent, Hosts = hosts,
+                Grantee = new UserId(new PublicKey(reader.ReadByteString())),
+                GranteeDevice = new PublicKey(reader.ReadByteString()),
+                Granter = new UserId(new PublicKey(reader.ReadByteString())),
+                GranterDevice = new PublicKey(reader.ReadByteString()),
+                SentAt = reader.ReadInt64(),
+                ControlSeed = v2 ? reader.ReadByteString() : null,
+                Signature = signature,
+            };
+            reader.ReadEndArray();
+            return grant;
+        }
+        catch (Exception e) when (e is CborContentException or OverflowException or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed room key grant.", e);
+        }
+    }
+
     private byte[] EncodePayload()
     {
         CborWriter writer = RecordEncoding.NewWriter();

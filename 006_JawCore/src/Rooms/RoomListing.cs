@@ -153,6 +153,68 @@ public sealed partial record RoomListing : ISignedRecord<SealedObjectId>
 
     public byte[] Encode() => RecordEncoding.Envelope(EncodePayload(), Signature);
 
+    /// <summary>
+    /// Reads a listing as Encode wrote it: 12 fields for v1, 16 for v2. Only the shape is read
+    /// here; bounds, proof and signature are left to <see cref="VerifySignature"/>.
+    /// </summary>
+    public static RoomListing Decode(ReadOnlyMemory<byte> data)
+    {
+        try
+        {
+            (byte[] payload, byte[] signature) = RecordEncoding.OpenEnvelope(data);
+            CborReader r = RecordEncoding.NewReader(payload);
+            // Any count other than 16 is read as v1, and the final ReadEndArray rejects a count
+            // that matches neither.
+            bool v2 = RecordEncoding.ReadArrayLength(r) == MaxHosts;
+            SealedObjectId id = new(r.ReadByteString());
+            UserId creator = new(new PublicKey(r.ReadByteString()));
+            byte[] nonce = r.ReadByteString();
+            RoomKind kind = (RoomKind)r.ReadUInt32();
+            string name = r.ReadTextString(), topic = r.ReadTextString(), description = r.ReadTextString();
+            List<string> tags = [];
+            for (int n = RecordEncoding.ReadArrayLength(r); n > 0; n--) tags.Add(r.ReadTextString());
+            r.ReadEndArray();
+            int members = r.ReadInt32();
+            List<NodeId> hosts = [];
+            for (int n = RecordEncoding.ReadArrayLength(r); n > 0; n--) hosts.Add(new NodeId(new PublicKey(r.ReadByteString())));
+            r.ReadEndArray();
+            PictureRef? picture = null;
+            UserId? publisher = null;
+            PublicKey? device = null;
+            List<RoomOwnershipRecord> proof = [];
+            if (v2)
+            {
+                // The picture is read raw rather than through PictureRef.ReadOptional, so one out of
+                // bounds fails VerifySignature instead of the whole read.
+                if (r.PeekState() == CborReaderState.Null) r.ReadNull();
+                else
+                {
+                    r.ReadStartArray();
+                    picture = new PictureRef(r.ReadByteString(), r.ReadInt32());
+                    r.ReadEndArray();
+                }
+                publisher = new UserId(new PublicKey(r.ReadByteString()));
+                device = new PublicKey(r.ReadByteString());
+                for (int n = RecordEncoding.ReadArrayLength(r); n > 0; n--) proof.Add(RoomOwnershipRecord.Decode(r.ReadByteString()));
+                r.ReadEndArray();
+            }
+            ulong sequence = r.ReadUInt64();
+            long issuedAt = r.ReadInt64();
+            r.ReadEndArray();
+            return new RoomListing
+            {
+                Id = id, Creator = creator, Nonce = nonce, Kind = kind, Name = name, Topic = topic,
+                Description = description, Tags = tags, Members = members, Hosts = hosts, Picture = picture,
+                Publisher = publisher, PublisherDevice = device, Proof = proof, Sequence = sequence,
+                IssuedAt = issuedAt, Signature = signature,
+            };
+        }
+        catch (Exception e) when (e is CborContentException or OverflowException or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed room listing.", e);
+        }
+    }
+
     private byte[] EncodePayload()
     {
         CborWriter w = RecordEncoding.NewWriter();

@@ -272,6 +272,52 @@ public sealed partial record RoomStateBundle
         }
     }
 
+    /// <summary>Reads a signed bundle as <see cref="EncodeSigned"/> wrote it; the callers check grantee and signature.</summary>
+    private static RoomStateBundle Decode(ReadOnlyMemory<byte> data)
+    {
+        try
+        {
+            var (payload, signature) = RecordEncoding.OpenEnvelope(data);
+            var reader = RecordEncoding.NewReader(payload);
+            // The field count must match EncodePayload exactly.
+            if (reader.ReadStartArray() != 9)
+            {
+                throw new FormatException("Wrong field count.");
+            }
+            var room = new SealedObjectId(reader.ReadByteString());
+            var part = reader.ReadInt32();
+            var parts = reader.ReadInt32();
+            var count = RecordEncoding.ReadArrayLength(reader);
+            // Checked before allocating, so a forged count cannot force a large array.
+            if (count > MaxEvents)
+            {
+                throw new FormatException("Too many events.");
+            }
+            var events = new byte[count][];
+            for (var i = 0; i < count; i++)
+            {
+                events[i] = reader.ReadByteString();
+            }
+            reader.ReadEndArray();
+            var bundle = new RoomStateBundle
+            {
+                Room = room, Part = part, Parts = parts, Events = events,
+                Grantee = new Identity.UserId(new PublicKey(reader.ReadByteString())),
+                GranteeDevice = new PublicKey(reader.ReadByteString()),
+                Granter = new Identity.UserId(new PublicKey(reader.ReadByteString())),
+                GranterDevice = new PublicKey(reader.ReadByteString()),
+                SentAt = reader.ReadInt64(),
+                Signature = signature,
+            };
+            reader.ReadEndArray();
+            return bundle;
+        }
+        catch (Exception e) when (e is CborContentException or OverflowException or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed room state bundle.", e);
+        }
+    }
+
     private byte[] EncodePayload()
     {
         var writer = RecordEncoding.NewWriter();
