@@ -213,7 +213,7 @@ public sealed class CallService : IDisposable
         {
             if (Phase == CallPhase.Calling && _generation == generation)
             {
-                await TellAsync(callee, CallSignalKind.Cancel);
+                await TellAsync(callee, CallSignalKind.HangUp);
                 await EndAsync("No answer.");
             }
         });
@@ -483,7 +483,7 @@ public sealed class CallService : IDisposable
         var certificate = (await DevicesOfAsync(entry.User)).FirstOrDefault(d => d.DeviceKey == entry.Device);
         if (certificate is null) return;
 
-        var signal = CallSignal.Create(CallSignalKind.VoiceKey, call, device.UserId, device.DeviceKey, entry.User,
+        var signal = CallSignal.Create(CallSignalKind.Key, call, device.UserId, device.DeviceKey, entry.User,
             DateTimeOffset.UtcNow, null, kid, key);
         if (await DeliverSignalAsync(entry.User, certificate, signal))
             _keyed[entry.Device] = 0;
@@ -495,7 +495,7 @@ public sealed class CallService : IDisposable
         var kid = _localKid;
         var certificate = (await DevicesOfAsync(user)).FirstOrDefault(d => d.DeviceKey == deviceKey);
         if (certificate is null) return;
-        var signal = CallSignal.Create(CallSignalKind.VoiceKey, call, me.UserId, me.DeviceKey, user,
+        var signal = CallSignal.Create(CallSignalKind.Key, call, me.UserId, me.DeviceKey, user,
             DateTimeOffset.UtcNow, null, kid, key);
         await DeliverSignalAsync(user, certificate, signal);
     }
@@ -603,7 +603,7 @@ public sealed class CallService : IDisposable
         if (!Busy) return;
         if (Phase == CallPhase.Ringing) { await DeclineAsync(); return; }
         if (_channel != null) { await EndAsync(); return; }
-        if (Peer is { } peer) await TellAsync(peer, CallSignalKind.Cancel);
+        if (Peer is { } peer) await TellAsync(peer, CallSignalKind.HangUp);
         await EndAsync(Phase == CallPhase.InCall ? "Call ended." : null);
     }
 
@@ -801,12 +801,12 @@ public sealed class CallService : IDisposable
                 await EndAsync("They're on another call.");
                 break;
 
-            case CallSignalKind.Cancel when forCall && !mine
+            case CallSignalKind.HangUp when forCall && !mine
                 && signal.From == Peer && Busy:
                 await EndAsync(Phase == CallPhase.Ringing ? "Missed call." : "Call ended.");
                 break;
 
-            case CallSignalKind.VoiceKey when forCall && _channel is { } channel && _transport != null && Busy:
+            case CallSignalKind.Key when forCall && _channel is { } channel && _transport != null && Busy:
                 // Our own keys can come back through shared rooms and are dropped.
                 if (signal.FromDevice == device.DeviceKey.PublicKey) return;
 
@@ -829,7 +829,7 @@ public sealed class CallService : IDisposable
                     await ResendKeyAsync(signal.From, signal.FromDevice);
                 break;
 
-            case CallSignalKind.VoiceKey when forCall && !mine
+            case CallSignalKind.Key when forCall && !mine
                 && signal.From == Peer && _transport != null && Phase is CallPhase.Connecting or CallPhase.InCall:
                 _remoteKey = (signal.KeyId, signal.SenderKey);
                 await _transport.AddKeyAsync(signal.KeyId, signal.SenderKey);
@@ -844,7 +844,7 @@ public sealed class CallService : IDisposable
         try { session = VoiceSession.Decode(invite.Session!); }
         catch (FormatException) { return; }
 
-        if (!session.VerifySignature() || session.Kind != VoiceSessionKind.Call ||
+        if (!session.VerifySignature() || session.Kind != VoiceSessionKind.DirectCall ||
             !session.Id.AsSpan().SequenceEqual(invite.Call)) return;
 
         if (Busy)

@@ -38,7 +38,7 @@ public sealed class SignedFiles(Identity.IdentityService identity, Network.NodeC
         {
             return Task.FromResult<(byte[]?, string?)>((null, problem.Message));
         }
-        return CreateAsync(ContainerKind.Package, name, version, content);
+        return CreateAsync(ContainerKind.AppPackage, name, version, content);
     }
 
     // Wraps the files of a zip as a signed package; a zip that can't be read is reported as the error
@@ -93,7 +93,7 @@ public sealed class SignedFiles(Identity.IdentityService identity, Network.NodeC
                 // Offline is not an error - the signature is still shown, just not vouched for
             }
         }
-        if (opened.Header.Kind != ContainerKind.Package)
+        if (opened.Header.Kind != ContainerKind.AppPackage)
         {
             return new OpenedFile(opened, null, checkedOnline, null, null);
         }

@@ -21,7 +21,7 @@ public static class HandleRenewal {
         HandleClaim? holder = recorded?.Holder;
         // The renewal is only due once the signed issue time is at least DueAfter old, e.g. a
         // claim issued 29 days ago is skipped and one issued 31 days ago is renewed.
-        if (recorded is null || holder is null || holder.Id != device.UserId || recorded.State is HandleState.NotFound
+        if (recorded is null || holder is null || holder.Id != device.UserId || recorded.State is HandleState.Free
             || DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(holder.IssuedAt) < DueAfter) return false;            // not mine, not found, or not yet due
         // Taking the larger value keeps the renewal from falling below either the recorded
         // difficulty or the node's current minimum.

@@ -58,7 +58,7 @@ public sealed partial class LocalDevice : IDisposable
 
     /// <summary>Creates the account's first device, bound to an existing identity.</summary>
     public static LocalDevice CreateFor(SigningKeyPair identity, string displayName)
-        => new(identity, SigningKeyPair.Generate(), EncryptionKeyPair.Generate(), displayName);
+        => new(new UserId(identity.PublicKey), identity, SigningKeyPair.Generate(), EncryptionKeyPair.Generate(), displayName);
 
     /// <summary>
     /// Creates a linked device for an account that already exists: it holds its own device key

@@ -223,7 +223,7 @@ public sealed class DisappearingMessages : IDisposable
         {
             return "Unknown room.";
         }
-        if (!state.Has(Me!, RoomPermissions.Write, channel))
+        if (!state.Has(Me!, RoomPermissions.SendMessages, channel))
         {
             return "You don't have permission to send messages here.";
         }
@@ -335,7 +335,7 @@ public sealed class DisappearingMessages : IDisposable
         // stored message isn't re-raised as new.
         if (_identity.UserId is null || message.Room != entry.Id || message.Receiver != Me
             || !message.VerifySignature() || entry.State is not { } state
-            || !state.Has(message.Author, RoomPermissions.Write, message.Channel)
+            || !state.Has(message.Author, RoomPermissions.SendMessages, message.Channel)
             || !await _rooms.DeviceBelongsAsync(message.Author, message.AuthorDevice))
         {
             // Returning true marks the content as a disappearing message even when rejected here,

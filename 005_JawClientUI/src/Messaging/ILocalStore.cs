@@ -9,4 +9,4 @@ public interface ILocalStore
 /// <summary>
 /// Idle is zero, so an unset status reads as Idle.
 /// </summary>
-public enum OlderHistoryStatus { Idle = 0, Loading = 1, Beginning = 2 }
+public enum OlderHistoryStatus { Idle = 0, Loading = 1, Beginning = 2, Available = 3, Unreachable = 4 }

@@ -796,7 +796,7 @@ public sealed class Messenger : IDisposable
 
             bool outgoing = message.From == device.UserId;
             // Every kind other than text and file is handled as a change to an earlier message.
-            if (message.Kind is not (DirectMessageKind.Text or DirectMessageKind.File))
+            if (message.Kind is not (DirectMessageKind.Message or DirectMessageKind.File))
             {
                 // A change to a message only looks at our own conversations - never a stranger's.
                 // And one that got here before its message does is kept rather than thrown away

@@ -202,7 +202,7 @@ public sealed class ProfileService : IDisposable
     {
         ArgumentNullException.ThrowIfNull(user);
         if (user == _identity.UserId)
-            return _connection.State == ConnectionState.Registered ? Effective(MyChoice) : Availability.Unavailable;
+            return _connection.State == ConnectionState.Registered ? Effective(MyChoice) : Availability.Offline;
 
         var now = _time.GetUtcNow();
         using var guard = _lock.EnterScope();
@@ -691,7 +691,7 @@ public sealed class ProfileService : IDisposable
                 _users.Clear(); _nodes.Clear(); _presence.Clear(); _interest.Clear();
                 // A local choice is that account's only; it must not outlive the identity that
                 // made it.
-                MyChoice = PresenceChoice.Available;
+                MyChoice = PresenceChoice.Online;
             }
             // Everyone still watched is asked about again after a reconnect. Presence heard before
             // the drop may no longer hold.
@@ -708,26 +708,26 @@ public sealed class ProfileService : IDisposable
     /// </summary>
     private async Task AnnounceChoiceAsync()
     {
-        // The stored choice is one byte. Anything of another length, or above Unavailable, is
+        // The stored choice is one byte. Anything of another length, or above Invisible, is
         // ignored and the current MyChoice stands.
         if (_identity.UserId is { } me
             && await _store.LoadAsync(ChoicePurpose + me) is { Length: 1 } bytes
-            && bytes[0] <= (byte)PresenceChoice.Unavailable)
+            && bytes[0] <= (byte)PresenceChoice.Invisible)
             MyChoice = (PresenceChoice)bytes[0];
-        // Available is what the node assumes after a connect, so only a different choice needs
+        // Online is what the node assumes after a connect, so only a different choice needs
         // announcing.
-        if (MyChoice != PresenceChoice.Available) await _connection.SetPresenceAsync(MyChoice);
+        if (MyChoice != PresenceChoice.Online) await _connection.SetPresenceAsync(MyChoice);
         Changed?.Invoke();
     }
 
-    /// <summary>What <see cref="MyChoice"/> shows as to others: unavailable, blocked, ask-to-message,
-    /// and available for anything else.</summary>
+    /// <summary>What <see cref="MyChoice"/> shows as to others: busy, away, offline when invisible,
+    /// and online for anything else.</summary>
     private static Availability Effective(PresenceChoice choice) => choice switch
     {
-        PresenceChoice.Unavailable => Availability.Unavailable,
-        PresenceChoice.IgnoreMe => Availability.Blocked,
-        PresenceChoice.AskToMessage => Availability.AskToMessage,
-        _ => Availability.Available,
+        PresenceChoice.Busy => Availability.Busy,
+        PresenceChoice.Invisible => Availability.Offline,
+        PresenceChoice.Away => Availability.Away,
+        _ => Availability.Online,
     };
 
 }

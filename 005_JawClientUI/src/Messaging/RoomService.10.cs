@@ -118,14 +118,14 @@ public sealed partial class RoomService : IDisposable
         if (previous is null && state.StartedFromSnapshot) return true; // a later root's catch-up may be unseen
         // Events from the lowest counter in the base's coverage onward are examined; with no base
         // or an empty coverage that is every event.
-        var from = previous?.Coverage.Select(c => c.Counter).DefaultIfEmpty(0UL).Min() ?? 0UL;
+        var from = previous?.Coverage.Select(c => c.Answer).DefaultIfEmpty(0UL).Min() ?? 0UL;
         if (entry.Events.Values.Any(e => e.Lamport >= from
             && e.Prev.Any(p => !entry.Events.ContainsKey(Convert.ToHexString(p))))) return true;
         var log = state.WorktreeLog(channel);
         // Each coverage entry new to the target must match a log entry by author device and
         // Lamport counter, or the replay would run on an incomplete log.
         return target.Coverage.Any(c => (previous is null || !previous.Coverage.Contains(c))
-            && !log.Any(l => l.Event.AuthorDevice == c.Author && l.Event.Lamport == c.Counter));
+            && !log.Any(l => l.Event.AuthorDevice == c.Device && l.Event.Lamport == c.Answer));
     }
 
     // Exports the replayed tree, loading the current text of each edited item that has no text base.
@@ -163,12 +163,12 @@ public sealed partial class RoomService : IDisposable
         // administration and delivery-state permissions.
         var tree = state.Worktree(channel);
         if (tree is null || !tree.AcceptsLabel(item,
-                state.Has(Me, RoomPermissions.AdministrateChannels, channel),
-                state.Has(Me, RoomPermissions.AdministrateDeliveryState, channel)))
+                state.Has(Me, RoomPermissions.EditFiles, channel),
+                state.Has(Me, RoomPermissions.ManageFiles, channel)))
             return Task.FromResult<string?>("You can't name versions of this file.");
         // Null from the returned task means the label was posted; otherwise it holds the message
         // to show.
-        return PostEventAsync(entry!, RoomEventKind.Label,
+        return PostEventAsync(entry!, RoomEventKind.VersionLabel,
             e => e with { Channel = channel, FileItem = item, TargetEvent = target, Name = trimmed });
     }
 

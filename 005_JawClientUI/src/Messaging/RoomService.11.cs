@@ -34,12 +34,12 @@ public sealed partial class RoomService : IDisposable
             RoomKind = kind, Visibility = visibility, Name = name.Trim(), Topic = topic.Trim(),
             Description = description.Trim(),
             Tags = tags ?? [],
-            Channels = kind == RoomKind.Server
+            Channels = kind == RoomKind.MultiChannel
                 ? [new RoomChannel("main", "general", "")] : [],
         });
 
         var entry = new RoomEntry(initialId);
-        var firstEpoch = NewEpoch(1, EpochKind.Events);
+        var firstEpoch = NewEpoch(1, EpochKind.Messages);
         entry.AddEpochs([firstEpoch], Me);
         if (_connection.Node is { } genesisHost) entry.AddHosts([genesisHost.Id]);
 
@@ -67,10 +67,10 @@ public sealed partial class RoomService : IDisposable
         // The header is posted before the genesis event.
         if (entry.Header is { } hdr) await PostHeaderAsync(entry, hdr);
         await PostAsync(entry, genesis);
-        if (kind == RoomKind.Server)
+        if (kind == RoomKind.MultiChannel)
         {
-            await UpsertRoleAsync(initialId, "admin", "Admin", 0xF26B1Du, RoomPermissions.Admin, 2);
-            await UpsertRoleAsync(initialId, "moderator", "Moderator", 0x3BA6F5u, RoomPermissions.ManageMessages | RoomPermissions.KickMembers | RoomPermissions.BanMembers, 1);
+            await UpsertRoleAsync(initialId, "admin", "Admin", 0xF26B1Du, RoomPermissions.Administrator, 2);
+            await UpsertRoleAsync(initialId, "moderator", "Moderator", 0x3BA6F5u, RoomPermissions.ManageMessages | RoomPermissions.Kick | RoomPermissions.Ban, 1);
         }
         if (visibility == RoomVisibility.Public) await PublishListingAsync(entry);
         // The creator is granted keys to every epoch before invitations go out.

@@ -32,7 +32,7 @@ public sealed partial class RoomService
         // An explicit control seed wins; otherwise only grants to Me that carry a Key epoch send
         // the current seed.
         var controlSeed = control
-            ?? (user == Me && epochs.Any(e => e.Kind == EpochKind.Key) ? entry.CurrentControlSeed() : null);
+            ?? (user == Me && epochs.Any(e => e.Kind == EpochKind.Messages) ? entry.CurrentControlSeed() : null);
         // This node goes first, missing ids are removed and duplicates collapse, leaving at most
         // 16 hosts.
         var hosts = entry.Hosts.Prepend(_connection.Node?.Id).OfType<NodeId>().Distinct().Take(16).ToList();
@@ -100,7 +100,7 @@ public sealed partial class RoomService
 
                 if (inRoom)
                 {
-                    batch.Add(device, DeliveryKind.Grant, grant.EncodeSigned(), chunk);
+                    batch.Add(device, DeliveryKind.KeyGrant, grant.EncodeSigned(), chunk);
                     continue;
                 }
                 await _connection.DeliverAsync(user, device.DeviceKey, grant.Seal(device));
@@ -109,7 +109,7 @@ public sealed partial class RoomService
             if (sendState)
             {
                 foreach (var bundle in StateBundles(entry, user, device.DeviceKey, DeliveryStateBytes))
-                    batch.Add(device, DeliveryKind.State, bundle.EncodeSigned(), []);
+                    batch.Add(device, DeliveryKind.StateBundle, bundle.EncodeSigned(), []);
             }
         }
 

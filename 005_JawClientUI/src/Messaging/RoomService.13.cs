@@ -374,7 +374,7 @@ public sealed partial class RoomService : IDisposable
 
             // Only key shares that are new, come from another device and are already accepted by
             // the room state are queued.
-            if (isNew && roomEvent.Kind == RoomEventKind.KeyShare
+            if (isNew && roomEvent.Kind == RoomEventKind.InviteKey
                 && roomEvent.AuthorDevice != Device.DeviceKey.PublicKey
                 && (entry.State?.IsAccepted(roomEvent.Id) ?? false))
                 _arrived.Enqueue((entry, roomEvent));
@@ -383,7 +383,7 @@ public sealed partial class RoomService : IDisposable
             // suppressed below.
             opened = true;
 
-            if (roomEvent.Kind is RoomEventKind.Message or RoomEventKind.File
+            if (roomEvent.Kind is RoomEventKind.Message or RoomEventKind.FileMessage
                 && roomEvent.Author != Me
                 && !(roomEvent.SentAt < _startedAt.ToUnixTimeMilliseconds())
                 && isNew)

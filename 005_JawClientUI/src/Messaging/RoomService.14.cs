@@ -23,7 +23,7 @@ public sealed partial class RoomService : IDisposable
         // Self-removal is refused here so stepping down keeps its own only-owner check.
         if (owner == Me || !state.Owners.Contains(owner)) return owner == Me ? "To give up ownership, step down instead." : "They aren't an owner.";
         // The owner's appointees go along with the removal request.
-        string? error = await PostOwnershipAsync(entry, state, pair, OwnershipChange.RemoveOwner, owner, null, AppointeesOf(state, owner));
+        string? error = await PostOwnershipAsync(entry, state, pair, OwnershipChange.Remove, owner, null, AppointeesOf(state, owner));
         // A successful post only counts if the updated state now shows a pending removal for that
         // owner; otherwise the room declined it.
         return error ?? (entry.State is { } s2 && s2.PendingRemovals.Any(r => r.Record.Owner == owner) ? null : "You can't remove them.");
@@ -50,7 +50,7 @@ public sealed partial class RoomService : IDisposable
     /// the channel's worktree writes one, and only while the room's basis is still the last snapshot this device counted.</summary>
     private async Task TendWorktreeAsync(RoomEntry entry, string channel)
     {
-        if (entry.State is not { } state || !state.Has(Me, RoomPermissions.ManageChannelWorktrees, channel)) return;
+        if (entry.State is not { } state || !state.Has(Me, RoomPermissions.ManageFiles, channel)) return;
         if (state.Worktree(channel) is not { Count: > 0 } worktree) return;
         DateTimeOffset now = DateTimeOffset.UtcNow;
         IReadOnlyList<RoomEvent> snapshots = state.WorktreeSnapshots(channel);
@@ -104,7 +104,7 @@ public sealed partial class RoomService : IDisposable
         topic = (topic ?? "").Trim();
         if (name.Length > 64 || name.Length is 0 || topic.Length > 256)
             return "A channel needs a name (up to 64 characters); topics are up to 256.";
-        string? error = await PostEventAsync(entry, RoomEventKind.ChannelSet, e => e with
+        string? error = await PostEventAsync(entry, RoomEventKind.UpdateChannel, e => e with
         {
             Text = RoomContent.Encode(new RoomContent { MutationName = "channel", Channel = new RoomChannel(channel, name, topic) })
         });
@@ -125,7 +125,7 @@ public sealed partial class RoomService : IDisposable
             if (!SealedCopies.TryOpenDelivery(evt, Device.Encryption, key, out DeliveryKind kind, out byte[] content)) continue;
             switch (kind)
             {
-                case DeliveryKind.Grant:
+                case DeliveryKind.KeyGrant:
                 {
                     // A grant is only taken when it names this entry's room and its granter and
                     // device match the event's author, so one author cannot deliver another's

@@ -16,7 +16,7 @@ namespace Jaw.Client.UI.Messaging;
 public sealed partial class RoomService : IDisposable
 {
     public Task<string?> CreateChannelAsync(SealedObjectId room, string name, ChannelKind kind = ChannelKind.Text)
-        => CreateChannelAsync(room, name, kind, null, SessionMode.Shared);
+        => CreateChannelAsync(room, name, kind, null, SessionMode.Room);
 
     public Task<string?> CreateAppChannelAsync(SealedObjectId room, string name,
         Jaw.Core.Crypto.PublicKey app, SessionMode mode)
@@ -48,7 +48,7 @@ public sealed partial class RoomService : IDisposable
         }
         if (_rooms.GetValueOrDefault(room) is not { } entry) return Task.FromResult<string?>("Unknown room.");
         return kind != ChannelKind.Text
-            ? PostEventAsync(entry, RoomEventKind.CreateTypedChannel, e => e with
+            ? PostEventAsync(entry, RoomEventKind.CreateChannel, e => e with
             {
                 Channel = id, Name = name.Trim(), ChannelKind = kind, AppKey = app, AppMode = mode
             })
@@ -63,7 +63,7 @@ public sealed partial class RoomService : IDisposable
 
     public async Task<string?> AddWorktreeItemAsync(SealedObjectId room, string channel, WorktreeChange create)
     {
-        if (create is null || create.Op != WorktreeOp.CreateItem) return "Not a new item.";
+        if (create is null || create.Op != WorktreeOp.Create) return "Not a new item.";
         return await PostWorktreeChangeAsync(room, channel, create);
     }
 
@@ -104,7 +104,7 @@ public sealed partial class RoomService : IDisposable
         var name = state?.Worktree(channel)?.Item(item)?.Name ?? "file";
         // This probe is only for the permission check: it has no parent or name, and its content
         // is replaced by the uploaded file before it is posted.
-        var probe = new WorktreeChange(WorktreeOp.ChangeContent, item, WorktreeItemType.None, [], "", Placeholder!);
+        var probe = new WorktreeChange(WorktreeOp.SetContent, item, WorktreeItemType.None, [], "", Placeholder!);
         var problem = WorktreeProblem(room, channel, probe);
         if (problem is not null) return problem;
 
@@ -119,7 +119,7 @@ public sealed partial class RoomService : IDisposable
         byte[] item, FileAttachment content)
     {
         return await PostWorktreeChangeAsync(room, channel,
-            new WorktreeChange(WorktreeOp.ChangeContent, item, WorktreeItemType.None, [], "", content));
+            new WorktreeChange(WorktreeOp.SetContent, item, WorktreeItemType.None, [], "", content));
     }
 
     public async Task<string?> MoveWorktreeItemAsync(SealedObjectId room, string channel,
@@ -134,8 +134,7 @@ public sealed partial class RoomService : IDisposable
     {
         // Only ops that need nothing but the item id go through here. Moves, new items and content
         // changes have their own methods.
-        if (op is not (WorktreeOp.MoveToTrash or WorktreeOp.MoveOutOfTrash
-                        or WorktreeOp.Remove or WorktreeOp.Restore))
+        if (op is not (WorktreeOp.Delete or WorktreeOp.Restore))
             return "Not a simple change.";
         return await PostWorktreeChangeAsync(room, channel, WorktreeChange.Simple(op, item));
     }
@@ -169,7 +168,7 @@ public sealed partial class RoomService : IDisposable
         if (edit.IsEmpty) return Task.FromResult<string?>(null);
         if (!state.MayEditText(Me, channel, item, generation))
             return Task.FromResult<string?>("You can't edit this file now.");
-        return PostEventAsync(entry, RoomEventKind.EditText, e => e with
+        return PostEventAsync(entry, RoomEventKind.TextEdit, e => e with
         {
             Channel = channel, FileItem = item, TargetEvent = generation, TextChanges = edit
         });
@@ -186,7 +185,7 @@ public sealed partial class RoomService : IDisposable
         if (cut.IsStart) return Task.FromResult<string?>("Can't split at the start.");
         if (!state.MayEditText(Me, channel, item, generation))
             return Task.FromResult<string?>("You can't edit this file now.");
-        return PostEventAsync(entry, RoomEventKind.SplitText, e => e with
+        return PostEventAsync(entry, RoomEventKind.TextSplit, e => e with
         {
             Channel = channel, FileItem = item, TargetEvent = generation, Cursor = cut
         });
@@ -207,7 +206,7 @@ public sealed partial class RoomService : IDisposable
         ArgumentNullException.ThrowIfNull(with);
         // Live sends are limited to the kinds that HandleLiveAsync accepts; any other kind has to
         // go through the room log.
-        if (kind is not (RoomEventKind.AppState or RoomEventKind.EditText or RoomEventKind.Cursor))
+        if (kind is not (RoomEventKind.AppState or RoomEventKind.TextEdit or RoomEventKind.TextCursor))
             return "Only typing, cursors and app changes are sent live.";
         if (!_connection.Supports("live-rooms"))
             return "Your node doesn't pass on live editing yet.";
@@ -263,14 +262,14 @@ public sealed partial class RoomService : IDisposable
             if (epoch is null || !epoch.IsChannel
                 || !RoomSeal.TryOpen(item, epoch, out var e)
                 || e.Channel != epoch.Channel) return;
-            if (e.Kind is not (RoomEventKind.AppState or RoomEventKind.EditText or RoomEventKind.Cursor)) return;
+            if (e.Kind is not (RoomEventKind.AppState or RoomEventKind.TextEdit or RoomEventKind.TextCursor)) return;
             // Our own, mirrored back.
             if (e.Author == Me && e.AuthorDevice == Device.DeviceKey.PublicKey) return;
             // A cursor needs only view rights. An edit needs edit rights on that generation. An
             // app change needs view rights and a file item that exists in the worktree.
-            var allowed = e.Kind == RoomEventKind.Cursor
+            var allowed = e.Kind == RoomEventKind.TextCursor
                 ? state.CanView(e.Author, e.Channel)
-                : e.Kind == RoomEventKind.EditText
+                : e.Kind == RoomEventKind.TextEdit
                     // Keystrokes only matter from someone allowed to change this file.
                     ? state.MayEditText(e.Author, e.Channel, e.FileItem, e.TargetEvent)
                     : state.CanView(e.Author, e.Channel) && state.Worktree(e.Channel)?.Item(e.FileItem) is not null;
@@ -296,7 +295,7 @@ public sealed partial class RoomService : IDisposable
         var problem = WorktreeProblem(room, channel, change);
         // A null problem means the room was found, so indexing _rooms directly can't miss here.
         return problem is not null ? Task.FromResult<string?>(problem)
-            : PostEventAsync(_rooms[room], RoomEventKind.ChangeWorktree, e => e with { Channel = channel, Change = change });
+            : PostEventAsync(_rooms[room], RoomEventKind.WorktreeChange, e => e with { Channel = channel, Change = change });
     }
 
     /// <summary>Stop a removal that's on its way. Only an owner senior to the one
@@ -345,7 +344,7 @@ public sealed partial class RoomService : IDisposable
         // counting snapshots themselves. With no snapshot yet, every such event counts.
         var since = state.LastSnapshot?.Item2 ?? 0;
         var recent = entry.Events.Values.Count(e => e.Lamport > since
-            && RoomSeal.IsStateKind(e.Kind) && e.Kind != RoomEventKind.RoomSnapshot);
+            && RoomSeal.IsStateKind(e.Kind) && e.Kind != RoomEventKind.Snapshot);
         // Due when there is no snapshot yet, or when at least a day has passed since the last
         // one's time in milliseconds.
         bool due = state.LastSnapshot is not { Item4: var at } || DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeMilliseconds(at) >= TimeSpan.FromDays(1);
@@ -362,7 +361,7 @@ public sealed partial class RoomService : IDisposable
             {
                 Room = entry.Id, Author = Me, AuthorDevice = Device.DeviceKey.PublicKey,
                 Lamport = latest.Lamport + 1, Prev = latest.Heads, SentAt = Now(),
-                Kind = RoomEventKind.RoomSnapshot
+                Kind = RoomEventKind.Snapshot
             };
             try
             {

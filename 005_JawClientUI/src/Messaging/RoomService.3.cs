@@ -147,7 +147,7 @@ public sealed partial class RoomService : IDisposable
             return "Unknown room.";
         }
         var (attachment, problem) = await UploadFileAsync(name, mimeType, data, thumbnail, width, height, progress);
-        return attachment is null ? problem : await PostEventAsync(entry, RoomEventKind.Media, e =>
+        return attachment is null ? problem : await PostEventAsync(entry, RoomEventKind.FileMessage, e =>
             e with { Channel = channel, Text = (caption ?? "").Trim(), Files = [attachment] });
     }
 
@@ -237,8 +237,8 @@ public sealed partial class RoomService : IDisposable
     /// The author may retract a message; others may delete it when they moderate and outrank the author.
     /// </summary>
     public static bool CanDelete(RoomState state, UserId me, RoomMessage message)
-        => message.Author == me ? state.Has(me, RoomPermissions.DeleteOwn, message.Channel)
-            : state.Has(me, RoomPermissions.DeleteOthers, message.Channel) && state.Outranks(me, message.Author);
+        => message.Author == me ? state.Has(me, RoomPermissions.DeleteOwnMessages, message.Channel)
+            : state.Has(me, RoomPermissions.ManageMessages, message.Channel) && state.Outranks(me, message.Author);
 
     public event Action<SealedObjectId, RoomEvent>? MessageSent;
 
@@ -283,7 +283,7 @@ public sealed partial class RoomService : IDisposable
     /// Whether I may pin messages in a text channel.
     /// </summary>
     public bool CanPinMessages(RoomState state, string channel)
-        => state.Channel(channel) is { Kind: ChannelKind.Text } && state.Has(Me, RoomPermissions.DeleteOthers | RoomPermissions.ManageMessages, channel);
+        => state.Channel(channel) is { Kind: ChannelKind.Text } && state.Has(Me, RoomPermissions.ManageMessages | RoomPermissions.ManageMessages, channel);
 
     /// <summary>
     /// Pins a message to a channel or unpins it.
@@ -311,7 +311,7 @@ public sealed partial class RoomService : IDisposable
         {
             return $"A channel can have {50} pinned messages. Unpin one first.";
         }
-        return await PostEventAsync(entry, RoomEventKind.Pin, e => e with { Channel = channel, TargetEvent = messageId, Pinned = pinned });
+        return await PostEventAsync(entry, RoomEventKind.PinMessage, e => e with { Channel = channel, TargetEvent = messageId, Pinned = pinned });
     }
 
     private async Task<string?> DeleteAndPurgeAsync(RoomEntry entry, RoomState state, byte[] messageId)

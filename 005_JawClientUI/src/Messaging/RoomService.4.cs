@@ -103,7 +103,7 @@ public sealed partial class RoomService : IDisposable
 		{
 			return "Unknown room.";
 		}
-		string? error = await PostEventAsync(entry, RoomEventKind.SetOverride, e => e with { Channel = channel, RoleId = role, Allow = allow, Deny = deny });
+		string? error = await PostEventAsync(entry, RoomEventKind.SetChannelPermissions, e => e with { Channel = channel, RoleId = role, Allow = allow, Deny = deny });
 		// A refused override leaves the old pair in place, so comparing with the requested pair
 		// tells success from refusal.
 		error ??= entry.State?.OverrideFor(channel, role) == (allow, deny)
@@ -123,7 +123,7 @@ public sealed partial class RoomService : IDisposable
 		{
 			return "Unknown room.";
 		}
-		string? error = await PostEventAsync(entry, RoomEventKind.SetUserOverride, e => e with { Channel = channel, Target = user, Allow = allow, Deny = deny });
+		string? error = await PostEventAsync(entry, RoomEventKind.SetUserPermissions, e => e with { Channel = channel, Target = user, Allow = allow, Deny = deny });
 		error ??= entry.State?.UserOverrideFor(channel, user) == (allow, deny)
 			? null
 			: "You can't change that person's permissions.";
@@ -202,14 +202,14 @@ public sealed partial class RoomService : IDisposable
 		{
 			return "They're already a member.";
 		}
-		string? error = await PostEventAsync(entry, RoomEventKind.AddMember, e => e with { Target = user });
+		string? error = await PostEventAsync(entry, RoomEventKind.Invite, e => e with { Target = user });
 		if (error is not null)
 		{
 			return error;
 		}
 		// The state keys are taken before the rotation below, so the newcomer gets the room-state
 		// keys without the earlier channel keys.
-		List<EpochKey> stateKeys = entry.Epochs.Where(e => e.Kind == EpochKind.RoomState).ToList();
+		List<EpochKey> stateKeys = entry.Epochs.Where(e => e.Kind == EpochKind.State).ToList();
 		if (state.Visibility == RoomVisibility.Private)
 		{
 			RoomState? nowMember = entry.State;
@@ -251,14 +251,14 @@ public sealed partial class RoomService : IDisposable
 		{
 			return "That isn't a usable key.";
 		}
-		string? error = await PostEventAsync(entry, RoomEventKind.AddMemberByKey, e => e with { Target = user, MemberKey = encryptionKey, Name = label.Trim() });
+		string? error = await PostEventAsync(entry, RoomEventKind.InviteKey, e => e with { Target = user, MemberKey = encryptionKey, Name = label.Trim() });
 		if (error is not null)
 		{
 			return error;
 		}
 		// As in InviteAsync, this is read before rotating so only the earlier state keys are
 		// handed over.
-		List<EpochKey> stateKeys = entry.Epochs.Where(e => e.Kind == EpochKind.RoomState).ToList();
+		List<EpochKey> stateKeys = entry.Epochs.Where(e => e.Kind == EpochKind.State).ToList();
 		if (state.Visibility == RoomVisibility.Private)
 		{
 			RoomState? nowMember = entry.State;
@@ -338,11 +338,11 @@ public sealed partial class RoomService : IDisposable
 	/// </summary>
 	public async Task<string?> UpdateAsync(SealedObjectId room, string name, string topic, string description, IReadOnlyList<string> tags)
 	{
-		if (_rooms.GetValueOrDefault(room) is not { State: { } state } entry || !state.Has(Me, RoomPermissions.ChangeSettings))
+		if (_rooms.GetValueOrDefault(room) is not { State: { } state } entry || !state.Has(Me, RoomPermissions.ManageRoom))
 		{
 			return "You don't have permission to change this room's settings.";
 		}
-		string? error = await PostEventAsync(entry, RoomEventKind.SetInfo, e => e with { Name = name.Trim(), Topic = topic.Trim(), Description = description.Trim(), Tags = tags });
+		string? error = await PostEventAsync(entry, RoomEventKind.Update, e => e with { Name = name.Trim(), Topic = topic.Trim(), Description = description.Trim(), Tags = tags });
 		if (error is null)
 		{
 			await PublishListingAsync(entry);
@@ -356,7 +356,7 @@ public sealed partial class RoomService : IDisposable
 	/// </summary>
 	public async Task<string?> SetPictureAsync(SealedObjectId room, byte[]? picture)
 	{
-		if (_rooms.GetValueOrDefault(room) is not { State: { } state } entry || !state.Has(Me, RoomPermissions.ChangeSettings))
+		if (_rooms.GetValueOrDefault(room) is not { State: { } state } entry || !state.Has(Me, RoomPermissions.ManageRoom))
 		{
 			return "You don't have permission to change this room's settings.";
 		}

@@ -18,7 +18,7 @@ public sealed partial class RoomService : IDisposable
     {
         EpochKey? epoch = sealWith ?? (RoomSeal.IsMessageKind(signed.Kind)
             ? (ChannelOf(entry, signed) is string channel ? await ChannelEpochAsync(entry, channel) : null)
-            : Latest(entry, EpochKind.GroupState));
+            : Latest(entry, EpochKind.State));
         if (epoch is null) return "You don't have this room's keys yet.";
 
         // The current key is read fresh on every wait step, so a rotation arriving mid-wait is picked up.
@@ -41,7 +41,7 @@ public sealed partial class RoomService : IDisposable
         if (entry.Header is not null && writeKey is null) return "You don't have this room's current keys yet.";
 
         var item = RoomSeal.Seal(signed, epoch,
-            epoch.Kind == EpochKind.GroupState && RoomSeal.IsStateKind(signed.Kind) && _connection.Supports("state-items"),
+            epoch.Kind == EpochKind.State && RoomSeal.IsStateKind(signed.Kind) && _connection.Supports("state-items"),
             writeKey is not null || _connection.Supports("timed-items"), writeKey);
         // Own items are recorded as seen before posting, so the echo from the node is not handled
         // as a new item. These records stay in place even if the post fails.
@@ -123,7 +123,7 @@ public sealed partial class RoomService : IDisposable
 
     /// <summary>The group-state epoch whose derived write key is the given one, if this side holds it.</summary>
     private static EpochKey? StateEpochOf(RoomEntry entry, PublicKey writeKey) =>
-        entry.Epochs.FirstOrDefault(e => e.Kind == EpochKind.GroupState && RoomService.WritePublicKey(entry.Id, e) == writeKey);
+        entry.Epochs.FirstOrDefault(e => e.Kind == EpochKind.State && RoomService.WritePublicKey(entry.Id, e) == writeKey);
 
     /// <summary>The public write key a group-state epoch derives to.</summary>
     private static PublicKey WritePublicKey(SealedObjectId id, EpochKey stateEpoch)
@@ -149,7 +149,7 @@ public sealed partial class RoomService : IDisposable
     {
         // Keys are tried from the highest Index down. Each key that does not match is disposed,
         // and the caller owns the one returned.
-        foreach (var epoch in entry.Epochs.Where(e => e.Kind == EpochKind.GroupState).OrderByDescending(e => e.Index))
+        foreach (var epoch in entry.Epochs.Where(e => e.Kind == EpochKind.State).OrderByDescending(e => e.Index))
         {
             var key = ObjectKeys.WriteKeyFor(entry.Id, epoch);
             if (key.PublicKey == header.WriteKey) return key;
@@ -167,13 +167,13 @@ public sealed partial class RoomService : IDisposable
     /// <summary>Whether a user may hold an epoch: any group-state epoch, a direct room's partner, or whoever
     /// can view the epoch's channel (every channel for a room-wide one).</summary>
     private static bool MayHold(RoomState? state, UserId user, EpochKey epoch) =>
-        epoch.Kind == EpochKind.GroupState || (state is { Kind: RoomKind.Direct } && state.DirectPartner == user) ||
+        epoch.Kind == EpochKind.State || (state is { Kind: RoomKind.Direct } && state.DirectPartner == user) ||
         (state is not null ? epoch.IsChannel ? state.CanView(user, epoch.Channel) : state.Channels.All(c => state.CanView(user, c.Id)) : false);
 
     private static string? ChannelOf(RoomEntry entry, RoomEvent e) => e.Kind switch
     {
-        RoomEventKind.MessageEdited or RoomEventKind.MessageDeleted
-            or RoomEventKind.ReactionAdded or RoomEventKind.ReactionRemoved
+        RoomEventKind.Edit or RoomEventKind.Delete
+            or RoomEventKind.Reaction
             => entry.Events.TryGetValue(Convert.ToHexString(e.TargetEvent), out var target) ? target.Channel : null,
         _ => e.Channel
     };
@@ -200,7 +200,7 @@ public sealed partial class RoomService : IDisposable
 
     private async Task RotateAsync(RoomEntry entry, ulong index)
     {
-        var state = NewEpoch(index, EpochKind.GroupState);
+        var state = NewEpoch(index, EpochKind.State);
         await AddEpochsAsync(entry, [state]);
         await BatchDeliveriesAsync(entry, async () =>
         {
@@ -218,7 +218,7 @@ public sealed partial class RoomService : IDisposable
 
     private async Task<List<EpochKey>> RotateChannelsAsync(RoomEntry entry, RoomState state, ulong index, IReadOnlyList<string> channels)
     {
-        var epochs = channels.Select(channel => NewEpoch(index, EpochKind.Channel, channel)).ToList();
+        var epochs = channels.Select(channel => NewEpoch(index, EpochKind.Messages, channel)).ToList();
         await AddEpochsAsync(entry, epochs);
         await BatchDeliveriesAsync(entry, async () =>
         {
@@ -244,7 +244,7 @@ public sealed partial class RoomService : IDisposable
     private async Task<bool> ReheadAsync(RoomEntry entry, bool leaving = false)
     {
         var state = entry.State;
-        if (state is null || Latest(entry, EpochKind.GroupState) is not { } stateEpoch) return false;
+        if (state is null || Latest(entry, EpochKind.State) is not { } stateEpoch) return false;
         await entry.HeaderTurn.WaitAsync();
         try
         {
@@ -314,7 +314,7 @@ public sealed partial class RoomService : IDisposable
     /// <summary>Gives up to four control holders a control key, then reheads.</summary>
     private async Task KeepHeaderInLineAsync(RoomEntry entry, RoomState state)
     {
-        if (entry.Header is null || entry.CurrentControlSeed() is null || !state.Has(Me, RoomPermissions.ModifyControlKeys)) return;
+        if (entry.Header is null || entry.CurrentControlSeed() is null || !state.Has(Me, RoomPermissions.Kick)) return;
         foreach (var user in state.ControlHolders
             .Where(user => CanHold(state, user, state.ControlTier(user)))
             .Take(4).ToList())
@@ -326,7 +326,7 @@ public sealed partial class RoomService : IDisposable
             var newSeed = key.ExportPrivateKey();
             // The seed is stored and granted only after the ControlKeyAdded event has posted. If
             // the post fails, this holder is skipped.
-            if (await PostEventAsync(entry, RoomEventKind.ControlKeyAdded, e => e with { Payload = GroupCodec.EncodeControl(user, key.PublicKey) }, null) is not null) continue;
+            if (await PostEventAsync(entry, RoomEventKind.ControlKey, e => e with { Payload = GroupCodec.EncodeControl(user, key.PublicKey) }, null) is not null) continue;
             if (user == Me) entry.AddControlSeed(newSeed);
             await GrantControlAsync(entry, user, newSeed);
         }
@@ -339,7 +339,7 @@ public sealed partial class RoomService : IDisposable
 
     private async Task GrantControlAsync(RoomEntry entry, UserId user, byte[]? seed)
     {
-        if (Latest(entry, EpochKind.GroupState) is { } epoch)
+        if (Latest(entry, EpochKind.State) is { } epoch)
             await GrantAsync(entry, user, [epoch], null, false, seed);
     }
 

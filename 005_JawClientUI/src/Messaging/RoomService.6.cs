@@ -22,15 +22,15 @@ public sealed partial class RoomService : IDisposable
 
         // Sealed to the newest sealing key below every key this batch grants, or else to the
         // oldest sealing key
-        var handedOut = entry.Epochs.Where(e => e.Kind == EpochKind.Sealing && batch.Granted.Contains(Convert.ToHexString(e.Id)))
+        var handedOut = entry.Epochs.Where(e => e.Kind == EpochKind.Messages && batch.Granted.Contains(Convert.ToHexString(e.Id)))
             .Select(e => e.Index).DefaultIfEmpty(ulong.MaxValue).Min();
         // The sealing key must sit below every granted key, so a recipient who opens this copy
         // learns nothing it could not already read. With granted indexes 4 and 7, the newest
         // sealing key below 4 is used; when none is granted, the minimum stays ulong.MaxValue and
         // the newest sealing key of all is chosen.
-        var sealWith = entry.Epochs.Where(e => e.Kind == EpochKind.Sealing && e.Index < handedOut)
+        var sealWith = entry.Epochs.Where(e => e.Kind == EpochKind.Messages && e.Index < handedOut)
                            .MaxBy(e => e.Index)
-                       ?? entry.Epochs.Where(e => e.Kind == EpochKind.Sealing).MinBy(e => e.Index);
+                       ?? entry.Epochs.Where(e => e.Kind == EpochKind.Messages).MinBy(e => e.Index);
         if (sealWith is null)
             return;
 
@@ -55,7 +55,7 @@ public sealed partial class RoomService : IDisposable
                 // Fresh 16 random bytes per round keep each round's sealed copies apart even when
                 // the recipients repeat.
                 parts = SealedCopies.SealDeliveries(entry.Id, RandomNumberGenerator.GetBytes(16), recipients,
-                    payload => FitsEvent(entry, RoomEventKind.Copies, "", payload));
+                    payload => FitsEvent(entry, RoomEventKind.SealedCopies, "", payload));
             }
             catch (SealedCopies.TooLargeException)
             {
@@ -66,7 +66,7 @@ public sealed partial class RoomService : IDisposable
 
             foreach (var part in parts)
             {
-                await PostEventAsync(entry, RoomEventKind.Copies, ev => ev with { Payload = part.Encode() }, sealWith);
+                await PostEventAsync(entry, RoomEventKind.SealedCopies, ev => ev with { Payload = part.Encode() }, sealWith);
             }
         }
     }
@@ -142,7 +142,7 @@ public sealed partial class RoomService : IDisposable
             // A key member with no Joined or Requested event of its own is skipped, so keys go
             // only to members whose presence the room's events record.
             var exists = entry.Events.Values.Any(e => e.Author == member
-                                                      && e.Kind is RoomEventKind.Joined or RoomEventKind.Requested);
+                                                      && e.Kind is RoomEventKind.Join or RoomEventKind.EntryRequest);
             if (!exists)
             {
                 continue;
@@ -152,7 +152,7 @@ public sealed partial class RoomService : IDisposable
             // member is granted nothing when no channel qualifies.
             var epochs = state.Channels.Where(c => c.KeyEpoch is not null)
                 .Select(c => state.Epochs.GetValueOrDefault(Convert.ToHexString(c.KeyEpoch!)))
-                .OfType<EpochKey>().Where(e => e.Kind == EpochKind.Sealing).ToList();
+                .OfType<EpochKey>().Where(e => e.Kind == EpochKind.Messages).ToList();
             if (epochs.Count > 0)
             {
                 await GrantAsync(entry, member, epochs, null);
@@ -166,7 +166,7 @@ public sealed partial class RoomService : IDisposable
     {
         // In the order they were made, so earlier grants go first
         var bytes = entry.Events.Values
-            .Where(e => e.Kind != RoomEventKind.Created && RoomSeal.IsStateKind(e.Kind))
+            .Where(e => e.Kind != RoomEventKind.Create && RoomSeal.IsStateKind(e.Kind))
             .OrderBy(e => e.Lamport).ThenBy(e => Convert.ToHexString(e.Id)).Select(e => e.Encode());
         // A view too large for one bundle is delivered in more than one
         var parts = RoomStateBundle.Split(bytes, maxBytes);

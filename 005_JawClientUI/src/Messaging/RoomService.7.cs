@@ -466,7 +466,7 @@ public sealed partial class RoomService : IDisposable
             // Keys are rotated when a removal is newer than the latest encryption epoch, so
             // removed members can't read what follows; only someone who may manage roles does
             // this.
-            if (state.LastRemovalLamport > (Latest(entry, EpochKind.Encryption)?.Index ?? 0ul) &&
+            if (state.LastRemovalLamport > (Latest(entry, EpochKind.Messages)?.Index ?? 0ul) &&
                 state.Has(Me, RoomPermissions.ManageRoles, null))
             {
                 await RotateAsync(entry, state.Lamport);
@@ -555,7 +555,7 @@ public sealed partial class RoomService : IDisposable
     {
         ArgumentNullException.ThrowIfNull(profileOf);
         RoomState? state = _rooms.GetValueOrDefault(room)?.State;
-        if (state is null || !state.Has(Me, RoomPermissions.CreateInstantInvites, null))
+        if (state is null || !state.Has(Me, RoomPermissions.Invite, null))
         {
             return [];
         }
@@ -589,7 +589,7 @@ public sealed partial class RoomService : IDisposable
             _pendingBotRoles.Remove(pending.Key);
             RoomRoleDefinition? role = state.Role(roleId);
             if (role is null ||
-                state.RolesOf(bot).Any(r => r.Id == roleId) || !state.Has(Me, RoomPermissions.CreateInstantInvites, null))
+                state.RolesOf(bot).Any(r => r.Id == roleId) || !state.Has(Me, RoomPermissions.Invite, null))
             {
                 continue;
             }

@@ -81,7 +81,7 @@ public sealed partial class RoomService : IDisposable
     /// </summary>
     private bool IsResponder(IEnumerable<UserId> candidates, RoomKeyRequest request)
         => candidates.OrderBy(u =>
-                SHA256.HashData([.. u.Key.Bytes.Span, .. request.Signature]),
+                SHA256.HashData([.. u.Key.Bytes, .. request.Signature]),
                 ByteOrder.Instance)
            .Take(3).Contains(Me!);
 
@@ -91,7 +91,7 @@ public sealed partial class RoomService : IDisposable
     private async Task PublishListingAsync(RoomEntry entry)
     {
         // Only rooms with Listed visibility are published.
-        if (entry.State is not { Visibility: RoomVisibility.Listed } state)
+        if (entry.State is not { Visibility: RoomVisibility.Public } state)
             return;
 
         // Only an owner with a loaded device can sign a listing.
@@ -183,7 +183,7 @@ public sealed partial class RoomService : IDisposable
         // Served knowledge is reused while it is still young rather than requested again for
         // every message.
         if (!refresh && _directory.TryGetValue(user, out var cached) &&
-            DateTime.UtcNow - cached.At < TimeSpan.FromMinutes(10))
+            DateTime.UtcNow - cached.Fetched < TimeSpan.FromMinutes(10))
             return (cached.Record, cached.Devices);
 
         // On a failed lookup the cache is left untouched rather than cleared.
@@ -261,9 +261,9 @@ public sealed partial class RoomService : IDisposable
         foreach (var (room, digest, giver) in rows)
         {
             writer.WriteStartArray(3);
-            writer.WriteByteString(room.Bytes.Span);
+            writer.WriteByteString(room.Bytes);
             writer.WriteByteString(digest);
-            writer.WriteByteString(giver.Key.Bytes.Span);
+            writer.WriteByteString(giver.Key.Bytes);
             writer.WriteEndArray();
         }
         writer.WriteEndArray();
@@ -291,12 +291,12 @@ public sealed partial class RoomService : IDisposable
             // An entry has nine fields when it carries a header (the header chain and control
             // seeds), otherwise seven; the reader must follow the same count.
             writer.WriteStartArray(entry.Header is null ? 7 : 9);
-            writer.WriteByteString(entry.Id.Bytes.Span);
+            writer.WriteByteString(entry.Id.Bytes);
             writer.WriteStartArray(entry.Epochs.Count);
             foreach (var epoch in entry.Epochs) epoch.Write(writer);
             writer.WriteEndArray();
             writer.WriteStartArray(entry.Hosts.Count);
-            foreach (var host in entry.Hosts) writer.WriteByteString(host.Key.Bytes.Span);
+            foreach (var host in entry.Hosts) writer.WriteByteString(host.Key.Bytes);
             writer.WriteEndArray();
 
             // Events kept with their original sealed bytes are written as those bytes;
@@ -311,7 +311,7 @@ public sealed partial class RoomService : IDisposable
             writer.WriteEndArray();
             writer.WriteBoolean(entry.WaitingForKeys);
             // A missing inviter is written as null to keep the field positions fixed.
-            if (entry.InvitedBy is { } inviter) writer.WriteByteString(inviter.Key.Bytes.Span);
+            if (entry.InvitedBy is { } inviter) writer.WriteByteString(inviter.Key.Bytes);
             else writer.WriteNull();
             writer.WriteStartArray(retainedCopies.Count);
             foreach (var (_, bytes) in retainedCopies) writer.WriteByteString(bytes);
@@ -407,7 +407,7 @@ public sealed partial class RoomService : IDisposable
     public IReadOnlyList<(RoomEntry, RoomEvent)> StoredSealedCopies()
         => [.. _rooms.Values.Where(IsDirect)
                .SelectMany(e => e.Events.Values
-                   .Where(x => x.Kind == RoomEventKind.SealedCopy && (e.State?.IsAccepted(x.Id) ?? false))
+                   .Where(x => x.Kind == RoomEventKind.SealedCopies && (e.State?.IsAccepted(x.Id) ?? false))
                    .Select(x => (e, x)))
                .OrderBy(p => p.x.SentAt)];
 }

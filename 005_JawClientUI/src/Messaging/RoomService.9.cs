@@ -436,7 +436,7 @@ public sealed partial class RoomService : IDisposable
         entry.Maintained[channel] = now;
         await LoadSnapshotsAsync(entry, state);
         await CheckSnapshotsAsync(entry, channel);
-        await SnapshotIfDueAsync(entry, channel);
+        await TendWorktreeAsync(entry, channel);
     }
 
     public WorktreeHealth? WorktreeHealthOf(SealedObjectId room, string channel)

@@ -175,7 +175,7 @@ public sealed partial class RoomService : IDisposable
         if (!_lookingUp.Add(user) || _connection.State != ConnectionState.Registered) return;
         try
         {
-            await LookupAsync(user, useCache: false);
+            await LookupAsync(user, refresh: true);
             Changed?.Invoke();
         }
         finally { _lookingUp.Remove(user); }
@@ -379,11 +379,11 @@ public sealed partial class RoomService : IDisposable
         // and bot-message rooms.
         if (e.Author == Me || entry.State is not { } state || state.Kind is RoomKind.BotTest or RoomKind.BotMessage) return;
         // Role membership changes are kept from EventReceived even when accepted.
-        if (state.IsAccepted(e.Id) && e.Kind is not (RoomEventKind.RoleMemberAdd or RoomEventKind.RoleMemberRemove))
+        if (state.IsAccepted(e.Id) && e.Kind is not (RoomEventKind.SetRole or RoomEventKind.AssignRoles))
             EventReceived?.Invoke(entry, e);
         // A command to this user stops here, so the same event is never also treated as an
         // interaction.
-        if (e.Kind == RoomEventKind.Action && e.Target == Me && state.Message(e.Id) is { } command)
+        if (e.Kind == RoomEventKind.Command && e.Target == Me && state.Message(e.Id) is { } command)
         {
             CommandReceived?.Invoke(entry, command);
             return;
@@ -403,7 +403,7 @@ public sealed partial class RoomService : IDisposable
         var entry = _rooms.GetValueOrDefault(room);
         if (entry == null) return Task.FromResult<string?>("Unknown room.");
         // Null arguments become an empty string; text is trimmed.
-        return PostEventAsync(entry, RoomEventKind.Action, e => e with { Channel = channel, Target = bot, Name = name, Text = (arguments ?? "").Trim() });
+        return PostEventAsync(entry, RoomEventKind.Command, e => e with { Channel = channel, Target = bot, Name = name, Text = (arguments ?? "").Trim() });
     }
 
     /// <summary>
@@ -416,7 +416,7 @@ public sealed partial class RoomService : IDisposable
         var entry = _rooms.GetValueOrDefault(room);
         if (entry == null) return Task.FromResult<string?>("Unknown room.");
         // With no reply target, an empty id is sent.
-        return PostEventAsync(entry, RoomEventKind.BotMessage, e => e with { Channel = channel, Text = (text ?? "").Trim(), Components = components, TargetEvent = replyTo ?? [] });
+        return PostEventAsync(entry, RoomEventKind.ComponentMessage, e => e with { Channel = channel, Text = (text ?? "").Trim(), Components = components, TargetEvent = replyTo ?? [] });
     }
 
     /// <summary>Answers one of a message's components.</summary>
@@ -460,7 +460,7 @@ public sealed partial class RoomService : IDisposable
     readonly Queue<(UserId, DateTimeOffset)> _answered = new();
     const int HistoryEntryBytes = 40960;
 
-    readonly Dictionary<(SealedObjectId, UserId), string> _pendingBotRoles = [];
+    readonly Dictionary<(SealedObjectId Room, UserId Bot), string> _pendingBotRoles = [];
     readonly HashSet<(SealedObjectId, UserId)> _dismissedBots = [];
 
     readonly System.Collections.Concurrent.ConcurrentQueue<(RoomEntry, RoomEvent)> _arrived = new();

@@ -36,11 +36,11 @@ public sealed record NodeReply(
     Info? NodeSettings = null)
 {
     /// <summary>
-    /// Only ClientStatus.Done counts as success; every other status reads as not Ok. The answer
+    /// Only ClientStatus.Ok counts as success; every other status reads as not Ok. The answer
     /// fields default to null (StaleDevices to false), so a null field may mean either a failed
     /// request or one that never asked for that answer.
     /// </summary>
-    public bool Ok => Status == ClientStatus.Done;
+    public bool Ok => Status == ClientStatus.Ok;
 }
 
 /// The node at an endpoint did not present the identity we expected.

@@ -6,7 +6,7 @@ namespace Jaw.Client.UI.Network;
 /// <summary>
 /// Later members count up from zero, so inserting one renumbers those after it.
 /// </summary>
-public enum ConnectionState { Disconnected = 0, Connecting, Connected, Registered }
+public enum ConnectionState { Disconnected = 0, Connecting, Connected, Registered, Failed }
 /// <summary>入り先の一覧の取り寄せ。</summary>
 public interface IBootstrapSource
 {

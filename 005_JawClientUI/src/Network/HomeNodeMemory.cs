@@ -32,12 +32,12 @@ public sealed class HomeNodeMemory
         {
             using (protector)
             {
-                var reader = new CborReader(protector.Unprotect(protected_), CborConformanceMode.Canonical);
+                var reader = new CborReader(protector.TryUnprotect(protected_, out var plain) ? plain : throw new CryptographicException("home-node record won't open"), CborConformanceMode.Canonical);
                 // The record must be a two-item array of endpoint text then node key bytes, in the
                 // same order SaveAsync writes them.
                 if (reader.ReadStartArray() != 2) throw new InvalidOperationException("corrupt home-node record");
                 var endpoint = new Uri(reader.ReadTextString());
-                var node = new NodeId(reader.ReadByteString());
+                var node = new NodeId(new PublicKey(reader.ReadByteString()));
                 reader.ReadEndArray();
                 return new SavedHomeNode(endpoint, node);
             }

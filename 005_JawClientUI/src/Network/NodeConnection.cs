@@ -75,7 +75,7 @@ public sealed class NodeConnection : IAsyncDisposable
 
     /// <summary>Node addresses this client has seen versioned descriptors for, by claimed id (spec
     /// §3.4) — a fresh descriptor replaces an older one, and routing prefers the highest version.</summary>
-    public KnownNodeMemory KnownNodes { get; } = new(maxEntries: 500);
+    public KnownNodeMemory KnownNodes { get; } = new(maxAddresses: 500);
 
     /// <summary>The node changed underneath this client (a connection wasn't resumed): set until the
     /// person answers the recovery prompt, so no action runs against an identity nobody chose.</summary>
@@ -319,10 +319,10 @@ public sealed class NodeConnection : IAsyncDisposable
         var cert = !device.HasIdentity
             ? known?.Devices.FirstOrDefault(c => c.DeviceKey == device.DeviceKey.PublicKey)
             : device.Certificate(now);
-        if (cert is null) return new NodeReply(ClientStatus.InvalidPayload,
+        if (cert is null) return new NodeReply(ClientStatus.BadRequest,
             "This device isn't on the account's device list.");
         // The same instant is used for choosing the certificate and for signing the declaration.
-        return await RequestAsync(new Frame(FrameType.AccountAlive, 0,
+        return await RequestAsync(new Frame(FrameType.KeepAlive, 0,
             AccountAlive.Create(device.DeviceKey, cert, now).Encode()));
     }
 
@@ -364,7 +364,7 @@ public sealed class NodeConnection : IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(user);
         ArgumentNullException.ThrowIfNull(devices);
-        var reply = await RequestAsync(new Frame(FrameType.RegisterUser, 0,
+        var reply = await RequestAsync(new Frame(FrameType.Register, 0,
             ClientMessages.Encode(new ClientMessages.Register(user, devices))));
         if (reply.Ok)
         {
@@ -390,7 +390,7 @@ public sealed class NodeConnection : IAsyncDisposable
     public async Task<NodeReply> LookupAsync(UserId user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        var reply = await RequestAsync(new Frame(FrameType.LookupUser, 0,
+        var reply = await RequestAsync(new Frame(FrameType.Lookup, 0,
             ClientMessages.Encode(new ClientMessages.Lookup(user))));
         if (reply.Lookup is not { } result) return reply;
         // The device list is arbitrary signed data — what a node serves can replace nothing (§4.8),
@@ -398,10 +398,10 @@ public sealed class NodeConnection : IAsyncDisposable
         // both remembered (persisted) and applied (spec §8.2).
         var rememberedSequence = DeviceLists.SequenceOf(user);
         var stale = false;
-        var filtered = DeviceLists.Filter(user, result.Devices, ref stale);
+        var filtered = DeviceLists.Filter(user, result.Devices, out stale);
         if (DeviceLists.SequenceOf(user) != rememberedSequence) await SaveDeviceListsAsync();
         // The caller gets the filtered list, never the raw one the node served. StaleDevices is
-        // whatever Filter reported through the ref.
+        // whatever Filter reported through the out parameter.
         return reply with { Lookup = result with { Devices = filtered }, StaleDevices = stale };
     }
 
@@ -414,7 +414,7 @@ public sealed class NodeConnection : IAsyncDisposable
         // matters here.
         var rememberedSequence = DeviceLists.SequenceOf(user);
         var stale = false;
-        DeviceLists.Filter(user, devices, ref stale);
+        DeviceLists.Filter(user, devices, out stale);
         if (DeviceLists.SequenceOf(user) != rememberedSequence) await SaveDeviceListsAsync();
     }
 
@@ -461,7 +461,7 @@ public sealed class NodeConnection : IAsyncDisposable
         // refusal, passes through unchanged.
         return reply.Handle is { } result && !HandleMessages.Verify(result, MinimumHandleDifficulty)
             // A below-ceiling answer is not an answer THIS client accepts.
-            ? new NodeReply(ClientStatus.InvalidPayload, "The node's answer about this handle didn't check out.")
+            ? new NodeReply(ClientStatus.BadRequest, "The node's answer about this handle didn't check out.")
             : reply;
     }
 
@@ -479,7 +479,7 @@ public sealed class NodeConnection : IAsyncDisposable
         // Only held or grace-period names with a holder whose claim verifies at the client's
         // minimum difficulty survive. A node can't pad the list with unverified rows.
         return [.. (reply.Handles ?? [])
-            .Where(r => r.State is HandleState.Held or HandleState.Grace && r.Holder is not null
+            .Where(r => r.State is HandleState.Held or HandleState.Locked && r.Holder is not null
                         && HandleMessages.Verify(r, MinimumHandleDifficulty))];
     }
 
@@ -552,7 +552,7 @@ public sealed class NodeConnection : IAsyncDisposable
     /// </summary>
     public async Task<byte[]?> GetPieceAsync(byte[] hash, IReadOnlyList<NodeId> hosts)
     {
-        var reply = await RequestAsync(new Frame(FrameType.FetchPiece, 0,
+        var reply = await RequestAsync(new Frame(FrameType.GetPiece, 0,
             FileMessages.Encode(new FileMessages.Fetch(hash, hosts))));
         // An empty piece counts as not found.
         return reply.Piece is { Length: > 0 } ? reply.Piece : null;
@@ -655,7 +655,7 @@ public sealed class NodeConnection : IAsyncDisposable
         if (!Supports("room-owners"))
             return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.Ok,
                 "This node doesn't track room owners."));
-        return RequestAsync(new Frame(FrameType.RoomOwnershipPublish, 0, record.Encode()));
+        return RequestAsync(new Frame(FrameType.PublishRoomOwnership, 0, record.Encode()));
     }
 
     // ---- Node settings (spec §17.13.1) -----------------------------------
@@ -755,7 +755,7 @@ public sealed class NodeConnection : IAsyncDisposable
     public async Task<RoomMessages.HistoryInfo?> RestoreRoomHistoryAsync(SealedObjectId room, int max)
     {
         if (!Supports("history-restore")) return null;
-        var reply = await RequestAsync(new Frame(FrameType.RestoreHistory, 0,
+        var reply = await RequestAsync(new Frame(FrameType.RestoreRoomHistory, 0,
             RoomMessages.Encode(new RoomMessages.HistoryRequest(room, max))));
         return reply.History;
     }
@@ -805,7 +805,7 @@ public sealed class NodeConnection : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(profile);
         if (!Supports("profiles"))
             return System.Threading.Tasks.Task.FromResult(new NodeReply(
-                ClientStatus.InvalidPayload, "This node doesn't do profiles yet."));
+                ClientStatus.BadRequest, "This node doesn't do profiles yet."));
         return RequestAsync(new Frame(FrameType.PublishUserProfile, 0, profile.Encode()));
     }
 
@@ -849,7 +849,7 @@ public sealed class NodeConnection : IAsyncDisposable
                 // A profile signed by the master key needs no device list. For the others, the
                 // remembered list is tried before any remote lookup.
                 var known = profile.SignedByMasterKey ? null
-                    : DeviceLists.Filter(profile.Id, null, ref stale);
+                    : DeviceLists.Filter(profile.Id, null, out stale);
                 // The post-increment compares before counting, so at most 16 lookups run per
                 // answer. For example, 20 unauthorized profiles get 16 lookups, and the last 4 are
                 // judged only on remembered lists. The counter moves only when the earlier
@@ -875,7 +875,7 @@ public sealed class NodeConnection : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(image);
         if (!Supports("profiles"))
             return System.Threading.Tasks.Task.FromResult(new NodeReply(
-                ClientStatus.InvalidPayload, "This node doesn't do profiles yet."));
+                ClientStatus.BadRequest, "This node doesn't do profiles yet."));
         return RequestAsync(new Frame(FrameType.PutPicture, 0, image));
     }
 
@@ -906,7 +906,7 @@ public sealed class NodeConnection : IAsyncDisposable
     {
         if (!Supports("profiles"))
             return System.Threading.Tasks.Task.FromResult(new NodeReply(
-                ClientStatus.InvalidPayload, "This node doesn't do profiles yet."));
+                ClientStatus.BadRequest, "This node doesn't do profiles yet."));
         return RequestAsync(new Frame(FrameType.SetPresence, 0,
             ProfileMessages.EncodeChoice(choice)));
     }
@@ -997,7 +997,7 @@ public sealed class NodeConnection : IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(package);
         if (!Supports("nodeapps"))
-            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.InvalidPayload,
+            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.BadRequest,
                 "This node doesn't host apps yet."));
         return RequestAsync(new Frame(FrameType.InstallNodeApp, 0, package));
     }
@@ -1013,7 +1013,7 @@ public sealed class NodeConnection : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(app);
         ArgumentNullException.ThrowIfNull(package);
         if (!Supports("nodeapp-updates"))
-            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.InvalidPayload,
+            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.BadRequest,
                 "This node can't update apps in place yet: it needs a newer Jaw."));
         return RequestAsync(new Frame(FrameType.UpdateNodeApp, 0,
             NodeAppMessages.EncodeUpdate(app, package)));
@@ -1027,7 +1027,7 @@ public sealed class NodeConnection : IAsyncDisposable
     public Task<NodeReply> RemoveNodeAppAsync(PublicKey app)
     {
         if (!Supports("nodeapps"))
-            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.InvalidPayload,
+            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.BadRequest,
                 "This node doesn't host apps yet."));
         return RequestAsync(new Frame(FrameType.RemoveNodeApp, 0, NodeAppMessages.EncodeKey(app)));
     }
@@ -1040,7 +1040,7 @@ public sealed class NodeConnection : IAsyncDisposable
     public Task<NodeReply> SetNodeAppListedAsync(PublicKey app, bool listed, string? appId = null)
     {
         if (!Supports("nodeapp-adverts"))
-            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.InvalidPayload,
+            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.BadRequest,
                 "This node can't advertise apps yet."));
         return RequestAsync(new Frame(FrameType.SetNodeAppListed, 0,
             AdvertMessages.EncodeListed(app, listed, appId)));
@@ -1054,7 +1054,7 @@ public sealed class NodeConnection : IAsyncDisposable
     public Task<NodeReply> SetNodeAppNetworkAsync(PublicKey app, bool on)
     {
         if (!Supports("nodeapp-network"))
-            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.InvalidPayload,
+            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.BadRequest,
                 "This node can't give apps network access yet."));
         return RequestAsync(new Frame(FrameType.SetNodeAppNetwork, 0,
             NodeAppMessages.EncodeNetwork(app, on)));
@@ -1070,7 +1070,7 @@ public sealed class NodeConnection : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(entry);
         if (!Supports("temporary-entries"))
             return System.Threading.Tasks.Task.FromResult(new NodeReply(
-                ClientStatus.InvalidPayload, "This node can't hold temporary entries yet."));
+                ClientStatus.BadRequest, "This node can't hold temporary entries yet."));
         return RequestAsync(new Frame(FrameType.PostTemporaryEntry, 0, entry.Encode()));
     }
 
@@ -1139,7 +1139,7 @@ public sealed class NodeConnection : IAsyncDisposable
     public Task<NodeReply> SetTemporaryBudgetAsync(SealedObjectId room, long? bytes)
     {
         if (!Supports("temporary-entries"))
-            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.InvalidPayload,
+            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.BadRequest,
                 "This node can't hold temporary entries yet."));
         return RequestAsync(new Frame(FrameType.SetTemporaryBudget, 0,
             TemporaryMessages.Encode(new TemporaryMessages.SetBudget(room, bytes))));
@@ -1167,7 +1167,7 @@ public sealed class NodeConnection : IAsyncDisposable
         MailboxSettingsMessages.Limits limits)
     {
         if (!Supports("mailbox-settings"))
-            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.InvalidPayload,
+            return System.Threading.Tasks.Task.FromResult(new NodeReply(ClientStatus.BadRequest,
                 "This node can't change its mailbox limits from the app yet."));
         return RequestAsync(new Frame(FrameType.SetMailboxSettings, 0,
             MailboxSettingsMessages.Encode(limits)));
@@ -1183,7 +1183,7 @@ public sealed class NodeConnection : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(pickup);
         if (!Supports("temporary-entries"))
             return System.Threading.Tasks.Task.FromResult(new NodeReply(
-                ClientStatus.InvalidPayload, "This node can't hold temporary entries yet."));
+                ClientStatus.BadRequest, "This node can't hold temporary entries yet."));
         return RequestAsync(new Frame(FrameType.CollectTemporaryEntry, 0, pickup.Encode()));
     }
 
@@ -1219,7 +1219,7 @@ public sealed class NodeConnection : IAsyncDisposable
             return (false, publicAdverts);
         }
         byte[]? data = (await RequestAsync(new Frame(
-            FrameType.ListFeaturedApps, 0, []))).Data;
+            FrameType.ListFeaturedNodeApps, 0, []))).Data;
         // A featured-capable node that sends no data yields an empty, non-featured answer.
         if (data is null) return (false, []);
         try { return AdvertMessages.DecodeFeatured(data); }
@@ -1235,7 +1235,7 @@ public sealed class NodeConnection : IAsyncDisposable
     {
         if (!Supports("featured-apps"))
             return System.Threading.Tasks.Task.FromResult(new NodeReply(
-                ClientStatus.InvalidPayload, "This node can't feature apps yet."));
+                ClientStatus.BadRequest, "This node can't feature apps yet."));
         return RequestAsync(new Frame(FrameType.FeatureNodeApp, 0,
             AdvertMessages.EncodeFeature(app, featured)));
     }
@@ -1244,14 +1244,14 @@ public sealed class NodeConnection : IAsyncDisposable
 
     /// <summary>The answer every timeline request gets from a node without timelines.</summary>
     private static NodeReply NoTimelines =>
-        new(ClientStatus.InvalidPayload, "Your home node doesn't have timelines yet.");
+        new(ClientStatus.BadRequest, "Your home node doesn't have timelines yet.");
 
     /// <summary>Publishes a timeline entry, with an optional image, through the home node.</summary>
     public Task<NodeReply> PublishTimelineAsync(TimelineEntry entry, byte[]? image = null)
     {
         if (!Supports("timelines"))
             return System.Threading.Tasks.Task.FromResult(NoTimelines);
-        return RequestAsync(new Frame(FrameType.PublishTimeline, 0,
+        return RequestAsync(new Frame(FrameType.PublishTimelineEntry, 0,
             TimelineMessages.Encode(new TimelineMessages.Publish(entry, image))));
     }
 
@@ -1261,7 +1261,7 @@ public sealed class NodeConnection : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(like);
         if (!Supports("timelines"))
             return System.Threading.Tasks.Task.FromResult(NoTimelines);
-        return RequestAsync(new Frame(FrameType.LikeTimeline, 0, like.Encode()));
+        return RequestAsync(new Frame(FrameType.PublishTimelineLike, 0, like.Encode()));
     }
 
     /// <summary>One page of an author's posts older than <paramref name="before"/> (0: newest);
@@ -1319,7 +1319,7 @@ public sealed class NodeConnection : IAsyncDisposable
     public async Task<TimelineMessages.Settings?> GetTimelineSettingsAsync()
     {
         byte[]? body = Supports("timelines")
-            ? (await RequestAsync(new Frame(FrameType.GetTimelineSettings, 0, []))).Data : null;
+            ? (await RequestAsync(new Frame(FrameType.ListTimelineSettings, 0, []))).Data : null;
         return body is null ? null : DecodeOr(() => TimelineMessages.DecodeSettings(body), null);
     }
 
@@ -1365,7 +1365,7 @@ public sealed class NodeConnection : IAsyncDisposable
             var result = HandleMessages.DecodeResult(data, NameFamily.AppIds);
             // Treated like a handle answer in the app-id family. Only a held or grace name whose
             // holder's claim verifies at the minimum difficulty yields a key.
-            return result.State is HandleState.Held or HandleState.Grace && result.Holder is { } holder
+            return result.State is HandleState.Held or HandleState.Locked && result.Holder is { } holder
                    && HandleMessages.Verify(result, MinimumHandleDifficulty)
                 ? holder.Id.Key
                 : null;
@@ -1422,8 +1422,8 @@ public sealed class NodeConnection : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(draft);
         if (!Supports("profiles"))
             return System.Threading.Tasks.Task.FromResult(new NodeReply(
-                ClientStatus.InvalidPayload, "This node doesn't do profiles yet."));
-        return RequestAsync(new Frame(FrameType.PublishNodeProfile, 0,
+                ClientStatus.BadRequest, "This node doesn't do profiles yet."));
+        return RequestAsync(new Frame(FrameType.SetNodeProfile, 0,
             ProfileMessages.EncodeNodeProfileDraft(draft)));
     }
 
@@ -1515,7 +1515,7 @@ public sealed class NodeConnection : IAsyncDisposable
     /// </summary>
     public async Task<(VoiceMessages.Started? Session, string Problem)> StartCallAsync(UserId callee)
     {
-        var reply = await RequestAsync(new Frame(FrameType.VoiceStart, 0,
+        var reply = await RequestAsync(new Frame(FrameType.StartCall, 0,
             VoiceMessages.Encode(new VoiceMessages.Start(callee))));
         if (reply.Data is not { } data) return (null, reply.Message);
         try
@@ -1536,7 +1536,7 @@ public sealed class NodeConnection : IAsyncDisposable
     /// valid through the later of the heartbeat window and its association window (§14.5.2).</summary>
     public async Task<(VoiceTicket? Ticket, string Problem)> GetCallTicketAsync(byte[] session)
     {
-        var reply = await RequestAsync(new Frame(FrameType.VoiceTicketRequest, 0,
+        var reply = await RequestAsync(new Frame(FrameType.GetCallTicket, 0,
             VoiceMessages.EncodeSessionId(session)));
         if (reply.Data is not { } data) return (null, reply.Message);
         try
@@ -1554,7 +1554,7 @@ public sealed class NodeConnection : IAsyncDisposable
     public async Task<(string? AnswerSdp, string Problem)> JoinCallAsync(byte[] session,
         VoiceTicket? ticket, string offerSdp)
     {
-        var reply = await RequestAsync(new Frame(FrameType.VoiceJoin, 0,
+        var reply = await RequestAsync(new Frame(FrameType.JoinCall, 0,
             VoiceMessages.Encode(new VoiceMessages.Join(session, ticket, offerSdp))));
         // The answer body is taken as UTF-8 SDP text.
         return reply.Data is { } answer ? (System.Text.Encoding.UTF8.GetString(answer), "")
@@ -1574,14 +1574,14 @@ public sealed class NodeConnection : IAsyncDisposable
             ? VoiceMessages.ProvenJoin(room, channel, me.UserId, me.DeviceKey.PublicKey,
                 writeKey, DateTimeOffset.UtcNow)
             : new VoiceMessages.ChannelJoin(room, channel);
-        var reply = await RequestAsync(new Frame(FrameType.VoiceChannelJoin, 0,
+        var reply = await RequestAsync(new Frame(FrameType.JoinVoiceChannel, 0,
             VoiceMessages.Encode(join)));
         if (reply.Data is not { } data) return (null, reply.Message);
         try
         {
             var started = VoiceMessages.DecodeStarted(data);
             // Same checks as StartCallAsync, plus the session must be a channel session.
-            return !started.Session.VerifySignature() || started.Session.Kind != VoiceSessionKind.Channel
+            return !started.Session.VerifySignature() || started.Session.Kind != VoiceSessionKind.ChannelVoice
                    || !started.Ticket.VerifySignature() || started.Ticket.Sponsor != Node?.Id
                 ? (null, "The node's call session didn't check out.")
                 : (started, "");
@@ -1626,7 +1626,7 @@ public sealed class NodeConnection : IAsyncDisposable
     /// <summary>Leaves a call (spec §14.7.1); the node updates the roster and ends an
     /// empty session.</summary>
     public Task<NodeReply> LeaveCallAsync(byte[] session) =>
-        RequestAsync(new Frame(FrameType.VoiceLeave, 0,
+        RequestAsync(new Frame(FrameType.LeaveCall, 0,
             VoiceMessages.EncodeSessionId(session)));
 
     /// <summary>
@@ -1641,7 +1641,7 @@ public sealed class NodeConnection : IAsyncDisposable
     /// (§17.9.2); clean delivery once the contact is online and this node is their home.
     /// </summary>
     public Task<NodeReply> DeliverAsync(UserId recipient, PublicKey recipientDevice, byte[] item) =>
-        RequestAsync(new Frame(FrameType.MailboxDeliver, 0,
+        RequestAsync(new Frame(FrameType.Deliver, 0,
             MailboxMessages.Encode(new MailboxMessages.Deliver(recipient, recipientDevice, item))));
 
     /// <summary>
@@ -1650,13 +1650,13 @@ public sealed class NodeConnection : IAsyncDisposable
     /// </summary>
     public async Task<IReadOnlyList<MailboxMessages.Item>> FetchMailboxAsync()
     {
-        var reply = await RequestAsync(new Frame(FrameType.MailboxFetch, 0, []));
+        var reply = await RequestAsync(new Frame(FrameType.FetchMailbox, 0, []));
         return reply.Mailbox ?? [];
     }
 
     /// <summary>Removes collected items from this device's mailbox at the node (spec §17.9.4/§17.9.6).</summary>
     public Task<NodeReply> AckAsync(IReadOnlyList<ulong> ids) =>
-        RequestAsync(new Frame(FrameType.MailboxAck, 0, MailboxMessages.Encode(new MailboxMessages.Ack(ids))));
+        RequestAsync(new Frame(FrameType.AckMailbox, 0, MailboxMessages.Encode(new MailboxMessages.Ack(ids))));
 
     public async Task DisconnectAsync()
     {
@@ -1832,11 +1832,11 @@ public sealed class NodeConnection : IAsyncDisposable
                     PresencePushed?.Invoke(ProfileMessages.DecodePresence(frame.Body));
                 else if (frame.Type == FrameType.VoiceRoster)
                     RosterPushed?.Invoke(VoiceMessages.DecodeRoster(frame.Body));
-                else if (frame.Type == FrameType.VoiceCallMoved)
+                else if (frame.Type == FrameType.VoiceMove)
                     CallMoved?.Invoke(VoiceMessages.DecodeSessionId(frame.Body));
                 else if (frame.Type == FrameType.RoomItems)
                     RoomItemsPushed?.Invoke(RoomMessages.DecodeItems(frame.Body));
-                else if (frame.Type == FrameType.StorePush)
+                else if (frame.Type == FrameType.TemporaryEntriesPush)
                 {
                     // The forward itself must decode, or the loop ends as above. After that, only
                     // individual entries may fail.

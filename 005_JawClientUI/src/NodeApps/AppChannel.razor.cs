@@ -87,7 +87,7 @@ public class AppChannelView : ComponentBase, IAsyncDisposable
             builder.OpenElement(27, "p");
             builder.AddAttribute(28, "class", "muted");
             builder.OpenElement(29, "small");
-            builder.AddContent(30, Channel.AppMode == SessionMode.GroupPseudonym
+            builder.AddContent(30, Channel.AppMode == SessionMode.RoomPseudonyms
                 ? "Everyone in this channel shares one session. The app can tell members apart, by a name it can't link to anyone."
                 : "Everyone in this channel shares one session, and the app can't tell who is who.");
             builder.CloseElement();
@@ -154,7 +154,7 @@ public class AppChannelView : ComponentBase, IAsyncDisposable
     /// </summary>
     private string Mode => Channel.AppMode switch
     {
-        SessionMode.GroupPseudonym => "shared, telling members apart",
+        SessionMode.RoomPseudonyms => "shared, telling members apart",
         _ => "shared in the room",
     };
 

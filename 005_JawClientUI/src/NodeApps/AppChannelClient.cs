@@ -61,7 +61,7 @@ public sealed class AppChannelClient : IAsyncDisposable
         // payload equal to the place Id. Open-mode places never react, since they carry no room
         // state.
         if (e.Kind is not RoomEventKind.NodeAppMoment ||
-            _watching is not { Mode: not SessionMode.Open } place ||
+            _watching is not { Mode: not SessionMode.Individual } place ||
             room != place.Entry.Id ||
             e.Channel != place.Channel ||
             System.Text.Encoding.UTF8.GetString(e.Payload) != place.Id)
@@ -91,7 +91,7 @@ public sealed class AppChannelClient : IAsyncDisposable
 
     private async Task AnnounceAsync(Place place)
     {
-        if (place.Mode is not SessionMode.Open)
+        if (place.Mode is not SessionMode.Individual)
         {
             // The payload is the place Id in UTF-8, which OnLive compares against its own watched
             // place.
@@ -169,8 +169,8 @@ public sealed class AppChannelClient : IAsyncDisposable
             return (null, opened);
 
         // Open mode uses no channel epoch and no carried state.
-        if (place.Mode is SessionMode.Open)
-            return await SendAsync(place, epoch: null, AppRequestKind.Current,
+        if (place.Mode is SessionMode.Individual)
+            return await SendAsync(place, epoch: null, AppRequestKind.Open,
                 action: null, from: null);         // falcon.md §12.7
 
         var epoch = await rooms.ChannelKeyAsync(place.Entry.Id, place.Channel);
@@ -205,7 +205,7 @@ public sealed class AppChannelClient : IAsyncDisposable
             if (last is not null)
                 return (last, null);
         }
-        return await SendAsync(place, epoch, AppRequestKind.Current, null, null);
+        return await SendAsync(place, epoch, AppRequestKind.Open, null, null);
     }
 
     private async Task<(Screen? Screen, string? Error)> ActAsync(Place place, ScreenAction action)
@@ -230,8 +230,8 @@ public sealed class AppChannelClient : IAsyncDisposable
         if (_session is null)
             return (null, "Open the app first.");
 
-        if (place.Mode is SessionMode.Open)
-            return await SendAsync(place, epoch: null, AppRequestKind.Action, action, null);
+        if (place.Mode is SessionMode.Individual)
+            return await SendAsync(place, epoch: null, AppRequestKind.Act, action, null);
 
         var epoch = await rooms.ChannelKeyAsync(place.Entry.Id, place.Channel);
         if (epoch is null)
@@ -239,7 +239,7 @@ public sealed class AppChannelClient : IAsyncDisposable
 
         // Already sealed under this channel's own key - the channel is never on the wire
         // (falcon.md §14.6, §12.7).
-        var result = await SendAsync(place, epoch, AppRequestKind.Action, action, null);
+        var result = await SendAsync(place, epoch, AppRequestKind.Act, action, null);
 
         // Only a change the server made announces itself to the room (falcon.md §12.8).
         if (result.Screen is not null)
@@ -283,14 +283,14 @@ public sealed class AppChannelClient : IAsyncDisposable
         if (perAppKey is null)
             return (null, "Unlock Jaw first.");
 
-        if (place.Mode is SessionMode.Open)
-            return await _session!.SendAsync(perAppKey, kind, action, SessionMode.Open);
+        if (place.Mode is SessionMode.Individual)
+            return await _session!.SendAsync(perAppKey, kind, action, SessionMode.Individual);
 
         // Per channel (falcon.md §14.1); lives only for this one use (falcon.md §14.5).
         using var key = RoomAppKeys.SessionKey(place.Entry.Id, place.Id, place.App, epoch!);
         // Only member-confidential mode gets a pseudonymous callback key, derived from the per-app
         // key and this use's session key. Otherwise the callback is null.
-        using var callback = place.Mode is SessionMode.MemberConfidential
+        using var callback = place.Mode is SessionMode.RoomPseudonyms
             ? RoomAppKeys.Pseudonym(perAppKey, key.PublicKey)
             : null;
 

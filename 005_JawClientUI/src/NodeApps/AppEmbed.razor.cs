@@ -111,8 +111,8 @@ public class AppEmbedView : ComponentBase, IAsyncDisposable
     /// </summary>
     private string ModeText => Embed.Mode switch
     {
-        SessionMode.GroupStateful => "shared by everyone who reads this",
-        SessionMode.GroupPseudonym => "shared, telling readers apart",
+        SessionMode.Room => "shared by everyone who reads this",
+        SessionMode.RoomPseudonyms => "shared, telling readers apart",
         _ => "one session per person",
     };
 

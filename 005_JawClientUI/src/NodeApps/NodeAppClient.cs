@@ -30,7 +30,7 @@ public sealed class NodeAppClient(NodeConnection connection, IdentityService ide
         try
         {
             if (key is null) return (null, "Unlock Jaw first.");
-            return await connection.NodeAppRequestAsync(AppRequest.Create(key, app, AppRequestKind.Screen, null, _time.GetUtcNow()));
+            return await connection.NodeAppRequestAsync(AppRequest.Create(key, app, AppRequestKind.Open, null, _time.GetUtcNow()));
         }
         finally
         {
@@ -51,11 +51,11 @@ public sealed class NodeAppClient(NodeConnection connection, IdentityService ide
         try
         {
             if (key is null) return (null, "Unlock Jaw first.");
-            var result = await connection.NodeAppRequestAsync(AppRequest.Create(key, app, AppRequestKind.Action, action, _time.GetUtcNow()));
-            if (result.Screen is null && NodeAppMessages.IsScreenChanged(result.Message))
+            var result = await connection.NodeAppRequestAsync(AppRequest.Create(key, app, AppRequestKind.Act, action, _time.GetUtcNow()));
+            if (result.Screen is null && NodeAppMessages.IsScreenChanged(result.Problem))
             {
                 // The screen moved before the press: show the screen as it is now, with an explanation.
-                var refreshed = await connection.NodeAppRequestAsync(AppRequest.Create(key, app, AppRequestKind.Screen, null, _time.GetUtcNow()));
+                var refreshed = await connection.NodeAppRequestAsync(AppRequest.Create(key, app, AppRequestKind.Open, null, _time.GetUtcNow()));
                 // The refetched screen replaces the refusal only when there is one; if the refetch
                 // brings back no screen, the node's original refusal is returned unchanged.
                 if (refreshed.Screen is { } moved)

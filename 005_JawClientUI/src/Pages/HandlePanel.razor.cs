@@ -65,7 +65,7 @@ public class HandlePanel : ComponentBase, IDisposable
 			builder.CloseElement();
 			builder.CloseElement();
 			// Once the handle is final, the Change button is no longer offered.
-			if (mine.State != HandleState.Final)
+			if (mine.State != HandleState.Locked)
 			{
 				builder.OpenElement(13, "button");
 				builder.AddAttribute(14, "type", "button");
@@ -75,9 +75,9 @@ public class HandlePanel : ComponentBase, IDisposable
 				builder.CloseElement();
 			}
 			builder.CloseElement();
-			if (mine.State == HandleState.Final)
+			if (mine.State == HandleState.Locked)
 				builder.AddMarkupContent(18, "<p class=\"muted\" style=\"font-size: 0.85rem; margin: 0.3rem 0 0\">It's yours for good: it can't be changed or given up. It's only freed if your account goes unused for a year.</p>");
-			else if (mine.State == HandleState.Provisional)
+			else if (mine.State == HandleState.Confirmed)
 				builder.AddMarkupContent(19, "<p class=\"muted\" style=\"font-size: 0.85rem; margin: 0.3rem 0 0\">You can still change it until it locks in.</p>");
 		}
 		else if (Identity.Device?.HasIdentity == false)
@@ -225,7 +225,7 @@ public class HandlePanel : ComponentBase, IDisposable
 			_difficulty = Math.Max(r.Difficulty, Connection.MinimumHandleDifficulty);
 			// Only a handle held by this user in a live state counts as ours. A reply with no
 			// handle leaves _mine and _difficulty as they were.
-			_mine = r.Holder?.Id == us && r.State is not HandleState.None ? r : null;
+			_mine = r.Holder?.Id == us && r.State is not HandleState.Free ? r : null;
 		}
 		_loaded = true;
 
@@ -283,13 +283,13 @@ public class HandlePanel : ComponentBase, IDisposable
 
 		// A handle this user already holds counts as available, so Claim stays enabled for it.
 		bool broughtNearHome = r.Holder?.Id == Identity.UserId;
-		_available = r.State is HandleState.None || broughtNearHome;
+		_available = r.State is HandleState.Free || broughtNearHome;
 		// Order matters: ownership is tested before Pending, so the user's own pending claim reads
 		// as theirs. A holder whose handle differs from the one asked about means a near match
 		// blocks it.
 		_check = r.State switch
 		{
-			HandleState.None => $"@{r.Handle} is available",
+			HandleState.Free => $"@{r.Handle} is available",
 			_ when broughtNearHome => "That's already yours",
 			HandleState.Pending => $"Someone just claimed @{r.Holder!.Handle}; try another",
 			_ when r.Holder!.Handle != r.Handle => $"Too close to @{r.Holder.Handle}, which is taken",
@@ -384,8 +384,8 @@ public class HandlePanel : ComponentBase, IDisposable
 	/// </summary>
 	private static string Describe(Result r) => r.State switch
 	{
-		HandleState.Provisional => $"Yours · locks in after 6 hours · {r.Backing} of {r.Witnesses} witnesses",
-		HandleState.Final => $"Locked in · {r.Backing} of {r.Witnesses} witnesses",
+		HandleState.Confirmed => $"Yours · locks in after 6 hours · {r.Backing} of {r.Witnesses} witnesses",
+		HandleState.Locked => $"Locked in · {r.Backing} of {r.Witnesses} witnesses",
 		_ => $"Waiting for witnesses · {r.Backing} of {r.Quorum} needed",
 	};
 

@@ -56,7 +56,7 @@ public partial class AppShell : ComponentBase, IDisposable
         // Permission is checked per message author and per channel before the text is scanned. A
         // link posted by someone without UseApps in this channel renders as plain text and never
         // mounts the component.
-        if (!state.Has(m.Author, RoomPermissions.UseApps, channel)) return;
+        if (!state.Has(m.Author, RoomPermissions.EmbedApps, channel)) return;
         if (AppEmbeds.Find(m.Text) is not { } embed) return;
         // The sequence numbers are fixed literals so the renderer's diff matches the same embed
         // across renders. They must stay unique within this fragment.
@@ -71,9 +71,9 @@ public partial class AppShell : ComponentBase, IDisposable
     /// <summary>The glyph a channel shows before its name, by its kind.</summary>
     public static string ChannelIcon(RoomChannel? channel) => channel?.Kind switch
     {
-        ChannelKind.Files => "🗂️",
+        ChannelKind.Worktree => "🗂️",
         ChannelKind.Voice => "🔊",
-        ChannelKind.Code => "🖥️",
+        ChannelKind.App => "🖥️",
         _ => "#",
     };
 
@@ -98,7 +98,7 @@ public partial class AppShell : ComponentBase, IDisposable
         var s = e.State;
         // A room whose state hasn't loaded is never a group chat, so it falls to neither list
         // until it has state.
-        return s is not null && s.Kind == RoomKind.MultiMember && s.Visibility == RoomVisibility.InviteOnly;
+        return s is not null && s.Kind == RoomKind.SingleChannel && s.Visibility == RoomVisibility.Private;
     }
 
     /// <summary>Rooms the identity holds that are neither group chats, pending invitations

@@ -90,7 +90,7 @@ public partial class AppShell : ComponentBase, IDisposable
         // Spaces pick the selected channel only if the current user can view it, then the first
         // viewable channel, then the first channel even if it can't be viewed; other room kinds
         // always use the first channel. Channels must not be empty or the indexing throws.
-        var channel = state.Kind != RoomKind.Space
+        var channel = state.Kind != RoomKind.MultiChannel
             ? state.Channels[0]
             : state.Channels.FirstOrDefault(c => c.Id == _channel && state.CanView(Me, c.Id))
               ?? state.Channels.FirstOrDefault(c => state.CanView(Me, c.Id))
@@ -182,7 +182,7 @@ public partial class AppShell : ComponentBase, IDisposable
             header.AddAttribute(819, "class", "room-icon big");
             // A space channel with no room picture shows a plain "#" in place of the room icon,
             // matching the "Welcome to #" heading below.
-            if (state.Kind == RoomKind.Space && Rooms.PictureUrl(r.Id) == null)
+            if (state.Kind == RoomKind.MultiChannel && Rooms.PictureUrl(r.Id) == null)
             {
                 header.AddContent(820, "#");
             }
@@ -195,7 +195,7 @@ public partial class AppShell : ComponentBase, IDisposable
             }
             header.CloseElement();
             header.OpenElement(825, "h2");
-            header.AddContent(826, state.Kind == RoomKind.Space ? "Welcome to #" + channel.Name : RoomName(r));
+            header.AddContent(826, state.Kind == RoomKind.MultiChannel ? "Welcome to #" + channel.Name : RoomName(r));
             header.CloseElement();
             header.OpenElement(828, "p");
             header.AddAttribute(829, "class", "muted");
@@ -211,7 +211,7 @@ public partial class AppShell : ComponentBase, IDisposable
         }));
         builder.CloseComponent();
 
-        var placeholder = state.Kind == RoomKind.Space ? "Message #" + channel.Name : "Message " + RoomName(r);
+        var placeholder = state.Kind == RoomKind.MultiChannel ? "Message #" + channel.Name : "Message " + RoomName(r);
         Func<Task> send = () => SendRoomAsync(r, state, channel.Id);
         // A null reason leaves the composer enabled; any text disables it and is shown to the
         // user.

@@ -164,7 +164,7 @@ public class BrowseView : ComponentBase, IDisposable
         }
         builder.OpenElement(61, "small");
         builder.AddContent(62, $"{listing.Members} member{(listing.Members == 1 ? "" : "s")} · "
-            + (listing.Kind == RoomKind.Community ? "community" : "single chat") + " · public");
+            + (listing.Kind == RoomKind.MultiChannel ? "community" : "single chat") + " · public");
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();

@@ -27,7 +27,7 @@ public partial class CreateRoomView
     [Parameter]
     public EventCallback OnCancel { get; set; }
 
-    private RoomKind _kind = RoomKind.Channel;
+    private RoomKind _kind = RoomKind.MultiChannel;
     private RoomVisibility _visibility = RoomVisibility.Public;
     private string _name = "";
     private string _topic = "";
@@ -44,7 +44,7 @@ public partial class CreateRoomView
     {
         if (GroupChat)
         {
-            _kind = RoomKind.SingleChat;
+            _kind = RoomKind.SingleChannel;
             _visibility = RoomVisibility.Private;
         }
     }

@@ -519,7 +519,7 @@ public class PeoplePicker : ComponentBase, IDisposable
             // The member set holds only the picked users. The current user is not added here. An
             // empty trimmed name is passed as "".
             var id = await Rooms.CreateAsync(
-                _groupName.Trim(), "", RoomKind.Group, RoomVisibility.InviteOnly,
+                _groupName.Trim(), "", RoomKind.SingleChannel, RoomVisibility.Private,
                 new Jaw.Core.Set<UserId>([.. _picked.Select(p => p.User)]));
 
             await OnGroup.InvokeAsync(id);

@@ -19,7 +19,7 @@ public class PresencePicker : ComponentBase, IDisposable
     /// </summary>
     private static readonly (ProfileMessages.PresenceChoice Choice, string Label, ProfileMessages.Availability Avail)[] Choices =
     [
-        (ProfileMessages.PresenceChoice.Available, "Online", ProfileMessages.Availability.Available),
+        (ProfileMessages.PresenceChoice.Online, "Online", ProfileMessages.Availability.Online),
         (ProfileMessages.PresenceChoice.Away, "Away", ProfileMessages.Availability.Away),
         (ProfileMessages.PresenceChoice.Busy, "Busy", ProfileMessages.Availability.Busy),
         (ProfileMessages.PresenceChoice.Invisible, "Invisible", ProfileMessages.Availability.Offline),

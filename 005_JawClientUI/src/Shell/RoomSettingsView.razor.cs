@@ -26,7 +26,7 @@ public class RoomSettingsView : ComponentBase
     private string _newApp = "", _channelName = "", _channelTopic = "", _description = "", _error, _name = "", _newChannel = "", _roleName = "";
     private string _roleId, _tags = "", _topic = "";
     private bool _busy, _saved;
-    private Jaw.Core.NodeApps.SessionMode _newAppMode = Jaw.Core.NodeApps.SessionMode.Shared;
+    private Jaw.Core.NodeApps.SessionMode _newAppMode = Jaw.Core.NodeApps.SessionMode.Room;
     private ChannelKind _newChannelKind;
     private long _budgetMb;
     private bool _budgetBusy, _confirmDeleteRoom;
@@ -63,17 +63,17 @@ public class RoomSettingsView : ComponentBase
 
     private static readonly (RoomPermissions Perm, string Label, string Help)[] AllPermissions =
     {
-        (RoomPermissions.ViewChannels, "View channels", "See channels and read them; only people who can view a channel get its keys (per channel)"),
+        (RoomPermissions.ViewChannel, "View channels", "See channels and read them; only people who can view a channel get its keys (per channel)"),
         (RoomPermissions.SendMessages, "Send messages", "Post in channels (per channel)"),
         (RoomPermissions.EditOwnMessages, "Edit own messages", "Change the text of their own messages (per channel)"),
         (RoomPermissions.DeleteOwnMessages, "Delete own messages", "Delete their own messages (per channel)"),
         (RoomPermissions.ManageMessages, "Manage messages", "Delete messages from people below them (per channel)"),
-        (RoomPermissions.EditChannels, "Edit channels", "Rename channels and change their topics, but not delete them (per channel)"),
+        (RoomPermissions.ManageChannel, "Edit channels", "Rename channels and change their topics, but not delete them (per channel)"),
         (RoomPermissions.ManageChannelPermissions, "Channel permissions", "Set a channel's permissions for roles and people below them (per channel)"),
         (RoomPermissions.ManageFiles, "Manage files", "Lock and unlock files in worktrees, and change locked ones (per channel)"),
-        (RoomPermissions.InvitePeople, "Invite people", "Invite others to the room"),
-        (RoomPermissions.KickMembers, "Remove members", "Remove people below them"),
-        (RoomPermissions.BanMembers, "Ban members", "Ban and unban people below them"),
+        (RoomPermissions.Invite, "Invite people", "Invite others to the room"),
+        (RoomPermissions.Kick, "Remove members", "Remove people below them"),
+        (RoomPermissions.Ban, "Ban members", "Ban and unban people below them"),
         (RoomPermissions.ManageChannels, "Create and delete channels", "Add channels and delete them"),
         (RoomPermissions.ManageRoles, "Manage roles", "Create, edit and assign roles below their own, and set anyone's permissions below them"),
         (RoomPermissions.ManageRoom, "Manage room", "Change the name, topic, description and tags"),
@@ -82,31 +82,31 @@ public class RoomSettingsView : ComponentBase
 
     private static readonly (RoomPermissions Perm, string Label, string Help)[] ChannelPermissions =
     {
-        (RoomPermissions.ViewChannels, "View", "See and read this channel"),
+        (RoomPermissions.ViewChannel, "View", "See and read this channel"),
         (RoomPermissions.SendMessages, "Send", "Send messages"),
         (RoomPermissions.EditOwnMessages, "Edit own", "Edit their own messages"),
         (RoomPermissions.DeleteOwnMessages, "Delete own", "Delete their own messages"),
         (RoomPermissions.ManageMessages, "Manage messages", "Delete others' messages"),
-        (RoomPermissions.EditChannels, "Edit channel", "Rename it and change its topic"),
+        (RoomPermissions.ManageChannel, "Edit channel", "Rename it and change its topic"),
         (RoomPermissions.ManageChannelPermissions, "Permissions", "Set this channel's permissions"),
     };
 
     private static readonly (RoomPermissions Perm, string Label, string Help)[] WorktreePermissions =
     {
-        (RoomPermissions.ViewChannels, "View", "See the files and download them"),
+        (RoomPermissions.ViewChannel, "View", "See the files and download them"),
         (RoomPermissions.EditFiles, "Edit files", "Add, edit, rename, move and restore files and folders"),
         (RoomPermissions.DeleteFiles, "Delete files", "Delete files and folders"),
         (RoomPermissions.ManageFiles, "Manage files", "Lock and unlock files, and change locked ones"),
-        (RoomPermissions.EditChannels, "Edit channel", "Rename it and change its topic"),
+        (RoomPermissions.ManageChannel, "Edit channel", "Rename it and change its topic"),
         (RoomPermissions.ManageChannelPermissions, "Permissions", "Set this channel's permissions"),
     };
 
     private static readonly (RoomPermissions Perm, string Label, string Help)[] VoicePermissions =
     {
-        (RoomPermissions.ViewChannels, "View", "See the channel and who's in it"),
+        (RoomPermissions.ViewChannel, "View", "See the channel and who's in it"),
         (RoomPermissions.Connect, "Connect", "Join the voice channel and listen"),
         (RoomPermissions.Speak, "Speak", "Be heard in the voice channel"),
-        (RoomPermissions.EditChannels, "Edit channel", "Rename it and change its topic"),
+        (RoomPermissions.ManageChannel, "Edit channel", "Rename it and change its topic"),
         (RoomPermissions.ManageChannelPermissions, "Permissions", "Set this channel's permissions"),
     };
 
@@ -213,7 +213,7 @@ public class RoomSettingsView : ComponentBase
                 b.AddMarkupContent(78, "\n");
                 b.AddMarkupContent(79, "<dt>Kind</dt>");
                 b.OpenElement(80, "dd");
-                b.AddContent(81, state.Kind == RoomKind.Community ? "Community" : "Single chat");
+                b.AddContent(81, state.Kind == RoomKind.MultiChannel ? "Community" : "Single chat");
                 b.AddMarkupContent(82, " · ");
                 b.AddContent(83, state.Visibility == RoomVisibility.Public ? "public" : "private");
                 b.CloseElement();
@@ -288,15 +288,15 @@ public class RoomSettingsView : ComponentBase
 
             // ---- channels -----------------------------------------------------
             b.OpenElement(143, "section");
-            b.OpenElement(144, "h3"); b.AddContent(145, state.Kind == RoomKind.Community ? "Channels" : "Channel permissions"); b.CloseElement();
+            b.OpenElement(144, "h3"); b.AddContent(145, state.Kind == RoomKind.MultiChannel ? "Channels" : "Channel permissions"); b.CloseElement();
             b.AddMarkupContent(146, "\n");
             b.AddMarkupContent(147, "<p class=\"muted\"><small>\n                Each permission is decided by the first setting found, in this order: the person in this channel, their roles\n                in this channel, the person for the whole room, then their roles' room-wide permissions. If nothing allows it,\n                it isn't allowed. Administrators and the owner can always do everything.\n            </small></p>\n");
             b.OpenElement(148, "ul"); b.AddAttribute(149, "class", "channel-list");
             foreach (var ch in state.Channels)
             {
                 var canSetPermissions = canManageRoles || state.Has(Me, RoomPermissions.ManageChannelPermissions, ch.Id);
-                var canEditChannel = state.Has(Me, RoomPermissions.EditChannels, ch.Id);
-                var canDelete = state.Kind == RoomKind.Community && ch.Id != "main" && state.Has(Me, RoomPermissions.ManageChannels, null);
+                var canEditChannel = state.Has(Me, RoomPermissions.ManageChannel, ch.Id);
+                var canDelete = state.Kind == RoomKind.MultiChannel && ch.Id != "main" && state.Has(Me, RoomPermissions.ManageChannels, null);
                 b.OpenElement(150, "li");
                 b.AddContent(151, AppShell.ChannelIcon(ch));
                 b.AddContent(152, " ");
@@ -462,7 +462,7 @@ public class RoomSettingsView : ComponentBase
                 }
             }
             b.CloseElement();
-            if (state.Kind == RoomKind.Community && state.Has(Me, RoomPermissions.ManageChannels, null))
+            if (state.Kind == RoomKind.MultiChannel && state.Has(Me, RoomPermissions.ManageChannels, null))
             {
                 b.OpenElement(257, "form"); b.AddAttribute(258, "class", "row");
                 b.AddAttribute(259, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, AddChannelAsync));
@@ -500,9 +500,9 @@ public class RoomSettingsView : ComponentBase
                     b.AddAttribute(293, "value", BindConverter.FormatValue(_newAppMode));
                     b.AddAttribute(294, "onchange", EventCallback.Factory.CreateBinder(this, value => _newAppMode = value, _newAppMode));
                     b.SetUpdatesAttributeName("value");
-                    b.OpenElement(295, "option"); b.AddAttribute(296, "value", Jaw.Core.NodeApps.SessionMode.Shared); b.AddContent(297, "Shared"); b.CloseElement();
+                    b.OpenElement(295, "option"); b.AddAttribute(296, "value", Jaw.Core.NodeApps.SessionMode.Room); b.AddContent(297, "Shared"); b.CloseElement();
                     b.AddMarkupContent(298, "\n");
-                    b.OpenElement(299, "option"); b.AddAttribute(300, "value", Jaw.Core.NodeApps.SessionMode.SharedIdentified); b.AddContent(301, "Shared, telling members apart"); b.CloseElement();
+                    b.OpenElement(299, "option"); b.AddAttribute(300, "value", Jaw.Core.NodeApps.SessionMode.RoomPseudonyms); b.AddContent(301, "Shared, telling members apart"); b.CloseElement();
                     b.CloseElement();
                 }
                 b.AddMarkupContent(302, "<button type=\"submit\" class=\"secondary\">Add channel</button>");
@@ -759,14 +759,14 @@ public class RoomSettingsView : ComponentBase
                         b.CloseElement();
                     }
                 }
-                if (outranks && state.Has(Me, RoomPermissions.KickMembers, null))
+                if (outranks && state.Has(Me, RoomPermissions.Kick, null))
                 {
                     b.OpenElement(515, "button"); b.AddAttribute(516, "type", "button"); b.AddAttribute(517, "class", "ghost");
                     b.AddAttribute(518, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveAsync(user)));
                     b.AddContent(519, "Remove");
                     b.CloseElement();
                 }
-                if (outranks && state.Has(Me, RoomPermissions.BanMembers, null))
+                if (outranks && state.Has(Me, RoomPermissions.Ban, null))
                 {
                     b.OpenElement(520, "button"); b.AddAttribute(521, "type", "button"); b.AddAttribute(522, "class", "danger");
                     b.AddAttribute(523, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => BanAsync(user)));
@@ -797,7 +797,7 @@ public class RoomSettingsView : ComponentBase
                     b.OpenComponent<BotTag>(542); b.AddComponentParameter(543, "User", user); b.CloseComponent();
                     b.CloseElement();
                     b.CloseElement();
-                    if (state.Has(Me, RoomPermissions.BanMembers, null))
+                    if (state.Has(Me, RoomPermissions.Ban, null))
                     {
                         b.OpenElement(544, "button"); b.AddAttribute(545, "type", "button"); b.AddAttribute(546, "class", "secondary");
                         b.AddAttribute(547, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => UnbanAsync(user)));

@@ -218,7 +218,7 @@ public class SetupFilesPanel : ComponentBase, IDisposable
                     builder.AddAttribute(69, "type", "button");
                     builder.AddAttribute(70, "class", "secondary");
                     builder.AddAttribute(71, "disabled", setup.Busy is not null);
-                    builder.AddAttribute(72, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => setup.CheckAsync(saved.Release)));
+                    builder.AddAttribute(72, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => setup.RefreshAsync()));
                     builder.AddContent(73, "Check again");
                     builder.CloseElement();
                 }

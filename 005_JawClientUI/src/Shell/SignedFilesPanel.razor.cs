@@ -191,7 +191,7 @@ public class SignedFilesPanel : ComponentBase
         builder.OpenElement(206, "span");
         builder.AddAttribute(207, "class", "muted");
         builder.AddMarkupContent(208, " · ");
-        builder.AddContent(209, header.Kind == ContainerKind.App ? "app package" : "file");
+        builder.AddContent(209, header.Kind == ContainerKind.AppPackage ? "app package" : "file");
         builder.AddMarkupContent(210, " · ");
         builder.AddContent(211, Size(header.Size));
         builder.CloseElement();
@@ -385,7 +385,7 @@ public class SignedFilesPanel : ComponentBase
 
             string name = _packageName.Trim().Length > 0 ? _packageName.Trim() : folder.Name;
             (byte[]? signed, string? error) = await Files.PackageAsync(name, _packageVersion, folder.Files);
-            await SaveOrShowAsync(signed, error, SignedFiles.ContainerName(ContainerKind.App, name, _packageVersion.Trim()));
+            await SaveOrShowAsync(signed, error, SignedFiles.ContainerName(ContainerKind.AppPackage, name, _packageVersion.Trim()));
         });
     }
 
@@ -397,7 +397,7 @@ public class SignedFilesPanel : ComponentBase
             byte[] data = await ReadAsync(e.File, MaxZipRead);
             string name = _packageName.Trim().Length > 0 ? _packageName.Trim() : System.IO.Path.GetFileNameWithoutExtension(e.File.Name);
             (byte[]? signed, string? error) = await Files.PackageZipAsync(name, _packageVersion, data);
-            await SaveOrShowAsync(signed, error, SignedFiles.ContainerName(ContainerKind.App, name, _packageVersion.Trim()));
+            await SaveOrShowAsync(signed, error, SignedFiles.ContainerName(ContainerKind.AppPackage, name, _packageVersion.Trim()));
         });
     }
 
@@ -435,7 +435,7 @@ public class SignedFilesPanel : ComponentBase
         await RunAsync(async () =>
         {
             await media.SaveAsync(container.Content, SignedFiles.SaveName(container.Header),
-                container.Header.Kind == ContainerKind.App ? "application/zip" : "application/octet-stream");
+                container.Header.Kind == ContainerKind.AppPackage ? "application/zip" : "application/octet-stream");
             _status = "Saved.";
         });
     }

@@ -127,7 +127,7 @@ public class WorktreeView:ComponentBase
 			__builder.OpenElement(40, "button");
 			__builder.AddAttribute(41, "type", "button");
 			__builder.AddAttribute(42, "class", "secondary");
-			__builder.AddAttribute(43, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ()=>ToggleNew(WorktreeItemType.Text)));
+			__builder.AddAttribute(43, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ()=>ToggleNew(WorktreeItemType.File)));
 			__builder.AddContent(44, "New text file");
 			__builder.CloseElement();
 			__builder.AddMarkupContent(45, "\r\n                ");
@@ -384,7 +384,7 @@ public class WorktreeView:ComponentBase
 				}
 
 				// New versions are offered only for text items the user may write to.
-				if(it.Type==WorktreeItemType.Text && May(new(WorktreeOp.WriteText, it.Id, WorktreeItemType.None, [],"", Probe)))
+				if(LiveTextSession.IsEditable(it) && May(new(WorktreeOp.SetContent, it.Id, WorktreeItemType.None, [],"", Probe)))
 				{
 					__builder.OpenElement(169, "label");
 					__builder.AddAttribute(170, "class", (string)("button ghost " + ((_busy is null ? "" : "disabled"))));
@@ -400,7 +400,7 @@ public class WorktreeView:ComponentBase
 
 				// The dummy name "x" only makes the change well-formed for the permission check;
 				// the real name is entered in the form.
-				if(May(new(WorktreeOp.Change, it.Id, WorktreeItemType.None, [],"x", null)))
+				if(May(new(WorktreeOp.Move, it.Id, WorktreeItemType.None, [],"x", null)))
 				{
 					__builder.OpenElement(177, "button");
 					__builder.AddAttribute(178, "type", "button");
@@ -512,7 +512,7 @@ public class WorktreeView:ComponentBase
 						__builder.CloseElement();
 						// "Make current" is offered only for older versions the user may write
 						// back as content.
-						if(version!=current && May(new(WorktreeOp.WriteText, it.Id, WorktreeItemType.None, [],"", version.Content)))
+						if(version!=current && May(new(WorktreeOp.SetContent, it.Id, WorktreeItemType.None, [],"", version.Content)))
 						{
 							__builder.OpenElement(243, "button");
 							__builder.AddAttribute(244, "type", "button");
@@ -712,7 +712,7 @@ public class WorktreeView:ComponentBase
 		{
 			// The change is built here, not inside the room call, so its new item id is known
 			// afterwards and the editor can open on the file just made.
-			var change=WorktreeChange.NewItem(WorktreeItemType.Text, folder?.Id??[], (_newName??"").Trim());
+			var change=WorktreeChange.NewItem(WorktreeItemType.File, folder?.Id??[], (_newName??"").Trim());
 			await RunAsync("Making the file…",()=>Rooms.AddWorktreeItemAsync(Room,Channel,change));
 			// Only opens the editor when creation succeeded. The id is hex to match the Hex values
 			// the items are looked up by.

@@ -87,12 +87,12 @@ public static class ReleaseDownload
     /// <summary>Plain words for a release check, for someone about to install something.</summary>
     public static string Describe(ReleaseCheck check, int pinnedRoots) => check switch
     {
-        ReleaseCheck.Valid => "Signed by the Jaw release key.",
-        ReleaseCheck.NotTrusted when pinnedRoots == 0 => "Can't be checked: this build of Jaw has no release keys.",
-        ReleaseCheck.NotTrusted => "Not valid: it isn't signed by a release key this app trusts.",
-        ReleaseCheck.Expired => "Not valid any more: the key that signed it has expired.",
-        ReleaseCheck.Revoked => "Not valid: the key that signed it has been withdrawn.",
-        ReleaseCheck.NotApplicable or ReleaseCheck.WrongProduct => "Not valid for this app.",
+        ReleaseCheck.Ok => "Signed by the Jaw release key.",
+        ReleaseCheck.UnknownRoot when pinnedRoots == 0 => "Can't be checked: this build of Jaw has no release keys.",
+        ReleaseCheck.UnknownRoot => "Not valid: it isn't signed by a release key this app trusts.",
+        ReleaseCheck.CertificateExpired => "Not valid any more: the key that signed it has expired.",
+        ReleaseCheck.KeyRevoked => "Not valid: the key that signed it has been withdrawn.",
+        ReleaseCheck.NotNewer or ReleaseCheck.WrongProduct => "Not valid for this app.",
         _ => "Not valid: its signature is broken, so the files may have been tampered with."
     };
 

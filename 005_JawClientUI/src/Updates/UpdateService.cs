@@ -81,7 +81,7 @@ public sealed class UpdateService : IDisposable
             // An offer below the remembered highest is dropped before verification, so a replayed
             // older release can't replace a newer one, even if it is still validly signed.
             if (offer is null || offer.Manifest.Release < _highest) return;
-            if (ReleaseVerifier.Check(offer, _roots, now, _updater.Product, Running, null) != ReleaseCheck.Healthy) return;
+            if (ReleaseVerifier.Check(offer, _roots, now, _updater.Product, Running, null) != ReleaseCheck.Ok) return;
 
             // Only a strictly higher release is saved; an equal one is re-offered without
             // rewriting the store.

@@ -379,7 +379,7 @@ public sealed class LiveTextSession : IDisposable
                     // characters. For example, if the last run starts at counter 10 with "abc"
                     // (counters 10–12), an insert at counter 13 after parent 12 is appended,
                     // giving "abcd".
-                    if (ins.Side == TextSide.After && ins.FirstCounter == last.FirstCounter + last.Text.Length
+                    if (ins.Side == TextSide.Right && ins.FirstCounter == last.FirstCounter + last.Text.Length
                         && ins.Parent.Counter == last.FirstCounter + last.Text.Length - 1 && ins.Parent.Replica.AsSpan().SequenceEqual(me)
                         && last.Text.Length + ins.Text.Length <= 8_000) {
                         inserts[^1] = last with { Text = last.Text + ins.Text };
@@ -445,11 +445,11 @@ public sealed class LiveTextSession : IDisposable
             if (fresh.Count > 0)
             {
                 var lastSplit = file.TextEdits.Select((e, i) => (Event: e, Index: i))
-                    .LastOrDefault(x => x.Event.Kind == RoomEventKind.SplitText && applied.Contains(Convert.ToHexString(x.Event.Id)));
+                    .LastOrDefault(x => x.Event.Kind == RoomEventKind.TextSplit && applied.Contains(Convert.ToHexString(x.Event.Id)));
                 // A rebuild is needed for a new split, for a fresh event placed before the last
                 // applied split, or for a log under a text base that got shorter than what was
                 // applied.
-                if (fresh.Any(e => e.Kind == RoomEventKind.SplitText)
+                if (fresh.Any(e => e.Kind == RoomEventKind.TextSplit)
                     || lastSplit.Event is not null && fresh.Any(e => log.IndexOf(Convert.ToHexString(e.Id)) < lastSplit.Index)
                     || file.TextBase is not null && _applied.Count > log.Count)
                     Rebuild(file);

@@ -57,7 +57,7 @@ public class TextEditorView : ComponentBase, IAsyncDisposable
                 return "Read only: you can't edit this file.";
             // Counts distinct users rather than positions, so someone with two cursors counts as
             // one "other".
-            var here = _session.CursorPositions().Select(c => c.User.User).Distinct().Count();
+            var here = _session.CursorPositions().Select(c => c.Who.User).Distinct().Count();
             return here > 0 ? $"Live · {here} other{(here == 1 ? "" : "s")} here · saved automatically" : "Live · saved automatically";
         }
     }
@@ -212,8 +212,8 @@ public class TextEditorView : ComponentBase, IAsyncDisposable
         var marks = new EditorCursors(
             cursors.Select(c => c.Start).ToArray(),
             cursors.Select(c => c.End < 0 ? c.Start : c.End).ToArray(),
-            cursors.Select(c => NameOf(c.User.User)).ToArray(),
-            cursors.Select(c => ColorOf(c.User.User)).ToArray());
+            cursors.Select(c => NameOf(c.Who.User)).ToArray(),
+            cursors.Select(c => ColorOf(c.Who.User)).ToArray());
         try
         {
             await _surface.ShowAsync(_root, version, text, _processed, marks, readOnly: !s.CanEdit);

@@ -67,4 +67,10 @@ public enum RoomEventKind : uint
     Delivery = 42, // a delivery receipt
     AppChanged = 43, // an app's registration changed
     Setting = 44, // setting an app setting
+    Reaction = 45, // a reaction to a message
+    Annotation = 46, // a note attached to a message
+    EntryRequest = 47, // asks to join a room
+    BotApproved = 48, // a bot was let into the room
+    NodeAppMoment = 49, // a node app's place changed (sent live)
+    AppState = 50, // an app's live state on a file (sent live)
 }

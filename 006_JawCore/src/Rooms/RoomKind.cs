@@ -18,4 +18,6 @@ public enum RoomKind : uint
     MultiChannel = 2,
     Direct = 3,
     Personal = 4,
+    BotTest = 5,     // a room for trying out a bot
+    BotMessage = 6,  // a bot's messages to one user
 }

@@ -46,4 +46,6 @@ public enum RoomPermissions : uint
     Supported = All,
     /// <summary>The bits a room-wide user grant may carry: all but Administrator, which only a role hands out.</summary>
     UnassignableChannel = All & ~Administrator,
+    /// <summary>What the built-in <c>everyone</c> role starts with (<see cref="RoomRoleDefinition.DefaultEveryone"/>).</summary>
+    Default = SendMessages | Invite | EditOwnMessages | DeleteOwnMessages | ViewChannel,
 }
