@@ -232,6 +232,66 @@ public sealed partial record DirectMessage
 
     public byte[] Encode() => RecordEncoding.Envelope(EncodePayload(), Signature);
 
+    /// <summary>
+    /// The inverse of <see cref="Encode"/>: the array length names the version (6, 8, 9 or 10
+    /// fields). Only the shape is checked here; limits and the signature are VerifySignature's.
+    /// </summary>
+    public static DirectMessage Decode(ReadOnlyMemory<byte> data)
+    {
+        try
+        {
+            var (payload, signature) = RecordEncoding.OpenEnvelope(data);
+            var r = RecordEncoding.NewReader(payload);
+            var version = RecordEncoding.ReadArrayLength(r) switch
+            {
+                6 => 1, 8 => 2, 9 => 3, 10 => 4,
+                _ => throw new FormatException("Not a direct message."),
+            };
+            var id = r.ReadByteString();
+            var from = new UserId(new PublicKey(r.ReadByteString()));
+            var fromDevice = new PublicKey(r.ReadByteString());
+            var to = new UserId(new PublicKey(r.ReadByteString()));
+            var sentAt = r.ReadInt64();
+            var kind = version == 1 ? DirectMessageKind.Message : (DirectMessageKind)r.ReadUInt32();
+            var target = version == 1 ? [] : r.ReadByteString();
+            var text = r.ReadTextString();
+            IReadOnlyList<LinkPreview> links = version == 3 ? LinkPreview.ReadList(r) : [];
+            var files = new List<FileAttachment>();
+            if (version == 4)
+            {
+                // The reserved array must be empty: ReadEndArray refuses any item in it.
+                r.ReadStartArray();
+                r.ReadEndArray();
+                var count = RecordEncoding.ReadArrayLength(r);
+                // Checked before reading, as CreateFile allows at most four files.
+                if (count > 4) throw new FormatException("Too many files.");
+                for (var i = 0; i < count; i++) files.Add(FileAttachment.Read(r));
+                r.ReadEndArray();
+            }
+            r.ReadEndArray();
+            return new DirectMessage
+            {
+                Version = version,
+                Kind = kind,
+                Target = target,
+                Links = links,
+                Files = files,
+                Id = id,
+                From = from,
+                FromDevice = fromDevice,
+                To = to,
+                SentAt = sentAt,
+                Text = text,
+                Signature = signature,
+            };
+        }
+        catch (Exception e) when (e is CborContentException or OverflowException
+                                        or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed direct message.", e);
+        }
+    }
+
     private byte[] EncodePayload()
     {
         var w = RecordEncoding.NewWriter();

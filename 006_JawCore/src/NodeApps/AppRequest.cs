@@ -79,6 +79,56 @@ public sealed partial record AppRequest
     /// </summary>
     public byte[] Encode() => RecordEncoding.Envelope(_payload, Signature);
 
+    /// <summary>
+    /// The inverse of <see cref="Encode"/>: six items, or eleven with mode, handoff and member.
+    /// The payload is held as received, so VerifySignature checks exactly the bytes that arrived.
+    /// </summary>
+    public static AppRequest Decode(ReadOnlyMemory<byte> data)
+    {
+        if (data.Length > MaxEncodedBytes) throw new FormatException("App request too large.");
+        try
+        {
+            var (payload, signature) = RecordEncoding.OpenEnvelope(data);
+            var reader = RecordEncoding.NewReader(payload);
+            var count = RecordEncoding.ReadArrayLength(reader);
+            if (count is not (6 or 11)) throw new FormatException("Not an app request.");
+            var request = new AppRequest
+            {
+                App = new PublicKey(reader.ReadByteString()),
+                Session = new PublicKey(reader.ReadByteString()),
+                RequestId = reader.ReadByteString(),
+                Kind = (AppRequestKind)reader.ReadInt32(),
+                SentAt = reader.ReadInt64(),
+                Action = reader.ReadByteString(),
+                _payload = payload,
+                Signature = signature,
+            };
+            if (count == 11)
+            {
+                // An absent key or signature was written as an empty byte string.
+                var mode = (SessionMode)reader.ReadInt32();
+                var from = reader.ReadByteString();
+                var fromSignature = reader.ReadByteString();
+                var member = reader.ReadByteString();
+                request = request with
+                {
+                    Mode = mode,
+                    From = from.Length == 0 ? null : new PublicKey(from),
+                    FromSignature = fromSignature,
+                    Member = member.Length == 0 ? null : new PublicKey(member),
+                    MemberSignature = reader.ReadByteString(),
+                };
+            }
+            reader.ReadEndArray();
+            return request;
+        }
+        catch (Exception e) when (e is System.Formats.Cbor.CborContentException or OverflowException
+                                        or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed app request.", e);
+        }
+    }
+
     public static AppRequest Create(
         SigningKeyPair session,
         PublicKey app,

@@ -236,6 +236,54 @@ public sealed partial record ObjectHeader
     public byte[] Encode() => RecordEncoding.Envelope(EncodePayload(), Signature);
 
     /// <summary>
+    /// The inverse of <see cref="Encode"/>: shape and sizes only; the header's own rules and
+    /// signature are <see cref="VerifySignature"/>'s.
+    /// </summary>
+    public static ObjectHeader Decode(ReadOnlyMemory<byte> data)
+    {
+        if (data.Length > MaxEncodedLength) throw new FormatException("Object header too large.");
+        try
+        {
+            var (payload, signature) = RecordEncoding.OpenEnvelope(data);
+            CborReader reader = RecordEncoding.NewReader(payload);
+            if (RecordEncoding.ReadArrayLength(reader) != 7) throw new FormatException("Not an object header.");
+            var room = new SealedObjectId(reader.ReadByteString());
+            var sequence = reader.ReadUInt64();
+            var previous = reader.ReadByteString();
+            var count = RecordEncoding.ReadArrayLength(reader);
+            // The count is checked before the list is sized, so a forged length allocates nothing.
+            if (count > MaxControls) throw new FormatException("Too many controls.");
+            var controls = new List<ControlEntry>(count);
+            for (var i = 0; i < count; i++)
+            {
+                // Each control is exactly [tier, key].
+                reader.ReadStartArray();
+                controls.Add(new ControlEntry(reader.ReadUInt32(), new PublicKey(reader.ReadByteString())));
+                reader.ReadEndArray();
+            }
+            reader.ReadEndArray();
+            var header = new ObjectHeader
+            {
+                Room = room,
+                Sequence = sequence,
+                Previous = previous,
+                Controls = controls,
+                WriteKey = new PublicKey(reader.ReadByteString()),
+                Signer = new PublicKey(reader.ReadByteString()),
+                Origin = reader.ReadByteString(),
+                Signature = signature,
+            };
+            reader.ReadEndArray();
+            return header;
+        }
+        catch (Exception e) when (e is CborContentException or OverflowException
+                                        or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed object header.", e);
+        }
+    }
+
+    /// <summary>
     /// The signature covers only the payload, while Hash covers payload and signature, so
     /// re-signing the same draft changes the hash.
     /// </summary>

@@ -65,6 +65,39 @@ public sealed partial record SealedCopies(
         return writer.Encode();
     }
 
+    /// <summary>The inverse of <see cref="Encode"/>; at most <see cref="MaxCopies"/> copies.</summary>
+    private static SealedCopies Decode(ReadOnlyMemory<byte> data)
+    {
+        try
+        {
+            CborReader reader = RecordEncoding.NewReader(data);
+            if (RecordEncoding.ReadArrayLength(reader) != 3)
+                throw new FormatException("Not sealed copies.");
+            var purpose = (SealedCopiesPurpose)reader.ReadUInt32();
+            var messageId = reader.ReadByteString();
+            var count = RecordEncoding.ReadArrayLength(reader);
+            // The count is checked before the list is sized, so a forged length allocates nothing.
+            if (count > MaxCopies)
+                throw new FormatException("Too many copies.");
+            var copies = new List<Copy>(count);
+            for (var i = 0; i < count; i++)
+            {
+                // Each copy is exactly [device, box].
+                reader.ReadStartArray();
+                copies.Add(new Copy(new PublicKey(reader.ReadByteString()), reader.ReadByteString()));
+                reader.ReadEndArray();
+            }
+            reader.ReadEndArray();
+            reader.ReadEndArray();
+            return new SealedCopies(purpose, messageId, copies);
+        }
+        catch (Exception e) when (e is CborContentException or OverflowException
+                                        or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed sealed copies.", e);
+        }
+    }
+
     /// <summary>
     /// Seal <paramref name="content"/> once per device, dividing the copies
     /// across payloads so each fits what the carrier holds. Never more than
