@@ -54,6 +54,9 @@ public sealed partial class RoomState
         public List<(string Channel, RoomPin Pin)> pins = [];
         public List<(UserId Author, PublicKey Device)> controls = [];
         public List<(UserId Author, KeyMember Member)> keyMembers = [];
+        public List<RemovalEntry> removals = [];
+        public Dictionary<UserId, HashSet<string>> removedOwners = [];
+        public List<UserId> owners = [];
         public HashSet<UserId> memberSet = [];
         public RoomState roomState = null!;
 
@@ -125,6 +128,78 @@ public sealed partial class RoomState
         {
             r.ReadStartArray();
             personal.Add((r.ReadTextString(), new UserId(new PublicKey(r.ReadByteString())), (RoomPermissions)r.ReadUInt32(), (RoomPermissions)r.ReadUInt32()));
+            r.ReadEndArray();
+        }
+
+        public void ReadPeriod(CborReader r)
+        {
+            r.ReadStartArray();
+            var list = new List<(ulong From, ulong Until)>();
+            // A member listed twice is malformed: Add throws rather than merging the two.
+            periods.Add(new UserId(new PublicKey(r.ReadByteString())), list);
+            ReadList(r, a =>
+            {
+                a.ReadStartArray(); list.Add((a.ReadUInt64(), a.ReadUInt64())); a.ReadEndArray();
+            });
+            r.ReadEndArray();
+        }
+
+        public void ReadRecord(CborReader r) => records.Add(Record(r.ReadByteString()));
+
+        /// <summary>
+        /// A saved record is held to what an Ownership event's record is held to: one that is for
+        /// another room or fails its signature makes the whole snapshot malformed.
+        /// </summary>
+        private RoomOwnershipRecord Record(byte[] encoded) =>
+            RoomOwnershipRecord.Decode(encoded) is var record && record.Room == roomState.Id && record.Verify()
+                ? record
+                : throw new FormatException("Ownership record not signed for this room.");
+
+        public void ReadRemoval(CborReader r)
+        {
+            r.ReadStartArray();
+            removals.Add(new RemovalEntry(Record(r.ReadByteString()), r.ReadInt64(), r.ReadBoolean(), r.ReadBoolean()));
+            r.ReadEndArray();
+        }
+
+        public void ReadRemovedOwner(CborReader r)
+        {
+            r.ReadStartArray();
+            var owner = new UserId(new PublicKey(r.ReadByteString()));
+            // Written as raw bytes, held as hex strings again.
+            var kept = new HashSet<string>();
+            ReadList(r, a => kept.Add(Convert.ToHexString(a.ReadByteString())));
+            removedOwners.Add(owner, kept);
+            r.ReadEndArray();
+        }
+
+        public void ReadOwner(CborReader r) => owners.Add(new UserId(new PublicKey(r.ReadByteString())));
+
+        public void ReadViewLoss(CborReader r)
+        {
+            r.ReadStartArray();
+            viewLoss.Add((r.ReadTextString(), r.ReadUInt64()));
+            r.ReadEndArray();
+        }
+
+        public void ReadPin(CborReader r)
+        {
+            r.ReadStartArray();
+            pins.Add((r.ReadTextString(), new RoomPin(r.ReadByteString(), new UserId(new PublicKey(r.ReadByteString())), r.ReadUInt64())));
+            r.ReadEndArray();
+        }
+
+        public void ReadControl(CborReader r)
+        {
+            r.ReadStartArray();
+            controls.Add((new UserId(new PublicKey(r.ReadByteString())), new PublicKey(r.ReadByteString())));
+            r.ReadEndArray();
+        }
+
+        public void ReadKeyMember(CborReader r)
+        {
+            r.ReadStartArray();
+            keyMembers.Add((new UserId(new PublicKey(r.ReadByteString())), new KeyMember(r.ReadByteString(), r.ReadTextString())));
             r.ReadEndArray();
         }
     }
