@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Threading.Channels;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls.Crypto;
 using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 
 namespace Jaw.Media;
@@ -30,6 +31,8 @@ public sealed class CallConnection : IAsyncDisposable
     private const int OpusPayloadType = 111;
     private const uint SamplesPerFrame = 960;
     private const int RtpHeader = 12;
+    // A check's PRIORITY is a peer-reflexive candidate's: type preference 110, one component.
+    private const uint CheckPriority = (110u << 24) | (65535u << 8) | 255;
 
     private readonly IDatagramPath _path;
     private readonly DtlsIdentity _identity;
@@ -44,6 +47,7 @@ public sealed class CallConnection : IAsyncDisposable
     private readonly string _ufrag = RandomNumberGenerator.GetString("abcdefghijklmnopqrstuvwxyz", 8);
     private readonly string _pwd = RandomNumberGenerator.GetString("abcdefghijklmnopqrstuvwxyz0123456789", 24);
     private readonly uint _ssrc = BinaryPrimitives.ReadUInt32BigEndian(RandomNumberGenerator.GetBytes(4)) | 1;
+    private readonly ulong _tieBreaker = BinaryPrimitives.ReadUInt64BigEndian(RandomNumberGenerator.GetBytes(8));
     private readonly Lock _sendGate = new();
     private string _hostUfrag = "";
     private byte[] _hostPwd = [];
@@ -221,7 +225,7 @@ public sealed class CallConnection : IAsyncDisposable
         {
             var transaction = RandomNumberGenerator.GetBytes(12);
             Send(Stun.BindingRequestMessage(transaction, _hostUfrag + ":" + _ufrag, _hostPwd,
-                                            useCandidate), to);
+                                            useCandidate, CheckPriority, _tieBreaker), to);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _stop.Token);
             timeout.CancelAfter(_path.Slow ? TimeSpan.FromSeconds(15) : TimeSpan.FromSeconds(2));
             try
@@ -254,7 +258,8 @@ public sealed class CallConnection : IAsyncDisposable
             while (await timer.WaitForNextTickAsync(_stop.Token).ConfigureAwait(false))
                 if (_host is { } host)
                     Send(Stun.BindingRequestMessage(
-                        RandomNumberGenerator.GetBytes(12), _hostUfrag + ":" + _ufrag, _hostPwd, true),
+                        RandomNumberGenerator.GetBytes(12), _hostUfrag + ":" + _ufrag, _hostPwd, true,
+                        CheckPriority, _tieBreaker),
                         host);
         }
         catch (OperationCanceledException) { }
@@ -307,6 +312,8 @@ public sealed class CallConnection : IAsyncDisposable
     {
         private readonly int _handshakeTimeoutMillis = handshakeTimeoutMillis;
         private readonly byte[] _hostFingerprint = hostFingerprint;
+        private readonly BcTlsCrypto _crypto = crypto;
+        private readonly DtlsIdentity _identity = identity;
 
         public byte[]? KeyingMaterial { get; private set; }
         protected override ProtocolVersion[] GetSupportedVersions() => ProtocolVersion.DTLSv12.Only();
@@ -344,7 +351,11 @@ public sealed class CallConnection : IAsyncDisposable
                     SHA256.HashData(served), owner._hostFingerprint);
                 if (!match) throw new TlsFatalAlert(AlertDescription.bad_certificate);
             }
-            public TlsCredentials? GetClientCredentials(CertificateRequest certificateRequest) => null;
+            // The host asks for a certificate and pins it to the offer's fingerprint.
+            public TlsCredentials? GetClientCredentials(CertificateRequest certificateRequest) =>
+                new BcDefaultTlsCredentialedSigner(new TlsCryptoParameters(owner.m_context), owner._crypto,
+                    owner._identity.PrivateKey, owner._identity.Certificate,
+                    new SignatureAndHashAlgorithm(Org.BouncyCastle.Tls.HashAlgorithm.sha256, SignatureAlgorithm.ecdsa));
         }
     }
 }

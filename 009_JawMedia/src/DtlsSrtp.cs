@@ -15,6 +15,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls.Crypto;
 using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 using Org.BouncyCastle.X509;
 
@@ -132,7 +133,7 @@ internal sealed class DtlsSrtpServer(BcTlsCrypto crypto, DtlsIdentity identity, 
     {
         base.ProcessClientExtensions(clientExtensions);
         var useSrtp = TlsSrtpUtilities.GetUseSrtpExtension(clientExtensions);
-        if (useSrtp is null || !useSrtp.ProtectionProfiles.Contains(TlsSrtp.SRTP_AES128_CM_HMAC_SHA1_80))
+        if (useSrtp is null || !useSrtp.ProtectionProfiles.Contains(SrtpProtectionProfile.SRTP_AES128_CM_HMAC_SHA1_80))
         {
             throw new TlsFatalAlert(AlertDescription.handshake_failure);
         }
@@ -141,7 +142,7 @@ internal sealed class DtlsSrtpServer(BcTlsCrypto crypto, DtlsIdentity identity, 
     public override IDictionary<int, byte[]?> GetServerExtensions()
     {
         var extensions = TlsExtensionsUtilities.EnsureExtensionsInitialised(base.GetServerExtensions());
-        TlsSrtpUtilities.AddUseSrtpExtension(extensions, new UseSrtpData([TlsSrtp.SRTP_AES128_CM_HMAC_SHA1_80], []));
+        TlsSrtpUtilities.AddUseSrtpExtension(extensions, new UseSrtpData([SrtpProtectionProfile.SRTP_AES128_CM_HMAC_SHA1_80], []));
         return extensions;
     }
 

@@ -21,7 +21,7 @@ public sealed class UdpDatagramPath : IDatagramPath
         catch (SocketException) { } // checks and DTLS retransmit
         catch (ObjectDisposedException) { }
     }
-    public async ValueTask<(int Length, IPEndPoint From)> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken)
+    public async ValueTask<(int Length, IPEndPoint Remote)> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken)
     {
         EndPoint any = new IPEndPoint(IPAddress.Any, 0);
         while (true)

@@ -73,7 +73,7 @@ public sealed class WebSocketDatagramPath : IDatagramPath, IAsyncDisposable
         }
     }
 
-    public async ValueTask<(int Bytes, IPEndPoint Remote)> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken)
+    public async ValueTask<(int Length, IPEndPoint Remote)> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken)
     {
         var socket = await _socket.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
         while (true)
