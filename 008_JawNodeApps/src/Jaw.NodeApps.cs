@@ -26,9 +26,9 @@ namespace Jaw.NodeApps;
 internal sealed record SessionView(string Id, string Mode, System.Text.Json.JsonElement State, string? Member);
 
 /// <summary>
-/// Text store for apps; Read may return null.
+/// Text store for apps; Read may return null, and Write with a null value deletes the key.
 /// </summary>
 public interface IAppStorage {
     string? Read(string key);
-    bool Write(string key, string value);
+    bool Write(string key, string? value);
 }

@@ -6,6 +6,7 @@ using Jint;
 using Jint.Native;
 using Jint.Native.Object;
 using Jint.Runtime;
+using Jint.Runtime.Interop;
 
 namespace Jaw.NodeApps;
 
@@ -131,6 +132,12 @@ public sealed class NodeAppRuntime : IDisposable
             options.LimitMemory((long)manifest.MemoryMegabytes * 1024 * 1024);
             options.MaxStatements(MaxStatements);
             options.ExperimentalFeatures = ExperimentalFeature.TaskInterop;
+            // A host call that fails (storage, http) reaches the app as a plain Error with its message,
+            // also when it fails a task, which Jint would hand over as the wrapped AggregateException.
+            options.CatchClrExceptions();
+            options.Interop.WrapObjectHandler = static (engine, target, type) => target is AggregateException { InnerException: { } inner }
+                ? engine.Intrinsics.Error.Construct(inner.Message)
+                : ObjectWrapper.Create(engine, target, type);
         });
 
         string output;
@@ -290,6 +297,5 @@ public sealed class NodeAppRuntime : IDisposable
     }
 }
 
-// What an app sees of its session and of an HTTP response; serialized through the SessionJson context.
-internal sealed record SessionView(string Id, string Mode, System.Text.Json.JsonElement State, string? Member);
+// What an app sees of an HTTP response (its session is SessionView); serialized through the SessionJson context.
 internal sealed record HttpView(int Status, string Body, string? ContentType);
