@@ -16,8 +16,8 @@ public delegate void RenderAudio(float[] buffer, int offset, int count);
 /// </summary>
 public interface ICallAudioDevices : IDisposable
 {
-    /// <summary>Opens the capture and playback devices and starts delivery.</summary>
-    ValueTask<string> StartAsync(CapturedAudio captured, RenderAudio render);
+    /// <summary>Opens the capture and playback devices and starts delivery; the problem, or null once both run.</summary>
+    ValueTask<string?> StartAsync(CapturedAudio captured, RenderAudio render);
 
     /// <summary>
     /// A description of the devices' current state, or null when the

@@ -48,7 +48,7 @@ public sealed class NativeVoiceTransport : IVoiceTransport
     }
 
     /// <summary>Open the media socket with this from now on; left unset, a call goes by plain UDP.</summary>
-    public void UseMediaSocket(Func<string, CancellationToken, Task<WebSocket>> open)
+    public void UseMediaSocket(Func<string, CancellationToken, Task<WebSocket>>? open)
     {
         _openMediaSocket = open;
     }
@@ -67,14 +67,15 @@ public sealed class NativeVoiceTransport : IVoiceTransport
         // The path the media will go on; null when it goes by plain UDP instead
         WebSocketDatagramPath? path = _openMediaSocket is null ? null : new(null);
         _path = path;
-        var engine = new CallAudioEngine(bindToRoute: path is not null);
-        ICallAudioDevices device = devices();
+        var engine = new CallAudioEngine(slowPath: path is not null);
+        ICallAudioDevices? device = null;
         string? problem;
         try
         {
+            device = devices();
             problem = await device.StartAsync(new CapturedAudio(engine.Capture), new RenderAudio(engine.Render)).ConfigureAwait(false);
         }
-        catch (Exception error) when (error is InvalidOperationException or NotSupportedException or UnauthorizedAccessException)
+        catch (Exception error) when (error is InvalidOperationException or NotSupportedException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
         {
             problem = "The microphone or speakers couldn't be opened.";
         }
@@ -82,7 +83,7 @@ public sealed class NativeVoiceTransport : IVoiceTransport
         // transport stays as empty as CloseMediaAsync left it.
         if (problem is not null)
         {
-            device.Dispose();
+            device?.Dispose();
             engine.Dispose();
             if (path is not null)
                 await path.DisposeAsync().ConfigureAwait(false);
@@ -267,7 +268,7 @@ public sealed class NativeVoiceTransport : IVoiceTransport
             if (_sender is null || connection != _connection || !connection.Connected) return;
             protectedFrame = _sender.Encrypt(opusFrame, default);
         }
-        connection.Send(protectedFrame, drop: false);
+        connection.Send(protectedFrame, marker: false);
         Interlocked.Increment(ref _sent);
     }
 

@@ -9,7 +9,7 @@ namespace Jaw.Tests.Tor;
 [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public sealed class TorTests : IDisposable
 {
-    private const string FakeTor = """
+    internal const string FakeTor = """
         #!/bin/sh
         dir=$(dirname "$2")
         echo $$ > "$dir/pid"
