@@ -1,6 +1,6 @@
 namespace Jaw.AppKit;
 
-/// <summary>Watches an app's folder and reloads its manifest when a file changes — so editing <c>jaw-app.json</c> or
+/// <summary>Watches an app's folder and reloads its manifest when a file changes — so editing <c>manifest.json</c> or
 /// the script shows up immediately. It never restarts the app: it reloads the files and says so.</summary>
 /// <remarks>Save several files and the watch reloads once after they've all settled, not once per file.</remarks>
 public sealed class FolderWatch : IDisposable
