@@ -11,6 +11,6 @@ public sealed record NameFrames(FrameType ClaimSummary, FrameType Claims, FrameT
     /// Each set must use only its own namespace's frame types, so handle and AppId traffic never
     /// cross.
     /// </summary>
-    public static readonly NameFrames Handles = new(FrameType.HandleClaimSummary, FrameType.HandleClaims, FrameType.HandleStatementSummary, FrameType.HandleStatements);
-    public static readonly NameFrames AppIds = new(FrameType.AppIdClaimSummary, FrameType.AppIdClaims, FrameType.AppIdStatementSummary, FrameType.AppIdStatements);
+    public static readonly NameFrames Handles = new(FrameType.HandleClaimSummary, FrameType.HandleClaims, FrameType.WitnessSummary, FrameType.WitnessStatements);
+    public static readonly NameFrames AppIds = new(FrameType.AppIdClaimSummary, FrameType.AppIdClaims, FrameType.AppIdWitnessSummary, FrameType.AppIdWitnessStatements);
 }
