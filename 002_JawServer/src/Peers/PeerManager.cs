@@ -95,17 +95,17 @@ public sealed partial class PeerManager : IDisposable
         }
         catch (HandshakeException e)
         {
-            LogRefused(expectedPeer, e.Message);
+            LogRefused(role, e.Message);
             await CloseQuietlyAsync(frames, WebSocketCloseStatus.PolicyViolation, "Handshake refused.");
         }
-        catch (OperationCanceledException) when (ending.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
-            // The handshake ran out of time, or the request or node stopped.
+            // The handshake ran out of time, or the request or the node stopped: these are the only tokens given out.
             await CloseQuietlyAsync(frames, WebSocketCloseStatus.NormalClosure, "Closing.");
         }
         catch (Exception e) when (e is WebSocketException or IOException or FormatException or PeerProtocolException)
         {
-            LogBroken(expectedPeer, e.Message);
+            LogBroken(role, e.Message);
             await CloseQuietlyAsync(frames, WebSocketCloseStatus.ProtocolError, "Protocol error.");
         }
         finally
@@ -115,7 +115,7 @@ public sealed partial class PeerManager : IDisposable
     }
 
     /// <summary>The four handshake frames: hello each way, then the initiator's auth and the responder's. The
-    /// responder signs only once the initiator has proven its key.</summary>
+    /// responder's signature goes out only once the initiator has proven its key.</summary>
     private async Task<HandshakeResult> HandshakeAsync(FrameSocket frames, HandshakeRole role, NodeId? expectedPeer,
         CancellationToken cancellationToken)
     {
@@ -129,9 +129,11 @@ public sealed partial class PeerManager : IDisposable
             return handshake.ReceiveAuth(await ExpectAsync(frames, FrameType.Auth, cancellationToken));
         }
 
+        // The peer's hello is checked before ours goes out, so a peer that can't present a valid record learns nothing.
         var theirHello = await ExpectAsync(frames, FrameType.Hello, cancellationToken);
-        await frames.SendAsync(new Frame(FrameType.Hello, body: handshake.CreateHello()), cancellationToken);
+        var ourHello = handshake.CreateHello();
         var ourAuth = handshake.ReceiveHello(theirHello);
+        await frames.SendAsync(new Frame(FrameType.Hello, body: ourHello), cancellationToken);
         var result = handshake.ReceiveAuth(await ExpectAsync(frames, FrameType.Auth, cancellationToken));
         await frames.SendAsync(new Frame(FrameType.Auth, body: ourAuth), cancellationToken);
         return result;
@@ -252,12 +254,9 @@ public sealed partial class PeerManager : IDisposable
         }
     }
 
-    /// <summary>Ends every session; the node is stopping.</summary>
-    public void Dispose()
-    {
-        _stopping.Cancel();
-        _stopping.Dispose();
-    }
+    /// <summary>Ends every session; the node is stopping. The source stays undisposed, so a session still starting
+    /// just ends.</summary>
+    public void Dispose() => _stopping.Cancel();
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Peer {Peer} connected ({Role}; its record: {Merged})")]
     private partial void LogConnected(NodeId peer, HandshakeRole role, MergeResult merged);
@@ -268,11 +267,11 @@ public sealed partial class PeerManager : IDisposable
     [LoggerMessage(Level = LogLevel.Debug, Message = "Peer {Peer} is connected already; closing the second session")]
     private partial void LogDuplicate(NodeId peer);
 
-    [LoggerMessage(Level = LogLevel.Information, Message = "Refused a peer handshake (dialed {Expected}): {Reason}")]
-    private partial void LogRefused(NodeId? expected, string reason);
+    [LoggerMessage(Level = LogLevel.Information, Message = "Refused a peer handshake as {Role}: {Reason}")]
+    private partial void LogRefused(HandshakeRole role, string reason);
 
-    [LoggerMessage(Level = LogLevel.Information, Message = "Peer session (dialed {Expected}) ended: {Reason}")]
-    private partial void LogBroken(NodeId? expected, string reason);
+    [LoggerMessage(Level = LogLevel.Information, Message = "A peer session as {Role} broke off: {Reason}")]
+    private partial void LogBroken(HandshakeRole role, string reason);
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Peer {Peer} sent an invalid {Type} frame: {Reason}")]
     private partial void LogInvalidFrame(NodeId peer, FrameType type, string reason);
