@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO.Compression;
-using Jaw.Client.UI.Runtime;
 using Jaw.Client.UI.Updates;
 using Jaw.Core.Updates;
 

@@ -21,7 +21,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
     private long _connection;
     private bool _connected;
 
-    private CloudFilesSyncFolder(string root, SynchronizationContext context) : base(root, writable: true)
+    private CloudFilesSyncFolder(string root, SynchronizationContext context) : base(root, watch: true)
     {
         _context = context;
     }
@@ -127,6 +127,29 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
             return CloudFilesNative.CfRegisterSyncRoot(
                 full, &registration, &policies, 5u) >= 0;
         }
+    }
+
+    /// <summary>
+    /// Connects the folder with its fetch-data callback. The callback's context is a handle to this
+    /// folder, freed again on disconnect.
+    /// </summary>
+    private unsafe bool Connect(string full)
+    {
+        _self = GCHandle.Alloc(this);
+        // The table ends with the None entry.
+        var callbacks = stackalloc CloudFilesNative.CallbackRegistration[2];
+        callbacks[0] = new CloudFilesNative.CallbackRegistration
+        {
+            Type = CloudFilesNative.CallbackTypeFetchData,
+            Callback = (nint)(delegate* unmanaged<CloudFilesNative.CallbackInfo*, CloudFilesNative.FetchDataParameters*, void>)&OnFetchData,
+        };
+        callbacks[1] = new CloudFilesNative.CallbackRegistration { Type = CloudFilesNative.CallbackTypeNone };
+        if (CloudFilesNative.CfConnectSyncRoot(full, callbacks, (void*)GCHandle.ToIntPtr(_self), 0u, out _connection) < 0)
+        {
+            return false;
+        }
+        _connected = true;
+        return true;
     }
 
     /// <summary>Called by the operating system when a placeholder's contents are needed.</summary>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Jaw.Client.UI.Device;
 using Jaw.Client.UI.Worktrees.Sync;
 using WinForms = System.Windows.Forms;
 

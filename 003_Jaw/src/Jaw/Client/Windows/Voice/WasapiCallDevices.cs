@@ -34,6 +34,41 @@ internal sealed class WasapiCallDevices : ICallAudioDevices
     /// <summary>The output's playback state, or "none" while there is no output.</summary>
     public string OutputState => _output?.PlaybackState.ToString() ?? "none";
 
+    /// <summary>The output's device, state and any problem, for the call's diagnostics.</summary>
+    public string? Status => $"output {OutputState} on {OutputDevice ?? "no device"}"
+        + (OutputProblem is { } problem ? "; problem: " + problem : "")
+        + (OutputStopped is { } stopped ? "; stopped: " + stopped : "");
+
+    /// <summary>
+    /// Opens the default communications microphone, then the default communications speakers in
+    /// shared mode, and starts both. A microphone that can't be opened throws; speakers that can't
+    /// be opened are the problem returned.
+    /// </summary>
+    public ValueTask<string?> StartAsync(CapturedAudio captured, RenderAudio render)
+    {
+        _captured = captured;
+        var capture = new WasapiCapture(_devices.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications), true, 20);
+        _capture = capture;
+        capture.DataAvailable += OnCaptured;
+        capture.StartRecording();
+        try
+        {
+            var device = _devices.GetDefaultAudioEndpoint(DataFlow.Render, Role.Communications);
+            OutputDevice = device.FriendlyName;
+            var output = new WasapiOut(device, AudioClientShareMode.Shared, true, 40);
+            _output = output;
+            output.PlaybackStopped += OnStopped;
+            output.Init(new Renderer(render));
+            output.Play();
+            OutputProblem = null;
+        }
+        catch (Exception exception) when (exception is System.Runtime.InteropServices.COMException or InvalidOperationException or ArgumentException)
+        {
+            OutputProblem = "The speakers couldn't be opened: " + exception.Message;
+        }
+        return ValueTask.FromResult(OutputProblem);
+    }
+
     private void OnCaptured(object? sender, WaveInEventArgs e)
     {
         // Capture can deliver a buffer after Dispose has started. Such late data is dropped.
