@@ -33,7 +33,9 @@ public sealed record NodeReply(
     Limits? FileLimits = null,
     byte[]? Data = null,
     NodeUpdate? NodeUpdate = null,
-    Info? NodeSettings = null)
+    Info? NodeSettings = null,
+    IReadOnlyList<NodeId>? Hosts = null,
+    IReadOnlySet<UserId>? RoomOwners = null)
 {
     /// <summary>
     /// Only ClientStatus.Ok counts as success; every other status reads as not Ok. The answer

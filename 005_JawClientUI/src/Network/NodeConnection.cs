@@ -68,8 +68,8 @@ public sealed class NodeConnection : IAsyncDisposable
         this.deviceListStore = deviceListStore;
         this.knownNodeStore = knownNodeStore;
         // The node's features start as the baseline set with ordinal comparison, so "Files" and
-        // "files" are different features. In the code here, only SetVoiceSettingsAsync replaces
-        // this set.
+        // "files" are different features. Each connect and SetVoiceSettingsAsync replace this
+        // set with what the node advertises.
         Features = new HashSet<string>(NodeFeatures.Baseline, StringComparer.Ordinal);
     }
 
@@ -207,19 +207,18 @@ public sealed class NodeConnection : IAsyncDisposable
         try
         {
             // Everything the client SAYS in the handshake calls for new state nothing is committed
-            // for until the proof succeeds (spec §8.6): the nonce and log head are drawn now, but they
-            // are only recorded into the recognition memory once the node proved genuine — a failed or
-            // abandoned connection leaves the memory exactly as it was (neither learning the node's
-            // history nor inventing one for it), and a changed-node answer replaces the remembered
-            // record only when it proved out.
-            var clientHello = ClientHandshake.CreateHello(out var clientNonce, out var logHead);
+            // for until the proof succeeds (spec §8.6): the nonce is drawn now, but the node is
+            // only recorded into the known-node memory once it proved genuine — a failed or
+            // abandoned connection leaves the memory exactly as it was, and a changed-node answer
+            // replaces the remembered node only when it proved out.
+            var clientHello = ClientHandshake.CreateHello(out var clientNonce);
             // The socket is stored before the first send, because SendAsync and
             // ReceiveExpectedAsync both read the field.
             var socket = await connector.ConnectAsync(endpoint, cancellationToken);
             _socket = socket;
             await SendAsync(clientHello, cancellationToken);
 
-            var nodeHello = await ReceiveExpectedAsync(FrameType.NodeHello, cancellationToken);
+            var nodeHello = await ReceiveExpectedAsync(FrameType.ClientHello, cancellationToken);
             var node = NodeRecord.Decode(nodeHello.Body);
             // The identity comparison runs before the signature check. A node that isn't the
             // expected one is refused even if its record is validly signed.
@@ -228,10 +227,10 @@ public sealed class NodeConnection : IAsyncDisposable
             if (!node.VerifySignature())
                 throw new HandshakeException("The node's record doesn't check out.");
 
-            var finish = await ReceiveExpectedAsync(FrameType.NodeHelloFinish, cancellationToken);
+            var finish = await ReceiveExpectedAsync(FrameType.ClientAuth, cancellationToken);
             // The challenge is verified against THIS node's key from the start, so a signature from one
             // identity can never stand in for another's challenge.
-            ClientHandshake.VerifyNode(nodeHello.Body, finish.Body, node.Id.Key);
+            ClientHandshake.VerifyNode(nodeHello.Body, finish.Body, node.Id.Key, clientHello.Body);
             byte[] clientFinish;
             // Only a device with an identity answers the device-auth hello. Its proof is signed
             // with the device key and bound to this node's key and this connection's client nonce,
@@ -250,8 +249,13 @@ public sealed class NodeConnection : IAsyncDisposable
                 // no further for it.
                 clientFinish = ClientHandshake.CreateAnonymousFinish().Encode();
             }
-            await SendAsync(new Frame(FrameType.ClientHelloFinish, 0, clientFinish), cancellationToken);
+            await SendAsync(new Frame(FrameType.ClientAuth, 0, clientFinish), cancellationToken);
 
+            // A different node proving itself at an address this account remembers is a change the
+            // person answers (spec §8.6); the account's memory is loaded first to know.
+            await LoadMemoryAsync(device.UserId);
+            if (KnownNodes.Get(KnownNodeMemory.AddressOf(endpoint)) is { } known && known != node.Id)
+                NodeChanged = new NodeChange(endpoint, known, node.Id);
             if (!accepting && NodeChanged is { } change)
             {
                 return await StopForChangeAsync(change);
@@ -262,9 +266,8 @@ public sealed class NodeConnection : IAsyncDisposable
             // The account's memory must be loaded before the node is remembered. Otherwise the
             // save below would write into, or skip, the wrong account's store.
             await LoadMemoryAsync(device.UserId);
-            // The nonce and log head drawn at 184 are recorded only now, after the node proved its
-            // key.
-            KnownNodes.Remember(node, RecognitionContext.Derive(endpoint, clientNonce, logHead));
+            // The node is recorded at this address only now, after it proved its key.
+            KnownNodes.Remember(KnownNodeMemory.AddressOf(endpoint), node.Id);
             await SaveKnownNodesAsync();
             // Node is set before the read loop and the Connected state, so Changed handlers and
             // incoming pushes see the verified record.
@@ -273,6 +276,10 @@ public sealed class NodeConnection : IAsyncDisposable
             // The loop is started without being awaited. It reports its own end through SetState,
             // and the exceptions it filters are absorbed inside it.
             _ = ReceiveLoopAsync(socket, _receiveStop.Token);
+            // The node advertises its optional features right after the handshake (spec §20.6); a
+            // node that names none has the baseline.
+            Features = (await RequestAsync(new Frame(FrameType.GetFeatures, 0, []))).Features
+                       ?? new HashSet<string>(NodeFeatures.Baseline, StringComparer.Ordinal);
             SetState(ConnectionState.Connected, null);
             return true;
         }
@@ -1739,7 +1746,7 @@ public sealed class NodeConnection : IAsyncDisposable
         {
             await SendAsync(request, timeout.Token);
             var reply = await awaiter.Task;
-            return ToReply(ClientMessages.DecodeResponse(reply.Body));
+            return ToReply(reply);
         }
         finally
         {
@@ -1768,8 +1775,41 @@ public sealed class NodeConnection : IAsyncDisposable
         catch (FormatException) { return null; }
     }
 
-    private static NodeReply ToReply(ClientMessages.Response response) => new(
-        response.Status, response.Message, Lookup: null);
+    /// <summary>
+    /// Reads one answer: a Response frame carries only a status and its words; any other frame is
+    /// the answer itself (Ok), its body kept as Data and, for the kinds below, decoded into the
+    /// field its type names — a body that doesn't decode leaves that field null.
+    /// </summary>
+    private static NodeReply ToReply(Frame reply)
+    {
+        if (reply.Type == FrameType.Response)
+        {
+            var response = ClientMessages.DecodeResponse(reply.Body);
+            return new(response.Status, response.Message, Lookup: null);
+        }
+        var body = reply.Body;
+        var answer = new NodeReply(ClientStatus.Ok, "", Data: body);
+        return reply.Type switch
+        {
+            FrameType.LookupResult => answer with { Lookup = DecodeOr(() => ClientMessages.DecodeLookupResult(body), null) },
+            FrameType.MailboxItems => answer with { Mailbox = DecodeOr(() => MailboxMessages.DecodeItems(body).Entries, null) },
+            FrameType.HandleResult => answer with { Handle = DecodeOr(() => HandleMessages.DecodeResult(body), null) },
+            FrameType.HandleSearchResults => answer with { Handles = DecodeOr(() => HandleMessages.DecodeSearchResults(body), null) },
+            FrameType.RoomItems => answer with { RoomItems = DecodeOr(() => RoomMessages.DecodeItems(body), null) },
+            FrameType.RoomDirectory => answer with { Directory = DecodeOr(() => RoomMessages.DecodeDirectory(body), null) },
+            FrameType.Features => answer with { Features = DecodeOr(() => FeatureMessages.Decode(body), null) },
+            FrameType.RoomHistoryInfo => answer with { History = DecodeOr(() => RoomMessages.DecodeHistoryInfo(body), null) },
+            FrameType.BotSearchResults => answer with { Bots = DecodeOr(() => BotMessages.DecodeSearchResults(body), null) },
+            FrameType.BotProfileResult => answer with { BotProfileBytes = body },
+            FrameType.FilePiece => answer with { Piece = body },
+            FrameType.FileLimits => answer with { FileLimits = DecodeOr(() => FileMessages.DecodeLimits(body), null) },
+            FrameType.NodeUpdateInfo => answer with { NodeUpdate = DecodeOr(() => ReleaseMessages.DecodeNodeUpdate(body), null) },
+            FrameType.NodeSettingsInfo => answer with { NodeSettings = DecodeOr(() => NodeSettingsMessages.DecodeInfo(body), null) },
+            FrameType.RoomHostList => answer with { Hosts = DecodeOr(() => RoomMessages.DecodeHosts(body).Nodes, null) },
+            FrameType.RoomOwnerList => answer with { RoomOwners = DecodeOr(() => RoomMessages.DecodeOwners(body).Users.ToHashSet(), null) },
+            _ => answer,
+        };
+    }
 
     /// <summary>The one-time replacement prompt (spec §8.6): a different node answered at this address.
     /// The socket is disposed; <see cref="NodeChanged"/> carries the facts so the prompt can render
@@ -1826,7 +1866,7 @@ public sealed class NodeConnection : IAsyncDisposable
                 // These decoders are not wrapped. A FormatException from any of them leaves the
                 // loop, which then reports the connection as closed. Live and delete pushes go
                 // through the tolerant decoders below, which return null instead.
-                if (frame.Type == FrameType.MailboxItems)
+                if (frame.Type == FrameType.MailboxPush)
                     MailboxItemsPushed?.Invoke(MailboxMessages.DecodeItems(frame.Body).Entries);
                 else if (frame.Type == FrameType.PresencePush)
                     PresencePushed?.Invoke(ProfileMessages.DecodePresence(frame.Body));
@@ -1834,7 +1874,7 @@ public sealed class NodeConnection : IAsyncDisposable
                     RosterPushed?.Invoke(VoiceMessages.DecodeRoster(frame.Body));
                 else if (frame.Type == FrameType.VoiceMove)
                     CallMoved?.Invoke(VoiceMessages.DecodeSessionId(frame.Body));
-                else if (frame.Type == FrameType.RoomItems)
+                else if (frame.Type == FrameType.RoomPush)
                     RoomItemsPushed?.Invoke(RoomMessages.DecodeItems(frame.Body));
                 else if (frame.Type == FrameType.TemporaryEntriesPush)
                 {

@@ -264,6 +264,129 @@ public sealed class ClientHandshake
         { return null; }
     }
 
+    // ---- The connection flow between a client and its home node ------------------------------
+    //   client -> node  ClientHello:     array(2)[ array(n)[ints], client nonce ]
+    //   node -> client  ClientHello:     the node record
+    //   node -> client  ClientAuth:      array(2)[ version, signature over the connect input ]
+    //   node -> client  DeviceAuthHello: see DeviceAuthHello (always sent; a client with no key to
+    //                                    prove answers without waiting for it)
+    //   client -> node  ClientAuth:      a DeviceAuthFinish (anonymous: no device, no signature)
+    // The node signs, under its record's key, the role "node", its record, the client's nonce and
+    // the version it chose, so the proof answers this one connection and no other.
+
+    /// <summary>Domain of the node's proof in the connection flow.</summary>
+    public const string ConnectDomain = "jaw/client-connect/v1";
+
+    /// <summary>The client's hello: the versions it speaks and a fresh nonce.</summary>
+    public static Frame CreateHello(out byte[] clientNonce)
+    {
+        clientNonce = RandomNumberGenerator.GetBytes(NonceLength);
+        var w = new CborWriter(CborConformanceMode.Canonical);
+        w.WriteStartArray(2);
+        w.WriteStartArray(ProtocolVersion.Supported.Count);
+        foreach (var v in ProtocolVersion.Supported) w.WriteInt32(v);
+        w.WriteEndArray();
+        w.WriteByteString(clientNonce);
+        w.WriteEndArray();
+        return new Frame(FrameType.ClientHello, 0, w.Encode());
+    }
+
+    /// <summary>The versions and nonce of a client's hello; HandshakeException when malformed.</summary>
+    public static (int[] Versions, byte[] Nonce) ReadClientHello(byte[] clientHello)
+    {
+        ArgumentNullException.ThrowIfNull(clientHello);
+        try
+        {
+            var r = new CborReader(clientHello, CborConformanceMode.Canonical);
+            if (RecordEncoding.ReadArrayLength(r) != 2) throw new HandshakeException("Malformed hello.");
+            var n = RecordEncoding.ReadArrayLength(r);
+            if (n > 64) throw new HandshakeException("Too many protocol versions.");
+            var versions = new int[n];
+            for (var i = 0; i < n; i++) versions[i] = r.ReadInt32();
+            r.ReadEndArray();
+            var nonce = r.ReadByteString();
+            r.ReadEndArray();
+            if (r.BytesRemaining != 0 || nonce.Length != NonceLength) throw new HandshakeException("Malformed hello.");
+            return (versions, nonce);
+        }
+        catch (Exception ex) when (ex is CborContentException or OverflowException
+            or InvalidOperationException or FormatException)
+        {
+            throw new HandshakeException("Malformed hello.", ex);
+        }
+    }
+
+    /// <summary>
+    /// The node's finish for a client's hello: the highest version both speak and the node's
+    /// signature. HandshakeException when they share no version.
+    /// </summary>
+    public static byte[] CreateNodeFinish(SigningKeyPair nodeKey, byte[] nodeHello, byte[] clientHello)
+    {
+        ArgumentNullException.ThrowIfNull(nodeKey);
+        ArgumentNullException.ThrowIfNull(nodeHello);
+        var (versions, nonce) = ReadClientHello(clientHello);
+        var version = ProtocolVersion.Supported.Intersect(versions).DefaultIfEmpty(-1).Max();
+        if (version < 0)
+            throw new HandshakeException(ProtocolVersion.Mismatch(ProtocolVersion.Supported, versions, weAreClient: false))
+            {
+                IsVersionMismatch = true,
+            };
+        var w = new CborWriter(CborConformanceMode.Canonical);
+        w.WriteStartArray(2);
+        w.WriteInt32(version);
+        w.WriteByteString(nodeKey.Sign(ConnectInput(nodeHello, nonce, version)));
+        w.WriteEndArray();
+        return w.Encode();
+    }
+
+    /// <summary>
+    /// Checks the node's finish against the key its record names and the client's own hello;
+    /// HandshakeException when it doesn't prove this node answered this connection.
+    /// </summary>
+    public static void VerifyNode(byte[] nodeHello, byte[] finish, PublicKey nodeKey, byte[] clientHello)
+    {
+        ArgumentNullException.ThrowIfNull(nodeHello);
+        ArgumentNullException.ThrowIfNull(finish);
+        ArgumentNullException.ThrowIfNull(nodeKey);
+        var (versions, nonce) = ReadClientHello(clientHello);
+        int version;
+        byte[] signature;
+        try
+        {
+            var r = new CborReader(finish, CborConformanceMode.Canonical);
+            if (RecordEncoding.ReadArrayLength(r) != 2) throw new HandshakeException("Malformed finish.");
+            version = r.ReadInt32();
+            signature = r.ReadByteString();
+            r.ReadEndArray();
+            if (r.BytesRemaining != 0) throw new HandshakeException("Malformed finish.");
+        }
+        catch (Exception ex) when (ex is CborContentException or OverflowException
+            or InvalidOperationException or FormatException)
+        {
+            throw new HandshakeException("Malformed finish.", ex);
+        }
+        // The node may only pick a version the client offered.
+        if (!versions.Contains(version))
+            throw new HandshakeException("The node chose a protocol version this app didn't offer.") { IsVersionMismatch = true };
+        if (!SigningKeyPair.Verify(nodeKey, ConnectInput(nodeHello, nonce, version), signature))
+            throw new HandshakeException("The node failed to prove it holds its key.");
+    }
+
+    /// <summary>The finish of a device that proves no key: the node serves it anonymously.</summary>
+    public static DeviceAuthFinish CreateAnonymousFinish() => DeviceAuthFinish.Anonymous;
+
+    private static byte[] ConnectInput(byte[] nodeHello, byte[] clientNonce, int version)
+    {
+        var body = new CborWriter(CborConformanceMode.Canonical);
+        body.WriteStartArray(4);
+        body.WriteTextString("node");
+        body.WriteByteString(nodeHello);
+        body.WriteByteString(clientNonce);
+        body.WriteInt32(version);
+        body.WriteEndArray();
+        return RecordEncoding.SigningInput(ConnectDomain, body.Encode());
+    }
+
     private static (int[] versions, byte[] user, byte[] device, byte[] nonce) ReadHello(byte[] body)
     {
         var r = new CborReader(body, CborConformanceMode.Canonical);

@@ -226,5 +226,7 @@ public enum FrameType : uint
     /// <summary>
     /// Declared last but numbered 201, which fills the slot between 200 and 202.
     /// </summary>
-    UpdateNodeApp = 201
+    UpdateNodeApp = 201,
+    /// <summary>The node's call for a device proof in the client connection flow (see ClientHandshake).</summary>
+    DeviceAuthHello = 224
 }

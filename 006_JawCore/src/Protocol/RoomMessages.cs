@@ -484,6 +484,60 @@ public static class RoomMessages {
         return Write(w => w.WriteByteString(room.Bytes));
     }
 
+    /// <summary>
+    ///     HostsQuery - which nodes host the room (answered with <see cref="Hosts" />).
+    /// </summary>
+    public sealed record HostsQuery(SealedObjectId Room);
+
+    /// <summary>
+    ///     OwnersQuery - who the node knows the room's owners to be (answered with <see cref="Owners" />).
+    /// </summary>
+    public sealed record OwnersQuery(SealedObjectId Room);
+
+    /// <summary>
+    ///     Owners - the room's owners as the node knows them, at most <see cref="MaxHosts" />.
+    /// </summary>
+    public sealed record Owners(SealedObjectId Room, IReadOnlyList<UserId> Users);
+
+    public static byte[] Encode(HostsQuery m) {
+        ArgumentNullException.ThrowIfNull(m);
+        return Encode(m.Room);
+    }
+
+    public static HostsQuery DecodeHostsQuery(byte[] body) => new(DecodeRoomId(body));
+
+    public static byte[] Encode(OwnersQuery m) {
+        ArgumentNullException.ThrowIfNull(m);
+        return Encode(m.Room);
+    }
+
+    public static OwnersQuery DecodeOwnersQuery(byte[] body) => new(DecodeRoomId(body));
+
+    public static byte[] Encode(Owners m) {
+        ArgumentNullException.ThrowIfNull(m);
+        return Write(w => {
+            w.WriteStartArray(2);
+            w.WriteByteString(m.Room.Bytes);
+            var users = m.Users.Take(MaxHosts).ToList();
+            w.WriteStartArray(users.Count);
+            foreach (var u in users) w.WriteByteString(u.Key.Bytes);
+            w.WriteEndArray();
+            w.WriteEndArray();
+        });
+    }
+
+    public static Owners DecodeOwners(byte[] body) => Read(body, r => {
+        r.ReadStartArray();
+        var room = new SealedObjectId(r.ReadByteString());
+        var k = Records.RecordEncoding.ReadArrayLength(r);
+        if (k > MaxHosts) throw new FormatException("Too many owners.");
+        var users = new UserId[k];
+        for (var i = 0; i < k; i++) users[i] = new UserId(new PublicKey(r.ReadByteString()));
+        r.ReadEndArray();
+        r.ReadEndArray();
+        return new Owners(room, users);
+    });
+
     private static byte[] Write(Action<CborWriter> write) {
         // All bodies use the writer from RecordEncoding, so room messages follow the same CBOR
         // settings as records.
