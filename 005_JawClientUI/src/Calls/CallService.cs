@@ -707,7 +707,7 @@ public sealed class CallService : IDisposable
             var room = _channel?.Room ?? _rooms.DirectRoomWith(user)?.Id;
             var sent = room != null && _connection.Supports("temporary-entries");
             if (sent)
-                sent = await _rooms.PostTemporaryToDeviceAsync(room!, target, signal.Encode(), SignalEntryLife);
+                sent = await _rooms.PostTemporaryAsync(room!, target, signal.Encode(), SignalEntryLife);
             return sent;
         }
 

@@ -328,6 +328,65 @@ public static partial class OggOpus
                 _channels = _entryChannels;
         }
 
+        /// <summary>
+        /// One (Simple)Block: track number, 16-bit timecode, flags, then one frame or a laced
+        /// run of them (Xiph, fixed-size or EBML lacing). Blocks of other tracks are skipped;
+        /// false only for framing that doesn't add up or a packet Add refuses.
+        /// </summary>
+        private bool ReadBlock(ReadOnlySpan<byte> block, List<byte[]> packets)
+        {
+            var at = 0;
+            if (!TryReadVint(block, ref at, keepMarker: false, out var track) || at + 3 > block.Length)
+                return false;
+            if (track != _opusTrack)
+                return true;
+            var lacing = (block[at + 2] >> 1) & 3;
+            at += 3;
+            if (lacing == 0)
+                return Add(block[at..], packets);
+            if (at >= block.Length)
+                return false;
+            var count = block[at++] + 1;
+            var sizes = new long[count];
+            long known = 0;
+            for (var i = 0; i < count - 1; i++)
+            {
+                switch (lacing)
+                {
+                    case 1: // Xiph: each size is a run of 255s ended by a smaller byte
+                        byte b;
+                        do
+                        {
+                            if (at >= block.Length) return false;
+                            b = block[at++];
+                            sizes[i] += b;
+                        }
+                        while (b == 255);
+                        break;
+                    case 3: // EBML: the first size, then signed differences from the one before
+                        var start = at;
+                        if (!TryReadVint(block, ref at, keepMarker: false, out var raw)) return false;
+                        sizes[i] = i == 0 ? (long)raw : sizes[i - 1] + ((long)raw - ((1L << (7 * (at - start) - 1)) - 1));
+                        break;
+                    default: // fixed: every frame the same size
+                        sizes[i] = (block.Length - at) / count;
+                        break;
+                }
+                if (sizes[i] < 0) return false;
+                known += sizes[i];
+            }
+            sizes[count - 1] = block.Length - at - known;
+            if (sizes[count - 1] < 0 || (lacing == 2 && (block.Length - at) % count != 0))
+                return false;
+            foreach (var size in sizes)
+            {
+                if (!Add(block.Slice(at, (int)size), packets))
+                    return false;
+                at += (int)size;
+            }
+            return true;
+        }
+
         private static bool Add(ReadOnlySpan<byte> packet, List<byte[]> packets)
         {
             if (packet.IsEmpty) return true; // reserved/invalid TOC config, not corrupt framing

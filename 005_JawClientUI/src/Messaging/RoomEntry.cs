@@ -185,7 +185,7 @@ public sealed class RoomEntry
         // With no trusted header yet, no seed can be current.
         if (header is null) return null;
         lock (ControlSeeds)
-            return ControlSeeds.FirstOrDefault(s => header.ControlsInChain(PublicOf(s)));
+            return ControlSeeds.FirstOrDefault(s => header.TierOf(PublicOf(s)) is not null);
     }
 
     private static PublicKey PublicOf(byte[] seed)

@@ -41,7 +41,7 @@ public sealed partial class RoomService : IDisposable
                     continue; // claimed by a concurrent pass
                 try
                 {
-                    var bytes = await LoadFileAsync(snapshot.SnapshotFile);
+                    var bytes = await GetFileAsync(snapshot.SnapshotFile);
                     if (bytes is null) continue;
                     var data = WorktreeSnapshotData.Decode(bytes); // forged objects don't kill the rest
                     // Data whose hash doesn't match the snapshot's is never stored; its loading
@@ -137,7 +137,7 @@ public sealed partial class RoomService : IDisposable
         // current stored text.
         foreach (var item in tree.Items.Where(i => i.TextEdits.Count > 0 && i.TextBase is null && i.Current is not null))
         {
-            var t = await LoadFileAsync(item.Current!.Content);
+            var t = await GetFileAsync(item.Current!.Content);
             if (t is null) return null;
             // Strict decoding makes invalid UTF-8 fail the whole export instead of being replaced;
             // a leading byte order mark is removed.
@@ -257,7 +257,7 @@ public sealed partial class RoomService : IDisposable
     // home node as the file's latest host.
     private async Task<FileAttachment?> KeepAliveAsync(FileAttachment file)
     {
-        var content = await LoadFileAsync(file);
+        var content = await GetFileAsync(file);
         if (content is null) return null;
         IReadOnlyList<byte[]> extended;
         // A content the file can't be encrypted again for yields null, leaving the file unchanged.

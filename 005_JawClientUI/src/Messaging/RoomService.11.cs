@@ -15,10 +15,11 @@ public sealed partial class RoomService : IDisposable
     /// keys for it. Returns the new room id; any failure after the local save leaves the room
     /// stored locally.
     /// </summary>
-    public async Task<SealedObjectId> CreateAsync(RoomKind kind, RoomVisibility visibility,
-                                                  string name, string topic, string description,
-                                                  IReadOnlyList<string> tags,
-                                                  IReadOnlyList<UserId> invite)
+    public async Task<SealedObjectId> CreateAsync(string name, string topic, RoomKind kind,
+                                                  RoomVisibility visibility,
+                                                  IReadOnlyList<UserId>? invite = null,
+                                                  string description = "",
+                                                  IReadOnlyList<string>? tags = null)
     {
         var why = CannotCreateRooms; if (why is not null) throw new InvalidOperationException(why);
         using var initialKey = SigningKeyPair.Generate();
@@ -85,11 +86,11 @@ public sealed partial class RoomService : IDisposable
     {
         if (_rooms.GetValueOrDefault(room) is not { } entry) return "Unknown room.";
         var error = await PostEventAsync(entry, RoomEventKind.DeleteChannel,
-            x => { x.Channels = [new RoomChannel(channel)]; return x; });
+            x => x with { Channel = channel });
         if (error is not null) return error;
-        // Success requires that the channel slug is absent from the resulting state; a null state
+        // Success requires that the channel id is absent from the resulting state; a null state
         // also counts as failure.
-        return entry.State is { } st && !st.Channels.Any(c => c.Slug == channel)
+        return entry.State is { } st && !st.Channels.Any(c => c.Id == channel)
             ? null : "You can't delete that channel.";
     }
 }

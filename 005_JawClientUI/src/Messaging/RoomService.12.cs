@@ -22,8 +22,7 @@ public sealed partial class RoomService
     /// </summary>
     private async Task GrantEpochsAsync(RoomEntry entry, UserId user, PublicKey? onlyDevice, List<EpochKey> epochs, byte[]? control, bool sendState)
     {
-        // Epochs numbered below RetiredBefore are dropped, and nothing is sent when none remain.
-        epochs = epochs.Where(e => entry.RetiredBefore <= e.Number).ToList();
+        // Nothing is sent when there is no epoch to send.
         if (epochs.Count == 0) return;
 
         var create = entry.Events.Values.FirstOrDefault(e => e.Kind == RoomEventKind.Create);
@@ -115,6 +114,15 @@ public sealed partial class RoomService
 
         if (owned) await PostDeliveriesAsync(batch);
     }
+
+    /// <summary>
+    /// Grants epochs of a room to a user, only to one of their devices when <paramref name="device"/>
+    /// is named; one that joins by it (<paramref name="asInviteGrant"/>) gets the room's state along,
+    /// and a control seed goes with it when one is given.
+    /// </summary>
+    private Task GrantAsync(RoomEntry entry, UserId user, List<EpochKey> epochs, PublicKey? device = null,
+        bool asInviteGrant = false, byte[]? control = null)
+        => GrantEpochsAsync(entry, user, device, epochs, control, sendState: asInviteGrant);
 
     /// <summary>Opens a key grant delivered to this device and takes it, unless a member is handed a grant by someone else.</summary>
     private async Task HandleGrantAsync(byte[] data)

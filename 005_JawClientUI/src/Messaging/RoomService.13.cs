@@ -330,7 +330,7 @@ public sealed partial class RoomService : IDisposable
         // This works on a snapshot, because items are removed from Locked inside the loop.
         foreach (SealedItem item in entry.Locked.ToList())
         {
-            EpochKey? epoch = entry.Epochs.FirstOrDefault(key => key.Matches(item));
+            EpochKey? epoch = entry.Epochs.FirstOrDefault(key => key.Id.AsSpan().SequenceEqual(item.EpochId));
 
             if (epoch == null) continue;
 
@@ -372,9 +372,9 @@ public sealed partial class RoomService : IDisposable
             AddVerified(entry, roomEvent);
             AnnounceSealedCopies(entry, roomEvent, isNew);
 
-            // Only key shares that are new, come from another device and are already accepted by
+            // Only deliveries that are new, come from another device and are already accepted by
             // the room state are queued.
-            if (isNew && roomEvent.Kind == RoomEventKind.InviteKey
+            if (isNew && roomEvent.Kind == RoomEventKind.Delivery
                 && roomEvent.AuthorDevice != Device.DeviceKey.PublicKey
                 && (entry.State?.IsAccepted(roomEvent.Id) ?? false))
                 _arrived.Enqueue((entry, roomEvent));

@@ -11,6 +11,18 @@ namespace Jaw.Client.UI.Messaging;
 
 public sealed partial class RoomService : IDisposable
 {
+    /// <summary>Makes a member one of the room's owners.</summary>
+    public async Task<string?> AppointOwnerAsync(SealedObjectId room, UserId user)
+    {
+        (RoomEntry entry, RoomState state, SigningKeyPair pair)? setup = OwnershipSetup(room);
+        if (setup is not { } s) return "Only the room's owners can do that, from their main device.";
+        if (s.state.IsOwner(user)) return "They're already an owner.";
+        if (!s.state.IsMember(user)) return "They aren't in this room.";
+        string? error = await PostOwnershipAsync(s.entry, s.state, s.pair, OwnershipChange.Grant, user);
+        // As with removals, the state after posting tells whether the room took it.
+        return error ?? (s.entry.State is { } s2 && s2.IsOwner(user) ? null : "You can't make them an owner.");
+    }
+
     /// <summary>Asks the room to take someone else off the owners list. Stepping yourself down goes through <see cref="StepDownAsync"/> instead.</summary>
     public async Task<string?> RemoveOwnerAsync(SealedObjectId room, UserId owner)
     {
@@ -26,7 +38,7 @@ public sealed partial class RoomService : IDisposable
         string? error = await PostOwnershipAsync(entry, state, pair, OwnershipChange.Remove, owner, null, AppointeesOf(state, owner));
         // A successful post only counts if the updated state now shows a pending removal for that
         // owner; otherwise the room declined it.
-        return error ?? (entry.State is { } s2 && s2.PendingRemovals.Any(r => r.Record.Owner == owner) ? null : "You can't remove them.");
+        return error ?? (entry.State is { } s2 && s2.PendingRemovals.Any(r => r.Record.Target == owner) ? null : "You can't remove them.");
     }
 
     /// <summary>Steps down from ownership — only ever to yourself, and never when that would leave nobody able to tend the room.</summary>
@@ -54,10 +66,8 @@ public sealed partial class RoomService : IDisposable
         if (state.Worktree(channel) is not { Count: > 0 } worktree) return;
         DateTimeOffset now = DateTimeOffset.UtcNow;
         IReadOnlyList<RoomEvent> snapshots = state.WorktreeSnapshots(channel);
-        // Only a full snapshot (no Base) from the current epoch counts as this device's reference
-        // point; older epochs are ignored.
-        RoomEvent? counted = snapshots.LastOrDefault(e => state.WorktreeSnapshot(e, channel) is { } s
-            && s.Base is null && s.Epoch == state.Epoch);
+        // The newest snapshot that counts is this device's reference point.
+        RoomEvent? counted = snapshots.LastOrDefault(e => state.Standing(channel, e).Counts);
         RoomEvent? newest = snapshots.Count > 0 ? snapshots[^1] : null;
         IReadOnlyList<WorktreeLogEntry> log = state.WorktreeLog(channel);
         // Once a counted snapshot exists, a new one may only build on it: if the room's current
@@ -66,17 +76,17 @@ public sealed partial class RoomService : IDisposable
         if (counted is not null && (state.WorktreeBase(channel) is not { } basis || !basis.Id.AsSpan().SequenceEqual(counted.Id))) return;
         // SnapshotSpacing is a hard floor between any two snapshots, whoever wrote them, checked
         // before the timing rules below.
-        if (newest is not null && now - TimeOf(newest) < RoomState.SnapshotSpacing) return;
+        if (newest is not null && now - SentTime(newest) < RoomState.SnapshotSpacing) return;
         bool earned;
         // A newer snapshot from someone else holds off ours until SnapshotEvery has passed since
         // it, so devices don't pile snapshots on top of each other.
-        if (newest is not null && !ReferenceEquals(newest, counted) && now - TimeOf(newest) < SnapshotEvery)
+        if (newest is not null && !ReferenceEquals(newest, counted) && now - SentTime(newest) < SnapshotEvery)
             earned = false;
         else if (counted is null)
-            earned = log.Count > 0 && now - TimeOf(log[0].Event) >= FirstSnapshotAfter;
+            earned = log.Count > 0 && now - SentTime(log[0].Event) >= FirstSnapshotAfter;
         else
-            earned = log.Any(e => e.Event != counted) && now - TimeOf(counted) >= SnapshotEvery
-                || now - TimeOf(counted) >= KeepAliveAfter;
+            earned = log.Any(e => e.Event != counted) && now - SentTime(counted) >= SnapshotEvery
+                || now - SentTime(counted) >= KeepAliveAfter;
         if (!earned) return;
         if (await ExportAsync(worktree) is not { } data) return;
         List<WorktreeSnapshotItem> items = [];
@@ -88,13 +98,16 @@ public sealed partial class RoomService : IDisposable
                 : item);
         data = new WorktreeSnapshotData(items);
         (FileAttachment? file, _) = await UploadFileAsync("worktree-snapshot", "application/octet-stream",
-            data.Encode(false), []);
+            data.Encode(false), [], 0, 0, null);
         if (file is null) return; // Nothing durable went up; the room still carries the events it always carried.
         var coverage = state.WorktreeFrontier(channel);
-        await PostEventAsync(entry, RoomEventKind.WorktreeSnapshot, e => e with { Asset = file });
+        await PostEventAsync(entry, RoomEventKind.WorktreeSnapshot, e => e with
+        {
+            Channel = channel, SnapshotFile = file, DataHash = data.Hash(), Coverage = [.. coverage]
+        });
     }
 
-    /// <summary>Creates a channel with a name and topic anyone reading the room can see.</summary>
+    /// <summary>Renames a channel and sets its topic, which anyone reading the room can see.</summary>
     public async Task<string?> AddChannelAsync(SealedObjectId room, string channel, string name, string topic)
     {
         if (!_rooms.TryGetValue(room, out RoomEntry? entry)) return "Unknown room.";
@@ -104,10 +117,7 @@ public sealed partial class RoomService : IDisposable
         topic = (topic ?? "").Trim();
         if (name.Length > 64 || name.Length is 0 || topic.Length > 256)
             return "A channel needs a name (up to 64 characters); topics are up to 256.";
-        string? error = await PostEventAsync(entry, RoomEventKind.UpdateChannel, e => e with
-        {
-            Text = RoomContent.Encode(new RoomContent { MutationName = "channel", Channel = new RoomChannel(channel, name, topic) })
-        });
+        string? error = await PostEventAsync(entry, RoomEventKind.UpdateChannel, e => e with { Channel = channel, Name = name, Topic = topic });
         // The result is confirmed by reading the channel back; any mismatch in name or topic means
         // the room did not accept the change.
         return error ?? (entry.State?.Channels.FirstOrDefault(c => c.Id == channel) is { } c && c.Name == name && c.Topic == topic ? null : "You can't change that channel.");

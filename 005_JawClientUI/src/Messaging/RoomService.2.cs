@@ -48,7 +48,7 @@ public sealed partial class RoomService : IDisposable
         }
         if (_rooms.GetValueOrDefault(room) is not { } entry) return Task.FromResult<string?>("Unknown room.");
         return kind != ChannelKind.Text
-            ? PostEventAsync(entry, RoomEventKind.CreateChannel, e => e with
+            ? PostEventAsync(entry, RoomEventKind.AddChannel, e => e with
             {
                 Channel = id, Name = name.Trim(), ChannelKind = kind, AppKey = app, AppMode = mode
             })

@@ -392,4 +392,21 @@ public sealed partial class RoomService : IDisposable
         var next = roles.Contains(role) ? roles.Where(r => r != role).ToList() : roles.Append(role).ToList();
         return AssignRolesAsync(room, user, next);
     }
+
+    /// <summary>
+    /// Sets someone's roles in the room.
+    /// </summary>
+    public async Task<string?> AssignRolesAsync(SealedObjectId room, UserId user, IReadOnlyList<string> roles)
+    {
+        if (_rooms.GetValueOrDefault(room) is not { } entry)
+        {
+            return "Unknown room.";
+        }
+        var error = await PostEventAsync(entry, RoomEventKind.AssignRoles, e => e with { Target = user, Roles = roles });
+        // As with roles themselves, the post can be dropped when applied, so the roles read back
+        // from the new state tell success from refusal.
+        return error ?? (entry.State?.Members.GetValueOrDefault(user)?.SetEquals(roles) == true
+            ? null
+            : "You can't change their roles (theirs and the roles you give must be below your own).");
+    }
 }

@@ -326,7 +326,7 @@ public sealed partial class RoomService : IDisposable
             var newSeed = key.ExportPrivateKey();
             // The seed is stored and granted only after the ControlKeyAdded event has posted. If
             // the post fails, this holder is skipped.
-            if (await PostEventAsync(entry, RoomEventKind.ControlKey, e => e with { Payload = GroupCodec.EncodeControl(user, key.PublicKey) }, null) is not null) continue;
+            if (await PostEventAsync(entry, RoomEventKind.ControlKey, e => e with { Target = user, ControlKey = key.PublicKey }, null) is not null) continue;
             if (user == Me) entry.AddControlSeed(newSeed);
             await GrantControlAsync(entry, user, newSeed);
         }
@@ -336,6 +336,11 @@ public sealed partial class RoomService : IDisposable
             await AskForWriteKeyAsync(entry);
         await ReheadAsync(entry);
     }
+
+    /// <summary>Whether a holder is still to be given a control key by this side: one with no key
+    /// announced yet, at a tier no more senior than this side's own.</summary>
+    private bool CanHold(RoomState state, UserId user, uint tier) =>
+        !state.ControlKeys.ContainsKey(user) && tier >= state.ControlTier(Me);
 
     private async Task GrantControlAsync(RoomEntry entry, UserId user, byte[]? seed)
     {

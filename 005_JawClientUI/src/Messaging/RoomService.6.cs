@@ -55,7 +55,7 @@ public sealed partial class RoomService : IDisposable
                 // Fresh 16 random bytes per round keep each round's sealed copies apart even when
                 // the recipients repeat.
                 parts = SealedCopies.SealDeliveries(entry.Id, RandomNumberGenerator.GetBytes(16), recipients,
-                    payload => FitsEvent(entry, RoomEventKind.SealedCopies, "", payload));
+                    payload => FitsEvent(entry, RoomEventKind.Delivery, "", payload));
             }
             catch (SealedCopies.TooLargeException)
             {
@@ -66,7 +66,7 @@ public sealed partial class RoomService : IDisposable
 
             foreach (var part in parts)
             {
-                await PostEventAsync(entry, RoomEventKind.SealedCopies, ev => ev with { Payload = part.Encode() }, sealWith);
+                await PostEventAsync(entry, RoomEventKind.Delivery, ev => ev with { Payload = part.Encode() }, sealWith);
             }
         }
     }
@@ -150,8 +150,7 @@ public sealed partial class RoomService : IDisposable
 
             // Channels whose key epoch is unknown here, or is not a sealing key, drop out; a
             // member is granted nothing when no channel qualifies.
-            var epochs = state.Channels.Where(c => c.KeyEpoch is not null)
-                .Select(c => state.Epochs.GetValueOrDefault(Convert.ToHexString(c.KeyEpoch!)))
+            var epochs = state.Channels.Select(c => LatestOf(entry, c.Id))
                 .OfType<EpochKey>().Where(e => e.Kind == EpochKind.Messages).ToList();
             if (epochs.Count > 0)
             {

@@ -273,7 +273,7 @@ public sealed partial class RoomService : IDisposable
 
         // Keep going while taking deliveries brings in something new: it may
         // have made locked items openable.
-        for (int round = 0; round < 4 && await TakeDeliveriesAsync(); round++)
+        for (int round = 0; round < 4 && await TakeDeliveryAsync(); round++)
         {
             await _processing.WaitAsync();
             try
@@ -531,7 +531,7 @@ public sealed partial class RoomService : IDisposable
             error = current.RolesOf(bot.Id).Any(r => r.Id == roleId)
                 ? null
                 : await AssignRolesAsync(room, bot.Id, roles);
-            return error ?? await LimitBotDefaultsAsync(room, bot.Id, granted);
+            return error ?? await RestrictBotAsync(room, bot.Id, granted);
         }
 
         // A bot not yet in the room gets its role later, in AssignPendingBotRolesAsync, once it
@@ -599,7 +599,7 @@ public sealed partial class RoomService : IDisposable
                 .Select(r => r.Id)
                 .Append(roleId)];
             await AssignRolesAsync(room, bot, roles);
-            await LimitBotDefaultsAsync(room, bot, role.Permissions);
+            await RestrictBotAsync(room, bot, role.Permissions);
         }
     }
 

@@ -35,27 +35,26 @@ public sealed partial class RoomService : IDisposable
 
         var epochs = new List<EpochKey>();
 
-        // Room-level responders answer with every held epoch the request names in Supporting.
+        // Room-level responders answer with every held room-wide epoch the requester is entitled
+        // to: the group-state keys, and the rest from its entitlement on.
         if (IsResponder(state, request))
         {
             epochs.AddRange(entry.Epochs.Where(
-                e => request.Supporting.Any(r => r.AsSpan().SequenceEqual(e.Id))));
+                e => !e.IsChannel && (e.Kind == EpochKind.State || e.Index >= since)));
         }
 
-        // And for each channel the requester was eligible for, where this client is one
-        // of the responders among its viewers.
+        // And for each channel the requester may view, where this client is one of the
+        // responders among its viewers, that channel's epochs from its entitlement on.
         foreach (var channel in state.Channels
-            .Where(c => state.WasEligible(c.Id, request.User)))
+            .Where(c => state.CanView(request.User, c.Id)))
         {
-            // The same epoch can be added both here and above, or once per channel, so the list
-            // may hold duplicates.
             if (IsResponder(state.Viewers(channel.Id), request))
                 epochs.AddRange(entry.Epochs.Where(
-                    e => request.Supporting.Any(r => r.AsSpan().SequenceEqual(e.Id))));
+                    e => e.IsChannel && e.Channel == channel.Id && e.Index >= since));
         }
 
-        // Only epochs this client actually holds and the requester named can be sent; with none
-        // there is nothing to grant.
+        // Only epochs this client actually holds and the requester is entitled to can be sent;
+        // with none there is nothing to grant.
         bool answered = epochs.Count > 0;
 
         // A device of the user it is for, or not at all: a key sealed to anyone else
@@ -65,7 +64,7 @@ public sealed partial class RoomService : IDisposable
 
         // Keys go only to the requesting device, which has just been checked to belong to the
         // requesting user.
-        await GrantAsync(entry, request.User, epochs, device: request.Device, keys: true, message: null);
+        await GrantAsync(entry, request.User, epochs, device: request.Device);
     }
 
     /// <summary>

@@ -366,7 +366,7 @@ public sealed partial class RoomService : IDisposable
         {
             // Own handling comes first, then the app's handlers; whatever nobody claims is queued
             // for OfferUnclaimedAsync, dropping the oldest past MaxUnclaimed.
-            if (!await TakeOwnTemporaryAsync(entry, content) && !await OfferAsync(entry, content))
+            if (!await TakeHistoryAsync(entry, content) && !await OfferAsync(entry, content))
             {
                 lock (_unclaimed)
                 {

@@ -90,14 +90,14 @@ public sealed partial class RoomService : IDisposable
         _started = true;
         _stopped = false;
         _startedAt = DateTimeOffset.UtcNow;
-        _messenger.OtherItemHandler = HandleMailboxItemAsync;
+        _messenger.OtherItemHandler = HandleGrantAsync;
         _messenger.Attach(this);
         _connection.RoomItemsPushed += OnPushed;
         _connection.LivePushed += OnLivePushed;
         _connection.TemporaryPushed += OnTemporaryPushed;
         _connection.RoomDeletedPushed += OnRoomDeletedPushed;
         _connection.Changed += OnConnectionChanged;
-        await LoadAsync();
+        await RestoreAsync();
         // A copy of the entries is looped over, so changes to _rooms during FollowAsync can't
         // break the loop.
         foreach (var entry in _rooms.Values.ToList()) await FollowAsync(entry);
@@ -157,7 +157,7 @@ public sealed partial class RoomService : IDisposable
             return string.IsNullOrEmpty(name) ? user.Key.Fingerprint() : name;
         }
         // Failing that, the label a key member gave in one of the rooms.
-        var fromRoom = _rooms.Values.Select(e => e.State?.Keys.FirstOrDefault(k => k.Member == user))
+        var fromRoom = _rooms.Values.Select(e => e.State?.KeyMembers.GetValueOrDefault(user))
             .FirstOrDefault(k => k != null);
         // A label from any held room is used, first match wins. With no label, the fingerprint is
         // shown.

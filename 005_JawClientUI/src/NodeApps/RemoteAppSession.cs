@@ -9,6 +9,7 @@ using Jaw.Core.Forwarding;
 using Jaw.Core.Identity;
 using Jaw.Core.NodeApps;
 using Jaw.Core.Objects;
+using Jaw.Core.Rooms;
 
 namespace Jaw.Client.UI.NodeApps;
 
@@ -117,6 +118,105 @@ public sealed class RemoteAppSession : IAsyncDisposable
 
 	/// <summary>True when the path had to end at the user's own node, so the app's node knows the asker.</summary>
 	public bool Alone { get; }
+
+	/// <summary>The throwaway account's vault never leaves memory, so it isn't stretched.</summary>
+	private static readonly VaultParameters Throwaway = new(MemoryKiB: 8, Iterations: 1, Parallelism: 1);
+
+	/// <summary>
+	/// Opens an app: a throwaway account on the user's own node makes the room requests go out
+	/// through, its first forwarder joins it, and the path runs on through a second forwarder to
+	/// the app's own. An app on the user's own node is reached there alone. Null with the reason
+	/// when it can't be opened.
+	/// </summary>
+	public static async Task<(RemoteAppSession? Session, string? Error)> OpenAsync(
+		NodeConnection connection, NodeAppAdvert advert, TimeProvider? time = null)
+	{
+		ArgumentNullException.ThrowIfNull(connection);
+		ArgumentNullException.ThrowIfNull(advert);
+		time ??= TimeProvider.System;
+		if (connection.Node is not { } node || connection.Endpoint is not { } endpoint)
+			return (null, "Connect to your node first.");
+		if (!advert.VerifySignature()) return (null, "This app's advert doesn't check out.");
+		var home = node.Id;
+		if (await OwnAsync(connection, advert.Forwarder) is not { } last)
+			return (null, "The app's node can't be reached right now.");
+
+		var identity = new IdentityService(new MemoryKeyStore(), Throwaway);
+		var own = new NodeConnection(connection.Connector);
+		var store = new MemoryLocalStore();
+		var messenger = new Messenger(own, identity, store);
+		var rooms = new RoomService(own, identity, store, messenger);
+		SealedObjectId? room = null;
+		RemoteAppSession? opened = null;
+		try
+		{
+			await identity.CreateAsync(Convert.ToHexString(RandomNumberGenerator.GetBytes(16)));
+			var device = identity.Device!;
+			if (!await own.ConnectAsync(endpoint, device, home))
+				return (null, own.LastError ?? "Your node can't be reached right now.");
+			var (user, devices) = device.BuildRegistration(home, time.GetUtcNow());
+			var registered = await own.RegisterAsync(user, devices);
+			if (!registered.Ok) return (null, registered.Message);
+			await rooms.StartAsync();
+			if (rooms.CannotCreateRooms is { } cannot) return (null, cannot);
+			room = await rooms.CreateAsync("", "", RoomKind.SingleChannel, RoomVisibility.Private);
+
+			var now = time.GetUtcNow();
+			var alone = last.Node == home;
+			var candidates = await CandidatesAsync(connection, home, last.Node, now);
+			ForwardNext? first = null;
+			// The first forwarder to join the room within its time goes first; one that doesn't
+			// is avoided for a while. With none, the user's own node goes first.
+			foreach (var candidate in candidates.Take(MaxFirstForwarders))
+			{
+				if (await PickAsync(connection, [candidate], home) is not { } hop) continue;
+				if (await JoinAsync(rooms, room, hop, time)) { first = hop; break; }
+				MarkFailed(candidate, now);
+			}
+			if (first is null && await OwnAsync(connection, home) is { } ownHop && await JoinAsync(rooms, room, ownHop, time))
+				first = ownHop;
+			if (first is null) return (null, "No forwarder took the app's room. Try again later.");
+			// A node named twice in a row opens the next layer itself, so a path short of
+			// forwarders keeps its three hops.
+			var second = await PickAsync(connection, candidates, first.Node) ?? first;
+			opened = new RemoteAppSession(advert, identity, own, messenger, rooms, room,
+				[first, second, last], home, alone, time);
+			return (opened, null);
+		}
+		catch (Exception ex) when (ex is InvalidOperationException or System.Net.WebSockets.WebSocketException
+			or OperationCanceledException)
+		{
+			return (null, ex.Message);
+		}
+		finally
+		{
+			// Whatever didn't become a session is let go of: its room deleted, the rest disposed.
+			if (opened is null)
+			{
+				if (room is { } made) await DeleteQuietlyAsync(rooms, made);
+				rooms.Dispose(); messenger.Dispose(); await own.DisposeAsync(); identity.Dispose();
+			}
+		}
+	}
+
+	/// <summary>Makes a forwarder a key member of the room and waits, within
+	/// <see cref="JoinTimeoutPerForwarder"/>, for it to join.</summary>
+	private static async Task<bool> JoinAsync(RoomService rooms, SealedObjectId room, ForwardNext hop, TimeProvider time)
+	{
+		var member = new UserId(hop.Keys.SigningKey);
+		// Its grants are handed to its node's forwarder endpoint.
+		rooms.LinkForwarder(member, hop.Node);
+		using var changed = new ChangeSignal(rooms);
+		if (await rooms.InviteKeyAsync(room, hop.Keys.SigningKey, hop.Keys.EncryptionKey, "forwarder") is not null)
+			return false;
+		var deadline = time.GetUtcNow() + JoinTimeoutPerForwarder;
+		while (time.GetUtcNow() < deadline)
+		{
+			if (rooms.Get(room)?.State?.IsMember(member) == true) return true;
+			await changed.WaitAsync(time);
+		}
+		return false;
+	}
 
 	private static bool RecentlyFailed(NodeId node, DateTimeOffset now) =>
 		Failed.TryGetValue(node, out var at) && now - at < AvoidFailedFor;

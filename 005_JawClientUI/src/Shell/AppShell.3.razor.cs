@@ -238,7 +238,7 @@ public partial class AppShell : ComponentBase, IDisposable
             sync.StartAsync();
         // The directory is fetched once per initialization. Pinned and Communities stay on this
         // snapshot until it is fetched again.
-        _directory = await Rooms.ListAsync();
+        _directory = await Rooms.ListRoomsAsync();
         // The device's own identity: a handle the node has claimed for it is shown
         // rather than the fingerprint.
         if (Me is { } me

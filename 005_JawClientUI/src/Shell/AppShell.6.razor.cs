@@ -140,7 +140,7 @@ public partial class AppShell : ComponentBase, IDisposable
 
     private async Task OnRoomCreated(SealedObjectId room)
     {
-        _directory = await Rooms.ListAsync();
+        _directory = await Rooms.ListRoomsAsync();
         OpenRoom(room);
     }
 

@@ -315,7 +315,7 @@ public class BrowseView : ComponentBase, IDisposable
 
     private async Task LoadDirectoryAsync()
     {
-        _directory = await Rooms.ListAsync();
+        _directory = await Rooms.ListRoomsAsync();
         RefreshSample();
     }
 

@@ -520,7 +520,7 @@ public class PeoplePicker : ComponentBase, IDisposable
             // empty trimmed name is passed as "".
             var id = await Rooms.CreateAsync(
                 _groupName.Trim(), "", RoomKind.SingleChannel, RoomVisibility.Private,
-                new Jaw.Core.Set<UserId>([.. _picked.Select(p => p.User)]));
+                [.. _picked.Select(p => p.User).Distinct()]);
 
             await OnGroup.InvokeAsync(id);
         }

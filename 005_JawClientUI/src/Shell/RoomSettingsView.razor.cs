@@ -1230,7 +1230,7 @@ public class RoomSettingsView : ComponentBase
     private async Task SaveChannelAsync(string channel)
     {
         _busy = true;
-        _error = await Rooms.UpdateChannelAsync(Entry.Id, channel, _channelName, _channelTopic);
+        _error = await Rooms.AddChannelAsync(Entry.Id, channel, _channelName, _channelTopic);
         _busy = false;
         if (_error == null) _channelEditing = null;
     }

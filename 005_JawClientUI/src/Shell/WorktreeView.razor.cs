@@ -862,7 +862,7 @@ public class WorktreeView:ComponentBase
 		StateHasChanged();
 		try
 		{
-			if(await Rooms.LoadFileAsync(content) is {} data)
+			if(await Rooms.GetFileAsync(content) is {} data)
 			{
 				await media.SaveAsync(data,name,content.MimeType);
 				return;

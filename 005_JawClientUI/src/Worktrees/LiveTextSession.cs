@@ -148,7 +148,7 @@ public sealed class LiveTextSession : IDisposable
         // A file with a text base gets its content from the log replayed in PartedText.Build, so
         // the base string starts empty.
         if (file.Current is null || file.TextBase is not null) return "";
-        var bytes = await rooms.LoadFileAsync(file.Current.Content);
+        var bytes = await rooms.GetFileAsync(file.Current.Content);
         if (bytes is null) return null;
         // The decoder is strict and throws on invalid bytes, which is how non-text content becomes
         // null. A leading BOM is dropped so it never shows up as a character.

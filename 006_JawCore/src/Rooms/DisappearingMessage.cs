@@ -74,6 +74,32 @@ public sealed record DisappearingMessage(SealedObjectId Room, string Channel, Us
         return w.Encode();
     }
 
+    /// <summary>Reads the nine-element form <see cref="Encode"/> writes; FormatException on
+    /// anything else. The signature is read, not checked.</summary>
+    public static DisappearingMessage Decode(ReadOnlyMemory<byte> data)
+    {
+        try
+        {
+            var r = RecordEncoding.NewReader(data);
+            if (RecordEncoding.ReadArrayLength(r) != 9) throw new FormatException("Not a disappearing message.");
+            var message = new DisappearingMessage(new SealedObjectId(r.ReadByteString()), r.ReadTextString(),
+                new UserId(new PublicKey(r.ReadByteString())), new PublicKey(r.ReadByteString()),
+                new UserId(new PublicKey(r.ReadByteString())), r.ReadInt64(), r.ReadInt32(), r.ReadTextString())
+            {
+                Signature = r.ReadByteString(),
+            };
+            r.ReadEndArray();
+            if (r.BytesRemaining != 0 || message.Text.Length is 0 or > MaxTextLength || !ViewTimes.Contains(message.ViewSeconds))
+                throw new FormatException("Not a disappearing message.");
+            return message;
+        }
+        catch (Exception ex) when (ex is CborContentException or OverflowException or InvalidOperationException
+            or ArgumentException)
+        {
+            throw new FormatException("Malformed disappearing message.", ex);
+        }
+    }
+
     private void WriteFields(CborWriter w, int count)
     {
         w.WriteStartArray(count);

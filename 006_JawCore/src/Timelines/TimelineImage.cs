@@ -72,4 +72,7 @@ public static class TimelineImage
         // Running out of segments or bytes without finding a frame header counts as a rejection.
         return null;
     }
+
+    /// <summary>Whether <paramref name="image"/> passes <see cref="Inspect"/>.</summary>
+    public static bool IsAcceptable(ReadOnlySpan<byte> image) => Inspect(image) is not null;
 }

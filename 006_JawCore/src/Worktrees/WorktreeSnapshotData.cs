@@ -91,6 +91,77 @@ public sealed record WorktreeSnapshotData(IReadOnlyList<WorktreeSnapshotItem> It
         return w.Encode();
     }
 
+    /// Reads a snapshot in the `Encode` layout (§5.1-6); FormatException on anything else. An
+    /// empty parent or deleting user reads as none.
+    public static WorktreeSnapshotData Decode(ReadOnlyMemory<byte> data)
+    {
+        if (data.Length > MaxEncodedBytes) throw new FormatException("Snapshot too large.");
+        try
+        {
+            var r = new CborReader(data, CborConformanceMode.Canonical);
+            if (RecordEncoding.ReadArrayLength(r) != 2 || r.ReadInt32() != Format) throw new FormatException("Not a snapshot.");
+            var n = RecordEncoding.ReadArrayLength(r);
+            var items = new List<WorktreeSnapshotItem>(Math.Min(n, 4096));
+            long chars = 0;
+            for (var i = 0; i < n; i++)
+            {
+                if (RecordEncoding.ReadArrayLength(r) != 14) throw new FormatException("Malformed item.");
+                var id = r.ReadByteString();
+                var type = (WorktreeItemType)r.ReadUInt32();
+                var parent = r.ReadByteString();
+                var name = r.ReadTextString();
+                var deleted = r.ReadBoolean();
+                var deletedBy = r.ReadByteString();
+                var locked = r.ReadBoolean();
+                var createdBy = new UserId(new Crypto.PublicKey(r.ReadByteString()));
+                var createdAt = r.ReadInt64();
+                var changedAt = r.ReadInt64();
+                var createdIn = r.ReadByteString();
+                WorktreeVersion? current = null;
+                if (r.PeekState() == CborReaderState.Null) r.ReadNull();
+                else
+                {
+                    if (RecordEncoding.ReadArrayLength(r) != 4) throw new FormatException("Malformed version.");
+                    current = new WorktreeVersion(FileAttachment.Read(r), new UserId(new Crypto.PublicKey(r.ReadByteString())),
+                        r.ReadInt64(), r.ReadByteString());
+                    r.ReadEndArray();
+                }
+                List<TextStructure>? text = null;
+                if (r.PeekState() == CborReaderState.Null) r.ReadNull();
+                else
+                {
+                    var nt = RecordEncoding.ReadArrayLength(r);
+                    text = new List<TextStructure>(Math.Min(nt, 4096));
+                    for (var t = 0; t < nt; t++) text.Add(ReadText(r, ref chars));
+                    r.ReadEndArray();
+                }
+                var nl = RecordEncoding.ReadArrayLength(r);
+                var labels = new List<WorktreeLabel>(Math.Min(nl, 4096));
+                for (var l = 0; l < nl; l++)
+                {
+                    if (RecordEncoding.ReadArrayLength(r) != 4) throw new FormatException("Malformed label.");
+                    labels.Add(new WorktreeLabel(r.ReadTextString(), r.ReadByteString(),
+                        new UserId(new Crypto.PublicKey(r.ReadByteString())), r.ReadInt64()));
+                    r.ReadEndArray();
+                }
+                r.ReadEndArray();
+                r.ReadEndArray();
+                items.Add(new WorktreeSnapshotItem(id, type, parent.Length == 0 ? null : parent, name, deleted,
+                    deletedBy.Length == 0 ? null! : new UserId(new Crypto.PublicKey(deletedBy)), locked, createdBy,
+                    createdAt, changedAt, createdIn, current!, text!) { Labels = labels });
+            }
+            r.ReadEndArray();
+            r.ReadEndArray();
+            if (r.BytesRemaining != 0) throw new FormatException("Bytes after the snapshot.");
+            return new WorktreeSnapshotData(items);
+        }
+        catch (Exception ex) when (ex is CborContentException or OverflowException or InvalidOperationException
+            or ArgumentException)
+        {
+            throw new FormatException("Malformed snapshot.", ex);
+        }
+    }
+
     /// One text (§2.3): its runs (author, parent replica and counter, side, first counter,
     /// text, order key), its deleted ranges (replica, first counter, length), and its aliases
     /// (replica, first, length, and the replica and counter of the id they collapse onto).
