@@ -185,6 +185,9 @@ public sealed class ProfileService : IDisposable
     /// </summary>
     public string StatusOf(UserId user) => Get(user)?.StatusAt(_time.GetUtcNow()) ?? "";
 
+    /// <summary>Whether they're away right now, as far as is known (<see cref="Presence"/>).</summary>
+    public bool IsAway(UserId user) => Presence(user) == Availability.Away;
+
     /// <summary>A listing's picture the same way — the image belongs to whoever published it.</summary>
     public string? ListingPictureUrl(RoomListing? listing)
     {

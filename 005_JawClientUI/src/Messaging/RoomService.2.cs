@@ -206,7 +206,7 @@ public sealed partial class RoomService : IDisposable
         ArgumentNullException.ThrowIfNull(with);
         // Live sends are limited to the kinds that HandleLiveAsync accepts; any other kind has to
         // go through the room log.
-        if (kind is not (RoomEventKind.AppState or RoomEventKind.TextEdit or RoomEventKind.TextCursor))
+        if (kind is not (RoomEventKind.AppState or RoomEventKind.TextEdit or RoomEventKind.TextCursor or RoomEventKind.NodeAppMoment))
             return "Only typing, cursors and app changes are sent live.";
         if (!_connection.Supports("live-rooms"))
             return "Your node doesn't pass on live editing yet.";
@@ -262,12 +262,12 @@ public sealed partial class RoomService : IDisposable
             if (epoch is null || !epoch.IsChannel
                 || !RoomSeal.TryOpen(item, epoch, out var e)
                 || e.Channel != epoch.Channel) return;
-            if (e.Kind is not (RoomEventKind.AppState or RoomEventKind.TextEdit or RoomEventKind.TextCursor)) return;
+            if (e.Kind is not (RoomEventKind.AppState or RoomEventKind.TextEdit or RoomEventKind.TextCursor or RoomEventKind.NodeAppMoment)) return;
             // Our own, mirrored back.
             if (e.Author == Me && e.AuthorDevice == Device.DeviceKey.PublicKey) return;
-            // A cursor needs only view rights. An edit needs edit rights on that generation. An
-            // app change needs view rights and a file item that exists in the worktree.
-            var allowed = e.Kind == RoomEventKind.TextCursor
+            // A cursor or an app's moment needs only view rights. An edit needs edit rights on that
+            // generation. An app change needs view rights and a file item that exists in the worktree.
+            var allowed = e.Kind is RoomEventKind.TextCursor or RoomEventKind.NodeAppMoment
                 ? state.CanView(e.Author, e.Channel)
                 : e.Kind == RoomEventKind.TextEdit
                     // Keystrokes only matter from someone allowed to change this file.

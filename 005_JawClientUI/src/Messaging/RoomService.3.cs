@@ -378,6 +378,17 @@ public sealed partial class RoomService : IDisposable
             : PurgeAsync(room, [.. entry.Junk.Values]);
 
     /// <summary>
+    /// Reacts to a message with an emoji or a short word.
+    /// </summary>
+    public Task<string?> ReactAsync(SealedObjectId room, byte[] message, string reaction)
+    {
+        ArgumentNullException.ThrowIfNull(message);
+        var entry = _rooms.GetValueOrDefault(room);
+        if (entry == null) return Task.FromResult<string?>("Unknown room.");
+        return PostEventAsync(entry, RoomEventKind.Reaction, e => e with { TargetEvent = message, Text = (reaction ?? "").Trim() });
+    }
+
+    /// <summary>
     /// Add or remove one of someone's roles.
     /// </summary>
     public Task<string?> ToggleRoleAsync(SealedObjectId room, UserId user, string role)

@@ -518,6 +518,9 @@ public sealed partial class RoomService : IDisposable
         }
 
         _dismissedBots.Remove((room, bot.Id));
+        // The approval itself goes on record: who let this bot in is read from it (a call from
+        // the bot rings only someone who did).
+        await PostEventAsync(_rooms[room], RoomEventKind.BotApproved, e => e with { Target = bot.Id });
         // State is read again after the role upsert, which replaces it.
         RoomState current = _rooms[room].State!;
         if (current.IsMember(bot.Id))

@@ -68,6 +68,30 @@ public static class SidebarOrder
     }
 
     /// <summary>
+    /// The saved list back from <see cref="Encode"/>'s form, with the same caps applied: none saved,
+    /// or bytes that aren't such a list, read as an empty list (everything in its incoming order).
+    /// </summary>
+    public static IReadOnlyList<string> Decode(byte[]? data)
+    {
+        if (data is null) return [];
+        try
+        {
+            var r = new CborReader(data, CborConformanceMode.Canonical);
+            var count = r.ReadStartArray() ?? throw new FormatException("Indefinite list.");
+            // Past the cap nothing more is read; a longer list never came from Encode.
+            if (count > MaxEntries) return [];
+            var keys = new List<string>(count);
+            for (var i = 0; i < count; i++) keys.Add(r.ReadTextString());
+            r.ReadEndArray();
+            return keys.Where(k => k.Length > 0 && k.Length <= MaxKeyLength).Distinct(StringComparer.Ordinal).ToList();
+        }
+        catch (Exception ex) when (ex is CborContentException or InvalidOperationException or FormatException)
+        {
+            return [];
+        }
+    }
+
+    /// <summary>
     /// Orders <paramref name="items"/> by the saved list WITHOUT forgetting anything the list omits: every
     /// unlisted item first (new chats stay visible and findable), then the ordered ones in saved order. Match each
     /// by its own namespaced key (<c>"c:"</c>/<c>"r:"</c>): the list holds literals, so comparing a bare slot id

@@ -53,6 +53,10 @@ public sealed record RoomEvent
 
     /// <summary>A change of focus inside one app surface.</summary>
     public const int MaxAppPlaceLength = 128;
+    /// <summary>A reaction is one emoji or a short word.</summary>
+    public const int MaxReactionLength = 32;
+    /// <summary>An app's live state on a file; it has to fit one live item (4096 bytes sealed).</summary>
+    public const int MaxAppStateLength = 3072;
 
     /// <summary>A setting's name.</summary>
     public const int MaxSettingKeyLength = 64;
@@ -320,8 +324,13 @@ public sealed record RoomEvent
         // `is ... or ...` binds tighter than `&&`, so the 32-byte target rule applies only to
         // these four kinds.
         if (Kind is RoomEventKind.Edit or RoomEventKind.Delete or RoomEventKind.LinkPreview
-            or RoomEventKind.Interaction
+            or RoomEventKind.Interaction or RoomEventKind.Reaction or RoomEventKind.Annotation
             && TargetEvent.Length != 32) return false;
+        // A reaction or a note says something: a reaction is short, a note up to a message's length.
+        if (Kind is RoomEventKind.Reaction or RoomEventKind.Annotation && Text.Length == 0
+            || Kind == RoomEventKind.Reaction && Text.Length > MaxReactionLength) return false;
+        if (Kind == RoomEventKind.BotApproved && Target is null) return false;
+        if (Kind == RoomEventKind.AppState && (Channel.Length == 0 || FileItem.Length != 16)) return false;
         // A component message may stand alone with an empty target, or point at one event with a
         // 32-byte target.
         if (Kind == RoomEventKind.ComponentMessage && TargetEvent.Length is not (0 or 32)) return false;
@@ -389,7 +398,8 @@ public sealed record RoomEvent
         // values cannot ride under a signature.
         if (Kind != RoomEventKind.TextEdit && TextChanges is not null) return false;
         if (Kind is not (RoomEventKind.TextCursor or RoomEventKind.TextSplit) && (Cursor is not null || SelectionEnd is not null)) return false;
-        if (Kind is not (RoomEventKind.TextEdit or RoomEventKind.TextCursor or RoomEventKind.VersionLabel or RoomEventKind.TextSplit)
+        if (Kind is not (RoomEventKind.TextEdit or RoomEventKind.TextCursor or RoomEventKind.VersionLabel or RoomEventKind.TextSplit
+                or RoomEventKind.AppState)
             && FileItem.Length != 0) return false;
         if (Kind != RoomEventKind.WorktreeChange && Change is not null) return false;
 
@@ -421,7 +431,8 @@ public sealed record RoomEvent
             RoomEventKind.Relay => Channel.Length > 0 && ForwardPadding.Buckets.Contains(Payload.Length),
             RoomEventKind.SealedCopies => Channel.Length > 0 && Payload.Length != 0,
             RoomEventKind.Delivery => Channel.Length == 0 && Payload.Length != 0,
-            RoomEventKind.AppChanged => Channel.Length > 0 && Payload.Length is > 0 and <= MaxAppPlaceLength,
+            RoomEventKind.AppChanged or RoomEventKind.NodeAppMoment => Channel.Length > 0 && Payload.Length is > 0 and <= MaxAppPlaceLength,
+            RoomEventKind.AppState => Payload.Length is > 0 and <= MaxAppStateLength,
             RoomEventKind.Setting => Name.Length is > 0 and <= MaxSettingKeyLength && Payload.Length <= MaxSettingLength,
             _ => Payload.Length == 0,
         };
@@ -750,7 +761,7 @@ public sealed record RoomEvent
                 writer.WriteEndArray();
                 break;
 
-            case RoomEventKind.Relay or RoomEventKind.SealedCopies or RoomEventKind.AppChanged:
+            case RoomEventKind.Relay or RoomEventKind.SealedCopies or RoomEventKind.AppChanged or RoomEventKind.NodeAppMoment:
                 writer.WriteStartArray(2);
                 writer.WriteTextString(Channel);
                 writer.WriteByteString(Payload);
@@ -759,6 +770,27 @@ public sealed record RoomEvent
 
             case RoomEventKind.Delivery:
                 writer.WriteStartArray(1);
+                writer.WriteByteString(Payload);
+                writer.WriteEndArray();
+                break;
+
+            case RoomEventKind.Reaction or RoomEventKind.Annotation:
+                writer.WriteStartArray(2);
+                writer.WriteByteString(TargetEvent);
+                writer.WriteTextString(Text);
+                writer.WriteEndArray();
+                break;
+
+            case RoomEventKind.BotApproved:
+                writer.WriteStartArray(1);
+                writer.WriteByteString(Target.Key.Bytes);
+                writer.WriteEndArray();
+                break;
+
+            case RoomEventKind.AppState:
+                writer.WriteStartArray(3);
+                writer.WriteTextString(Channel);
+                writer.WriteByteString(FileItem);
                 writer.WriteByteString(Payload);
                 writer.WriteEndArray();
                 break;
@@ -1004,11 +1036,20 @@ public sealed record RoomEvent
                     ControlKey = new PublicKey(reader.ReadByteString()),
                 };
                 break;
-            case RoomEventKind.Relay or RoomEventKind.SealedCopies or RoomEventKind.AppChanged:
+            case RoomEventKind.Relay or RoomEventKind.SealedCopies or RoomEventKind.AppChanged or RoomEventKind.NodeAppMoment:
                 draft = draft with { Channel = reader.ReadTextString(), Payload = reader.ReadByteString() };
                 break;
             case RoomEventKind.Delivery:
                 draft = draft with { Payload = reader.ReadByteString() };
+                break;
+            case RoomEventKind.Reaction or RoomEventKind.Annotation:
+                draft = draft with { TargetEvent = reader.ReadByteString(), Text = reader.ReadTextString() };
+                break;
+            case RoomEventKind.BotApproved:
+                draft = draft with { Target = new UserId(new PublicKey(reader.ReadByteString())) };
+                break;
+            case RoomEventKind.AppState:
+                draft = draft with { Channel = reader.ReadTextString(), FileItem = reader.ReadByteString(), Payload = reader.ReadByteString() };
                 break;
             case RoomEventKind.Setting:
                 draft = draft with { Name = reader.ReadTextString(), Payload = reader.ReadByteString() };

@@ -176,7 +176,7 @@ public sealed record RoomHistoryAnswer
 
 public static class RoomSeal
 {
-    public static bool IsMessageKind(RoomEventKind kind) => kind is RoomEventKind.Message or RoomEventKind.Edit or RoomEventKind.Delete or RoomEventKind.Command or RoomEventKind.ComponentMessage or RoomEventKind.Interaction or RoomEventKind.FileMessage or RoomEventKind.LinkPreview or RoomEventKind.WorktreeChange or RoomEventKind.TextEdit or RoomEventKind.WorktreeSnapshot or RoomEventKind.SnapshotCheck or RoomEventKind.VersionLabel or RoomEventKind.TextSplit or RoomEventKind.Relay or RoomEventKind.SealedCopies;
+    public static bool IsMessageKind(RoomEventKind kind) => kind is RoomEventKind.Message or RoomEventKind.Edit or RoomEventKind.Delete or RoomEventKind.Command or RoomEventKind.ComponentMessage or RoomEventKind.Interaction or RoomEventKind.FileMessage or RoomEventKind.LinkPreview or RoomEventKind.WorktreeChange or RoomEventKind.TextEdit or RoomEventKind.WorktreeSnapshot or RoomEventKind.SnapshotCheck or RoomEventKind.VersionLabel or RoomEventKind.TextSplit or RoomEventKind.Relay or RoomEventKind.SealedCopies or RoomEventKind.Reaction or RoomEventKind.Annotation;
     /// <summary>
     /// Delivery is neither a message kind nor a state kind, so it can never be labelled as state.
     /// </summary>

@@ -47,6 +47,14 @@ public sealed partial class RoomState
             RoomEventKind.InviteKey => Has(author, RoomPermissions.Invite)
                 && e.Target is { } target && !_members.ContainsKey(target) && !_banned.Contains(target)
                 && (_keyMembers.ContainsKey(target) || _keyMembers.Count < MaxKeyMembers),
+            // A reaction or a note goes on a message its author can read and write in.
+            RoomEventKind.Reaction or RoomEventKind.Annotation => member
+                && Message(e.TargetEvent) is { } reacted
+                && Has(author, RoomPermissions.SendMessages | RoomPermissions.ViewChannel, reacted.Channel),
+            // Asking to come in is for someone outside, and not barred.
+            RoomEventKind.EntryRequest => !member && !_banned.Contains(author),
+            // Letting a bot in is role management: the approval names the bot.
+            RoomEventKind.BotApproved => member && Has(author, RoomPermissions.ManageRoles) && e.Target is not null,
             RoomEventKind.Edit => member
                 && Message(e.TargetEvent) is { } edited && edited.Author == author && e.Text.Length > 0
                 && edited.Event.Kind is RoomEventKind.Message or RoomEventKind.ComponentMessage or RoomEventKind.FileMessage

@@ -229,6 +229,8 @@ public sealed partial class RoomState
             case RoomEventKind.Command:
             case RoomEventKind.ComponentMessage:
             case RoomEventKind.FileMessage:
+            // An approval is kept with the room's messages, where who let which bot in is read.
+            case RoomEventKind.BotApproved:
                 // The index records the message's list position. Edits, previews and deletes
                 // replace the entry in place, so the position stays valid.
                 _messageIndex[Convert.ToHexString(e.Id)] = _messages.Count;

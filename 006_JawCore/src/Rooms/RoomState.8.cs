@@ -119,6 +119,7 @@ public sealed partial class RoomState
             RoomEventKind.Delete => Message(e.TargetEvent) is { } deleted
                 && (deleted.Author == e.Author || Outranks(e.Author, deleted.Author)),
             RoomEventKind.Interaction => InteractionTarget(e) is not null,
+            RoomEventKind.Reaction or RoomEventKind.Annotation => Message(e.TargetEvent) is not null,
             RoomEventKind.WorktreeChange => _worktrees.GetValueOrDefault(e.Channel) is { } tree
                 && tree.Accepts(e.Change!, true, true, true),
             RoomEventKind.TextEdit or RoomEventKind.TextSplit => _worktrees.GetValueOrDefault(e.Channel) is { } tree
