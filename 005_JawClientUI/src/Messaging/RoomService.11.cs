@@ -40,7 +40,7 @@ public sealed partial class RoomService : IDisposable
         });
 
         var entry = new RoomEntry(initialId);
-        var firstEpoch = NewEpoch(1, EpochKind.Messages);
+        var firstEpoch = NewEpoch(1, EpochKind.State);
         entry.AddEpochs([firstEpoch], Me);
         if (_connection.Node is { } genesisHost) entry.AddHosts([genesisHost.Id]);
 

@@ -28,10 +28,10 @@ public sealed partial class RoomService
         var create = entry.Events.Values.FirstOrDefault(e => e.Kind == RoomEventKind.Create);
         if (create is null) return;
 
-        // An explicit control seed wins; otherwise only grants to Me that carry a Key epoch send
-        // the current seed.
+        // An explicit control seed wins; otherwise only grants to Me that carry a group-state
+        // epoch (the write key's) send the current seed.
         var controlSeed = control
-            ?? (user == Me && epochs.Any(e => e.Kind == EpochKind.Messages) ? entry.CurrentControlSeed() : null);
+            ?? (user == Me && epochs.Any(e => e.Kind == EpochKind.State) ? entry.CurrentControlSeed() : null);
         // This node goes first, missing ids are removed and duplicates collapse, leaving at most
         // 16 hosts.
         var hosts = entry.Hosts.Prepend(_connection.Node?.Id).OfType<NodeId>().Distinct().Take(16).ToList();

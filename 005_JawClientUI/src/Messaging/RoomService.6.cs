@@ -20,17 +20,17 @@ public sealed partial class RoomService : IDisposable
         if (batch.Items.Count == 0)
             return;
 
-        // Sealed to the newest sealing key below every key this batch grants, or else to the
-        // oldest sealing key
-        var handedOut = entry.Epochs.Where(e => e.Kind == EpochKind.Messages && batch.Granted.Contains(Convert.ToHexString(e.Id)))
+        // Sealed to the newest group-state key below every key this batch grants, or else to the
+        // oldest one: every member holds the group-state keys of its membership
+        var handedOut = entry.Epochs.Where(e => e.Kind == EpochKind.State && batch.Granted.Contains(Convert.ToHexString(e.Id)))
             .Select(e => e.Index).DefaultIfEmpty(ulong.MaxValue).Min();
         // The sealing key must sit below every granted key, so a recipient who opens this copy
         // learns nothing it could not already read. With granted indexes 4 and 7, the newest
         // sealing key below 4 is used; when none is granted, the minimum stays ulong.MaxValue and
         // the newest sealing key of all is chosen.
-        var sealWith = entry.Epochs.Where(e => e.Kind == EpochKind.Messages && e.Index < handedOut)
+        var sealWith = entry.Epochs.Where(e => e.Kind == EpochKind.State && e.Index < handedOut)
                            .MaxBy(e => e.Index)
-                       ?? entry.Epochs.Where(e => e.Kind == EpochKind.Messages).MinBy(e => e.Index);
+                       ?? entry.Epochs.Where(e => e.Kind == EpochKind.State).MinBy(e => e.Index);
         if (sealWith is null)
             return;
 

@@ -1,0 +1,73 @@
+using System.Collections.Concurrent;
+using Jaw.Client.UI.Identity;
+using Jaw.Client.UI.Messaging;
+using Jaw.Client.UI.Network;
+using Jaw.Core.Crypto;
+using Jaw.Core.Identity;
+
+namespace Jaw.Tests.ClientUI;
+
+/// <summary>One person's client against a <see cref="TestNode"/>: identity, connection, messenger
+/// and rooms, registered and started the way the app starts them, all in memory.</summary>
+sealed class Person : IAsyncDisposable
+{
+    sealed class MemoryKeyStore : IKeyStore
+    {
+        byte[]? _vault;
+        public ValueTask<byte[]?> LoadAsync() => ValueTask.FromResult(_vault);
+        public ValueTask SaveAsync(byte[] vault) { _vault = vault; return ValueTask.CompletedTask; }
+        public ValueTask DeleteAsync() { _vault = null; return ValueTask.CompletedTask; }
+        public ValueTask<bool> RequestPersistenceAsync() => ValueTask.FromResult(true);
+    }
+
+    sealed class MemoryStore : ILocalStore
+    {
+        readonly ConcurrentDictionary<string, byte[]> _items = new(StringComparer.Ordinal);
+        public ValueTask<byte[]?> LoadAsync(string key) => ValueTask.FromResult(_items.TryGetValue(key, out var v) ? v : null);
+        public ValueTask SaveAsync(string key, byte[] data) { _items[key] = data; return ValueTask.CompletedTask; }
+        public ValueTask DeleteAsync(string key) { _items.TryRemove(key, out _); return ValueTask.CompletedTask; }
+    }
+
+    Person(IdentityService identity, NodeConnection connection, Messenger messenger, RoomService rooms)
+        => (Identity, Connection, Messenger, Rooms) = (identity, connection, messenger, rooms);
+
+    public IdentityService Identity { get; }
+    public NodeConnection Connection { get; }
+    public Messenger Messenger { get; }
+    public RoomService Rooms { get; }
+    public UserId Id => Identity.UserId!;
+
+    public static async Task<Person> StartAsync(TestNode node, string name)
+    {
+        var identity = new IdentityService(new MemoryKeyStore(), new VaultParameters(MemoryKiB: 8, Iterations: 1, Parallelism: 1));
+        await identity.CreateAsync("correct horse battery", name);
+        var connection = new NodeConnection(new ClientWebSocketConnector());
+        Assert.True(await connection.ConnectAsync(node.Endpoint, identity.Device!, node.Record.Id));
+        var (user, devices) = identity.Device!.BuildRegistration(node.Record.Id, DateTimeOffset.UtcNow);
+        Assert.True((await connection.RegisterAsync(user, devices)).Ok);
+        var store = new MemoryStore();
+        var messenger = new Messenger(connection, identity, store);
+        var rooms = new RoomService(connection, identity, store, messenger);
+        await rooms.StartAsync();
+        await messenger.StartAsync();
+        return new Person(identity, connection, messenger, rooms);
+    }
+
+    /// <summary>Waits for something another client's post makes true here.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 50)
+        {
+            if (waited > 10_000) throw new TimeoutException("It didn't happen.");
+            await Task.Delay(50);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Rooms.Stop();
+        Messenger.Stop();
+        await Connection.DisposeAsync();
+        Identity.Dispose();
+    }
+}
