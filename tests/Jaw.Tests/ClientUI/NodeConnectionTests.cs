@@ -83,4 +83,25 @@ public class NodeConnectionTests
         Assert.True(await connection.AcceptNodeChangeAsync(device));
         Assert.Equal(second.Record.Id, connection.Node!.Id);
     }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task OlderHistoryIsAskedOfANodeThatRestoresIt(bool restores)
+    {
+        await using var node = new TestNode();
+        node.Features = restores ? [NodeFeatures.HistoryRestore] : [];
+        var room = new Jaw.Core.Objects.SealedObjectId(new byte[Jaw.Core.Objects.SealedObjectId.Length]);
+        node.Answer = f => f.Type == FrameType.RestoreRoomHistory
+            ? new Frame(FrameType.RoomHistoryInfo, 0, RoomMessages.Encode(new RoomMessages.HistoryInfo(
+                RoomMessages.DecodeHistoryRequest(f.Body).Room, 0, RoomMessages.DecodeHistoryRequest(f.Body).Max, 2)))
+            : TestNode.Status(ClientStatus.Ok, "");
+        await using var connection = Connection();
+        using var device = LocalDevice.CreateFor(SigningKeyPair.Generate(), "Ana");
+        Assert.True(await connection.ConnectAsync(node.Endpoint, device));
+
+        var info = await connection.RestoreRoomHistoryAsync(room, 50);
+        Assert.Equal(restores ? 50 : null, info?.Asked);
+        Assert.Equal(restores, node.Requests.Any(f => f.Type == FrameType.RestoreRoomHistory));
+    }
 }

@@ -1,0 +1,27 @@
+namespace Jaw.Tests.ClientUI;
+
+public class MessengerTests
+{
+    [Fact]
+    public async Task ADirectMessageIsSentEditedAndDeleted()
+    {
+        await using var node = new TestNode();
+        await using var ana = await Person.StartAsync(node, "Ana");
+        await using var ben = await Person.StartAsync(node, "Ben");
+
+        Assert.Null(await ana.Messenger.SendAsync(ben.Id, "hi Ben"));
+        // Someone new is a request until it's accepted.
+        await Person.Until(() => ben.Messenger.Requests.Contains(ana.Id));
+        Assert.Null(await ben.Messenger.AcceptRequestAsync(ana.Id));
+        await Person.Until(() => ben.Messenger.Get(ana.Id)?.Messages.Any(m => m.Text == "hi Ben") == true);
+        var sent = ana.Messenger.Get(ben.Id)!.Messages.Single();
+
+        Assert.Null(await ana.Messenger.EditAsync(ben.Id, sent.Id, "hi, Ben"));
+        await Person.Until(() => ben.Messenger.Get(ana.Id)!.Messages.Single().Text == "hi, Ben");
+        Assert.Null(await ana.Messenger.DeleteAsync(ben.Id, sent.Id));
+        await Person.Until(() => ben.Messenger.Get(ana.Id)!.Messages.Count == 0);
+
+        // Only what you sent is yours to change.
+        Assert.NotNull(await ben.Messenger.EditAsync(ana.Id, sent.Id, "hijacked"));
+    }
+}
