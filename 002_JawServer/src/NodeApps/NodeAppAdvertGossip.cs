@@ -28,7 +28,7 @@ namespace Jaw.Server.NodeApps {
         protected override FrameType SummaryFrame => FrameType.NodeAppAdvertSummary;
 
         /// <inheritdoc />
-        protected override FrameType RecordsFrame => FrameType.NodeAppAdvertRecords;
+        protected override FrameType RecordsFrame => FrameType.NodeAppAdverts;
 
         /// <inheritdoc />
         protected override int MaxRecordsPerFrame => MaxPerFrame;

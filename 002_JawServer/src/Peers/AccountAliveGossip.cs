@@ -25,7 +25,7 @@ public sealed class AccountAliveGossip : RecordGossip<UserId, AccountAlive>
     }
 
     protected override FrameType SummaryFrame => FrameType.AccountAliveSummary;
-    protected override FrameType RecordsFrame => FrameType.AccountAliveRecords;
+    protected override FrameType RecordsFrame => FrameType.AccountAlives;
     protected override int MaxRecordsPerFrame => MaxPerFrame;
     /// <summary>
     /// An account's verifying key is the key inside its UserId, so records are checked against the

@@ -25,7 +25,7 @@ public sealed class NodeProfileV2Gossip : RecordGossip<NodeId, NodeProfile>
     }
 
     protected override FrameType SummaryFrame => FrameType.NodeProfileV2Summary;
-    protected override FrameType RecordsFrame => FrameType.NodeProfileV2Records;
+    protected override FrameType RecordsFrame => FrameType.NodeProfilesV2;
 
     protected override int MaxRecordsPerFrame => MaxPerFrame;
 

@@ -29,7 +29,7 @@ public sealed class UserProfileV2Gossip : RecordGossip<UserId, UserProfile>
     /// receive them.
     /// </summary>
     protected override FrameType SummaryFrame => FrameType.UserProfileV2Summary;
-    protected override FrameType RecordsFrame => FrameType.UserProfileV2Records;
+    protected override FrameType RecordsFrame => FrameType.UserProfilesV2;
 
     protected override int MaxRecordsPerFrame => MaxPerFrame;
 
