@@ -17,6 +17,10 @@ public sealed record PeerOptions
     /// <summary><c>Jaw:Peers:MaxClockSkew</c> — how far ahead of this node's clock a record may be issued.</summary>
     public TimeSpan MaxClockSkew { get; init; } = TimeSpan.FromMinutes(10);
 
+    /// <summary><c>Jaw:Peers:Seeds</c> — peer endpoints (<c>wss://host/ws/peer</c>) dialed at start, besides the nodes of
+    /// the bootstrap file; whichever node answers there proves its key in the handshake.</summary>
+    public IReadOnlyList<string> Seeds { get; init; } = [];
+
     public static PeerOptions From(IConfiguration configuration)
     {
         ArgumentNullException.ThrowIfNull(configuration);
@@ -27,7 +31,8 @@ public sealed record PeerOptions
         {
             MaxNodeRecords = Math.Max(1, section.GetValue("MaxNodeRecords", defaults.MaxNodeRecords)),
             NodeRecordTtl = section.GetValue("NodeRecordTtl", defaults.NodeRecordTtl),
-            MaxClockSkew = section.GetValue("MaxClockSkew", defaults.MaxClockSkew)
+            MaxClockSkew = section.GetValue("MaxClockSkew", defaults.MaxClockSkew),
+            Seeds = section.GetSection("Seeds").Get<string[]>() ?? []
         };
     }
 }
