@@ -104,7 +104,7 @@ public sealed class PeerLinkTests : IAsyncDisposable
         return node;
     }
 
-    private sealed class TestNode : IAsyncDisposable
+    internal sealed class TestNode : IAsyncDisposable
     {
         private WebApplication _app = null!;
         public Uri Endpoint { get; private set; } = null!;
@@ -114,9 +114,13 @@ public sealed class PeerLinkTests : IAsyncDisposable
         public PeerManager Peers { get; private set; } = null!;
         public PeerConnector Connector { get; private set; } = null!;
         public IPeerDialer Dialer { get; private set; } = null!;
+        public IConfiguration Configuration { get; private set; } = null!;
         public RecordingProtocol Protocol { get; } = new();
 
-        public static async Task<TestNode> StartAsync(string dataDirectory, Func<IPeerDialer, IPeerDialer>? wrap)
+        /// <summary>A node; <paramref name="settings"/> add to its configuration, <paramref name="protocols"/> give the
+        /// protocols its peer manager runs besides <see cref="Protocol"/>.</summary>
+        public static async Task<TestNode> StartAsync(string dataDirectory, Func<IPeerDialer, IPeerDialer>? wrap,
+            IDictionary<string, string?>? settings = null, Func<TestNode, IEnumerable<IPeerProtocol>>? protocols = null)
         {
             var node = new TestNode();
             var builder = WebApplication.CreateSlimBuilder();
@@ -137,14 +141,16 @@ public sealed class PeerLinkTests : IAsyncDisposable
             {
                 ["Jaw:DataDirectory"] = dataDirectory,
                 ["Jaw:PublicEndpoints:0"] = node.Endpoint.ToString(),
-            }).Build();
+            }).AddInMemoryCollection(settings ?? new Dictionary<string, string?>()).Build();
+            node.Configuration = configuration;
             var identity = NodeIdentity.LoadOrCreate(dataDirectory, NullLogger.Instance);
             node.Local = new LocalNode(identity, configuration, TimeProvider.System);
             var peerOptions = PeerOptions.From(configuration);
             node.Nodes = new RecordDirectory<NodeId, NodeRecord>(peerOptions.MaxNodeRecords,
                 new RecordExpiry(TimeProvider.System, peerOptions.NodeRecordTtl, peerOptions.MaxClockSkew),
                 EndpointScope.RecordFilter(configuration));
-            node.Peers = new PeerManager(node.Local, node.Nodes, [node.Protocol], NullLogger<PeerManager>.Instance);
+            node.Peers = new PeerManager(node.Local, node.Nodes, [node.Protocol, .. protocols?.Invoke(node) ?? []],
+                NullLogger<PeerManager>.Instance);
             var onion = OnionOptions.From(configuration);
             var routing = new OnionRouting(onion, new TorClient(Path.Combine(dataDirectory, "tor"), dataDirectory));
             IPeerDialer dialer = new WebSocketPeerDialer(routing, dialOthers: EndpointScope.RecordFilter(configuration) is not null,
@@ -162,7 +168,7 @@ public sealed class PeerLinkTests : IAsyncDisposable
         }
     }
 
-    private sealed class RecordingProtocol : IPeerProtocol
+    internal sealed class RecordingProtocol : IPeerProtocol
     {
         public TaskCompletionSource<PeerSession> Connected { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource<(NodeId, Frame)> Received { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
