@@ -56,7 +56,7 @@ public sealed class BotApps
     {
         ArgumentNullException.ThrowIfNull(advert);
         var (remote, error) = await RemoteAppSession.OpenAsync(_bot.ConnectionOrThrow, advert,
-            timeProvider: null).ConfigureAwait(false);
+            time: null).ConfigureAwait(false);
         if (remote is null) throw new BotException(error ?? "The app couldn't be reached.");
         var client = _bot.AppClient;
         var session = new BotAppSession(advert.Id, async action =>
@@ -69,7 +69,7 @@ public sealed class BotApps
                 // The finally block still runs here, and key?.Dispose() skips the null key.
                 if (key is null) return (null, "The bot has no key for this app.");
                 return await remote.SendAsync(key,
-                    action == null ? AppRequestKind.View : AppRequestKind.Action,
+                    action == null ? AppRequestKind.Open : AppRequestKind.Act,
                     action: action).ConfigureAwait(false);
             }
             finally { key?.Dispose(); }
@@ -149,11 +149,11 @@ public sealed class BotAppSession : IAsyncDisposable
 
     /// Every piece of text on the screen, in order: headings, text blocks, list items, table rows.
     public IReadOnlyList<string> Texts => [.. Screen!.Walk()
-        .Select(w => w.Element).SelectMany(TextOf)];
+        .Select(w => w.element).SelectMany(TextOf)];
 
     /// Every button on the screen, in order.
     public IReadOnlyList<ButtonElement> Buttons => [.. Screen!.Walk()
-        .Select(w => w.Element).OfType<ButtonElement>()];
+        .Select(w => w.element).OfType<ButtonElement>()];
 
     /// The app's first screen.
     public Task OpenAsync() => RunAsync(null);

@@ -1,12 +1,10 @@
 using Jaw.Client.UI.Messaging;
 using Jaw.Core;
-using Jaw.Core.Inbox;
 using Jaw.Core.Identity;
 using Jaw.Core.Messaging;
 using Jaw.Core.Links;
 using Jaw.Core.Objects;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.DirectMessages;
 using Jaw.Core.Rooms;
 
 namespace Jaw.Bots;

@@ -2,18 +2,13 @@ using Jaw.Client.UI.Calls;
 using Jaw.Client.UI.Messaging;
 using Jaw.Client.UI.Network;
 using Jaw.Core.Bots;
-using Jaw.Core.Calls;
 using Jaw.Core.Identity;
 using Jaw.Core.Links;
-using Jaw.Core.Media;
 using Jaw.Core.Messaging;
 using Jaw.Core.Files;
-using Jaw.Core.Meetings;
 using Jaw.Core.Objects;
-using Jaw.Core.Polls;
 using Jaw.Core.Profiles;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.Rpc;
 using Jaw.Core.Rooms;
 using Jaw.Core.Worktrees;
 
@@ -35,7 +30,7 @@ public sealed class BotNode
 
     // Whether this bot owns the node it's on.
     public async Task<bool> IsOwnerAsync() =>
-        (await _bot.RoomsOrThrow.ListAsync().ConfigureAwait(false))?.YouAreOwner ?? false;
+        (await _bot.RoomsOrThrow.ListRoomsAsync().ConfigureAwait(false))?.YouAreOwner ?? false;
 
     public async Task SetProfileAsync(string name, string description = "", byte[]? picture = null,
         bool removePicture = false) => JawBot.Check(await _bot.ProfilesOrThrow.SaveNodeAsync(

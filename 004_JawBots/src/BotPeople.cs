@@ -4,7 +4,7 @@ using Jaw.Core.Identity;
 using Jaw.Core.Naming;
 using Jaw.Core.Profiles;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.ProfileMessages;
+using static Jaw.Core.Protocol.ProfileMessages;
 using Jaw.Core.Rooms;
 
 namespace Jaw.Bots;
@@ -29,7 +29,7 @@ public sealed class BotPeople
         var reply = await _bot.ConnectionOrThrow.QueryHandleAsync(normalized).ConfigureAwait(false);
         // Only claimed or expiring handles that have a holder count as held; any other state gives
         // null.
-        return reply.Handle is { State: HandleState.Claimed or HandleState.Expiring, Holder: { } holder }
+        return reply.Handle is { State: HandleState.Held or HandleState.Locked, Holder: { } holder }
             ? holder.Id
             : null;
     }
@@ -70,7 +70,7 @@ public sealed class BotPeople
 
     /// <summary>The rooms listed for this bot, or none.</summary>
     public async Task<IReadOnlyList<RoomListing>> ListRoomsAsync()
-        => (await _bot.RoomsOrThrow.ListAsync().ConfigureAwait(false))?.Listings ?? [];
+        => (await _bot.RoomsOrThrow.ListRoomsAsync().ConfigureAwait(false))?.Listings ?? [];
 
     /// <summary>Rooms matching <paramref name="query"/>.</summary>
     public Task<IReadOnlyList<RoomListing>> SearchRoomsAsync(string query) => _bot.RoomsOrThrow.SearchAsync(query);

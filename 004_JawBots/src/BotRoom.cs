@@ -60,7 +60,7 @@ public sealed class BotRoom
 
 	/// <summary>A received file's bytes.</summary>
 	public Task<byte[]?> DownloadAsync(FileAttachment file)
-		=> _bot.RoomsOrThrow.LoadFileAsync(file);
+		=> _bot.RoomsOrThrow.GetFileAsync(file);
 
 	public Task EditAsync(byte[] message, string text) => _bot.EditAsync(Id, message, text);
 	public Task DeleteAsync(byte[] message) => _bot.DeleteAsync(Id, message);
@@ -207,7 +207,7 @@ public sealed class BotRoom
 		var suffix = mode switch
 		{
 			SessionMode.Room => "?mode=room",
-			SessionMode.Pseudonyms => "?mode=pseudonyms",
+			SessionMode.RoomPseudonyms => "?mode=pseudonyms",
 			_ => "",
 		};
 		var link = "nodeapp://" + id + suffix;
@@ -234,7 +234,7 @@ public sealed class BotRoom
 
 	/// <summary>Rename or retopic a channel.</summary>
 	public async Task UpdateChannelAsync(string channel, string name, string topic)
-		=> JawBot.Check(await _bot.RoomsOrThrow.UpdateChannelAsync(Id, channel, name, topic).ConfigureAwait(false));
+		=> JawBot.Check(await _bot.RoomsOrThrow.AddChannelAsync(Id, channel, name, topic).ConfigureAwait(false));
 
 	public async Task DeleteChannelAsync(string channel)
 		=> JawBot.Check(await _bot.RoomsOrThrow.DeleteChannelAsync(Id, channel).ConfigureAwait(false));
@@ -254,7 +254,7 @@ public sealed class BotRoom
 		=> JawBot.Check(await _bot.RoomsOrThrow.MoveRoleAsync(Id, id, up).ConfigureAwait(false));
 
 	public async Task AssignRolesAsync(UserId user, IReadOnlyCollection<string> roles)
-		=> JawBot.Check(await _bot.RoomsOrThrow.AssignRolesAsync(Id, user, roles).ConfigureAwait(false));
+		=> JawBot.Check(await _bot.RoomsOrThrow.AssignRolesAsync(Id, user, [.. roles]).ConfigureAwait(false));
 
 	/// <summary>
 	/// The allow and deny sets apply to one role within one channel.

@@ -104,7 +104,7 @@ public sealed class BotWorktree
             return Encoding.UTF8.GetBytes(text);
         var version = file.Current;
         // A file with no current version reads as zero bytes, not as an error.
-        return version is null ? Array.Empty<byte>() : await _bot.RoomsOrThrow.LoadFileAsync(version.Content).ConfigureAwait(false);
+        return version is null ? Array.Empty<byte>() : await _bot.RoomsOrThrow.GetFileAsync(version.Content).ConfigureAwait(false);
     }
 
     /// <summary>A file's text, or <c>null</c> when it can't be read as UTF-8. Text is recomposed

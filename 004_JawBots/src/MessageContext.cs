@@ -64,9 +64,9 @@ public sealed class RoomEventContext : BotContext
     // to this state's worktree at the channel the event names.
     public WorktreeItem? WorktreeItem => Kind switch
     {
-        RoomEventKind.WorktreeCommit when Event.Change is { } c =>
+        RoomEventKind.WorktreeChange when Event.Change is { } c =>
             State.Worktree(Event.Channel)?.Item(c.Item),
-        RoomEventKind.FileUpsert or RoomEventKind.FileDelete or RoomEventKind.FileDescription
+        RoomEventKind.TextEdit or RoomEventKind.TextSplit or RoomEventKind.VersionLabel
             when Event.FileItem.Length > 0 => State.Worktree(Event.Channel)?.Item(Event.FileItem),
         _ => null,
     };

@@ -4,7 +4,6 @@ using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Messaging;
 using Jaw.Core;
 using Jaw.Core.Crypto;
-using Jaw.Core.Tabs;
 using Jaw.Core.Voice;
 using Jaw.Media;
 using Jaw.Tor;
@@ -145,7 +144,7 @@ sealed class BotVoiceTransport : IVoiceTransport
     /// The bot carries call media itself over a websocket.
     /// </summary>
     public bool SupportsMediaSocket => true;
-    public void UseMediaSocket(Func<string, CancellationToken, Task<WebSocket>> open) => _openMediaSocket = open;
+    public void UseMediaSocket(Func<string, CancellationToken, Task<WebSocket>>? open) => _openMediaSocket = open;
 
     public ValueTask<VoiceStart> StartAsync(ulong localKeyId, byte[] localKey,
         Action<string> stateChanged)

@@ -1,7 +1,5 @@
 using System.Buffers.Binary;
 using Jaw.Core.Identity;
-using Jaw.Media.Audio;
-using Jaw.Media.Calling;
 
 namespace Jaw.Bots;
 
