@@ -107,6 +107,38 @@ public sealed record TemporaryEntry(
         return writer.Encode();
     }
 
+    /// <summary>Reads the seven-element wire form; FormatException on anything else.</summary>
+    public static TemporaryEntry Decode(ReadOnlyMemory<byte> data)
+    {
+        // Oversized input is refused before any parsing.
+        if (data.Length > MaxEncodedLength) throw new FormatException("Entry too large.");
+        try
+        {
+            var reader = new CborReader(data, CborConformanceMode.Canonical, allowMultipleRootLevelValues: false);
+            if (RecordEncoding.ReadArrayLength(reader) != 7 || reader.ReadUInt32() != TypeTag)
+                throw new FormatException("Bad entry.");
+            var room = new SealedObjectId(reader.ReadByteString());
+            var pickup = new PublicKey(reader.ReadByteString());
+            var sentAt = reader.ReadInt64();
+            var expiresAt = reader.ReadInt64();
+            // The box count is bounded before the list is allocated.
+            var count = RecordEncoding.ReadArrayLength(reader);
+            if (count is < 1 or > MaxBoxes) throw new FormatException("Bad box count.");
+            var boxes = new byte[count][];
+            for (var i = 0; i < count; i++) boxes[i] = reader.ReadByteString();
+            reader.ReadEndArray();
+            var signature = reader.ReadByteString();
+            reader.ReadEndArray();
+            if (reader.BytesRemaining != 0 || signature.Length != 64) throw new FormatException("Bad entry.");
+            return new TemporaryEntry(room, pickup, sentAt, expiresAt, boxes) { WriteSignature = signature };
+        }
+        catch (Exception failure) when (failure is CborContentException or
+            OverflowException or InvalidOperationException or ArgumentException)
+        {
+            throw new FormatException("Malformed entry.", failure);
+        }
+    }
+
     /// <summary>
     /// Whether bytes look like this envelope type: the byte after the array head is the type tag.
     /// </summary>
