@@ -60,7 +60,7 @@ public sealed partial class HostPlacement(ObjectStore store, RoomOptions options
                     RoomMessages.Encode(new RoomMessages.HostAnswer(ask.Room, accepted))));
                 if (accepted)
                 {
-                    session.Send(ObjectSync.HaveFrame(store, ask.Room, only: true));
+                    session.Send(ObjectSync.HaveFrame(store, ask.Room, wantReply: false));
                     LogHosting(ask.Room, session.PeerId);
                 }
                 else

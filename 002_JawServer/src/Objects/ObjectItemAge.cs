@@ -37,7 +37,7 @@ public static class ObjectItemAge
             if (sentAt > nowMs + skew) return Refused;                               // from the future
             // Packet items must sit within the skew on both sides. With now at 10,000 ms and skew
             // at 2,000 ms, only 8,000 to 12,000 passes.
-            if (source == ItemSource.Packet && sentAt < nowMs - skew) return Refused; // backdated
+            if (source == ItemSource.App && sentAt < nowMs - skew) return Refused; // backdated
             // State items are exempt from the age limit, so an old profile or roster stays
             // acceptable.
             if (!state && sentAt < oldest) return Refused;                           // too old to keep
@@ -47,18 +47,18 @@ public static class ObjectItemAge
         switch (item.Type)
         {
             // Accepted only with a valid receipt, so the owner's clock is trusted.
-            case SealedItemType.ProfileV1:
-            case SealedItemType.ProfilePackV1:
-            case SealedItemType.AssetV1:
-            case SealedItemType.GroupRosterV1:
+            case SealedItemType.TimedEncrypted:
+            case SealedItemType.TimedEncryptedState:
+            case SealedItemType.SignedTimedEncrypted:
+            case SealedItemType.SignedTimedEncryptedState:
                 return item.HasValidReceipt ? Timed(item.SentAt, item.IsState) : Refused;
 
             // Pinned. Arrival order is the only order nobody can counterfeit.
-            case SealedItemType.GroupBaseV1:
+            case SealedItemType.EncryptedState:
                 return ByArrival;
 
             // Dated by the request's own timestamp and checked against History:MaxAge.
-            case SealedItemType.RoomKeyRequestV1:
+            case SealedItemType.KeyRequest:
                 try
                 {
                     var request = RoomKeyRequest.FromItem(item);
@@ -72,13 +72,13 @@ public static class ObjectItemAge
                 }
 
             // Pinned with the rest of the room's state.
-            case SealedItemType.RoomV1:
+            case SealedItemType.Header:
                 return ByArrival;
 
             // Types not listed are accepted only from Packet or Migration, and are then dated by
             // arrival.
             default:
-                return source is ItemSource.Packet or ItemSource.Migration
+                return source is ItemSource.App or ItemSource.Migration
                     ? ByArrival
                     : Refused;
         }

@@ -216,7 +216,7 @@ public sealed partial class ObjectStore
         ArgumentNullException.ThrowIfNull(item);
         // Headers carry their own signature and are checked by TakeHeader, so they skip the
         // write-key rule.
-        if (item.Type == SealedItemType.ObjectHeader) return null; // validated when the header is taken
+        if (item.Type == SealedItemType.Header) return null; // validated when the header is taken
 
         List<PublicKey> keys;
         ObjectHeader? header;
@@ -231,7 +231,7 @@ public sealed partial class ObjectStore
         }
         if (header is null) return "This node doesn't have this object's header yet.";
         // A post only needs a known header; it doesn't have to be signed with the write key.
-        if (item.Type == SealedItemType.Post) return null;
+        if (item.Type == SealedItemType.KeyRequest) return null;
         // Signing is the one thing that only the holder of the key can produce: that is the whole
         // point of a write key.
         bool signed = item.IsWriteSigned && (item.IsSignedBy(header.WriteKey) || keys.Any(item.IsSignedBy));
@@ -1334,14 +1334,14 @@ public sealed partial class ObjectStore
         // items got accepted (#178). Headers first, in version order, so their own items below have
         // one to check against.
         foreach (var (header, _) in items.Select(b => TryDecodeFor(room, b)).OfType<SealedItem>()
-            .Where(i => i.Type == SealedItemType.ObjectHeader)
+            .Where(i => i.Type == SealedItemType.Header)
             .Select(i => (Item: i, Header: i.TryHeader()))
             .Where(x => x.Header is not null)
             .OrderBy(x => x.Header!.Sequence))
             TakeHeader(header);
         // Header items ahead of the rest, so the items below are checked against a header that came
         // in the same batch.
-        foreach (var b in items.OrderBy(b => b.Length > 1 && b[1] == (byte)SealedItemType.ObjectHeader ? 0 : 1))
+        foreach (var b in items.OrderBy(b => b.Length > 1 && b[1] == (byte)SealedItemType.Header ? 0 : 1))
         {
             var item = TryDecodeFor(room, b);
             // Items that don't decode, belong to another room, or repeat an id in the batch are
@@ -1351,7 +1351,7 @@ public sealed partial class ObjectStore
             // that's the only way to know what it's for, what its signature must be, and how long
             // it may live. Without it we let go of it — something that comes to know is asked again;
             // one nobody holds the header for can never do anything anyway.
-            if (item.Type == SealedItemType.ObjectHeader ? !TakeHeader(item)
+            if (item.Type == SealedItemType.Header ? !TakeHeader(item)
                 : CheckWrite(item, source == ItemSource.App) is not null) { refusedByWriteKey++; continue; }
             var rule = ObjectItemAge.Check(item, source, now, _history);
             // -1 is the refusal value. Any other result is stored with the item as its rule.
@@ -1372,7 +1372,7 @@ public sealed partial class ObjectStore
 
             // Posts and headers don't feed room activity, so only other item types move
             // LastActive.
-            if (item.Type is SealedItemType.Post or SealedItemType.ObjectHeader) continue;
+            if (item.Type is SealedItemType.KeyRequest or SealedItemType.Header) continue;
             activity[Convert.ToHexString(item.Id)] = item.IsTimed
                 ? item.SentAt
                 : source == ItemSource.App ? now.ToUnixTimeMilliseconds() : 0;

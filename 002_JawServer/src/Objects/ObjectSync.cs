@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Jaw.Core.Protocol;
 using Jaw.Core.Rooms;
-using Jaw.Core.Sealing;
 using Jaw.Server.Peers;
 using Jaw.Server.Rooms;
 
@@ -70,7 +69,7 @@ public sealed class ObjectSync : IPeerProtocol
 
         switch (frame.Type)
         {
-            case FrameType.ObjectAnnounce:
+            case FrameType.RoomItemsForward:
             {
                 var items = RoomMessages.DecodeItems(frame.Body);
                 // A room this node has removed announces back: tell that session and take
@@ -85,7 +84,7 @@ public sealed class ObjectSync : IPeerProtocol
                 return true;
             }
 
-            case FrameType.ObjectHave:
+            case FrameType.RoomHave:
             {
                 var have = RoomMessages.DecodeHave(frame.Body);
                 // A removed room is never restored by a peer's inventory.
@@ -111,7 +110,7 @@ public sealed class ObjectSync : IPeerProtocol
                 return true;
             }
 
-            case FrameType.ObjectHosts:
+            case FrameType.RoomHosts:
             {
                 var announced = RoomMessages.DecodeHosts(frame.Body);
                 if (_deletes.Remind(announced.Room, session)) return true;
@@ -125,7 +124,7 @@ public sealed class ObjectSync : IPeerProtocol
                 return true;
             }
 
-            case FrameType.ObjectWant:
+            case FrameType.RoomWant:
             {
                 var want = RoomMessages.DecodeWant(frame.Body);
                 if (_deletes.Remind(want.Room, session)) return true;
@@ -135,13 +134,13 @@ public sealed class ObjectSync : IPeerProtocol
                 {
                     // Sent as ObjectItems rather than an announce, so the receiver takes them
                     // through AddRestored and not as new objects to forward.
-                    session.Send(new Frame(FrameType.ObjectItems, 0,
+                    session.Send(new Frame(FrameType.RoomRestored, 0,
                         RoomMessages.Encode(new RoomMessages.Items(want.Room, 0, entries))));
                 }
                 return true;
             }
 
-            case FrameType.ObjectItems:
+            case FrameType.RoomRestored:
             {
                 // A host of a peer's hosted room handing over what the peer lost. AddRestored
                 // only stores a checksum-valid object that belongs in the room, so a room this
@@ -151,7 +150,7 @@ public sealed class ObjectSync : IPeerProtocol
                 return true;
             }
 
-            case FrameType.RoomPurge:
+            case FrameType.RoomPurgeForward:
             {
                 var purge = RoomPurge.Decode(frame.Body);
                 // Checking the tombstone first means a purge for a removed room is not applied,
@@ -174,7 +173,7 @@ public sealed class ObjectSync : IPeerProtocol
                 return true;
             }
 
-            case FrameType.RoomDelete:
+            case FrameType.RoomDeleteForward:
             {
                 var deleted = RoomDelete.Decode(frame.Body);
                 // A delete is applied even for rooms that are not hosted here and is never refused
@@ -184,7 +183,7 @@ public sealed class ObjectSync : IPeerProtocol
                 return true;
             }
 
-            case FrameType.RoomOwnership:
+            case FrameType.RoomOwnershipForward:
             {
                 var record = RoomOwnershipRecord.Decode(frame.Body);
                 // A removed room takes no ownership record either: tell the session and drop it.
@@ -212,7 +211,7 @@ public sealed class ObjectSync : IPeerProtocol
     {
         // One room's ids, bounded so a busy room cannot overflow a single frame's body.
         return new Frame(
-            FrameType.ObjectHave,
+            FrameType.RoomHave,
             body: RoomMessages.Encode(new RoomMessages.Have(
                 room,
                 wantReply,
@@ -221,11 +220,11 @@ public sealed class ObjectSync : IPeerProtocol
 
     /// <summary>The hosts frame carrying this node's live hosts for a room.</summary>
     internal static Frame HostsFrame(ObjectStore store, Core.Objects.SealedObjectId room) =>
-        new(FrameType.ObjectHosts, body: RoomMessages.Encode(new RoomMessages.Hosts(room, store.LiveHosts(room))));
+        new(FrameType.RoomHosts, body: RoomMessages.Encode(new RoomMessages.Hosts(room, store.LiveHosts(room))));
 
     /// <summary>Items for one announce: their already-encoded bytes.</summary>
     internal static Frame ItemsFrame(Core.Objects.SealedObjectId room, System.Collections.Generic.IReadOnlyList<byte[]> items) =>
-        new(FrameType.ObjectAnnounce, body: RoomMessages.Encode(new RoomMessages.Items(room, 0, items)));
+        new(FrameType.RoomItemsForward, body: RoomMessages.Encode(new RoomMessages.Items(room, 0, items)));
 
     /// <summary>
     /// Instance shortcut bound to this node's store.

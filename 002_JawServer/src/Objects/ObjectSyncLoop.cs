@@ -1,6 +1,7 @@
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
 using Jaw.Server.Peers;
+using Jaw.Server.Rooms;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

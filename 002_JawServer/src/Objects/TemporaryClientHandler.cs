@@ -42,7 +42,7 @@ namespace Jaw.Server.Objects {
 
         /// <summary>True when a frame is the disappearing-message ones.</summary>
         public static bool Owns(FrameType type)
-            => type is FrameType.TemporaryPost or FrameType.TemporaryFetch or FrameType.TemporaryCollect or FrameType.TemporaryGetBudget or FrameType.TemporarySetBudget;
+            => type is FrameType.PostTemporaryEntry or FrameType.FetchTemporaryEntries or FrameType.CollectTemporaryEntry or FrameType.GetTemporaryBudget or FrameType.SetTemporaryBudget;
 
         /// <summary>
         /// Counts a post against the account's minute, first.
@@ -75,58 +75,58 @@ namespace Jaw.Server.Objects {
             ArgumentNullException.ThrowIfNull(frame);
             // Unregistered callers are refused before anything is counted or decoded.
             if(!registered)
-                return Status(ClientStatus.NotPermitted, "Register with this node first.");
+                return Status(ClientStatus.NotRegistered, "Register with this node first.");
             try {
                 switch(frame.Type) {
-                    case FrameType.TemporaryPost: {
+                    case FrameType.PostTemporaryEntry: {
                         // The rate limit is checked before the entry is parsed, so a malformed
                         // post still uses up one of the account's 3000.
                         if(!TryCountEntry(user))
-                            return Status(ClientStatus.LimitExceeded, "Slow down: too many disappearing messages in the last minute.");
+                            return Status(ClientStatus.Refused, "Slow down: too many disappearing messages in the last minute.");
                         TemporaryOutcome<TemporaryEntry> outcome = Store.AddEntry(frame.Body, true);
                         if(outcome.Result == TemporaryResult.Refused)
-                            return Status(ClientStatus.Invalid, outcome.Problem ?? "Refused.");
+                            return Status(ClientStatus.BadRequest, outcome.Problem ?? "Refused.");
                         // Only a newly added entry is forwarded; a repeat that is accepted but not
                         // added still answers Ok without sending anything on to peers.
                         if(outcome.Result == TemporaryResult.Added)
                             Forward(outcome.Value!.Room, [frame.Body], []);
                         return Status(ClientStatus.Ok, "Posted.");
                     }
-                    case FrameType.TemporaryFetch: {
+                    case FrameType.FetchTemporaryEntries: {
                         TemporaryMessages.Fetch asked = TemporaryMessages.DecodeFetch(frame.Body);
                         if(!Rooms.IsHosted(asked.Room))
                             return Status(ClientStatus.NotFound, "Ask this node to host the room first.");
                         TemporaryMessages.Page page = Store.Page(asked.Room, asked.After);
-                        return new Frame(FrameType.TemporaryPage, body: TemporaryMessages.Encode(page));
+                        return new Frame(FrameType.TemporaryEntryList, body: TemporaryMessages.Encode(page));
                     }
-                    case FrameType.TemporaryCollect: {
+                    case FrameType.CollectTemporaryEntry: {
                         TemporaryOutcome<TemporaryPickup> outcome = Store.AddPickup(frame.Body);
                         if(outcome.Result == TemporaryResult.Refused)
-                            return Status(ClientStatus.Invalid, outcome.Problem ?? "Refused.");
+                            return Status(ClientStatus.BadRequest, outcome.Problem ?? "Refused.");
                         if(outcome.Result == TemporaryResult.Added)
                             Forward(outcome.Value!.Room, [], [frame.Body]);
                         return Status(ClientStatus.Ok, "Collected.");
                     }
-                    case FrameType.TemporaryGetBudget: {
+                    case FrameType.GetTemporaryBudget: {
                         // A malformed room id surfaces as a FormatException or ArgumentException
                         // and comes back as Invalid with its message.
                         SealedObjectId room = new(frame.Body);
                         return new Frame(FrameType.TemporaryBudget, body: TemporaryMessages.Encode(new TemporaryMessages.Budget(room, Store.BudgetOf(room), Store.BytesOf(room), Store.HasOwnBudget(room))));
                     }
-                    case FrameType.TemporarySetBudget: {
+                    case FrameType.SetTemporaryBudget: {
                         // Only node owners may change a room's space; any signed-in user may read
                         // it.
                         if(!Owners.IsOwner(user))
-                            return Status(ClientStatus.Invalid, "Only this node's owners can change a room's space.");
+                            return Status(ClientStatus.BadRequest, "Only this node's owners can change a room's space.");
                         TemporaryMessages.SetBudget asked = TemporaryMessages.DecodeSetBudget(frame.Body);
                         Store.SetBudget(asked.Room, asked.Bytes);
                         return Status(ClientStatus.Ok, "Saved.");
                     }
                     default:
-                        return Status(ClientStatus.Invalid, "Unknown request.");
+                        return Status(ClientStatus.BadRequest, "Unknown request.");
                 }
             } catch(Exception error) when (error is FormatException or ArgumentException) {
-                return Status(ClientStatus.Invalid, error.Message);
+                return Status(ClientStatus.BadRequest, error.Message);
             }
         }
 
@@ -137,6 +137,6 @@ namespace Jaw.Server.Objects {
         }
 
         private static Frame Status(ClientStatus status, string message)
-            => new(FrameType.ClientStatus, body: ClientMessages.Encode(new ClientMessages.Response(status, message)));
+            => new(FrameType.Response, body: ClientMessages.Encode(new ClientMessages.Response(status, message)));
     }
 }

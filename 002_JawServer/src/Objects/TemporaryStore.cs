@@ -1,7 +1,6 @@
 using System.Formats.Cbor;
 using System.Security.Cryptography;
 using Jaw.Core.Crypto;
-using Jaw.Core.Nodes;
 using Jaw.Core.Objects;
 using Jaw.Server.Persistence;
 using Microsoft.Extensions.Logging;

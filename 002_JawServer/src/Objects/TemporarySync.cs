@@ -39,7 +39,7 @@ namespace Jaw.Server.Objects {
         /// <inheritdoc />
         public bool TryHandle(PeerSession session, Frame frame, PeerManager peers) {
             ArgumentNullException.ThrowIfNull(frame);
-            if(frame.Type != FrameType.TemporaryForward)
+            if(frame.Type != FrameType.TemporaryEntriesForward)
                 return false;
 
             // A body that fails to decode throws here rather than returning false, so the frame is
@@ -66,9 +66,9 @@ namespace Jaw.Server.Objects {
             // Pickups and entries travel in separate frames, each carrying an empty list for the
             // other kind.
             foreach(var batch in TemporaryMessages.Batches(pickups))
-                yield return new Frame(FrameType.TemporaryForward, body: TemporaryMessages.Encode(new TemporaryMessages.Forward(room, Array.Empty<byte[]>(), batch)));
+                yield return new Frame(FrameType.TemporaryEntriesForward, body: TemporaryMessages.Encode(new TemporaryMessages.Forward(room, Array.Empty<byte[]>(), batch)));
             foreach(var batch in TemporaryMessages.Batches(entries))
-                yield return new Frame(FrameType.TemporaryForward, body: TemporaryMessages.Encode(new TemporaryMessages.Forward(room, batch, Array.Empty<byte[]>())));
+                yield return new Frame(FrameType.TemporaryEntriesForward, body: TemporaryMessages.Encode(new TemporaryMessages.Forward(room, batch, Array.Empty<byte[]>())));
         }
     }
 }

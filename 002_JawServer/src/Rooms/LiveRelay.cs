@@ -57,7 +57,7 @@ public sealed partial class LiveRelay(ObjectStore store, TimeProvider time, ILog
         // Local subscribers are raised before the send to peers, so a full or failed peer send
         // never delays local delivery.
         Received?.Invoke(live.Room, live.Item, origin);
-        var frame = new Frame(FrameType.Live, 0, LiveMessages.Encode(live));
+        var frame = new Frame(FrameType.LiveForward, 0, LiveMessages.Encode(live));
         // An undeliverable sample is simply not sent (a backlogged or disconnected member misses it).
         foreach (var node in store.Hosts(live.Room))
             peers.TrySend(node, frame);
@@ -78,7 +78,7 @@ public sealed partial class LiveRelay(ObjectStore store, TimeProvider time, ILog
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(frame);
-        if (frame.Type != FrameType.Live) return false;
+        if (frame.Type != FrameType.LiveForward) return false;
 
         Live live;
         try { live = LiveMessages.Decode(frame.Body); }
@@ -108,7 +108,7 @@ public sealed partial class LiveRelay(ObjectStore store, TimeProvider time, ILog
             var item = SealedItem.Decode(live.Item);
             // The item must name the same room as the message. Otherwise a message for a hosted
             // room could carry an item for another room.
-            return item.Room == live.Room && store.CheckWrite(item, isNew: true) == null;
+            return item.Room == live.Room && store.CheckWrite(item, fresh: true) == null;
         }
         catch (FormatException) { return false; }
     }

@@ -106,7 +106,7 @@ public sealed partial class RoomDeletes
             return false;
         }
 
-        session.Send(new Frame(FrameType.RoomDelete, 0, delete.Encode()));
+        session.Send(new Frame(FrameType.RoomDeleteForward, 0, delete.Encode()));
         return true;
     }
 

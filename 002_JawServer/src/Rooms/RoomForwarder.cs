@@ -73,7 +73,7 @@ public sealed partial class RoomForwarder
             // 88 to each host.
             foreach (var batch in ids.Chunk(256))
             {
-                SendTo(host, new Frame(FrameType.ObjectWant, body: RoomMessages.Encode(new RoomMessages.Want(room, batch))));
+                SendTo(host, new Frame(FrameType.RoomWant, body: RoomMessages.Encode(new RoomMessages.Want(room, batch))));
             }
         }
         return hosts.Count;
@@ -86,7 +86,7 @@ public sealed partial class RoomForwarder
     public void ForwardOwnership(RoomOwnershipRecord record)
     {
         ArgumentNullException.ThrowIfNull(record);
-        var frame = new Frame(FrameType.RoomOwnership, body: record.Encode());
+        var frame = new Frame(FrameType.RoomOwnershipForward, body: record.Encode());
         foreach (var host in _store.Hosts(record.Room)) SendTo(host, frame);
     }
 
@@ -97,7 +97,7 @@ public sealed partial class RoomForwarder
     public void ForwardPurge(RoomPurge purge)
     {
         ArgumentNullException.ThrowIfNull(purge);
-        var frame = new Frame(FrameType.RoomPurge, body: purge.Encode());
+        var frame = new Frame(FrameType.RoomPurgeForward, body: purge.Encode());
         foreach (var host in _store.Hosts(purge.Room)) SendTo(host, frame);
     }
 
@@ -106,7 +106,7 @@ public sealed partial class RoomForwarder
     {
         ArgumentNullException.ThrowIfNull(delete);
         ArgumentNullException.ThrowIfNull(hosts);
-        var frame = new Frame(FrameType.RoomDelete, body: delete.Encode());
+        var frame = new Frame(FrameType.RoomDeleteForward, body: delete.Encode());
         // These hosts come from the caller, not the store, so a room already dropped from the
         // store can still send its tombstone.
         foreach (var host in hosts)
@@ -140,7 +140,7 @@ public sealed partial class RoomForwarder
     public void AnnounceDropped(SealedObjectId room, IReadOnlyList<NodeId> hosts)
     {
         ArgumentNullException.ThrowIfNull(hosts);
-        var frame = new Frame(FrameType.UnhostRoom, body: RoomMessages.Encode(new RoomMessages.HostDropped(room)));
+        var frame = new Frame(FrameType.HostDropped, body: RoomMessages.Encode(new RoomMessages.HostDropped(room)));
         foreach (var host in hosts)
         {
             // The host list is passed in because this node may already have removed the room, and
