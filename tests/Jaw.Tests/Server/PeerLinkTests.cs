@@ -104,7 +104,7 @@ public sealed class PeerLinkTests : IAsyncDisposable
         return node;
     }
 
-    private sealed class TestNode : IAsyncDisposable
+    internal sealed class TestNode : IAsyncDisposable
     {
         private WebApplication _app = null!;
         public Uri Endpoint { get; private set; } = null!;
@@ -116,7 +116,9 @@ public sealed class PeerLinkTests : IAsyncDisposable
         public IPeerDialer Dialer { get; private set; } = null!;
         public RecordingProtocol Protocol { get; } = new();
 
-        public static async Task<TestNode> StartAsync(string dataDirectory, Func<IPeerDialer, IPeerDialer>? wrap)
+        /// <param name="protocols">More peer protocols for the node, made once its LocalNode is; asked before the recording one.</param>
+        public static async Task<TestNode> StartAsync(string dataDirectory, Func<IPeerDialer, IPeerDialer>? wrap,
+            Func<TestNode, IEnumerable<IPeerProtocol>>? protocols = null)
         {
             var node = new TestNode();
             var builder = WebApplication.CreateSlimBuilder();
@@ -144,7 +146,8 @@ public sealed class PeerLinkTests : IAsyncDisposable
             node.Nodes = new RecordDirectory<NodeId, NodeRecord>(peerOptions.MaxNodeRecords,
                 new RecordExpiry(TimeProvider.System, peerOptions.NodeRecordTtl, peerOptions.MaxClockSkew),
                 EndpointScope.RecordFilter(configuration));
-            node.Peers = new PeerManager(node.Local, node.Nodes, [node.Protocol], NullLogger<PeerManager>.Instance);
+            node.Peers = new PeerManager(node.Local, node.Nodes, [.. protocols?.Invoke(node) ?? [], node.Protocol],
+                NullLogger<PeerManager>.Instance);
             var onion = OnionOptions.From(configuration);
             var routing = new OnionRouting(onion, new TorClient(Path.Combine(dataDirectory, "tor"), dataDirectory));
             IPeerDialer dialer = new WebSocketPeerDialer(routing, dialOthers: EndpointScope.RecordFilter(configuration) is not null,
@@ -162,7 +165,7 @@ public sealed class PeerLinkTests : IAsyncDisposable
         }
     }
 
-    private sealed class RecordingProtocol : IPeerProtocol
+    internal sealed class RecordingProtocol : IPeerProtocol
     {
         public TaskCompletionSource<PeerSession> Connected { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource<(NodeId, Frame)> Received { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
