@@ -35,7 +35,7 @@ public static class ObjectItemAge
         {
             // Any source may be ahead of the server clock only by up to the skew.
             if (sentAt > nowMs + skew) return Refused;                               // from the future
-            // Packet items must sit within the skew on both sides. With now at 10,000 ms and skew
+            // App items must sit within the skew on both sides. With now at 10,000 ms and skew
             // at 2,000 ms, only 8,000 to 12,000 passes.
             if (source == ItemSource.App && sentAt < nowMs - skew) return Refused; // backdated
             // State items are exempt from the age limit, so an old profile or roster stays
@@ -75,7 +75,7 @@ public static class ObjectItemAge
             case SealedItemType.Header:
                 return ByArrival;
 
-            // Types not listed are accepted only from Packet or Migration, and are then dated by
+            // Types not listed are accepted only from App or Migration, and are then dated by
             // arrival.
             default:
                 return source is ItemSource.App or ItemSource.Migration
