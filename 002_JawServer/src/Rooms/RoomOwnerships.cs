@@ -11,7 +11,8 @@ namespace Jaw.Server.Rooms;
 /// <summary>
 /// The ownership records this node holds for rooms, each with when it was first seen here, since an enacted removal
 /// waits from then (<see cref="RoomOwnershipLog.RemovalWait"/>): who owns a room now, how much of its state the
-/// owners' snapshots keep, and whose listings may speak for it. Kept in the state folder and rewritten on each change.
+/// owners' snapshots keep, and whose listings may speak for it. Kept in the state folder, a file per room, and the
+/// room's file rewritten when its records change.
 /// </summary>
 public sealed partial class RoomOwnerships
 {
@@ -21,7 +22,6 @@ public sealed partial class RoomOwnerships
     /// </summary>
     public static readonly TimeSpan SnapshotLead = TimeSpan.FromMinutes(10);
 
-    private const string FileName = "room-owners.state";
     private readonly string _folder;
     private readonly TimeProvider _time;
     private readonly ILogger<RoomOwnerships> _logger;
@@ -32,13 +32,14 @@ public sealed partial class RoomOwnerships
     public RoomOwnerships(NodeDataPaths paths, TimeProvider time, ILogger<RoomOwnerships> logger)
     {
         ArgumentNullException.ThrowIfNull(paths);
-        _folder = paths.StateDirectory;
+        _folder = Path.Combine(paths.StateDirectory, "room-owners");
         _time = time;
         _logger = logger;
         Load();
     }
 
-    private string FilePath => Path.Combine(_folder, FileName);
+    private string PathFor(SealedObjectId room) =>
+        Path.Combine(_folder, Convert.ToHexString(room.Bytes).ToLowerInvariant() + ".state");
 
     /// <summary>Takes a verified record this node doesn't hold yet; false when it changes nothing.</summary>
     public bool Add(RoomOwnershipRecord record)
@@ -53,7 +54,7 @@ public sealed partial class RoomOwnerships
             if (held is not null && (held.ContainsKey(id) || held.Count >= RoomOwnershipLog.MaxRecords)) return false;
             if (held is null) _rooms[record.Room] = held = new(StringComparer.Ordinal);
             held[id] = (record, _time.GetUtcNow().ToUnixTimeMilliseconds());
-            Save();
+            Save(record.Room, held);
         }
         return true;
     }
@@ -86,7 +87,10 @@ public sealed partial class RoomOwnerships
     {
         lock (_lock)
             if (_rooms.Remove(room))
-                Save();
+            {
+                try { File.Delete(PathFor(room)); }
+                catch (Exception bad) when (bad is IOException or UnauthorizedAccessException) { LogUnsaved(bad.Message); }
+            }
     }
 
     /// <summary>
@@ -120,12 +124,12 @@ public sealed partial class RoomOwnerships
             now);
     }
 
-    /// <summary>Writes every record with when it was first seen; the caller holds the lock.</summary>
-    private void Save()
+    /// <summary>Writes a room's records with when each was first seen; the caller holds the lock.</summary>
+    private void Save(SealedObjectId room, Dictionary<string, (RoomOwnershipRecord Record, long FirstSeen)> held)
     {
         var w = new CborWriter(CborConformanceMode.Canonical);
-        w.WriteStartArray(_rooms.Values.Sum(r => r.Count));
-        foreach (var (record, firstSeen) in _rooms.Values.SelectMany(r => r.Values))
+        w.WriteStartArray(held.Count);
+        foreach (var (record, firstSeen) in held.Values)
         {
             w.WriteStartArray(2);
             w.WriteByteString(record.Encode());
@@ -136,7 +140,7 @@ public sealed partial class RoomOwnerships
         try
         {
             SecretFile.EnsureDirectory(_folder);
-            StateFile.Write(FilePath, w.Encode());
+            StateFile.Write(PathFor(room), w.Encode());
         }
         catch (Exception bad) when (bad is IOException or UnauthorizedAccessException)
         {
@@ -146,38 +150,35 @@ public sealed partial class RoomOwnerships
 
     private void Load()
     {
-        try
+        if (!Directory.Exists(_folder)) return;
+        foreach (var file in Directory.EnumerateFiles(_folder, "*.state"))
         {
-            if (StateFile.Read(FilePath) is not { } bytes) return;
-            var r = new CborReader(bytes, CborConformanceMode.Canonical);
-            var count = r.ReadStartArray() ?? throw new FormatException("Indefinite array.");
-            for (var k = 0; k < count; k++)
+            try
             {
-                r.ReadStartArray();
-                var encoded = r.ReadByteString();
-                var firstSeen = r.ReadInt64();
-                r.ReadEndArray();
-                // A record that no longer reads is skipped; the rest of the file still loads.
-                try
+                var r = new CborReader(File.ReadAllBytes(file), CborConformanceMode.Canonical);
+                var count = r.ReadStartArray() ?? throw new FormatException("Indefinite array.");
+                for (var k = 0; k < count; k++)
                 {
-                    var record = RoomOwnershipRecord.Decode(encoded);
+                    r.ReadStartArray();
+                    var record = RoomOwnershipRecord.Decode(r.ReadByteString());
+                    var firstSeen = r.ReadInt64();
+                    r.ReadEndArray();
                     if (!_rooms.TryGetValue(record.Room, out var held)) _rooms[record.Room] = held = new(StringComparer.Ordinal);
                     held[Convert.ToHexString(record.Id)] = (record, firstSeen);
                 }
-                catch (FormatException) { }
+                r.ReadEndArray();
             }
-            r.ReadEndArray();
-        }
-        catch (Exception bad) when (bad is IOException or UnauthorizedAccessException or CborContentException
-                                        or InvalidOperationException or FormatException)
-        {
-            LogUnreadable(bad.Message);
+            catch (Exception bad) when (bad is IOException or UnauthorizedAccessException or CborContentException
+                                            or InvalidOperationException or FormatException)
+            {
+                LogUnreadable(Path.GetFileName(file), bad.Message);
+            }
         }
     }
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Room ownership records couldn't be saved: {Problem}")]
     private partial void LogUnsaved(string problem);
 
-    [LoggerMessage(Level = LogLevel.Warning, Message = "The room ownership file couldn't be read and was skipped: {Problem}")]
-    private partial void LogUnreadable(string problem);
+    [LoggerMessage(Level = LogLevel.Warning, Message = "A room ownership file ({File}) couldn't be read and was skipped: {Problem}")]
+    private partial void LogUnreadable(string file, string problem);
 }
