@@ -149,7 +149,7 @@ public sealed class PeerLinkTests : IAsyncDisposable
             node.Nodes = new RecordDirectory<NodeId, NodeRecord>(peerOptions.MaxNodeRecords,
                 new RecordExpiry(TimeProvider.System, peerOptions.NodeRecordTtl, peerOptions.MaxClockSkew),
                 EndpointScope.RecordFilter(configuration));
-            node.Peers = new PeerManager(node.Local, node.Nodes, [node.Protocol, .. protocols?.Invoke(node) ?? []],
+            node.Peers = new PeerManager(node.Local, node.Nodes, [.. protocols?.Invoke(node) ?? [], node.Protocol],
                 NullLogger<PeerManager>.Instance);
             var onion = OnionOptions.From(configuration);
             var routing = new OnionRouting(onion, new TorClient(Path.Combine(dataDirectory, "tor"), dataDirectory));
