@@ -68,22 +68,22 @@ public sealed class ReleaseTests : IDisposable
         b.Nodes.Merge(a.Local.Record);
         Assert.True(await b.Connector.EnsureConnectedAsync(a.Id, CancellationToken.None));
 
-        // A's offer as the session opens (B's recording protocol takes the first frame).
-        var (from, have) = await b.Protocol.Received.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal((a.Id, FrameType.ReleaseHave), (from, have.Type));
+        // A's offer as the session opens.
+        await Person.Until(() => tap.Frames.Any(f => f.Type == FrameType.ReleaseHave));
+        var have = tap.Frames.First(f => f.Type == FrameType.ReleaseHave);
         Assert.Equal(store.LatestPerProduct(), ReleaseMessages.DecodeHave(have.Body).Latest);
 
         // B offers a release A lacks: A asks for it, is sent one signed under another root, and asks for no file of it.
         using var root = SigningKeyPair.Generate();
         var offer = new Frame(FrameType.ReleaseHave,
             body: ReleaseMessages.Encode(new ReleaseMessages.Have(new Dictionary<string, ulong> { ["server"] = 9_000_000 })));
-        Assert.True(b.Peers.TrySend(a.Id, new Frame(FrameType.KeepAlive))); // for A's recording protocol
         Assert.True(b.Peers.TrySend(a.Id, offer));
         Assert.True(b.Peers.TrySend(a.Id, new Frame(FrameType.ReleaseBundle, body: Bundle(root).Encode())));
         Assert.True(b.Peers.TrySend(a.Id, offer));
         await Person.Until(() => tap.Frames.Count(f => f.Type == FrameType.ReleaseWant) == 2);
-        Assert.All(tap.Frames, f => Assert.Equal(FrameType.ReleaseWant, f.Type));
-        Assert.Equal(new ReleaseMessages.Ref("server", 9_000_000), ReleaseMessages.DecodeRef(tap.Frames.First().Body));
+        var sent = tap.Frames.Where(f => f.Type != FrameType.ReleaseHave).ToList();
+        Assert.All(sent, f => Assert.Equal(FrameType.ReleaseWant, f.Type));
+        Assert.Equal(new ReleaseMessages.Ref("server", 9_000_000), ReleaseMessages.DecodeRef(sent.First().Body));
         Assert.Null(store.Receiving("server", 9_000_000));
     }
 
