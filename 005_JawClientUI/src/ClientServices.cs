@@ -1,9 +1,15 @@
+using Jaw.Client.UI.Calls;
 using Jaw.Client.UI.Identity;
+using Jaw.Client.UI.Links;
 using Jaw.Client.UI.Media;
 using Jaw.Client.UI.Messaging;
 using Jaw.Client.UI.Network;
+using Jaw.Client.UI.NodeApps;
 using Jaw.Client.UI.Shell;
+using Jaw.Client.UI.Timelines;
+using Jaw.Client.UI.Updates;
 using Jaw.Client.UI.Worktrees;
+using Jaw.Client.UI.Worktrees.Sync;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Jaw.Client.UI;
@@ -44,21 +50,44 @@ public static class ClientServices
         services.AddScoped<IMediaTools, JsMediaTools>();
         services.AddScoped<IEditorSurface, JsEditorSurface>();
         services.AddScoped<IScrollWatcher, JsScrollWatcher>();
+        services.AddScoped<IAudioTools, JsAudioTools>();
         services.AddScoped<JsHostTools>();
         services.AddScoped<IClipboard>(sp => sp.GetRequiredService<JsHostTools>());
         services.AddScoped<IFileSaver>(sp => sp.GetRequiredService<JsHostTools>());
         services.AddScoped<INotificationSettings>(sp => sp.GetRequiredService<JsHostTools>());
 
-        // Still to come, as their files join the build:
-        // ui-services (issue 11): ClientWebSocketConnector as IWebSocketConnector (over NetworkPrivacy and
-        //   OnionForwarding), NodeConnection, Messenger, RoomService, ProfileService, BotProfiles,
-        //   DisappearingMessages, TimelineService, DeviceLinker, HandleCrossCheck, PeopleLookup,
-        //   CallService (a factory: its optional IVoiceTransport, IWebSocketConnector, ILocalStore,
-        //   RoomService and NetworkPrivacy), UpdateService (IAppUpdater?), SetupFileService
-        //   (ISetupFileFolder?), NodeAppClient, AppChannelClient, JsAudioTools as IAudioTools,
-        //   and AddLinkPreviews().
-        // ui-features (issue 12): AccountSession, ReadMarkers, FolderSyncService (over ISyncFolderHost),
-        //   HttpNodeProbe as INodeProbe, NodeRecommender, NodeTrustAdvisor.
+        // The connection and what runs over it.
+        services.AddScoped<IWebSocketConnector>(sp =>
+            new ClientWebSocketConnector(sp.GetService<NetworkPrivacy>(), sp.GetService<OnionForwarding>()));
+        services.AddScoped<NodeConnection>();
+        services.AddScoped<Messenger>();
+        services.AddScoped<RoomService>();
+        services.AddScoped<ProfileService>();
+        services.AddScoped<BotProfiles>();
+        services.AddScoped<DisappearingMessages>();
+        services.AddScoped<TimelineService>();
+        services.AddScoped<DeviceLinker>();
+        services.AddScoped<AccountSession>();
+        services.AddScoped<ReadMarkers>();
+        services.AddScoped<FolderSyncService>();
+        services.AddScoped<HandleCrossCheck>();
+        services.AddScoped<PeopleLookup>();
+        services.AddScoped(sp => new CallService(sp.GetRequiredService<NodeConnection>(),
+            sp.GetRequiredService<IdentityService>(), sp.GetRequiredService<Messenger>(),
+            sp.GetService<IVoiceTransport>(), connector: sp.GetRequiredService<IWebSocketConnector>(),
+            store: sp.GetRequiredService<ILocalStore>(), rooms: sp.GetRequiredService<RoomService>(),
+            privacy: sp.GetService<NetworkPrivacy>()));
+        services.AddScoped<UpdateService>();
+        services.AddScoped<SetupFileService>();
+        services.AddScoped<NodeAppClient>();
+        services.AddScoped<AppChannelClient>();
+        services.AddLinkPreviews();
+
+        // Asking nodes' web pages about themselves, the nodes they know and a handle.
+        services.AddSingleton<INodeProbe>(sp => new HttpNodeProbe(sp.GetService<NetworkPrivacy>()));
+        services.AddScoped<NodeRecommender>();
+        services.AddScoped<NodeTrustAdvisor>();
+
         return services;
     }
 }

@@ -1,6 +1,7 @@
 using Jaw.Client.Native;
 using Jaw.Client.UI;
 using Jaw.Client.UI.Calls;
+using Jaw.Client.UI.Files;
 using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Messaging;
 using Jaw.Client.UI.Network;
@@ -46,15 +47,15 @@ internal sealed class MainForm : Form
         services.AddSingleton<IAppUpdater>(new WindowsAppUpdater(() => this));
         services.AddSingleton<ISetupFileFolder>(WindowsSetupFolder.Create());
         services.AddSingleton<ISyncFolderHost>(new WindowsSyncFolderHost(() => this));
-        // IFolderReader: new WindowsFolderReader(() => this), once SignedFiles builds (issue 11).
+        services.AddSingleton<IFolderReader>(new WindowsFolderReader(() => this));
         _services = services.BuildServiceProvider();
 
         var web = new BlazorWebView { Dock = DockStyle.Fill, HostPage = "wwwroot/index.html", Services = _services };
         // The WebView2 profile goes where WindowsDeviceWipe deletes it.
         web.BlazorWebViewInitializing += (_, e) => e.UserDataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jaw.WebView2");
-        // The screens: App routes to Pages/Home, once that builds (issue 12).
-        // web.RootComponents.Add<App>("#app");
+        // The screens: App routes to Pages/Home.
+        web.RootComponents.Add<App>("#app");
         // For <PageTitle>.
         web.RootComponents.Add<HeadOutlet>("head::after");
         Controls.Add(web);
