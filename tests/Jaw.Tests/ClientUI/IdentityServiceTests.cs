@@ -17,12 +17,12 @@ public class IdentityServiceTests
         public ValueTask<bool> RequestPersistenceAsync() => ValueTask.FromResult(true);
     }
 
+    // The twenty-four words and a wrong passphrase's refusal are HomeTests' (through the page).
     [Fact]
-    public async Task CreatingAnAccountGivesTheTwentyFourWordsThatRestoreIt()
+    public async Task TheRecoveryPhraseRestoresTheAccount()
     {
         using var created = new IdentityService(new MemoryKeyStore(), Fast);
         var words = await created.CreateAsync("correct horse battery", "Ana");
-        Assert.Equal(24, words.Count);
         Assert.Equal(IdentityState.Unlocked, created.State);
 
         using var restored = new IdentityService(new MemoryKeyStore(), Fast);
@@ -30,10 +30,8 @@ public class IdentityServiceTests
         Assert.Equal(created.UserId, restored.UserId);
     }
 
-    [Theory]
-    [InlineData("not my passphrase", UnlockResult.WrongPassphrase, IdentityState.Locked)]
-    [InlineData("correct horse battery", UnlockResult.Unlocked, IdentityState.Unlocked)]
-    public async Task UnlockRefusesAWrongPassphrase(string passphrase, UnlockResult expected, IdentityState state)
+    [Fact]
+    public async Task ThePassphraseUnlocksTheStoredIdentity()
     {
         var store = new MemoryKeyStore();
         using (var first = new IdentityService(store, Fast))
@@ -43,7 +41,7 @@ public class IdentityServiceTests
         using var identity = new IdentityService(store, Fast);
         await identity.InitializeAsync();
         Assert.Equal(IdentityState.Locked, identity.State);
-        Assert.Equal(expected, await identity.UnlockAsync(passphrase));
-        Assert.Equal(state, identity.State);
+        Assert.Equal(UnlockResult.Unlocked, await identity.UnlockAsync("correct horse battery"));
+        Assert.Equal(IdentityState.Unlocked, identity.State);
     }
 }

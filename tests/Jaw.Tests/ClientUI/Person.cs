@@ -11,7 +11,7 @@ namespace Jaw.Tests.ClientUI;
 /// and rooms, registered and started the way the app starts them, all in memory.</summary>
 sealed class Person : IAsyncDisposable
 {
-    sealed class MemoryKeyStore : IKeyStore
+    internal sealed class MemoryKeyStore : IKeyStore
     {
         byte[]? _vault;
         public ValueTask<byte[]?> LoadAsync() => ValueTask.FromResult(_vault);
@@ -20,7 +20,7 @@ sealed class Person : IAsyncDisposable
         public ValueTask<bool> RequestPersistenceAsync() => ValueTask.FromResult(true);
     }
 
-    sealed class MemoryStore : ILocalStore
+    internal sealed class MemoryStore : ILocalStore
     {
         readonly ConcurrentDictionary<string, byte[]> _items = new(StringComparer.Ordinal);
         public ValueTask<byte[]?> LoadAsync(string key) => ValueTask.FromResult(_items.TryGetValue(key, out var v) ? v : null);
@@ -28,13 +28,14 @@ sealed class Person : IAsyncDisposable
         public ValueTask DeleteAsync(string key) { _items.TryRemove(key, out _); return ValueTask.CompletedTask; }
     }
 
-    Person(IdentityService identity, NodeConnection connection, Messenger messenger, RoomService rooms)
-        => (Identity, Connection, Messenger, Rooms) = (identity, connection, messenger, rooms);
+    Person(IdentityService identity, NodeConnection connection, Messenger messenger, RoomService rooms, ILocalStore store)
+        => (Identity, Connection, Messenger, Rooms, Store) = (identity, connection, messenger, rooms, store);
 
     public IdentityService Identity { get; }
     public NodeConnection Connection { get; }
     public Messenger Messenger { get; }
     public RoomService Rooms { get; }
+    public ILocalStore Store { get; }
     public UserId Id => Identity.UserId!;
 
     public static async Task<Person> StartAsync(TestNode node, string name)
@@ -50,7 +51,7 @@ sealed class Person : IAsyncDisposable
         var rooms = new RoomService(connection, identity, store, messenger);
         await rooms.StartAsync();
         await messenger.StartAsync();
-        return new Person(identity, connection, messenger, rooms);
+        return new Person(identity, connection, messenger, rooms, store);
     }
 
     /// <summary>Waits for something another client's post makes true here.</summary>

@@ -98,8 +98,7 @@ public sealed class FolderSyncService : IDisposable
     public async Task TurnOffAsync(SealedObjectId room, string channel)
     {
         FolderSyncSession? session;
-        lock (_sessions)
-            if (_sessions.Remove((room, channel), out session)) { }
+        lock (_sessions) _sessions.Remove((room, channel), out session);
         if (session is not null)
         {
             await session.StopAsync();

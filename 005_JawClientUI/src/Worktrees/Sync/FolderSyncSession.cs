@@ -45,7 +45,7 @@ public sealed class FolderSyncSession
     public SealedObjectId Room { get; }
     public string Channel { get; }
     public SyncSettings Settings => _sync?.Settings ?? _settings;
-    public ISyncFolder? Folder => _folder;
+    internal ISyncFolder? Folder => _folder;
     public string? FolderDescription => _folder?.Description;
     public bool UsesPlaceholders => _folder?.SupportsPlaceholders == true;
 
