@@ -48,6 +48,8 @@ internal sealed class MainForm : Form
         services.AddSingleton<ISetupFileFolder>(WindowsSetupFolder.Create());
         services.AddSingleton<ISyncFolderHost>(new WindowsSyncFolderHost(() => this));
         services.AddSingleton<IFolderReader>(new WindowsFolderReader(() => this));
+        // The nodes that vouch for others: a bootstrap.jaw (a node's /api/nodes/export) beside Jaw.exe.
+        services.AddSingleton<IBootstrapSource>(new Jaw.Bots.FileBootstrapSource(Path.Combine(AppContext.BaseDirectory, "bootstrap.jaw")));
         _services = services.BuildServiceProvider();
 
         var web = new BlazorWebView { Dock = DockStyle.Fill, HostPage = "wwwroot/index.html", Services = _services };
