@@ -119,33 +119,31 @@ public sealed partial class OnionForwarder : IDisposable
                                                                 string host, CancellationToken stopping)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopping);
-        // This limit covers the whole four-frame exchange, not each frame.
+        // This limit covers the whole three-frame exchange, not each frame.
         timeout.CancelAfter(TimeSpan.FromSeconds(60));
         try
         {
             var clientHello = await ReceiveFrameAsync(
-                browser, FrameType.NodeHello, MaxHandshakeBytes, timeout.Token).ConfigureAwait(false);
+                browser, FrameType.ClientHello, MaxHandshakeBytes, timeout.Token).ConfigureAwait(false);
             if (clientHello is null) return null;
             await upstream.SendAsync(clientHello.Raw, WebSocketMessageType.Binary, true, timeout.Token).ConfigureAwait(false);
 
-            var nodeHello = await ReceiveFrameAsync(upstream, FrameType.NodeHello, MaxNodeHelloBytes, timeout.Token).ConfigureAwait(false);
+            var nodeHello = await ReceiveFrameAsync(upstream, FrameType.ClientHello, MaxNodeHelloBytes, timeout.Token).ConfigureAwait(false);
             // This is checked before the node hello reaches the browser. A hello whose signed
             // record doesn't list this onion host ends the handshake without the browser seeing
             // it.
             if (nodeHello is null || !NamesHost(nodeHello.Body, host)) return null;
             await browser.SendAsync(nodeHello.Raw, WebSocketMessageType.Binary, true, timeout.Token).ConfigureAwait(false);
 
-            var browserAuth = await ReceiveFrameAsync(browser, FrameType.NodeAuth, MaxHandshakeBytes, timeout.Token).ConfigureAwait(false);
-            if (browserAuth is null) return null;
-            await upstream.SendAsync(browserAuth.Raw, WebSocketMessageType.Binary, true, timeout.Token).ConfigureAwait(false);
-
-            var upstreamAuth = await ReceiveFrameAsync(upstream, FrameType.NodeAuth, MaxHandshakeBytes, timeout.Token).ConfigureAwait(false);
+            var upstreamAuth = await ReceiveFrameAsync(upstream, FrameType.ClientAuth, MaxHandshakeBytes, timeout.Token).ConfigureAwait(false);
             if (upstreamAuth is null) return null;
 
             // The far end must prove the identity it answered with, and that identity must already be known
             // at this host's address; otherwise a relay could copy someone else's public record and complete.
-            var authenticated = ClientHandshake.VerifyRelayedNodeAuth(clientHello.Body, nodeHello.Body, upstreamAuth.Body);
-            if (authenticated is null || !KnownAt(authenticated.Id, host)) return null;
+            // The device's own proof comes after this and is relayed like any other frame.
+            var authenticated = NodeRecord.Decode(nodeHello.Body);
+            ClientHandshake.VerifyNode(nodeHello.Body, upstreamAuth.Body, authenticated.Id.Key, clientHello.Body);
+            if (!KnownAt(authenticated.Id, host)) return null;
 
             // The far end's final auth frame goes to the browser only after it passes
             // verification. On any failure the browser gets a close instead.
@@ -153,7 +151,8 @@ public sealed partial class OnionForwarder : IDisposable
             return authenticated;
         }
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or IOException or FormatException
-                                   or CborContentException or OverflowException or ArgumentException or InvalidOperationException)
+                                   or CborContentException or OverflowException or ArgumentException or InvalidOperationException
+                                   or HandshakeException)
         {
             return null;
         }
@@ -163,11 +162,9 @@ public sealed partial class OnionForwarder : IDisposable
     {
         try
         {
-            var reader = new CborReader(nodeHello, CborConformanceMode.Canonical);
-            // The hello is a canonical CBOR array. The first element is skipped and the second is
-            // the encoded node record. Any other shape throws and counts as not naming the host.
-            reader.ReadStartArray(); reader.SkipValue();
-            var record = NodeRecord.Decode(reader.ReadByteString());
+            // The node's hello is its encoded node record. Anything else throws and counts as not
+            // naming the host.
+            var record = NodeRecord.Decode(nodeHello);
             return record.VerifySignature() && ListsHost(record, host);
         }
         catch (Exception ex) when (ex is CborContentException or OverflowException or InvalidOperationException
