@@ -9,8 +9,8 @@ namespace Jaw.Server.Timelines;
 /// <summary>
 /// Answers a client's timeline frames on the node's own protocol service: posting (your own only), liking,
 /// paging a timeline, your followings, a thread, an image, and the discovery feed. Every request needs the
-/// person to have registered. Owner frames (<see cref="FrameType.TimelineFeature"/> and
-/// <see cref="FrameType.TimelineBlock"/>) change this node.
+/// person to have registered. Owner frames (<see cref="FrameType.SetTimelineFeatured"/> and
+/// <see cref="FrameType.SetTimelineBlocked"/>) change this node.
 /// </summary>
 public sealed partial class TimelineClientHandler
 {
@@ -57,9 +57,9 @@ public sealed partial class TimelineClientHandler
 		=> (author is not null && _store.Holds(author)) || _fetches.TryTake(user);
 
 	/// <summary>True if this frame's type is one of the timelines'.</summary>
-	public static bool Owns(FrameType type) => type is >= FrameType.TimelinePublish and <= FrameType.TimelineBlock
-		and not (FrameType.TimelinePage or FrameType.TimelineThread or FrameType.TimelineImage
-			or FrameType.TimelineSettingsInfo);
+	public static bool Owns(FrameType type) => type is >= FrameType.PublishTimelineEntry and <= FrameType.SetTimelineBlocked
+		and not (FrameType.TimelinePage or FrameType.TimelineThread or FrameType.TimelineImageData
+			or FrameType.TimelineSettings);
 
 	/// <summary>Answers one client frame; <paramref name="registered"/> is whether this client has announced itself.</summary>
 	public async Task<Frame> HandleAsync(UserId user, bool registered, Frame frame, CancellationToken cancellationToken)
@@ -68,7 +68,7 @@ public sealed partial class TimelineClientHandler
 		ArgumentNullException.ThrowIfNull(frame);
 		if (!_options.Enabled)
 		{
-			return Status(ClientStatus.Denied, "Timelines are off on this node.");
+			return Status(ClientStatus.Refused, "Timelines are off on this node.");
 		}
 		if (!registered)
 		{
@@ -81,19 +81,19 @@ public sealed partial class TimelineClientHandler
 			// connection.
 			return frame.Type switch
 			{
-				FrameType.TimelinePublish => Publish(user, TimelineMessages.DecodePublish(frame.Body)),
-				FrameType.TimelineLike => Like(user, TimelineLike.Decode(frame.Body)),
-				FrameType.TimelineQuery => await PageAsync(user, TimelineMessages.DecodeQuery(frame.Body), cancellationToken),
-				FrameType.TimelineFollows => SetFollows(user, TimelineMessages.DecodeUsers(frame.Body)),
-				FrameType.TimelineThreadRequest => await ThreadAsync(user, TimelineMessages.DecodeRef(frame.Body), cancellationToken),
-				FrameType.TimelineImageRequest => await ImageAsync(user, TimelineMessages.DecodeImageRequest(frame.Body), cancellationToken),
-				FrameType.TimelineSuggest => await SuggestAsync(user, TimelineMessages.DecodeSuggest(frame.Body), cancellationToken),
-				FrameType.TimelineSettingsRequest => new Frame(FrameType.TimelineSettingsInfo, 0, TimelineMessages.Encode(new TimelineMessages.Settings(
-					IsOwner: _owners.IsOwner(user),
+				FrameType.PublishTimelineEntry => Publish(user, TimelineMessages.DecodePublish(frame.Body)),
+				FrameType.PublishTimelineLike => Like(user, TimelineLike.Decode(frame.Body)),
+				FrameType.GetTimeline => await PageAsync(user, TimelineMessages.DecodeQuery(frame.Body), cancellationToken),
+				FrameType.SetTimelineFollows => SetFollows(user, TimelineMessages.DecodeUsers(frame.Body)),
+				FrameType.GetTimelineThread => await ThreadAsync(user, TimelineMessages.DecodeRef(frame.Body), cancellationToken),
+				FrameType.GetTimelineImage => await ImageAsync(user, TimelineMessages.DecodeImageRequest(frame.Body), cancellationToken),
+				FrameType.GetTimelineSuggestions => await SuggestAsync(user, TimelineMessages.DecodeSuggest(frame.Body), cancellationToken),
+				FrameType.ListTimelineSettings => new Frame(FrameType.TimelineSettings, 0, TimelineMessages.Encode(new TimelineMessages.Settings(
+					YouAreOwner: _owners.IsOwner(user),
 					Featured: _store.Featured,
 					Blocked: _owners.IsOwner(user) ? _store.Blocked : []))),
-				FrameType.TimelineFeature => OwnerChange(user, TimelineMessages.DecodeSwitch(frame.Body), featured: true),
-				FrameType.TimelineBlock => OwnerChange(user, TimelineMessages.DecodeSwitch(frame.Body), featured: false),
+				FrameType.SetTimelineFeatured => OwnerChange(user, TimelineMessages.DecodeSwitch(frame.Body), featured: true),
+				FrameType.SetTimelineBlocked => OwnerChange(user, TimelineMessages.DecodeSwitch(frame.Body), featured: false),
 				_ => Status(ClientStatus.BadRequest, "Unknown request."),
 			};
 		}
@@ -144,7 +144,7 @@ public sealed partial class TimelineClientHandler
 				// lost answer gets Ok without spreading the post twice.
 				return Status(ClientStatus.Ok, "Posted already.");
 			default:
-				return Status(ClientStatus.Denied, WhyNot(entry));
+				return Status(ClientStatus.Refused, WhyNot(entry));
 		}
 	}
 
@@ -175,7 +175,7 @@ public sealed partial class TimelineClientHandler
 		// as done.
 		if (kept == TimelineAccept.Refused)
 		{
-			return Status(ClientStatus.Denied, $"Not liked. You need a handle to like posts, and can like {_options.MaxLikesPerDay} a day.");
+			return Status(ClientStatus.Refused, $"Not liked. You need a handle to like posts, and can like {_options.MaxLikesPerDay} a day.");
 		}
 		_hosting.Spread(like);
 		return Status(ClientStatus.Ok, like.On ? "Liked." : "Unliked.");
@@ -265,7 +265,7 @@ public sealed partial class TimelineClientHandler
 			}
 		}
 		return bytes is not null
-			? new Frame(FrameType.TimelineImage, 0, TimelineMessages.EncodeImage(request.Image, bytes))
+			? new Frame(FrameType.TimelineImageData, 0, TimelineMessages.EncodeImage(request.Image, bytes))
 			: Status(ClientStatus.NotFound, "That image isn't available.");
 	}
 
@@ -325,11 +325,11 @@ public sealed partial class TimelineClientHandler
 	{
 		if (!_owners.IsOwner(user))
 		{
-			return Status(ClientStatus.Denied, "Only this node's owners can do that.");
+			return Status(ClientStatus.Refused, "Only this node's owners can do that.");
 		}
 		// Any refusal comes back as the store's error text, sent as Denied.
 		var error = featured ? _store.SetFeatured(change.Id, change.On) : _store.SetBlocked(change.Id, change.On);
-		return error is null ? Status(ClientStatus.Ok, "Saved.") : Status(ClientStatus.Denied, error);
+		return error is null ? Status(ClientStatus.Ok, "Saved.") : Status(ClientStatus.Refused, error);
 	}
 
 
@@ -337,7 +337,7 @@ public sealed partial class TimelineClientHandler
 
 
 	private static Frame Status(ClientStatus status, string message)
-		=> new(FrameType.ClientResponse, 0, ClientMessages.Encode(new ClientMessages.Response(status, message)));
+		=> new(FrameType.Response, 0, ClientMessages.Encode(new ClientMessages.Response(status, message)));
 
 	[Microsoft.Extensions.Logging.LoggerMessage(Level = Microsoft.Extensions.Logging.LogLevel.Debug,
 		Message = "Timeline: {User} published a {Kind}")]

@@ -22,10 +22,11 @@ public sealed class TimelinePeerProtocol : IPeerProtocol
     public bool TryHandle(PeerSession session, Frame frame, PeerManager peers)
     {
         ArgumentNullException.ThrowIfNull(frame);
-        // The range test relies on the enum order: every frame type between TimelineLike and
-        // ProfileImageRemove counts as a timeline frame. Other frames return false without
+        // The range test relies on the enum order: every frame type between TimelineSummary and
+        // TimelineImageWant, and the image's bytes, count as a timeline frame. Other frames return false without
         // touching Hosting, and a timeline frame the hosting declines also returns false.
-        return frame.Type is FrameType.Follow or (>= FrameType.TimelineLike and <= FrameType.ProfileImageRemove) && Hosting.HandlePeer(session, frame);
+        return frame.Type is (>= FrameType.TimelineSummary and <= FrameType.TimelineImageWant) or FrameType.TimelineImageData
+            && Hosting.HandlePeer(session, frame);
     }
 }
 /// <summary>A per-key <see cref="MinuteRate"/>; keys are hostile-controlled (sockets, senders), so the map

@@ -250,7 +250,7 @@ public sealed partial class TimelineHosting : BackgroundService
         if (_wantedImages.TryGetValue(image.Name, out var earlier) && now - earlier < TimeSpan.FromSeconds(30))
             return;
         _wantedImages[image.Name] = now;
-        var frame = new Frame(FrameType.TimelineImageRequest, 0,
+        var frame = new Frame(FrameType.TimelineImageWant, 0,
             TimelineMessages.Encode(new TimelineMessages.ImageRequest(author, image)));
         // The peer that sent the entry is asked first, since it is likely to hold the image, then
         // the author's hosts, up to three nodes in all.
@@ -272,8 +272,8 @@ public sealed partial class TimelineHosting : BackgroundService
         // Even when timelines are off, every timeline frame type is still reported as handled, but
         // none is acted on.
         if (!_options.Enabled)
-            return frame.Type is >= FrameType.TimelineSummary and <= FrameType.TimelineImageRequest
-                                  or FrameType.TimelineImage;
+            return frame.Type is >= FrameType.TimelineSummary and <= FrameType.TimelineImageWant
+                                  or FrameType.TimelineImageData;
         try
         {
             switch (frame.Type)
@@ -297,15 +297,15 @@ public sealed partial class TimelineHosting : BackgroundService
                 case FrameType.TimelineFollow:
                     OnFollow(session.PeerId, TimelineMessages.DecodeFollow(frame.Body));
                     return true;
-                case FrameType.TimelineImageRequest:
+                case FrameType.TimelineImageWant:
                     if (!_peerImageAsks.TryTake(session.PeerId))
                         return true;
                     var wanted = TimelineMessages.DecodeImageRequest(frame.Body);
                     if (_images.Get(wanted.Image) is { } have)
-                        session.Send(new Frame(FrameType.TimelineImage, 0,
+                        session.Send(new Frame(FrameType.TimelineImageData, 0,
                             TimelineMessages.EncodeImage(wanted.Image, have)));
                     return true;
-                case FrameType.TimelineImage:
+                case FrameType.TimelineImageData:
                     OnImage(TimelineMessages.DecodeImage(frame.Body));
                     return true;
                 default:
@@ -343,7 +343,7 @@ public sealed partial class TimelineHosting : BackgroundService
             var kept = _store.Accept(entry, false);
             // Only entries stored for the first time are spread on, so a duplicate ends its spread
             // here.
-            if (kept == AcceptResult.Stored)
+            if (kept == TimelineAccept.Added)
             {
                 Spread(entry, from: session.PeerId);
                 if (entry.Image is { } image && !_images.Has(image))
@@ -384,7 +384,7 @@ public sealed partial class TimelineHosting : BackgroundService
         var known = _store.Images().FirstOrDefault(i => i.Image.Name == name);
         if (known.Image is { } reference)
             // Images of home users are kept for good; everyone else's count as cache.
-            _images.Put(reference, image.Bytes, cache: !IsHome(known.Author));
+            _images.Put(reference, image.Bytes, forOthers: !IsHome(known.Author));
     }
 
     private void OnFollow(NodeId node, TimelineMessages.Follow follow)

@@ -402,7 +402,7 @@ public sealed class TimelineStore
 	}
 
 	/// <summary>Every image any of the held entries names, for the blob fetch stage; the references are all a holder stores of a post's pictures.</summary>
-	public IReadOnlyList<(UserId, TimelineImageRef)> Images()
+	public IReadOnlyList<(UserId Author, TimelineImageRef Image)> Images()
 	{
 		lock (_lock)
 		{

@@ -14,4 +14,5 @@ public enum TimelineEntryKind : uint
     /// The entry's content stays and only its display changes.
     /// </summary>
     Hide = 4,    // remove it from display without erasing it
+    Edit = 5,    // the author's change to one of their own entries (Target); no ReplyTo of its own
 }
