@@ -195,6 +195,10 @@ builder.Services.AddHostedService<StorageMaintenance>();
 builder.Services.AddSingleton(ClientOptions.From(builder.Configuration));
 builder.Services.AddSingleton<HomeUsers>();
 builder.Services.AddSingleton<ClientEndpoint>();
+// The handlers the client endpoint hands a session's requests to, besides those registered beside their stores.
+builder.Services.AddSingleton<AccountClientHandler>();
+builder.Services.AddSingleton<NodeClientHandler>();
+builder.Services.AddSingleton<ReleaseClientHandler>();
 // Mailbox settings, read once from configuration.
 builder.Services.AddSingleton(MailboxOptions.From(builder.Configuration));
 // The runtime user settings, adjustable over the authenticated admin socket.
