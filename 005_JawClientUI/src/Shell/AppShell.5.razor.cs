@@ -64,7 +64,7 @@ public partial class AppShell : IDisposable
                 builder.AddAttribute(19, "type", "button");
                 // The foreach variable is fresh on each pass, so each button's lambda picks its
                 // own candidate.
-                builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _draft = MentionDraft.Pick(_draft, p)));
+                builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _draft = _mentions.Pick(_draft, p)));
                 builder.OpenComponent<Avatar>(21);
                 builder.AddComponentParameter(22, "User", p.User);
                 builder.AddComponentParameter(23, "Name", p.Name);

@@ -13,11 +13,11 @@ namespace Jaw.Client.UI.Shell;
 public partial class AppShell : ComponentBase, IDisposable
 {
     /// <summary>
-    /// The shell shows one of two lists: groups or people.
+    /// What the main area shows: home, a chat or room (or its settings), or one of the rail's views.
     /// </summary>
-    private enum View { Groups, People }
+    private enum View { Home, NewChat, Chat, Room, RoomSettings, Create, Browse, Apps, Settings, Timeline }
 
-    private View _view = View.Groups;
+    private View _view = View.Home;
     private UserId? _open;
     private SealedObjectId? _room;
     private RoomListing? _preselected;
@@ -36,9 +36,10 @@ public partial class AppShell : ComponentBase, IDisposable
     private UserId? _commandBot;
     private bool _showPins;
     /// <summary>
-    /// Set while a user card is shown for a message author; X and Y hold where the card is drawn.
+    /// Set while a user card is shown for a person, with the room it was opened from (if any); X
+    /// and Y hold where the card is drawn.
     /// </summary>
-    private (UserId Author, SealedObjectId Message, double X, double Y)? _card;
+    private (UserId Author, SealedObjectId? Room, double X, double Y)? _card;
 
     private UserId? _menuBot;
     private BotProfile? _approvingBot;
