@@ -3,7 +3,9 @@ using Bunit;
 using Jaw.Client.UI;
 using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Messaging;
+using Jaw.Client.UI.Network;
 using Jaw.Client.UI.Pages;
+using Jaw.Client.UI.Shell;
 using Jaw.Core.Crypto;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -30,6 +32,7 @@ public class HomeTests
         context.Services.AddSingleton<ILocalStore>(new Person.MemoryStore());
         context.Services.AddSingleton<IDeviceWipe>(new NoWipe());
         context.Services.AddSingleton(Fast);
+        context.Services.AddSingleton<Jaw.Client.UI.Network.IBootstrapSource>(new Jaw.Bots.FileBootstrapSource(Path.Combine(AppContext.BaseDirectory, "bootstrap.jaw")));
         return context;
     }
 
@@ -64,14 +67,15 @@ public class HomeTests
     }
 
     [Fact]
-    public async Task AddJawClientGivesEveryServiceHomeAndItsPanelsInject()
+    public async Task AddJawClientGivesEveryServiceHomeItsPanelsAndAppShellInject()
     {
         await using var client = Client(new Person.MemoryKeyStore());
-        var injected = new[] { typeof(Home), typeof(NodePanel), typeof(HandlePanel), typeof(LinkDeviceForm), typeof(RestoreForm), typeof(RemoveAccount) }
+        var injected = new[] { typeof(Home), typeof(NodePanel), typeof(HandlePanel), typeof(LinkDeviceForm), typeof(RestoreForm), typeof(RemoveAccount), typeof(AppShell) }
             .SelectMany(page => page.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             .Where(p => p.IsDefined(typeof(InjectAttribute)))
             .Select(p => p.PropertyType).Distinct().ToList();
         Assert.Contains(typeof(AccountSession), injected);
+        Assert.Contains(typeof(PeopleLookup), injected);
         foreach (var service in injected)
             Assert.NotNull(client.Services.GetRequiredService(service));
     }
