@@ -26,7 +26,9 @@ public class NodeProfilePanel : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         _owner = await Connection.GetNodeSettingsAsync() is not null;
-        if (Connection.Node?.Id is { } node && Profiles.Node(node) is { } profile)
+        // Read from the node itself, so a save starts from what it publishes now.
+        if (_owner && Connection.Node?.Id is { } node
+            && (await Connection.GetProfilesAsync([], [node]))?.Nodes is [var profile, ..])
             (_name, _description) = (profile.Name, profile.Description);
     }
 
