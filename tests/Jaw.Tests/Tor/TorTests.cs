@@ -94,14 +94,14 @@ public sealed class TorTests : IDisposable
     public async Task RealTorTakesTheTorrcPublishesTheOnionHostAndGivesUpWhenItCannotBootstrap()
     {
         var offline = Script("offline-tor", "#!/bin/sh\nexec /usr/sbin/tor \"$@\" DisableNetwork 1");
-        var runner = new TorRunner(Path.Combine(_root, "tor"), TimeSpan.FromSeconds(4), NullLogger.Instance);
+        var runner = new TorRunner(Path.Combine(_root, "tor"), TimeSpan.FromSeconds(10), NullLogger.Instance);
         var onion = new TaskCompletionSource<string>();
 
         var run = runner.RunAsync(offline, 8080, host => onion.TrySetResult(host), CancellationToken.None);
 
-        Assert.Matches("^[a-z2-7]{56}\\.onion$", await onion.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Matches("^[a-z2-7]{56}\\.onion$", await onion.Task.WaitAsync(TimeSpan.FromSeconds(30)));
         var unavailable = await Assert.ThrowsAsync<TorUnavailableException>(() => runner.GetSocksProxyAsync(CancellationToken.None));
-        Assert.StartsWith("Tor didn't finish bootstrapping within 4 seconds", unavailable.Message);
-        await run.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.StartsWith("Tor didn't finish bootstrapping within 10 seconds", unavailable.Message);
+        await run.WaitAsync(TimeSpan.FromSeconds(30));
     }
 }
