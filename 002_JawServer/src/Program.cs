@@ -309,6 +309,7 @@ builder.Services.AddSingleton<FilePeerProtocol>();
 builder.Services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<FilePeerProtocol>());
 builder.Services.AddSingleton<PieceFetcher>();
 builder.Services.AddHostedService<FileMaintenance>();
+builder.Services.AddSingleton<FileClientHandler>();
 // What this node drives from its side of the protocol toward its host peers: which releases it submits. Clients set it
 // over the authenticated admin socket.
 builder.Services.AddSingleton<NodeSettings>();

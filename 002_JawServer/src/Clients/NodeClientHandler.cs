@@ -19,7 +19,8 @@ public sealed class NodeClientHandler(
     HistoryOptions history,
     ObjectStore rooms,
     HomeUsers homeUsers,
-    NodeDataPaths paths)
+    NodeDataPaths paths,
+    Storage.Files.PieceStore files)
 {
     /// <summary>True for the node requests.</summary>
     public static bool Owns(FrameType type) => type is FrameType.GetFeatures or FrameType.GetNodeSettings
@@ -72,10 +73,10 @@ public sealed class NodeClientHandler(
     /// </summary>
     private NodeSettingsMessages.Info Info()
     {
-        // The file budgets are 0 (no limit of this node's own), and the files' use 0, until the file store brings its
-        // configured values and its use (issue 15).
-        var configured = new NodeSettingsMessages.Budgets(
-            history.Bytes, 0, 0, false, 0, 0, history.StateBytesPerRoom);
+        var configured = files.Options.Budgets with
+        {
+            HistoryBytes = history.Bytes, StateBytesPerRoom = history.StateBytesPerRoom,
+        };
         long free;
         try
         {
@@ -85,8 +86,8 @@ public sealed class NodeClientHandler(
         {
             free = 0;
         }
-        return new NodeSettingsMessages.Info(settings.Current ?? configured, configured, free, rooms.TotalBytes, 0,
-            homeUsers.Count, []);
+        return new NodeSettingsMessages.Info(settings.Current ?? configured, configured, free, rooms.TotalBytes,
+            files.TotalBytes, homeUsers.Count, []);
     }
 
     private static Frame Status(ClientStatus status, string message)
