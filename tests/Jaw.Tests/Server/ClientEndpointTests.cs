@@ -12,6 +12,7 @@ using Jaw.Server.Peers;
 using Jaw.Server.Persistence;
 using Jaw.Server.Rooms;
 using Jaw.Server.Storage.History;
+using Jaw.Server.Storage.Files;
 using Jaw.Server.Tor;
 using Jaw.Server.Updates;
 using Jaw.Server.Voice;
@@ -195,7 +196,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
 
     private static Dictionary<string, string?> Owner(IdentityService owner) => new() { ["Jaw:Owners"] = owner.UserId!.ToString() };
 
-    private async Task<(IdentityService Identity, IReadOnlyList<string> Words)> CreateAsync(string name)
+    internal async Task<(IdentityService Identity, IReadOnlyList<string> Words)> CreateAsync(string name)
     {
         var identity = new IdentityService(new Person.MemoryKeyStore(), Fast);
         _identities.Add(identity);
@@ -211,7 +212,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         return identity;
     }
 
-    private async Task<NodeConnection> ConnectAsync(Node node, LocalDevice device, bool connects = true, Uri? via = null)
+    internal async Task<NodeConnection> ConnectAsync(Node node, LocalDevice device, bool connects = true, Uri? via = null)
     {
         var connection = new NodeConnection(new ClientWebSocketConnector());
         _open.Add(connection);
@@ -219,7 +220,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         return connection;
     }
 
-    private static Task<NodeReply> RegisterAsync(NodeConnection connection, IdentityService who, Node node)
+    internal static Task<NodeReply> RegisterAsync(NodeConnection connection, IdentityService who, Node node)
     {
         var (user, devices) = who.Device!.BuildRegistration(node.Id, DateTimeOffset.UtcNow);
         return connection.RegisterAsync(user, devices);
@@ -236,9 +237,9 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         return await connection.RegisterAsync(held.User!, list);
     }
 
-    private async Task<Node> StartAsync(Dictionary<string, string?>? settings = null)
+    internal async Task<Node> StartAsync(Dictionary<string, string?>? settings = null, string name = "node")
     {
-        var node = await Node.StartAsync(Path.Combine(_root, "node"), settings ?? []);
+        var node = await Node.StartAsync(Path.Combine(_root, name), settings ?? []);
         _open.Add(node);
         return node;
     }
@@ -247,6 +248,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
     {
         private WebApplication _app = null!;
         public Uri Endpoint { get; private set; } = null!;
+        public Uri PeerEndpoint { get; private set; } = null!;
         public NodeId Id => Get<LocalNode>().Identity.Id;
         public T Get<T>() where T : notnull => _app.Services.GetRequiredService<T>();
 
@@ -296,6 +298,14 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             services.AddSingleton<ClientEndpoint>();
             services.AddSingleton<AccountClientHandler>();
             services.AddSingleton<NodeClientHandler>();
+            services.AddSingleton<PeerConnector>();
+            services.AddSingleton(FileStorageOptions.From(configuration));
+            services.AddSingleton<PieceStore>();
+            services.AddSingleton<PieceRequests>();
+            services.AddSingleton<FilePeerProtocol>();
+            services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<FilePeerProtocol>());
+            services.AddSingleton<PieceFetcher>();
+            services.AddSingleton<FileClientHandler>();
             var node = new Node();
             // Tor's stand-in: every onion address leads to this node's client door.
             services.AddSingleton<IPeerDialer>(new LoopbackDialer(() => node.Endpoint));
@@ -320,6 +330,12 @@ public sealed class ClientEndpointTests : IAsyncDisposable
                 await clients.RunAsync(socket, ending.Token);
                 return Results.Empty;
             });
+            // The peer route as Program.cs maps it.
+            node._app.Map("/ws/peer", async (HttpContext context, PeerManager peers) =>
+            {
+                using var socket = await context.WebSockets.AcceptWebSocketAsync();
+                await peers.RunSessionAsync(socket, HandshakeRole.Responder, cancellationToken: context.RequestAborted);
+            });
             // The forwarding route as Program.cs maps it.
             node._app.Map("/ws/forward", async (HttpContext context, OnionForwarder forwarder,
                 Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime) =>
@@ -329,6 +345,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             });
             await node._app.StartAsync();
             node.Endpoint = new Uri($"ws://127.0.0.1:{new Uri(node._app.Urls.First()).Port}/ws/client");
+            node.PeerEndpoint = new Uri(node.Endpoint, "/ws/peer");
             return node;
         }
 
@@ -342,12 +359,13 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         }
     }
 
+    /// <summary>Onion addresses lead to the node's own client door; any other endpoint is dialed as it is.</summary>
     private sealed class LoopbackDialer(Func<Uri> target) : IPeerDialer
     {
         public async Task<WebSocket> ConnectAsync(Uri endpoint, CancellationToken cancellationToken)
         {
             var socket = new ClientWebSocket();
-            await socket.ConnectAsync(target(), cancellationToken);
+            await socket.ConnectAsync(OnionAddress.IsOnion(endpoint) ? target() : endpoint, cancellationToken);
             return socket;
         }
     }
