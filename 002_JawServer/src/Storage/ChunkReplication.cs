@@ -71,8 +71,10 @@ public sealed partial class ChunkReplication(ChunkStore store, StorageOptions op
                 {
                     var entry = entries[Random.Shared.Next(entries.Count)];
                     var challenge = new StorageMessages.Challenge(id, entry.Index,
-                        (uint)Random.Shared.NextInt64(Math.Max(1, entry.LeafCount)), (uint)Random.Shared.NextInt64(uint.MaxValue));
-                    if (owed is not null || !peers.TrySend(host, new Frame(FrameType.StorageChallenge, body: StorageMessages.Encode(challenge))))
+                        (uint)Random.Shared.NextInt64(Math.Max(1, entry.LeafCount)),
+                        (uint)Random.Shared.NextInt64(uint.MaxValue));
+                    if (owed is not null
+                        || !peers.TrySend(host, new Frame(FrameType.StorageChallenge, body: StorageMessages.Encode(challenge))))
                     {
                         hosts.Remove(host);
                         LogHostDropped(host, id);

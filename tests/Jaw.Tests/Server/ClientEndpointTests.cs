@@ -237,9 +237,10 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         return await connection.RegisterAsync(held.User!, list);
     }
 
-    internal async Task<Node> StartAsync(Dictionary<string, string?>? settings = null, string name = "node")
+    internal async Task<Node> StartAsync(Dictionary<string, string?>? settings = null, string name = "node",
+        TimeProvider? time = null)
     {
-        var node = await Node.StartAsync(Path.Combine(_root, name), settings ?? []);
+        var node = await Node.StartAsync(Path.Combine(_root, name), settings ?? [], time);
         _open.Add(node);
         return node;
     }
@@ -252,7 +253,8 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         public NodeId Id => Get<LocalNode>().Identity.Id;
         public T Get<T>() where T : notnull => _app.Services.GetRequiredService<T>();
 
-        public static async Task<Node> StartAsync(string dataDirectory, Dictionary<string, string?> settings)
+        public static async Task<Node> StartAsync(string dataDirectory, Dictionary<string, string?> settings,
+            TimeProvider? time = null)
         {
             var builder = WebApplication.CreateSlimBuilder();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -261,7 +263,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             var configuration = builder.Configuration;
             var services = builder.Services;
             var peerOptions = PeerOptions.From(configuration);
-            services.AddSingleton(TimeProvider.System);
+            services.AddSingleton(time ?? TimeProvider.System);
             services.AddSingleton(peerOptions);
             services.AddSingleton(new NodeDataPaths(dataDirectory));
             services.AddSingleton(_ => NodeIdentity.LoadOrCreate(dataDirectory, NullLogger.Instance));

@@ -255,7 +255,7 @@ public sealed class RoomHistoryTests : IDisposable
                 .SignedBy(writer ?? Write).WithReceipt(node).Encode();
     }
 
-    private sealed class Clock : TimeProvider
+    internal sealed class Clock : TimeProvider
     {
         private DateTimeOffset _now = DateTimeOffset.UtcNow;
         public long Ms => _now.ToUnixTimeMilliseconds();

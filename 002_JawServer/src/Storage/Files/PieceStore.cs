@@ -94,7 +94,8 @@ public sealed partial class PieceStore
 
         var name = Convert.ToHexString(SHA256.HashData(piece)).ToLowerInvariant();
         var now = NowMs();
-        var keepUntil = now + (long)(fileSize >= _options.LargeFileBytes ? _options.LargeFileRetention : _options.Retention).TotalMilliseconds;
+        var retention = fileSize >= _options.LargeFileBytes ? _options.LargeFileRetention : _options.Retention;
+        var keepUntil = now + (long)retention.TotalMilliseconds;
         using var scope = _lock.EnterScope();
         _entries.TryGetValue(name, out var existing);
         known = existing is not null;
