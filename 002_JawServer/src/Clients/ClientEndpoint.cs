@@ -61,7 +61,7 @@ public sealed partial class ClientEndpoint
             new(Storage.Files.FileClientHandler.Owns, (s, f, c) => Signed(s, (user, registered) =>
                 Get<Storage.Files.FileClientHandler>().HandleAsync(user, registered, f, c))),
             // Still to come, each with its handler: rooms and mailboxes, with the mailbox settings (issue 13); handles,
-            // profiles, presence and bots (issue 14, ProfileClientHandler); files (issue 15); voice calls, the
+            // profiles, presence and bots (issue 14, ProfileClientHandler); voice calls, the
             // forwarder and node apps (issue 19, NodeAppClientHandler).
         ];
     }
