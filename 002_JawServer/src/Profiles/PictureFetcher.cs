@@ -1,7 +1,7 @@
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
 using Jaw.Core.Protocol;
-using Jaw.Core.Protocol.ProfileMessages;
+using static Jaw.Core.Protocol.ProfileMessages;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 using Jaw.Server.Peers;
@@ -123,7 +123,7 @@ public sealed class PictureFetcher
             return null;
         }
 
-        var want = new Frame(FrameType.PictureRequest, 0u, request.Hash);
+        var want = new Frame(FrameType.PictureWant, 0u, request.Hash);
 
         foreach (NodeId host in hosts)
         {

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 namespace Jaw.Server.Profiles;
 
 /// <summary>
-/// Serves picture bytes to peers asking the durable question: PictureRequest (106) for stored
+/// Serves picture bytes to peers asking the durable question: PictureWant (106) for stored
 /// blobs, PictureData (107) in answer. Composed into the peer manager
 /// beside the listing protocol; the mesh itself knows nothing about pictures.
 /// </summary>
@@ -42,7 +42,7 @@ public sealed class PicturePeerProtocol : IPeerProtocol
         ArgumentNullException.ThrowIfNull(frame);
         switch (frame.Type)
         {
-            case FrameType.PictureRequest:
+            case FrameType.PictureWant:
                 // A request body must be exactly one SHA-256 hash; anything else is consumed
                 // without reply.
                 if (frame.Body.Length == SHA256.HashSizeInBytes)

@@ -1,6 +1,6 @@
 using Jaw.Core.Objects;
 using Jaw.Core.Profiles;
-using Jaw.Core.Protocol.ProfileMessages;
+using static Jaw.Core.Protocol.ProfileMessages;
 using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 using Jaw.Server.Objects;
