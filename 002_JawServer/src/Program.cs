@@ -199,6 +199,8 @@ builder.Services.AddSingleton<ClientEndpoint>();
 builder.Services.AddSingleton<AccountClientHandler>();
 builder.Services.AddSingleton<NodeClientHandler>();
 builder.Services.AddSingleton<ReleaseClientHandler>();
+builder.Services.AddSingleton<HandleClientHandler>();
+builder.Services.AddSingleton<BotClientHandler>();
 // Mailbox settings, read once from configuration.
 builder.Services.AddSingleton(MailboxOptions.From(builder.Configuration));
 // The runtime user settings, adjustable over the authenticated admin socket.

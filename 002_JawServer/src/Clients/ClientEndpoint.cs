@@ -3,8 +3,11 @@ using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
 using Jaw.Core.Objects;
 using Jaw.Core.Protocol;
+using Jaw.Server.Bots;
+using Jaw.Server.Naming;
 using Jaw.Server.Objects;
 using Jaw.Server.Peers;
+using Jaw.Server.Profiles;
 using Jaw.Server.Rooms;
 using Jaw.Server.Timelines;
 using Jaw.Server.Updates;
@@ -58,6 +61,9 @@ public sealed partial class ClientEndpoint
             new(TimelineClientHandler.Owns, (s, f, c) => Signed(s, (user, registered) =>
                 Get<TimelineClientHandler>().HandleAsync(user, registered, f, c))),
             new(ReleaseClientHandler.Owns, (s, f, _) => Done(Get<ReleaseClientHandler>().Handle(IsOwner(s), f))),
+            new(HandleClientHandler.Owns, (s, f, _) => Done(Get<HandleClientHandler>().Handle(f))),
+            new(ProfileClientHandler.Owns, (s, f, c) => Get<ProfileClientHandler>().HandleAsync(s, IsRegistered(s), IsOwner(s), f, c)),
+            new(BotClientHandler.Owns, (s, f, _) => Done(Get<BotClientHandler>().Handle(IsOwner(s), f))),
             // Still to come, each with its handler: rooms and mailboxes, with the mailbox settings (issue 13); handles,
             // profiles, presence and bots (issue 14, ProfileClientHandler); files (issue 15); voice calls, the
             // forwarder and node apps (issue 19, NodeAppClientHandler).
@@ -163,6 +169,8 @@ public sealed partial class ClientEndpoint
                 body: TemporaryMessages.Encode(new TemporaryMessages.Forward(room, [entry], [])))),
             Deleted: delete => session.Send(new Frame(FrameType.RoomDeletedPush, body: delete.Encode()))));
         LogOpened(session.Device?.ToString() ?? "an anonymous device", session.User?.ToString() ?? "none yet");
+        // Its account is around while the session is open.
+        _services.GetService<PresenceTracker>()?.Attach(session);
         var sender = Task.Run(session.RunSenderAsync);
         try
         {
