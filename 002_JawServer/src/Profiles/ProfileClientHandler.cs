@@ -103,7 +103,8 @@ public sealed class ProfileClientHandler(
         if (!profile.VerifySignature())
             return Status(ClientStatus.BadRequest, "The profile doesn't check out.");
         userProfiles.Publish([profile], peers);
-        if (!profiles.TryGet(profile.Id, out var held) || held is null)
+        profiles.TryGet(profile.Id, out var held);
+        if (held is null || held.Sequence < profile.Sequence)
             return Status(ClientStatus.Refused, "This node holds no device list of the account that names the key that signed this profile.");
         return held.Sequence > profile.Sequence
             ? Status(ClientStatus.Refused, "A newer profile of this account is published already.")

@@ -195,7 +195,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
 
     private static Dictionary<string, string?> Owner(IdentityService owner) => new() { ["Jaw:Owners"] = owner.UserId!.ToString() };
 
-    private async Task<(IdentityService Identity, IReadOnlyList<string> Words)> CreateAsync(string name)
+    internal async Task<(IdentityService Identity, IReadOnlyList<string> Words)> CreateAsync(string name)
     {
         var identity = new IdentityService(new Person.MemoryKeyStore(), Fast);
         _identities.Add(identity);
@@ -211,7 +211,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         return identity;
     }
 
-    private async Task<NodeConnection> ConnectAsync(Node node, LocalDevice device, bool connects = true, Uri? via = null)
+    internal async Task<NodeConnection> ConnectAsync(Node node, LocalDevice device, bool connects = true, Uri? via = null)
     {
         var connection = new NodeConnection(new ClientWebSocketConnector());
         _open.Add(connection);
@@ -219,7 +219,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         return connection;
     }
 
-    private static Task<NodeReply> RegisterAsync(NodeConnection connection, IdentityService who, Node node)
+    internal static Task<NodeReply> RegisterAsync(NodeConnection connection, IdentityService who, Node node)
     {
         var (user, devices) = who.Device!.BuildRegistration(node.Id, DateTimeOffset.UtcNow);
         return connection.RegisterAsync(user, devices);
@@ -236,9 +236,9 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         return await connection.RegisterAsync(held.User!, list);
     }
 
-    private async Task<Node> StartAsync(Dictionary<string, string?>? settings = null)
+    internal async Task<Node> StartAsync(Dictionary<string, string?>? settings = null, string name = "node")
     {
-        var node = await Node.StartAsync(Path.Combine(_root, "node"), settings ?? []);
+        var node = await Node.StartAsync(Path.Combine(_root, name), settings ?? []);
         _open.Add(node);
         return node;
     }
@@ -296,6 +296,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             services.AddSingleton<ClientEndpoint>();
             services.AddSingleton<AccountClientHandler>();
             services.AddSingleton<NodeClientHandler>();
+            ProfilesTests.AddServices(services, configuration, peerOptions);
             var node = new Node();
             // Tor's stand-in: every onion address leads to this node's client door.
             services.AddSingleton<IPeerDialer>(new LoopbackDialer(() => node.Endpoint));
@@ -320,6 +321,12 @@ public sealed class ClientEndpointTests : IAsyncDisposable
                 await clients.RunAsync(socket, ending.Token);
                 return Results.Empty;
             });
+            // The peer route as Program.cs maps it.
+            node._app.Map("/ws/peer", async (HttpContext context, PeerManager peers) =>
+            {
+                using var socket = await context.WebSockets.AcceptWebSocketAsync();
+                await peers.RunSessionAsync(socket, HandshakeRole.Responder, cancellationToken: context.RequestAborted);
+            });
             // The forwarding route as Program.cs maps it.
             node._app.Map("/ws/forward", async (HttpContext context, OnionForwarder forwarder,
                 Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime) =>
@@ -330,6 +337,16 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             await node._app.StartAsync();
             node.Endpoint = new Uri($"ws://127.0.0.1:{new Uri(node._app.Urls.First()).Port}/ws/client");
             return node;
+        }
+
+        /// <summary>Opens a peer session to another node, as its dialer would.</summary>
+        public async Task ConnectAsync(Node other)
+        {
+            var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new Uri(other.Endpoint, "/ws/peer"), CancellationToken.None);
+            var established = new TaskCompletionSource<bool>();
+            _ = Get<PeerManager>().RunSessionAsync(socket, HandshakeRole.Initiator, other.Id, established);
+            Assert.True(await established.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
         public async ValueTask DisposeAsync()
