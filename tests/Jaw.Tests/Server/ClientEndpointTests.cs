@@ -308,6 +308,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<FilePeerProtocol>());
             services.AddSingleton<PieceFetcher>();
             services.AddSingleton<FileClientHandler>();
+            ProfilesTests.AddServices(services, configuration, peerOptions);
             var node = new Node();
             // Tor's stand-in: every onion address leads to this node's client door.
             services.AddSingleton<IPeerDialer>(new LoopbackDialer(() => node.Endpoint));
@@ -349,6 +350,16 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             node.Endpoint = new Uri($"ws://127.0.0.1:{new Uri(node._app.Urls.First()).Port}/ws/client");
             node.PeerEndpoint = new Uri(node.Endpoint, "/ws/peer");
             return node;
+        }
+
+        /// <summary>Opens a peer session to another node, as its dialer would.</summary>
+        public async Task ConnectAsync(Node other)
+        {
+            var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new Uri(other.Endpoint, "/ws/peer"), CancellationToken.None);
+            var established = new TaskCompletionSource<bool>();
+            _ = Get<PeerManager>().RunSessionAsync(socket, HandshakeRole.Initiator, other.Id, established);
+            Assert.True(await established.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
         public async ValueTask DisposeAsync()
