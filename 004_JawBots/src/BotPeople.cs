@@ -29,7 +29,7 @@ public sealed class BotPeople
         var reply = await _bot.ConnectionOrThrow.QueryHandleAsync(normalized).ConfigureAwait(false);
         // Only claimed or expiring handles that have a holder count as held; any other state gives
         // null.
-        return reply.Handle is { State: HandleState.Held or HandleState.Locked, Holder: { } holder }
+        return reply.Handle is { State: HandleState.Confirmed or HandleState.Locked, Holder: { } holder }
             ? holder.Id
             : null;
     }

@@ -486,7 +486,7 @@ public sealed class NodeConnection : IAsyncDisposable
         // Only held or grace-period names with a holder whose claim verifies at the client's
         // minimum difficulty survive. A node can't pad the list with unverified rows.
         return [.. (reply.Handles ?? [])
-            .Where(r => r.State is HandleState.Held or HandleState.Locked && r.Holder is not null
+            .Where(r => r.State is HandleState.Confirmed or HandleState.Locked && r.Holder is not null
                         && HandleMessages.Verify(r, MinimumHandleDifficulty))];
     }
 
@@ -1372,7 +1372,7 @@ public sealed class NodeConnection : IAsyncDisposable
             var result = HandleMessages.DecodeResult(data, NameFamily.AppIds);
             // Treated like a handle answer in the app-id family. Only a held or grace name whose
             // holder's claim verifies at the minimum difficulty yields a key.
-            return result.State is HandleState.Held or HandleState.Locked && result.Holder is { } holder
+            return result.State is HandleState.Confirmed or HandleState.Locked && result.Holder is { } holder
                    && HandleMessages.Verify(result, MinimumHandleDifficulty)
                 ? holder.Id.Key
                 : null;

@@ -39,7 +39,7 @@ public sealed class PeopleLookup(NodeConnection connection, HandleCrossCheck cro
         // Every leading '@' is stripped, so "@alice" and "alice" ask the same.
         var handle = typed.TrimStart('@');
         var reply = await connection.QueryHandleAsync(handle);
-        if (reply.Handle is not { State: HandleState.Held or HandleState.Confirmed or HandleState.Locked, Holder: { } claim })
+        if (reply.Handle is not { State: HandleState.Confirmed or HandleState.Locked, Holder: { } claim })
             return new ResolvedPerson(null, handle, reply.Ok ? $"No one holds {typed}." : reply.Message);
 
         // ── 3. Compare this result against every other approved node's. A node the directory steers a

@@ -160,7 +160,7 @@ public partial class AppShell : ComponentBase, IDisposable
         var holder = (await Connection.QueryHandleAsync(user.ToString())).Handle;
         // The handle is kept only when the record is held or pending and names this same user as
         // its holder. Anything else leaves the placeholder null.
-        if (holder is { State: HandleState.Held or HandleState.Pending, Holder: { } claim } && claim.Id == user)
+        if (holder is { State: HandleState.Confirmed or HandleState.Locked or HandleState.Pending, Holder: { } claim } && claim.Id == user)
         {
             _handles[user] = claim.Handle;
             await InvokeAsync(StateHasChanged);

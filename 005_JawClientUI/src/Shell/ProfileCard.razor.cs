@@ -716,7 +716,7 @@ public class ProfileCard : ComponentBase, IDisposable
         NodeReply reply = await Connection.QueryHandleAsync(user.ToString());
         // Shows a handle only when the node names this exact user as its holder; a handle that has
         // expired but is still held by them is shown too.
-        if (user == User && reply.Handle is { State: HandleState.Held or HandleState.Locked,
+        if (user == User && reply.Handle is { State: HandleState.Confirmed or HandleState.Locked,
                                               Holder: { } claim }
             && claim.Id == user)
         {
