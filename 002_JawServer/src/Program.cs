@@ -199,6 +199,8 @@ builder.Services.AddSingleton<ClientEndpoint>();
 builder.Services.AddSingleton<AccountClientHandler>();
 builder.Services.AddSingleton<NodeClientHandler>();
 builder.Services.AddSingleton<ReleaseClientHandler>();
+builder.Services.AddSingleton<RoomClientHandler>();
+builder.Services.AddSingleton<MailboxClientHandler>();
 // Mailbox settings, read once from configuration.
 builder.Services.AddSingleton(MailboxOptions.From(builder.Configuration));
 // The runtime user settings, adjustable over the authenticated admin socket.
@@ -524,7 +526,7 @@ app.MapGet("/api/rooms", (ObjectStore rooms, NodeOwners owners) =>
         return rooms.Listings().Concat(pins).DistinctBy(l => l.Id.ToString())
             .OrderByDescending(l => pinned.Contains(l.Id.ToString())).ThenByDescending(l => l.Members).Take(512)
             .Select(l => new RoomInfo(l.Id.ToString(), l.Name, l.Topic,
-                l.Kind == Jaw.Core.Rooms.RoomKind.MultiWriter ? "multi" : "single", l.Members,
+                l.Kind == Jaw.Core.Rooms.RoomKind.MultiChannel ? "multi" : "single", l.Members,
                 pinned.Contains(l.Id.ToString())));
     }).RequireCors("public-read");
 
@@ -549,7 +551,7 @@ app.MapGet("/api/link/{id}/reply", (string id, LinkMailboxes links) =>
 app.MapGet("/api/rooms/search", (string? q, RecordDirectory<Jaw.Core.Objects.SealedObjectId, Jaw.Core.Rooms.RoomListing> listings) =>
     Jaw.Core.Protocol.RoomMessages.Search(listings.All, q ?? "", 50)
         .Select(l => new RoomSearchResult(l.Id.ToString(), l.Name, l.Topic, l.Description, l.Tags,
-            l.Kind == Jaw.Core.Rooms.RoomKind.MultiWriter ? "multi" : "single", l.Members)))
+            l.Kind == Jaw.Core.Rooms.RoomKind.MultiChannel ? "multi" : "single", l.Members)))
     .RequireCors("public-read");
 
 // The public bot directory: what each bot says about itself, kept by the network so people can find bots and their

@@ -58,9 +58,11 @@ public sealed partial class ClientEndpoint
             new(TimelineClientHandler.Owns, (s, f, c) => Signed(s, (user, registered) =>
                 Get<TimelineClientHandler>().HandleAsync(user, registered, f, c))),
             new(ReleaseClientHandler.Owns, (s, f, _) => Done(Get<ReleaseClientHandler>().Handle(IsOwner(s), f))),
-            // Still to come, each with its handler: rooms and mailboxes, with the mailbox settings (issue 13); handles,
-            // profiles, presence and bots (issue 14, ProfileClientHandler); files (issue 15); voice calls, the
-            // forwarder and node apps (issue 19, NodeAppClientHandler).
+            new(RoomClientHandler.Owns, (s, f, _) => Done(Get<RoomClientHandler>().Handle(s, IsRegistered(s), IsOwner(s), f))),
+            new(MailboxClientHandler.Owns, (s, f, c) => Get<MailboxClientHandler>().HandleAsync(s, IsRegistered(s), IsOwner(s), f, c)),
+            // Still to come, each with its handler: handles, profiles, presence and bots (issue 14,
+            // ProfileClientHandler); files (issue 15); voice calls, the forwarder and node apps (issue 19,
+            // NodeAppClientHandler).
         ];
     }
 

@@ -1,6 +1,7 @@
 using System.Formats.Cbor;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
+using Jaw.Core.Objects;
 using Jaw.Core.Rooms;
 using Jaw.Server.Persistence;
 using Microsoft.Extensions.Configuration;
@@ -73,6 +74,31 @@ public sealed partial class NodeOwners
             if (on && _featured.Count >= MaxFeaturedApps) return $"At most {MaxFeaturedApps} apps can be featured.";
             if (on) _featured.Add(app);
             else _featured.Remove(app);
+            Save();
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Pins a room or unpins it, for an owner: the listing <paramref name="listingOf"/> finds for the room is what the
+    /// pin holds (a newer one replaces it), at most <paramref name="max"/> rooms. Returns why not, or null when done (or
+    /// nothing needed doing).
+    /// </summary>
+    public string? SetPinnedRoom(UserId user, SealedObjectId room, bool on, Func<SealedObjectId, RoomListing?> listingOf, int max)
+    {
+        ArgumentNullException.ThrowIfNull(room);
+        ArgumentNullException.ThrowIfNull(listingOf);
+        if (!IsOwner(user)) return "Only this node's owners can pin rooms.";
+        var listing = on ? listingOf(room) : null;
+        if (on && listing is null) return "This node doesn't know that room's listing.";
+        lock (_lock)
+        {
+            var at = _pins.FindIndex(p => p.Id == room);
+            if (!on && at < 0) return null;
+            if (on && at < 0 && _pins.Count >= max) return $"At most {max} rooms can be pinned.";
+            if (!on) _pins.RemoveAt(at);
+            else if (at >= 0) _pins[at] = listing!;
+            else _pins.Add(listing!);
             Save();
         }
         return null;

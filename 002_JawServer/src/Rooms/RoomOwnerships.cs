@@ -67,6 +67,16 @@ public sealed partial class RoomOwnerships
         return OwnersWith(room, creator, []);
     }
 
+    /// <summary>The room's owners now, under the creator its records name; none when no record is held for it.</summary>
+    public IReadOnlySet<UserId> Owners(SealedObjectId room)
+    {
+        ArgumentNullException.ThrowIfNull(room);
+        UserId? creator;
+        lock (_lock)
+            creator = _rooms.GetValueOrDefault(room)?.Values.Select(h => h.Record.Creator).FirstOrDefault();
+        return creator is null ? new HashSet<UserId>() : Owners(room, creator);
+    }
+
     /// <summary>
     /// The position from which the room's state is kept whatever a purge asks: the newest two snapshots the owners
     /// recorded and everything since the older one (A.15.3). Null when no snapshot is recorded.
