@@ -15,11 +15,16 @@ public sealed partial class MailRouter(
     HomeUsers homeUsers,
     RecordDirectory<UserId, UserRecord> users,
     RecordDirectory<UserId, DeviceList> devices,
-    PeerManager peers,
-    PeerConnector connector,
+    IServiceProvider services,
     LocalNode local,
     ILogger<MailRouter> logger)
 {
+    /// <summary>The peer link, taken at call time rather than held: the peer manager runs the peer protocols, this
+    /// router's own (<see cref="MailboxForwarding"/>) among them.</summary>
+    private PeerManager Peers => services.GetRequiredService<PeerManager>();
+
+    private PeerConnector Connector => services.GetRequiredService<PeerConnector>();
+
     /// <summary>Delivers here or passes the delivery on; the status and words the sender is answered with.</summary>
     public async Task<(ClientStatus Status, string Message)> RouteAsync(MailboxMessages.Deliver deliver,
         CancellationToken cancellationToken)
@@ -37,7 +42,7 @@ public sealed partial class MailRouter(
         foreach (var home in homes)
         {
             // The link is opened when none is up; the first home it reaches takes the delivery.
-            if (await connector.EnsureConnectedAsync(home, cancellationToken) && peers.TrySend(home, frame))
+            if (await Connector.EnsureConnectedAsync(home, cancellationToken) && Peers.TrySend(home, frame))
                 return (ClientStatus.Ok, "Sent on to their home node.");
         }
         LogUnreachable(deliver.Recipient);
