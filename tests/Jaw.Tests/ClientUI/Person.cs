@@ -38,13 +38,16 @@ sealed class Person : IAsyncDisposable
     public ILocalStore Store { get; }
     public UserId Id => Identity.UserId!;
 
-    public static async Task<Person> StartAsync(TestNode node, string name)
+    public static Task<Person> StartAsync(TestNode node, string name) => StartAsync(node.Endpoint, node.Record.Id, name);
+
+    /// <summary>Someone at home on the node at <paramref name="endpoint"/> (a real node, say); <paramref name="identity"/>
+    /// is one made beforehand, or a new one is.</summary>
+    public static async Task<Person> StartAsync(Uri endpoint, NodeId node, string name, IdentityService? identity = null)
     {
-        var identity = new IdentityService(new MemoryKeyStore(), new VaultParameters(MemoryKiB: 8, Iterations: 1, Parallelism: 1));
-        await identity.CreateAsync("correct horse battery", name);
+        identity ??= await CreateAsync(name);
         var connection = new NodeConnection(new ClientWebSocketConnector());
-        Assert.True(await connection.ConnectAsync(node.Endpoint, identity.Device!, node.Record.Id));
-        var (user, devices) = identity.Device!.BuildRegistration(node.Record.Id, DateTimeOffset.UtcNow);
+        Assert.True(await connection.ConnectAsync(endpoint, identity.Device!, node));
+        var (user, devices) = identity.Device!.BuildRegistration(node, DateTimeOffset.UtcNow);
         Assert.True((await connection.RegisterAsync(user, devices)).Ok);
         var store = new MemoryStore();
         var messenger = new Messenger(connection, identity, store);
@@ -52,6 +55,14 @@ sealed class Person : IAsyncDisposable
         await rooms.StartAsync();
         await messenger.StartAsync();
         return new Person(identity, connection, messenger, rooms, store);
+    }
+
+    /// <summary>A new identity with its first device, kept in memory.</summary>
+    public static async Task<IdentityService> CreateAsync(string name)
+    {
+        var identity = new IdentityService(new MemoryKeyStore(), new VaultParameters(MemoryKiB: 8, Iterations: 1, Parallelism: 1));
+        await identity.CreateAsync("correct horse battery", name);
+        return identity;
     }
 
     /// <summary>Waits for something another client's post makes true here.</summary>

@@ -3,8 +3,10 @@ using Jaw.Client.UI.Identity;
 using Jaw.Client.UI.Network;
 using Jaw.Core.Crypto;
 using Jaw.Core.Identity;
+using Jaw.Core.Objects;
 using Jaw.Core.Protocol;
 using Jaw.Core.Records;
+using Jaw.Core.Rooms;
 using Jaw.Server;
 using Jaw.Server.Clients;
 using Jaw.Server.Objects;
@@ -160,8 +162,8 @@ public sealed class ClientEndpointTests : IAsyncDisposable
     {
         var (ana, _) = await CreateAsync("Ana");
         var node = await StartAsync();
-        var reply = await (await ConnectAsync(node, ana.Device!)).ListRoomsAsync();
-        Assert.Equal((ClientStatus.BadRequest, "This node doesn't answer ListRooms requests."), (reply.Status, reply.Message));
+        var reply = await (await ConnectAsync(node, ana.Device!)).LeaveCallAsync([1]);
+        Assert.Equal((ClientStatus.BadRequest, "This node doesn't answer LeaveCall requests."), (reply.Status, reply.Message));
 
         // A proof signed for another connection's nonce.
         Assert.Equal(WebSocketCloseStatus.PolicyViolation, await HandshakeByHandAsync(node,
@@ -296,13 +298,37 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             services.AddSingleton<ClientEndpoint>();
             services.AddSingleton<AccountClientHandler>();
             services.AddSingleton<NodeClientHandler>();
+            // Rooms and mailboxes (issue 13), with the peer protocols they and the account records travel by.
+            services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<UserGossip>());
+            services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<DeviceListGossip>());
+            services.AddSingleton<PeerConnector>();
+            services.AddSingleton<RoomOwnerships>();
+            services.AddSingleton<RoomPurges>();
+            services.AddSingleton<RoomDeletes>();
+            services.AddSingleton<RoomForwarder>();
+            services.AddSingleton<ObjectSync>();
+            services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<ObjectSync>());
+            services.AddSingleton(sp => new RecordDirectory<SealedObjectId, RoomListing>(50_000,
+                new RecordExpiry(TimeProvider.System, ListingGossip.Lifetime, peerOptions.MaxClockSkew),
+                l => sp.GetRequiredService<RoomOwnerships>().MayPublish(l, sp.GetRequiredService<RecordDirectory<UserId, DeviceList>>())));
+            services.AddSingleton<ListingGossip>();
+            services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<ListingGossip>());
+            services.AddSingleton<RoomClientHandler>();
+            services.AddSingleton(MailboxOptions.From(configuration));
+            services.AddSingleton<MailboxSettings>();
+            services.AddSingleton<Mailboxes>();
+            services.AddSingleton<MailboxIntake>();
+            services.AddSingleton<MailRouter>();
+            services.AddSingleton<MailboxForwarding>();
+            services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<MailboxForwarding>());
+            services.AddSingleton<MailboxClientHandler>();
+            services.AddSingleton<LinkMailboxes>();
             var node = new Node();
             // Tor's stand-in: every onion address leads to this node's client door.
             services.AddSingleton<IPeerDialer>(new LoopbackDialer(() => node.Endpoint));
             services.AddSingleton(ForwardOptions.From(configuration));
             services.AddSingleton<OnionForwarder>();
             node._app = builder.Build();
-            node.Get<RecordDirectory<NodeId, NodeRecord>>().Merge(node.Get<LocalNode>().Record);
             node._app.UseWebSockets();
             // The route as Program.cs maps it.
             node._app.Map("/ws/client", async (HttpContext context, ClientEndpoint clients,
@@ -327,9 +353,45 @@ public sealed class ClientEndpointTests : IAsyncDisposable
                 using var ending = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, lifetime.ApplicationStopping);
                 return await forwarder.HandleAsync(context, ending.Token);
             });
+            // The peer and link routes as Program.cs maps them.
+            node._app.Map("/ws/peer", async (HttpContext context, PeerManager peers,
+                Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime) =>
+            {
+                if (!context.WebSockets.IsWebSocketRequest)
+                    return Results.BadRequest("WebSocket required.");
+                using var socket = await context.WebSockets.AcceptWebSocketAsync();
+                using var ending = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, lifetime.ApplicationStopping);
+                await peers.RunSessionAsync(socket, HandshakeRole.Responder, cancellationToken: ending.Token);
+                return Results.Empty;
+            });
+            node._app.MapPost("/api/link/{id}/offer", async (string id, HttpRequest request, LinkMailboxes links) =>
+                await ReadLimitedAsync(request, 4096) is { } blob && links.PostOffer(id, blob) ? Results.Ok() : Results.Conflict());
+            node._app.MapGet("/api/link/{id}/offer", (string id, LinkMailboxes links) =>
+                links.Offer(id) is { } blob ? Results.Bytes(blob, "application/octet-stream") : Results.NotFound());
+            node._app.MapPut("/api/link/{id}/reply", async (string id, HttpRequest request, LinkMailboxes links) =>
+                await ReadLimitedAsync(request, 8 * 1024 * 1024) is { } blob && links.PostReply(id, blob) ? Results.Ok() : Results.Conflict());
+            node._app.MapGet("/api/link/{id}/reply", (string id, LinkMailboxes links) =>
+                links.Reply(id) is { } blob ? Results.Bytes(blob, "application/octet-stream") : Results.NotFound());
             await node._app.StartAsync();
-            node.Endpoint = new Uri($"ws://127.0.0.1:{new Uri(node._app.Urls.First()).Port}/ws/client");
+            var port = new Uri(node._app.Urls.First()).Port;
+            node.Endpoint = new Uri($"ws://127.0.0.1:{port}/ws/client");
+            // The node advertises its peer door, now that it has a port, unless the test names its endpoints.
+            node._app.Configuration["Jaw:PublicEndpoints:0"] ??= $"ws://127.0.0.1:{port}/ws/peer";
+            node.Get<RecordDirectory<NodeId, NodeRecord>>().Merge(node.Get<LocalNode>().Record);
             return node;
+        }
+
+        /// <summary>A request body of at most max bytes, or null when it is longer (Program.ReadLimitedAsync).</summary>
+        private static async Task<byte[]?> ReadLimitedAsync(HttpRequest request, int max)
+        {
+            using var buffer = new MemoryStream();
+            var chunk = new byte[16 * 1024];
+            for (int count; (count = await request.Body.ReadAsync(chunk, request.HttpContext.RequestAborted)) > 0;)
+            {
+                if (buffer.Length + count > max) return null;
+                buffer.Write(chunk, 0, count);
+            }
+            return buffer.ToArray();
         }
 
         public async ValueTask DisposeAsync()
@@ -347,7 +409,8 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         public async Task<WebSocket> ConnectAsync(Uri endpoint, CancellationToken cancellationToken)
         {
             var socket = new ClientWebSocket();
-            await socket.ConnectAsync(target(), cancellationToken);
+            // A loopback endpoint is another node here; an onion one leads to this node's client door.
+            await socket.ConnectAsync(endpoint.IsLoopback ? endpoint : target(), cancellationToken);
             return socket;
         }
     }
