@@ -66,8 +66,10 @@ public sealed partial class ClientEndpoint
             new(HandleClientHandler.Owns, (s, f, _) => Done(Get<HandleClientHandler>().Handle(f))),
             new(ProfileClientHandler.Owns, (s, f, c) => Get<ProfileClientHandler>().HandleAsync(s, IsRegistered(s), IsOwner(s), f, c)),
             new(BotClientHandler.Owns, (s, f, _) => Done(Get<BotClientHandler>().Handle(IsOwner(s), f))),
-            // Still to come, each with its handler: rooms and mailboxes, with the mailbox settings (issue 13); voice
-            // calls, the forwarder and node apps (issue 19, NodeAppClientHandler).
+            new(RoomClientHandler.Owns, (s, f, _) => Done(Get<RoomClientHandler>().Handle(s, IsRegistered(s), IsOwner(s), f))),
+            new(MailboxClientHandler.Owns, (s, f, c) => Get<MailboxClientHandler>().HandleAsync(s, IsRegistered(s), IsOwner(s), f, c)),
+            // Still to come, each with its handler: voice calls, the forwarder and node apps (issue 19,
+            // NodeAppClientHandler).
         ];
     }
 
