@@ -160,10 +160,8 @@ public sealed class NodeConnection : IAsyncDisposable
     /// <summary>
     /// Opens the transport and runs the client handshake (spec §20.6): sends the client hello, reads
     /// the node's certificate + finish, verifies the signature — and the expected node, if given
-    /// (silent skips are a detectable hostile signal, §20.7). On a device that has a real identity
-    /// (a keypair and a device certificate), also sends a device-auth answer proving the device key;
-    /// a freshly created device stays anonymous and the node refuses the register until a certificate
-    /// arrives.
+    /// (silent skips are a detectable hostile signal, §20.7). Then sends a device-auth answer proving
+    /// the device key; the node refuses the register of a device until a device list names it.
     /// </summary>
     public Task<bool> ConnectAsync(Uri endpoint, LocalDevice device,
         NodeId? expectedNode = null, CancellationToken cancellationToken = default) =>
@@ -231,24 +229,15 @@ public sealed class NodeConnection : IAsyncDisposable
             // The challenge is verified against THIS node's key from the start, so a signature from one
             // identity can never stand in for another's challenge.
             ClientHandshake.VerifyNode(nodeHello.Body, finish.Body, node.Id.Key, clientHello.Body);
-            byte[] clientFinish;
-            // Only a device with an identity answers the device-auth hello. Its proof is signed
-            // with the device key and bound to this node's key and this connection's client nonce,
-            // so it can't be replayed to another node or on another connection.
-            if (device.HasIdentity)
-            {
-                var authHello = await ReceiveExpectedAsync(FrameType.DeviceAuthHello, cancellationToken);
-                // Decoded only so a malformed hello fails with a FormatException. Its contents are
-                // not used.
-                DeviceAuthHello.Decode(authHello.Body);   // frame sanity; the finish carries only the signature
-                clientFinish = DeviceAuthFinish.Create(device.DeviceKey, node.Id.Key, clientNonce).Encode();
-            }
-            else
-            {
-                // A device without an identity sends an anonymous finish, and the handshake goes
-                // no further for it.
-                clientFinish = ClientHandshake.CreateAnonymousFinish().Encode();
-            }
+            // Every device answers the device-auth hello: the account's first device and a linked one
+            // alike hold a keypair and a device certificate. Its proof is signed with the device key and
+            // bound to this node's key and this connection's client nonce, so it can't be replayed to
+            // another node or on another connection.
+            var authHello = await ReceiveExpectedAsync(FrameType.DeviceAuthHello, cancellationToken);
+            // Decoded only so a malformed hello fails with a FormatException. Its contents are
+            // not used.
+            DeviceAuthHello.Decode(authHello.Body);   // frame sanity; the finish carries only the signature
+            var clientFinish = DeviceAuthFinish.Create(device.DeviceKey, node.Id.Key, clientNonce).Encode();
             await SendAsync(new Frame(FrameType.ClientAuth, 0, clientFinish), cancellationToken);
 
             // A different node proving itself at an address this account remembers is a change the

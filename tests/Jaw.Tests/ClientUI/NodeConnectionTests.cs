@@ -38,7 +38,7 @@ public class NodeConnectionTests
     }
 
     [Fact]
-    public async Task ALinkedDeviceConnectsAnonymously()
+    public async Task ALinkedDeviceProvesItsDeviceKey()
     {
         await using var node = new TestNode();
         await using var connection = Connection();
@@ -46,7 +46,7 @@ public class NodeConnectionTests
             SigningKeyPair.Generate(), EncryptionKeyPair.Generate(), "Phone");
         Assert.True(await connection.ConnectAsync(node.Endpoint, device));
         await node.Authenticated.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Null(node.ProvenDevice);
+        Assert.Equal(device.DeviceKey.PublicKey, node.ProvenDevice);
     }
 
     [Theory]

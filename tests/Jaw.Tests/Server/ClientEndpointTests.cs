@@ -101,13 +101,14 @@ public sealed class ClientEndpointTests : IAsyncDisposable
         await ListAsync(first, ana, tablet.DeviceKey.PublicKey, tablet.Encryption.PublicKey, without: phone.Device.DeviceKey.PublicKey);
         var current = (await first.LookupAsync(ana.UserId!)).Lookup!;
 
-        // The phone hands in the older list that named it; a device the list never named hands in the current one; the
-        // tablet is on it, but a device without the master key connects anonymously and proves no key.
-        foreach (var (device, records) in new[] { (phone.Device, withPhone), (laptop.Device!, current), (tablet, current) })
+        // The phone hands in the older list that named it; a device the list never named hands in the current one.
+        foreach (var (device, records) in new[] { (phone.Device, withPhone), (laptop.Device!, current) })
         {
             var reply = await (await ConnectAsync(node, device)).RegisterAsync(records.User!, records.Devices!);
             Assert.Equal(ClientStatus.Refused, reply.Status);
         }
+        // The linked tablet, on the current list, proves its device key and is let in.
+        Assert.Equal(ClientStatus.Ok, (await (await ConnectAsync(node, tablet)).RegisterAsync(current.User!, current.Devices!)).Status);
         Assert.Equal(current.Devices!.Sequence, (await first.LookupAsync(ana.UserId!)).Lookup!.Devices!.Sequence);
     }
 
