@@ -99,7 +99,8 @@ sealed class FileLocalStore(string directory) : ILocalStore
     public async ValueTask DeleteAsync(string key)
     {
         await _gate.WaitAsync().ConfigureAwait(false);
-        try { File.Delete(PathFor(key)); }
+        // As the Windows store: a key never saved, even before the folder exists, is nothing to delete.
+        try { if (File.Exists(PathFor(key))) File.Delete(PathFor(key)); }
         finally { _gate.Release(); }
     }
 
