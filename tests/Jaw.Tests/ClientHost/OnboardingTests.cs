@@ -8,7 +8,7 @@ namespace Jaw.Tests.ClientHost;
 // Chromium, as a new user meets them. Once the node (002) has its own Program, the test starts it too, as a
 // process on 127.0.0.1 with a data folder of its own, and the account goes on to make it its home node and claim a
 // @handle. JAW_SCREENSHOTS names a folder for a screenshot of each step.
-public sealed class OnboardingTests(ITestOutputHelper output) : IAsyncDisposable
+public sealed class OnboardingTests(ITestOutputHelper output) : IAsyncLifetime
 {
     private const string Passphrase = "correct horse battery";
     // tests/Jaw.Tests/bin/<configuration>/net10.0/
@@ -18,7 +18,10 @@ public sealed class OnboardingTests(ITestOutputHelper output) : IAsyncDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("jaw-host-").FullName;
     private readonly List<Process> _started = [];
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    // IAsyncLifetime's, which xunit calls (it doesn't call IAsyncDisposable's): the programs end with the test.
+    public async Task DisposeAsync()
     {
         foreach (var process in _started)
         {
