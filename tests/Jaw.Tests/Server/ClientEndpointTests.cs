@@ -32,14 +32,16 @@ namespace Jaw.Tests.Server;
 // A node on 127.0.0.1 (Kestrel, /ws/client mapped as Program.cs maps it, the services the client endpoint stands on
 // registered as Program.cs registers them), and clients driven through the client's own IdentityService and
 // NodeConnection.
-public sealed class ClientEndpointTests : IAsyncDisposable
+public sealed class ClientEndpointTests : IAsyncLifetime
 {
     private static readonly VaultParameters Fast = new(MemoryKiB: 8, Iterations: 1, Parallelism: 1);
     private readonly string _root = Directory.CreateTempSubdirectory("jaw-clients-").FullName;
     private readonly List<IAsyncDisposable> _open = [];
     private readonly List<IDisposable> _identities = [];
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var open in Enumerable.Reverse(_open))
             await open.DisposeAsync();

@@ -20,14 +20,16 @@ namespace Jaw.Tests.Server;
 
 // File pieces through the nodes of ClientEndpointTests, stored and fetched by the client's own NodeConnection and
 // RoomService; chunk storage between two peer-linked nodes of PeerLinkTests.
-public sealed class FilesTests : IAsyncDisposable
+public sealed class FilesTests : IAsyncLifetime
 {
     private const string Files = "Jaw:Storage:Files:";
     private readonly ClientEndpointTests _nodes = new();
     private readonly string _root = Directory.CreateTempSubdirectory("jaw-chunks-").FullName;
     private readonly RoomHistoryTests.Clock _clock = new();
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         await _nodes.DisposeAsync();
         Directory.Delete(_root, recursive: true);

@@ -13,13 +13,15 @@ namespace Jaw.Tests.Server;
 
 // Nodes on 127.0.0.1 (PeerLinkTests' TestNode) running the record gossips over directories set up as Program.cs sets
 // them up: user profiles kept only when the user's device list authorizes them, node profiles expiring.
-public sealed class GossipTests : IAsyncDisposable
+public sealed class GossipTests : IAsyncLifetime
 {
     private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
     private readonly string _root = Directory.CreateTempSubdirectory("jaw-gossip-").FullName;
     private readonly List<GossipNode> _nodes = [];
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var node in _nodes)
             await node.Node.DisposeAsync();

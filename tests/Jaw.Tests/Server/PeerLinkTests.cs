@@ -17,12 +17,14 @@ namespace Jaw.Tests.Server;
 
 // Nodes on 127.0.0.1, each a Kestrel with the node's /ws/peer route over its own PeerManager, in a data directory of its
 // own; Tor stays off (clearnet mode, loopback endpoints).
-public sealed class PeerLinkTests : IAsyncDisposable
+public sealed class PeerLinkTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("jaw-peers-").FullName;
     private readonly List<TestNode> _nodes = [];
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var node in _nodes)
             await node.DisposeAsync();

@@ -24,13 +24,15 @@ namespace Jaw.Tests.Server;
 
 // Two nodes on loopback (ClientEndpointTests' Node, joined over /ws/peer) with the handle, profile, presence and bot
 // services registered as Program.cs registers them; clients are 005's NodeConnection and ProfileService.
-public sealed class ProfilesTests : IAsyncDisposable
+public sealed class ProfilesTests : IAsyncLifetime
 {
     // A handle's work, low enough for a test; the node and the clients agree on it.
     private const int Difficulty = 2;
     private readonly ClientEndpointTests _clients = new();
 
-    public ValueTask DisposeAsync() => _clients.DisposeAsync();
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public Task DisposeAsync() => _clients.DisposeAsync();
 
     /// <summary>The services of this part, as Program.cs registers them.</summary>
     internal static void AddServices(IServiceCollection services, IConfiguration configuration, PeerOptions peerOptions)

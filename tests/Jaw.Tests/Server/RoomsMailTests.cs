@@ -15,12 +15,14 @@ namespace Jaw.Tests.Server;
 
 // Nodes on 127.0.0.1 as ClientEndpointTests starts them (client, peer and link doors), with people on them through the
 // client's own NodeConnection, RoomService, Messenger and DeviceLinker.
-public sealed class RoomsMailTests : IAsyncDisposable
+public sealed class RoomsMailTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("jaw-rooms-").FullName;
     private readonly List<IAsyncDisposable> _open = [];
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var open in Enumerable.Reverse(_open))
             await open.DisposeAsync();
