@@ -279,12 +279,13 @@ builder.Services.AddSingleton(sp =>
     var homeUsers = sp.GetRequiredService<HomeUsers>();
     return new TimelineStore(
         sp.GetRequiredService<TimelineOptions>(),
-        isOwner: user => witness.Status(user.ToString(), 0) is
-            { State: Jaw.Core.Naming.HandleState.Registered or Jaw.Core.Naming.HandleState.Contested, Holder: { } owner }
+        holdsHandle: user => witness.Status(user.ToString(), 0) is
+            { State: Jaw.Core.Naming.HandleState.Confirmed or Jaw.Core.Naming.HandleState.Locked
+                or Jaw.Core.Naming.HandleState.Contested, Holder: { } owner }
             && owner.Id == user,
-        devicesOf: user => devices.TryGet(user, out var list) ? list : null,
-        isHomeUser: homeUsers.Contains,
-        clock: sp.GetRequiredService<TimeProvider>(),
+        devices: user => devices.TryGet(user, out var list) ? list : null,
+        isLocal: homeUsers.Contains,
+        time: sp.GetRequiredService<TimeProvider>(),
         directory: Path.Combine(sp.GetRequiredService<NodeDataPaths>().StateDirectory, "timelines"));
 });
 builder.Services.AddSingleton(sp => new TimelineImages(
@@ -436,13 +437,13 @@ app.MapGet("/api/node", (LocalNode node, PeerManager peers,
         node.Identity.Id.ToString(),
         node.Identity.Key.PublicKey.Fingerprint(),
         ProtocolVersion: 1,
-        Implementation: $"jaw-server/{typeof(NodeInfo).Assembly.GetName().Version}",
+        Software: $"jaw-server/{typeof(NodeInfo).Assembly.GetName().Version}",
         ConnectedPeers: peers.ConnectedPeers.Count,
-        RecordDirectoryEntries: nodes.Count,
+        KnownNodes: nodes.Count,
         RegisteredUsers: users.Count,
-        MaxRegisteredUsers: clientOptions.MaxRegisteredUsers,
+        MaxUsers: clientOptions.MaxRegisteredUsers,
         UptimeSeconds: (long)(time.GetUtcNow() - startedAt).TotalSeconds,
-        MinProtocolVersion: 1,
+        MinimumProtocolVersion: 1,
         // What the node will serve when asked (section 12.6.5).
         Features: features.Offered,
         // The node's display name and a signed reference to its picture.

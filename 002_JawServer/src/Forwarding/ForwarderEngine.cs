@@ -8,7 +8,7 @@ using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 using Jaw.Server.Objects;
 using Jaw.Server.Peers;
-using Jaw.Server.Peers.Messages;
+using Jaw.Server.Rooms;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System;
@@ -54,7 +54,7 @@ public sealed partial class ForwarderEngine : IDisposable
     /// capacity should change together.
     /// </summary>
     private readonly ReplayGuards _guards = new(
-        capacity: 60 * (int)ReplayGuard.MaxLifetime.TotalMinutes + 16, maxRooms: 1000);
+        perRoom: 60 * (int)ReplayGuard.MaxLifetime.TotalMinutes + 16, maxRooms: 1000);
     // A relay room per (upstream room, next node): an onion tree shares its used prefixes, and a second request over an
     // established path shouldn't mint another room.
     private readonly Dictionary<(SealedObjectId Upstream, NodeId Next), SealedObjectId> _downstream = new();
@@ -174,7 +174,7 @@ public sealed partial class ForwarderEngine : IDisposable
     private async Task ProcessAsync(SealedObjectId room)
     {
         var me = _rooms.MemberIn(room);
-        foreach (var e in _rooms.EventsOf(room).Where(e => e.Kind == RoomEventKind.Request && e.Author != me))
+        foreach (var e in _rooms.EventsOf(room).Where(e => e.Kind == RoomEventKind.Relay && e.Author != me))
         {
             lock (_lock)
             {
@@ -275,7 +275,7 @@ public sealed partial class ForwarderEngine : IDisposable
 
         switch (operation.Kind)
         {
-            case ForwardKind.GetInfo:
+            case ForwardKind.Echo:
                 Reply(upstream, operation, operation.Payload);
                 break;
             case ForwardKind.Post:
@@ -286,7 +286,7 @@ public sealed partial class ForwarderEngine : IDisposable
             case ForwardKind.Watch:
                 Watch(upstream, operation);
                 break;
-            case ForwardKind.AppDelivery:
+            case ForwardKind.App:
                 await PassToAppAsync(upstream, operation);
                 break;
         }
@@ -398,7 +398,7 @@ public sealed partial class ForwarderEngine : IDisposable
         }
         // A create nobody received can never be posted to by the node it names; that timeout is the requester's to
         // take, like any other unanswered path, while this room just goes idle and gets dropped.
-        if (!await _fetcher.DeliverAsync(next.Node, made.Value.Knock, CancellationToken.None)) LogUnreachable(next.Node);
+        if (!await _fetcher.DeliverAsync(next.Node, made.Value.Grant, CancellationToken.None)) LogUnreachable(next.Node);
         return made.Value.Room;
     }
 
@@ -409,7 +409,7 @@ public sealed partial class ForwarderEngine : IDisposable
         // A payload too big for every bucket is dropped without a trace upstream, and the
         // requester simply times out.
         try { padded = ForwardPadding.Pad(payload, bucket); } catch (ArgumentException) { return; }   // too big for any bucket
-        var drop = _rooms.Post(room, RoomEventKind.Request, e => e with { Channel = "main", Payload = padded });
+        var drop = _rooms.Post(room, RoomEventKind.Relay, e => e with { Channel = "main", Payload = padded });
         if (drop is not null) LogNotRelayed(room, drop);
     }
 

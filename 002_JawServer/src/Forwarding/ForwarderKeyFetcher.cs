@@ -52,7 +52,7 @@ public sealed class ForwarderKeyFetcher
             return _rooms.TakeDelivery(sealedBytes);
         }
 
-        var frame = new Frame(FrameType.ForwardDeliver, requestId: 0, sealedBytes);
+        var frame = new Frame(FrameType.ForwarderDelivery, requestId: 0, sealedBytes);
         if (_manager.TrySend(node, frame))
         {
             return true;
@@ -81,7 +81,7 @@ public sealed class ForwarderKeyFetcher
         // The waiter is registered before the request goes out, so an answer arriving right after
         // sending is not missed.
         var answer = _exchange.WaitFor(node);
-        var request = new Frame(FrameType.ForwardKeysRequest, requestId: 0,
+        var request = new Frame(FrameType.ForwarderKeysRequest, requestId: 0,
             ForwarderMessages.Encode(new ForwarderMessages.KeysRequest(node)));
         try
         {

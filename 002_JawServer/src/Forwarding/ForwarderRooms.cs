@@ -9,6 +9,7 @@ using Jaw.Core.Records;
 using Jaw.Core.Rooms;
 using Jaw.Server.Objects;
 using Jaw.Server.Peers;
+using Jaw.Server.Rooms;
 using Microsoft.Extensions.Logging;
 
 namespace Jaw.Server.Forwarding;
@@ -173,7 +174,7 @@ public sealed partial class ForwarderRooms : IDisposable
         {
             Room = room, Author = me, AuthorDevice = myKeys.Signing.PublicKey,
             Lamport = 1, Prev = [], SentAt = now, Kind = RoomEventKind.Create,
-            Nonce = nonce, RoomKind = RoomKind.Team, Visibility = RoomVisibility.InviteOnly,
+            Nonce = nonce, RoomKind = RoomKind.SingleChannel, Visibility = RoomVisibility.Private,
         }, myKeys.Signing);
 
         var invitee = new UserId(next.SigningKey);
@@ -369,7 +370,7 @@ public sealed partial class ForwarderRooms : IDisposable
                 CryptographicOperations.ZeroMemory(seed);
                 var (outcome, releasedAs) = _store.Delete(delete);
                 // The deletion is forwarded only when this store applied it.
-                if (outcome == DeleteOutcome.Applied)
+                if (outcome == DeleteOutcome.Deleted)
                     _sync.ForwardDelete(delete, releasedAs);
             }
             else
@@ -430,10 +431,9 @@ public sealed partial class ForwarderRooms : IDisposable
                 SealedItem item;
                 try { item = SealedItem.Decode(bytes); }
                 catch (FormatException) { continue; }
-                // Items for another room and delete markers are skipped. A header is skipped too,
-                // but it is remembered for the refold.
-                if (item.Room != room.Id ||
-                    item.Type is SealedItemType.DeleteMarker or SealedItemType.Header)
+                // Items for another room are skipped. A header is skipped too, but it is remembered
+                // for the refold.
+                if (item.Room != room.Id || item.Type == SealedItemType.Header)
                 {
                     // A header is what a pending join waits for, so it refolds.
                     headerArrived |= item.Room == room.Id && item.Type == SealedItemType.Header;
@@ -462,7 +462,7 @@ public sealed partial class ForwarderRooms : IDisposable
     private static void TrimRelays(HopRoom room)
     {
         var relays = room.Events.Values
-            .Where(e => e.Kind == RoomEventKind.ForwarderRelay)
+            .Where(e => e.Kind == RoomEventKind.Relay)
             .ToList();
         // Only relay events are trimmed, oldest Lamport first. With 300 relays, the 44 oldest go
         // and 256 remain.

@@ -25,11 +25,11 @@ public sealed partial class NodeAppClientHandler(
     private readonly ConcurrentDictionary<PublicKey, AppNetwork> _networks = new();
 
     /// <summary>Whether this handler answers this frame's type.</summary>
-    public static bool Owns(FrameType type) => type is FrameType.NodeAppListRequest or FrameType.NodeAppPreviewRequest
-        or FrameType.NodeAppInstall or FrameType.NodeAppUpdate or FrameType.NodeAppRemove or FrameType.NodeAppWorkingRequest
-        or FrameType.NodeAppAdvertQuery or FrameType.NodeAppForwardersQuery
-        or FrameType.NodeAppListingSet or FrameType.NodeAppHandleQuery or FrameType.NodeAppFeature
-        or FrameType.NodeAppFeaturedRequest or FrameType.NodeAppNetworkSetRequest;
+    public static bool Owns(FrameType type) => type is FrameType.ListNodeApps or FrameType.PreviewNodeApp
+        or FrameType.InstallNodeApp or FrameType.UpdateNodeApp or FrameType.RemoveNodeApp or FrameType.NodeAppRequest
+        or FrameType.SearchNodeAppAdverts or FrameType.ListForwarders
+        or FrameType.SetNodeAppListed or FrameType.LookupAppId or FrameType.FeatureNodeApp
+        or FrameType.ListFeaturedNodeApps or FrameType.SetNodeAppNetwork;
 
     /// <summary>The answer to one of those frames.</summary>
     public async Task<Frame> HandleAsync(UserId user, bool registered, Frame frame, CancellationToken cancellationToken)
@@ -45,29 +45,29 @@ public sealed partial class NodeAppClientHandler(
         {
             return frame.Type switch
             {
-                FrameType.NodeAppListRequest => List(),
-                FrameType.NodeAppPreviewRequest => OwnersOnly(user) ?? new Frame(FrameType.NodeAppPreview, 0,
+                FrameType.ListNodeApps => List(),
+                FrameType.PreviewNodeApp => OwnersOnly(user) ?? new Frame(FrameType.NodeAppPreview, 0,
                     NodeAppMessages.EncodePreview(store.Preview(frame.Body))),
-                FrameType.NodeAppInstall => OwnersOnly(user) ?? Install(frame.Body),
-                FrameType.NodeAppUpdate => OwnersOnly(user) ?? Update(NodeAppMessages.DecodeUpdate(frame.Body)),
-                FrameType.NodeAppRemove => OwnersOnly(user) ?? Remove(NodeAppMessages.DecodeKey(frame.Body)),
-                FrameType.NodeAppWorkingRequest => await RequestAsync(AppRequest.Decode(frame.Body), cancellationToken),
-                FrameType.NodeAppAdvertQuery => Search(AdvertMessages.DecodeQuery(frame.Body)),
-                FrameType.NodeAppFeaturedRequest => new Frame(FrameType.NodeAppFeatured, 0,
+                FrameType.InstallNodeApp => OwnersOnly(user) ?? Install(frame.Body),
+                FrameType.UpdateNodeApp => OwnersOnly(user) ?? Update(NodeAppMessages.DecodeUpdate(frame.Body)),
+                FrameType.RemoveNodeApp => OwnersOnly(user) ?? Remove(NodeAppMessages.DecodeKey(frame.Body)),
+                FrameType.NodeAppRequest => await RequestAsync(AppRequest.Decode(frame.Body), cancellationToken),
+                FrameType.SearchNodeAppAdverts => Search(AdvertMessages.DecodeQuery(frame.Body)),
+                FrameType.ListFeaturedNodeApps => new Frame(FrameType.FeaturedNodeApps, 0,
                     AdvertMessages.EncodeFeatured(owners.IsOwner(user), Featured())),
-                FrameType.NodeAppFeature => Feature(user, AdvertMessages.DecodeFeature(frame.Body)),
-                FrameType.NodeAppForwardersQuery => Forwarders(),
-                FrameType.NodeAppListingSet => OwnersOnly(user) ?? SetListed(AdvertMessages.DecodeListed(frame.Body)),
-                FrameType.NodeAppHandleQuery => LookupAppId(HandleMessages.DecodeQuery(frame.Body)),
-                FrameType.NodeAppNetworkSetRequest => OwnersOnly(user) ?? SetNetwork(NodeAppMessages.DecodeNetwork(frame.Body)),
-                _ => Status(ClientStatus.Invalid, "Unknown request."),
+                FrameType.FeatureNodeApp => Feature(user, AdvertMessages.DecodeFeature(frame.Body)),
+                FrameType.ListForwarders => Forwarders(),
+                FrameType.SetNodeAppListed => OwnersOnly(user) ?? SetListed(AdvertMessages.DecodeListed(frame.Body)),
+                FrameType.LookupAppId => LookupAppId(HandleMessages.DecodeQuery(frame.Body)),
+                FrameType.SetNodeAppNetwork => OwnersOnly(user) ?? SetNetwork(NodeAppMessages.DecodeNetwork(frame.Body)),
+                _ => Status(ClientStatus.BadRequest, "Unknown request."),
             };
         }
         catch (FormatException exception)
         {
             // Any FormatException thrown while decoding a body becomes Invalid with its message;
             // other exceptions pass on to the caller.
-            return Status(ClientStatus.Invalid, exception.Message);
+            return Status(ClientStatus.BadRequest, exception.Message);
         }
     }
 
@@ -78,7 +78,7 @@ public sealed partial class NodeAppClientHandler(
         // setting is.
         apps.AddRange(store.All.Select(a => new NodeAppMessages.AppInfo(a.Id, a.Manifest.Name, a.Manifest.Description,
             a.Header.Version, a.Header.Account.Key, a.Manifest.Modes, [.. a.Manifest.Abilities()], store.IsListed(a.Id),
-            a.Manifest.NetworkHosts.Count == 0 ? AppNetworkAccess.Unused : store.NetworkAllowed(a.Id) ? AppNetworkAccess.Allowed : AppNetworkAccess.Restricted)));
+            a.Manifest.NetworkHosts.Count == 0 ? AppNetworkAccess.None : store.NetworkAllowed(a.Id) ? AppNetworkAccess.On : AppNetworkAccess.Off)));
         return new Frame(FrameType.NodeAppList, 0, NodeAppMessages.EncodeList(apps));
     }
 
@@ -88,9 +88,9 @@ public sealed partial class NodeAppClientHandler(
         // and looks up only that advert; anything else, or a 52-character text that doesn't parse,
         // falls through to the text search.
         if (query.Trim().Length == 52 && TryKey(query.Trim()) is {} key)
-            return new Frame(FrameType.NodeAppAdverts, 0, AdvertMessages.EncodeAdverts(
+            return new Frame(FrameType.NodeAppAdvertList, 0, AdvertMessages.EncodeAdverts(
                 adverts.TryGet(key, out var advert) ? [advert] : []));
-        return new Frame(FrameType.NodeAppAdverts, 0, AdvertMessages.EncodeAdverts(
+        return new Frame(FrameType.NodeAppAdvertList, 0, AdvertMessages.EncodeAdverts(
             query.Trim().Length == 0 ? Featured() : AdvertMessages.Search(adverts.All, query, 50)));
     }
 
@@ -105,7 +105,7 @@ public sealed partial class NodeAppClientHandler(
         // known.
         var problem = owners.SetFeaturedApp(user, change.App, change.On, a => adverts.TryGet(a, out _));
         return problem is null ? Status(ClientStatus.Ok, change.On ? "Featured." : "No longer featured.")
-            : Status(ClientStatus.WrongHandle, problem);
+            : Status(ClientStatus.Refused, problem);
     }
 
     private static PublicKey? TryKey(string text)
@@ -122,7 +122,7 @@ public sealed partial class NodeAppClientHandler(
         // set on every call, so repeated queries spread over different nodes.
         forwarders.AddRange(profiles.All.Where(p => p.Forwarder is { On: true }).Select(p => p.Id)
             .OrderBy(_ => Random.Shared.Next()).Take(64));
-        return new Frame(FrameType.NodeAppForwarders, 0, AdvertMessages.EncodeNodes(forwarders));
+        return new Frame(FrameType.ForwarderList, 0, AdvertMessages.EncodeNodes(forwarders));
     }
 
     private Frame SetListed((PublicKey App, bool Listed, string? Handle) change)
@@ -132,7 +132,7 @@ public sealed partial class NodeAppClientHandler(
         if (change.Handle is { Length: > 0 } claim)
         {
             if (!Handle.TryNormalize(claim.Replace("nodeapp://", "", StringComparison.OrdinalIgnoreCase), out var h, out var reason))
-                return Status(ClientStatus.Invalid, reason ?? "Not a valid AppID.");
+                return Status(ClientStatus.BadRequest, reason ?? "Not a valid AppID.");
             handle = h;
         }
         return store.SetListed(change.App, change.Listed, handle)
@@ -145,7 +145,7 @@ public sealed partial class NodeAppClientHandler(
         if (store.Get(change.App) is not {} app) return Status(ClientStatus.NotFound, NoSuchApp);
         // An app with no network hosts is refused here, so the stored setting never changes for an
         // app that can't use it.
-        if (app.Manifest.NetworkHosts.Count == 0) return Status(ClientStatus.Invalid, "This app doesn't ask for the network.");
+        if (app.Manifest.NetworkHosts.Count == 0) return Status(ClientStatus.BadRequest, "This app doesn't ask for the network.");
         if (!store.SetNetwork(change.App, change.On)) return Status(ClientStatus.NotFound, NoSuchApp);
         LogNetworkSet(app.Id, change.On);
         return Status(ClientStatus.Ok, "");
@@ -194,32 +194,32 @@ public sealed partial class NodeAppClientHandler(
     {
         var names = services.GetRequiredService<AppIdNames>();
         var difficulty = services.GetRequiredService<HandleOptions>().Difficulty;
-        return new Frame(FrameType.NodeAppHandle, 0,
+        return new Frame(FrameType.AppIdResult, 0,
             HandleMessages.Encode(names.Witness.Status(query.Handle.Replace("nodeapp://", "", StringComparison.OrdinalIgnoreCase), difficulty)));
     }
 
     private Frame? OwnersOnly(UserId user) => owners.IsOwner(user)
         ? null
-        : Status(ClientStatus.Invalid, "Only this node's owners can manage its apps.");
+        : Status(ClientStatus.BadRequest, "Only this node's owners can manage its apps.");
 
     private Frame Install(byte[] package)
     {
         // The 900 KiB cap is checked here before the store parses anything; the same limit guards
         // updates.
         if (package.Length > 900 * 1024)
-            return Status(ClientStatus.Invalid, "That package is too large to upload from the app.");
+            return Status(ClientStatus.BadRequest, "That package is too large to upload from the app.");
         var (app, problem) = store.Install(package);
-        return app is null ? Status(ClientStatus.Invalid, problem ?? "That package can't be installed.")
+        return app is null ? Status(ClientStatus.BadRequest, problem ?? "That package can't be installed.")
             : Status(ClientStatus.Ok, app.Id.ToString());
     }
 
     private Frame Update((PublicKey App, byte[] Package) update)
     {
         if (update.Package.Length > 900 * 1024)
-            return Status(ClientStatus.Invalid, "That package is too large to upload from the app.");
+            return Status(ClientStatus.BadRequest, "That package is too large to upload from the app.");
         var (app, problem) = store.Update(update.App, update.Package);
         if (app is null)
-            return Status(problem == "There's no such app." ? ClientStatus.NotFound : ClientStatus.Invalid,
+            return Status(problem == "There's no such app." ? ClientStatus.NotFound : ClientStatus.BadRequest,
                 problem ?? "That update can't be installed.");
         // The new version starts from a fresh screen, as if it had just been installed. Its
         // network connections go too: it may ask for different ones.
@@ -245,10 +245,10 @@ public sealed partial class NodeAppClientHandler(
         var (screen, failure) = await RunAsync(request, cancellationToken);
         return screen is not null
             ? new Frame(FrameType.NodeAppScreen, 0, NodeAppMessages.EncodeScreen(new NodeAppMessages.AppScreen(request.App, screen)))
-            : Status(failure == NoSuchApp ? ClientStatus.NotFound : ClientStatus.Invalid, failure!);
+            : Status(failure == NoSuchApp ? ClientStatus.NotFound : ClientStatus.BadRequest, failure!);
     }
 
-    private static Frame Status(ClientStatus status, string message) => new(FrameType.ClientResponse, 0,
+    private static Frame Status(ClientStatus status, string message) => new(FrameType.Response, 0,
         ClientMessages.Encode(new ClientMessages.Response(status, message)));
 
     /// <summary>One request, answered: the screen, or why there is none.</summary>
@@ -262,6 +262,77 @@ public sealed partial class NodeAppClientHandler(
         return frame.Type == FrameType.NodeAppScreen
             ? (NodeAppMessages.DecodeScreen(frame.Body).Screen, null)
             : (null, ClientMessages.DecodeResponse(frame.Body).Message);
+    }
+
+    /// <summary>
+    /// Runs one step of an app for a signed request: the app's screen as a <see cref="FrameType.NodeAppScreen"/>, or
+    /// a response saying why not. One step of an app runs at a time; the session's state and the app's storage are
+    /// kept only when the step gave a screen. A <see cref="AppRequestKind.Continue"/> carries the old session's state
+    /// over once, freezing the old session; a frozen session is still copied from for <see cref="NodeAppSessions.CopyWindow"/>.
+    /// </summary>
+    private async Task<Frame> RunFrameAsync(AppRequest request, CancellationToken cancellationToken)
+    {
+        if (store.Get(request.App) is not { } app)
+            return Status(ClientStatus.NotFound, NoSuchApp);
+        if (!request.VerifySignature())
+            return Status(ClientStatus.BadRequest, "That request isn't signed by its session.");
+        if (!app.Manifest.Modes.Contains(request.Mode))
+            return Status(ClientStatus.BadRequest, "This app doesn't run in that mode.");
+        ScreenAction? action = null;
+        if (request.Kind == AppRequestKind.Act)
+            action = request.DecodeAction();
+        var (live, refused) = sessions.Admit(request);
+        if (live is null)
+            return Status(ClientStatus.Refused, refused!);
+
+        var turn = _appTurns.GetOrAdd(app.Id, _ => new SemaphoreSlim(1, 1));
+        await turn.WaitAsync(cancellationToken);
+        try
+        {
+            var now = time.GetUtcNow();
+            if (NodeAppSessions.FrozenAt(app, request.Session) is not null)
+                return Status(ClientStatus.Refused, "This conversation carried on in a newer one.");
+            if (action is not null && !live.Fits(request, action))
+                return Status(ClientStatus.BadRequest, NodeAppMessages.ScreenChanged);
+            var state = NodeAppSessions.LoadState(app, request.Session);
+            if (request.From is { } from && !NodeAppSessions.HasState(app, request.Session))
+            {
+                var frozen = NodeAppSessions.FrozenAt(app, from);
+                if (frozen is not null && now - frozen > NodeAppSessions.CopyWindow)
+                    return Status(ClientStatus.Refused, "The conversation this one carries on from is too old to copy.");
+                state = NodeAppSessions.LoadState(app, from);
+                if (frozen is null)
+                    NodeAppSessions.Freeze(app, from, now);
+            }
+
+            AppNetwork? network;
+            try { network = NetworkFor(app); }
+            catch (InvalidOperationException e) { return Status(ClientStatus.Refused, e.Message); }
+            var storage = new Jaw.AppKit.FileAppStorage(app.DataFolder, app.Manifest.StorageBytes);
+            var run = await runtime.RunAsync(app.Manifest, app.Script, request.Session.ToString(), request.Mode, state,
+                action, storage, cancellationToken, request.Member?.ToString(), network);
+            if (run.Screen is null)
+            {
+                LogAppFailed(app.Id);
+                return Status(ClientStatus.BadRequest, run.Error ?? "The app failed.");
+            }
+            try
+            {
+                storage.SaveIfChanged();
+                NodeAppSessions.SaveState(app, request.Session, run.State);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                LogSaveFailed(app.Id, e.Message);
+            }
+            live.Shown(request, run.Screen);
+            return new Frame(FrameType.NodeAppScreen, 0,
+                NodeAppMessages.EncodeScreen(new NodeAppMessages.AppScreen(request.App, run.Screen.Encode())));
+        }
+        finally
+        {
+            turn.Release();
+        }
     }
 
     [LoggerMessage(Level = LogLevel.Information, Message = "NodeApp {App} failed a request")]

@@ -126,7 +126,7 @@ public sealed class NodeAppSessions(TimeProvider time)
 
         // A session keeps one screen per viewer; a room keeps ScreensPerViewer, so a frame already on
         // the wire for the screen just replaced can still match.
-        private static int DepthFor(SessionMode mode) => mode == SessionMode.Session ? 1 : ScreensPerViewer;
+        private static int DepthFor(SessionMode mode) => mode == SessionMode.Individual ? 1 : ScreensPerViewer;
 
         /// <summary>Whether an action matches a screen this conversation showed the request's viewer.</summary>
         public bool Fits(AppRequest request, ScreenAction action)

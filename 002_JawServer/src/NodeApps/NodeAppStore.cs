@@ -325,7 +325,7 @@ public sealed partial class NodeAppStore(NodeDataPaths paths, TimeProvider time,
         OpenedContainer opened;
         try { opened = SignedContainer.Open(package); }
         catch (FormatException e) { return (null, null, null, e.Message); }
-        if (opened.Header.Kind != ContainerKind.NodeApp)
+        if (opened.Header.Kind != ContainerKind.AppPackage)
             return (opened.Header, null, null, "That's a signed file, not an app package.");
         if (!opened.SignerAuthorized)
             return (opened.Header, null, null, "The key that signed it isn't one of its author's devices.");

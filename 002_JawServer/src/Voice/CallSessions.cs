@@ -157,7 +157,7 @@ public sealed partial class CallSessions(
 
                 // The node we asked made it, and names us as the sponsor.
                 if (own is null && reply.Session is { } asked
-                    && asked.VerifySignature() && asked.Host == home && asked.Kind == VoiceSessionKind.P2P
+                    && asked.VerifySignature() && asked.Host == home && asked.Kind == VoiceSessionKind.DirectCall
                     && Add(asked, caller, callee, hostedHere: false, new[] { home, node.Identity.Id }) is { } sponsored)
                 {
                     return new(asked, Issue(sponsored, caller, callerDevice, now), "");
@@ -187,11 +187,11 @@ public sealed partial class CallSessions(
         ArgumentNullException.ThrowIfNull(proposal);
         if (!homeUsers.Contains(proposal.Callee))
         {
-            return new(proposal.Correlation, false, "That person isn't on their node.");
+            return new(proposal.Correlation, false, "That person isn't on their node.", null);
         }
         if (!On)
         {
-            return new(proposal.Correlation, false, "Their node has calls turned off.");
+            return new(proposal.Correlation, false, "Their node has calls turned off.", null);
         }
 
         lock (_gate)
@@ -202,7 +202,7 @@ public sealed partial class CallSessions(
             // has none of its own caller to count by, so it counts against the proposer.
             if (_sessions.Values.Count(e => e.Proposer == peer && !e.TicketIssued) >= MaxPendingPerPeer)
             {
-                return new(proposal.Correlation, false, "Too many calls from your node are waiting to be answered.");
+                return new(proposal.Correlation, false, "Too many calls from your node are waiting to be answered.", null);
             }
 
             // A session the other node made already, which it now sponsors. The voice
@@ -210,37 +210,37 @@ public sealed partial class CallSessions(
             // is the session, and what it checks is the signature on it.
             if (proposal.Session is { } made)
             {
-                if (!made.VerifySignature() || made.Host != peer || made.Kind != VoiceSessionKind.P2P)
+                if (!made.VerifySignature() || made.Host != peer || made.Kind != VoiceSessionKind.DirectCall)
                 {
-                    return new(proposal.Correlation, false, "That session didn't check out.");
+                    return new(proposal.Correlation, false, "That session didn't check out.", null);
                 }
                 // The sponsored cap is four times MaxSessions. With MaxSessions at 10, up to 40
                 // sponsored sessions are kept.
                 if (_sessions.Values.Count(e => !e.HostedHere) >= MaxSponsored)
                 {
-                    return new(proposal.Correlation, false, "Their node is sponsoring as many calls as it can right now.");
+                    return new(proposal.Correlation, false, "Their node is sponsoring as many calls as it can right now.", null);
                 }
                 // A session already known under the same name is refused, not replaced.
                 return Add(made, proposal.Caller, proposal.Callee, hostedHere: false, new[] { peer, node.Identity.Id }, peer) is null
-                    ? new(proposal.Correlation, false, "That session is already known.")
-                    : new Agreed(proposal.Correlation, true);
+                    ? new(proposal.Correlation, false, "That session is already known.", null)
+                    : new Agreed(proposal.Correlation, true, "", null);
             }
 
             // Or asked to create one: this node hosts it and names the other as sponsor.
             if (!proposal.HostWanted)
             {
-                return new(proposal.Correlation, false, "Nothing to agree to.");
+                return new(proposal.Correlation, false, "Nothing to agree to.", null);
             }
             if (settings?.HostForOthers == false)
             {
-                return new(proposal.Correlation, false, "Their node doesn't host calls for other nodes.");
+                return new(proposal.Correlation, false, "Their node doesn't host calls for other nodes.", null);
             }
             // Sessions hosted for other nodes may take at most half of MaxSessions, and never
             // fewer than one. With MaxSessions at 10, five are left for this node's own users.
             if (Hosted >= options.MaxSessions
                 || _sessions.Values.Count(e => e.HostedHere && e.Proposer is not null) >= Math.Max(1, options.MaxSessions / 2))
             {
-                return new(proposal.Correlation, false, "Their node is hosting as many calls as it can right now.");
+                return new(proposal.Correlation, false, "Their node is hosting as many calls as it can right now.", null);
             }
             var session = NewSession(time.GetUtcNow());
             Add(session, proposal.Caller, proposal.Callee, hostedHere: true, new[] { node.Identity.Id, peer }, peer);
@@ -463,7 +463,7 @@ public sealed partial class CallSessions(
                 {
                     return new(null, null, FullProblem);
                 }
-                var created = VoiceSession.Create(VoiceSessionKind.Room, node.Identity.Key, now, node.Record.Endpoints);
+                var created = VoiceSession.Create(VoiceSessionKind.ChannelVoice, node.Identity.Key, now, node.Record.Endpoints);
                 existing = new Entry(created, user, user, hostedHere: true, [node.Identity.Id], time.GetTimestamp())
                 {
                     Room = room,
@@ -486,7 +486,7 @@ public sealed partial class CallSessions(
         {
             // The claim is announced after the lock is released, because announcing may dial
             // peers.
-            Announce(FrameType.ChannelClaim, room, VoiceMessages.Encode(new Claim(room, channel, broadcast)));
+            Announce(FrameType.VoiceClaim, room, VoiceMessages.Encode(new Claim(room, channel, broadcast)));
         }
         return start;
     }
@@ -512,7 +512,7 @@ public sealed partial class CallSessions(
             || !rooms.Hosts(claim.Room).Contains(peer)
             || !session.VerifySignature()
             || session.Host != peer
-            || session.Kind != VoiceSessionKind.Room)
+            || session.Kind != VoiceSessionKind.ChannelVoice)
         {
             return;
         }
@@ -584,7 +584,7 @@ public sealed partial class CallSessions(
         }
         // The losing host is sent the call that won, so both sides end up on the same session for
         // the channel.
-        if (loser is not null && !peers.TrySend(peer, new Frame(FrameType.ChannelClaim, 0,
+        if (loser is not null && !peers.TrySend(peer, new Frame(FrameType.VoiceClaim, 0,
             VoiceMessages.Encode(new Claim(claim.Room, claim.Channel, loser)))))
         {
             // Not connected to that host right now; log it rather than drop it silently.
@@ -593,7 +593,7 @@ public sealed partial class CallSessions(
         }
         if (displacedId is not null)
         {
-            var sent = new Frame(FrameType.CallEnded, 0, VoiceMessages.EncodeSessionId(displacedId));
+            var sent = new Frame(FrameType.VoiceMove, 0, VoiceMessages.EncodeSessionId(displacedId));
             foreach (var push in displaced)
             {
                 push(sent);
@@ -715,7 +715,7 @@ public sealed partial class CallSessions(
             }
             if (entry.HostedHere && entry.Room is { } room)
             {
-                Announce(FrameType.ChannelRelease, room, VoiceMessages.Encode(new Release(room, entry.Channel, entry.Session.Id)));
+                Announce(FrameType.VoiceRelease, room, VoiceMessages.Encode(new Release(room, entry.Channel, entry.Session.Id)));
             }
         }
     }
@@ -771,7 +771,7 @@ public sealed partial class CallSessions(
                 return;
             }
         }
-        Announce(FrameType.ChannelRelease, entry.Room, VoiceMessages.Encode(new Release(entry.Room, entry.Channel, entry.Session.Id)));
+        Announce(FrameType.VoiceRelease, entry.Room, VoiceMessages.Encode(new Release(entry.Room, entry.Channel, entry.Session.Id)));
     }
 
     /// <summary>Hands the live connections back to a device after its old socket went.</summary>
@@ -901,7 +901,7 @@ public sealed partial class CallSessions(
         {
             try
             {
-                var frame = new Frame(FrameType.VoiceProposal, 0, VoiceMessages.Encode(
+                var frame = new Frame(FrameType.CallPropose, 0, VoiceMessages.Encode(
                     new Propose(correlation, own, caller, callee, HostWanted: own is null)));
                 // The asked node may not be connected yet, so connect to it first.
                 if (!peers.TrySend(home, frame)
@@ -930,7 +930,7 @@ public sealed partial class CallSessions(
     }
 
     private VoiceSession NewSession(DateTimeOffset now)
-        => VoiceSession.Create(VoiceSessionKind.P2P, node.Identity.Key, now, node.Record.Endpoints);
+        => VoiceSession.Create(VoiceSessionKind.DirectCall, node.Identity.Key, now, node.Record.Endpoints);
 
     /// <summary>What a caller is told when no more calls can be hosted here.</summary>
     private string FullProblem => host.Unavailable ? "Calls are unavailable on this node right now." : "This node is hosting as many calls as it can right now.";
@@ -1006,7 +1006,7 @@ public sealed partial class CallSessions(
             // A room's call hosted here is announced as ended to the room's other hosts.
             if (entry.HostedHere && entry.Room is { } expiredRoom)
             {
-                Announce(FrameType.ChannelRelease, expiredRoom, VoiceMessages.Encode(new Release(expiredRoom, entry.Channel, entry.Session.Id)));
+                Announce(FrameType.VoiceRelease, expiredRoom, VoiceMessages.Encode(new Release(expiredRoom, entry.Channel, entry.Session.Id)));
             }
             var call = Short(entry.Session.Id);
             LogEnded(call);

@@ -56,20 +56,20 @@ public sealed class VoicePeerProtocol : IPeerProtocol
                 var agreed = Calls is { } calls
                     ? calls.OnPropose(session.PeerId, proposal)
                     : new VoiceMessages.Agreed(proposal.Correlation, false,
-                        "Their node doesn't host calls.");
+                        "Their node doesn't host calls.", null);
                 // The reply goes back on the same session the proposal arrived on.
                 session.Send(new Frame(
                     FrameType.CallAgreed, 0, VoiceMessages.Encode(agreed)));
                 return true;
             }
 
-            case FrameType.CallClaim:
+            case FrameType.VoiceClaim:
                 // Claims, releases and agreements need no reply; without CallSessions they are
                 // dropped silently.
                 Calls?.OnClaim(session.PeerId, VoiceMessages.DecodeClaim(frame.Body));
                 return true;
 
-            case FrameType.CallRelease:
+            case FrameType.VoiceRelease:
                 Calls?.OnRelease(session.PeerId, VoiceMessages.DecodeRelease(frame.Body));
                 return true;
 

@@ -99,7 +99,7 @@ public sealed class AppKitTests : IDisposable
     {
         var folder = Path.Combine(_root, "counter");
         Templates.Create("counter", folder);
-        await using var studio = Program.Build(folder, 0);
+        await using var studio = Jaw.AppKit.Program.Build(folder, 0);
         await studio.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri(studio.Urls.Single()) };
 
