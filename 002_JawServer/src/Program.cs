@@ -203,6 +203,8 @@ builder.Services.AddSingleton<HandleClientHandler>();
 builder.Services.AddSingleton<BotClientHandler>();
 builder.Services.AddSingleton<RoomClientHandler>();
 builder.Services.AddSingleton<MailboxClientHandler>();
+builder.Services.AddSingleton<VoiceClientHandler>();
+builder.Services.AddSingleton<ForwarderClientHandler>();
 // Mailbox settings, read once from configuration.
 builder.Services.AddSingleton(MailboxOptions.From(builder.Configuration));
 // The runtime user settings, adjustable over the authenticated admin socket.

@@ -68,8 +68,10 @@ public sealed partial class ClientEndpoint
             new(BotClientHandler.Owns, (s, f, _) => Done(Get<BotClientHandler>().Handle(IsOwner(s), f))),
             new(RoomClientHandler.Owns, (s, f, _) => Done(Get<RoomClientHandler>().Handle(s, IsRegistered(s), IsOwner(s), f))),
             new(MailboxClientHandler.Owns, (s, f, c) => Get<MailboxClientHandler>().HandleAsync(s, IsRegistered(s), IsOwner(s), f, c)),
-            // Still to come, each with its handler: voice calls, the forwarder and node apps (issue 19,
-            // NodeAppClientHandler).
+            new(Voice.VoiceClientHandler.Owns, (s, f, c) => Get<Voice.VoiceClientHandler>().HandleAsync(s, IsRegistered(s), f, c)),
+            new(Forwarding.ForwarderClientHandler.Owns, (s, f, c) => Get<Forwarding.ForwarderClientHandler>().HandleAsync(IsRegistered(s), f, c)),
+            new(NodeApps.NodeAppClientHandler.Owns, (s, f, c) => Signed(s, (user, registered) =>
+                Get<NodeApps.NodeAppClientHandler>().HandleAsync(user, registered, f, c))),
         ];
     }
 
@@ -174,6 +176,9 @@ public sealed partial class ClientEndpoint
         LogOpened(session.Device?.ToString() ?? "an anonymous device", session.User?.ToString() ?? "none yet");
         // Its account is around while the session is open.
         _services.GetService<PresenceTracker>()?.Attach(session);
+        // A device back on a call it had joined hears the call on this session from now on.
+        if (session.Device is { } device)
+            _services.GetService<Voice.CallSessions>()?.Reattach(device, push => Task.FromResult(session.Send(push)));
         var sender = Task.Run(session.RunSenderAsync);
         try
         {

@@ -104,7 +104,7 @@ internal static class Sdp
         {
             var s = offer.Sections[n];
             L($"m=audio 9 UDP/TLS/RTP/SAVPF {pt}");
-            L("");
+            L("c=IN IP4 0.0.0.0");
             L("a=ice-ufrag:" + ufrag);
             L("a=ice-pwd:" + pwd);
             L("a=fingerprint:sha-256 " + DtlsIdentity.Format(fingerprint));
@@ -112,7 +112,7 @@ internal static class Sdp
             L("a=mid:" + s.Mid);
             var first = n == 0 && s.Sends;   // only the first section, when the peer sends on it, is received here
             L(first && s.Receives ? "a=sendrecv" : s.Receives ? "a=sendonly" : first ? "a=recvonly" : "a=inactive");
-            L("");
+            L("a=rtcp-mux");
             L($"a=rtpmap:{pt} opus/48000/2");
             L($"a=fmtp:{pt} minptime=10;useinbandfec=1;cbr=1");
             if (s.Receives) L(FormattableString.Invariant($"a=ssrc:{ssrcs[i++]} cname:jaw"));

@@ -159,12 +159,12 @@ public sealed class ClientEndpointTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task AForgedDeviceProofEndsTheConnectionAndAnUnknownRequestIsAnswered()
+    public async Task AForgedDeviceProofEndsTheConnectionAndACallRequestWithoutAnAccountIsAnswered()
     {
         var (ana, _) = await CreateAsync("Ana");
         var node = await StartAsync();
         var reply = await (await ConnectAsync(node, ana.Device!)).LeaveCallAsync([1]);
-        Assert.Equal((ClientStatus.BadRequest, "This node doesn't answer LeaveCall requests."), (reply.Status, reply.Message));
+        Assert.Equal((ClientStatus.NotRegistered, "Register with this node first."), (reply.Status, reply.Message));
 
         // A proof signed for another connection's nonce.
         Assert.Equal(WebSocketCloseStatus.PolicyViolation, await HandshakeByHandAsync(node,
@@ -335,6 +335,7 @@ public sealed class ClientEndpointTests : IAsyncDisposable
             services.AddSingleton<MailboxForwarding>();
             services.AddSingleton<IPeerProtocol>(sp => sp.GetRequiredService<MailboxForwarding>());
             services.AddSingleton<MailboxClientHandler>();
+            services.AddSingleton<Jaw.Server.Voice.VoiceClientHandler>();
             services.AddSingleton<LinkMailboxes>();
             var node = new Node();
             // Tor's stand-in: every onion address leads to this node's client door.
