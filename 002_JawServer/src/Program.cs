@@ -255,6 +255,9 @@ builder.Services.AddSingleton<HistoryOptions>(HistoryOptions.From(builder.Config
 builder.Services.AddSingleton<IRoomHistoryStore>(sp => RoomHistoryStores.Create(
     sp.GetRequiredService<HistoryOptions>(), sp.GetRequiredService<NodeDataPaths>()));
 builder.Services.AddSingleton<ObjectStore>();
+// The rooms the store hosts, their headers and its refusals, kept across a restart.
+builder.Services.AddSingleton<ObjectStoreState>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<ObjectStoreState>());
 builder.Services.AddHostedService<RoomHistoryMaintenance>();
 builder.Services.AddSingleton<RoomPurges>();
 // How a room leaves the network, by its author rather than by its forwarders: a delete dies with its signature, an
@@ -413,6 +416,8 @@ forwarding.UseAppIdSubmitter(claim => app.Services.GetRequiredService<AppIdNames
     claim, app.Services.GetRequiredService<PeerManager>()));
 // The node-app store before any advert goes out, so adverts carry the node apps already stored from a previous start.
 app.Services.GetRequiredService<NodeAppStore>().Load();
+// The rooms this node hosts and their headers, before anything syncs or posts to them.
+app.Services.GetRequiredService<ObjectStoreState>().Load();
 // The temporary rooms' store, before anything that enqueues to it comes up.
 app.Services.GetRequiredService<TemporaryStore>().Load();
 // The node record this process was configured with, before anything connects.

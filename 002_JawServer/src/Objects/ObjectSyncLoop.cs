@@ -74,6 +74,11 @@ public sealed partial class ObjectSyncLoop(
         if (expired > 0)
             LogExpired(expired);
 
+        // Rooms silent too long, or empty here and watched by nobody, are kept no longer, and their
+        // hosts hear so (#141).
+        foreach (var (room, hosts) in store.ExpireRooms())
+            forwarder.AnnounceDropped(room, hosts);
+
         // At most RoomsPerRound rooms with up to HostsPerRoom co-hosts each, so one round makes at
         // most 64 × 3 = 192 reconcile calls from this step.
         var rooms   = store.DueForSync(RoomsPerRound, HostsPerRoom);
