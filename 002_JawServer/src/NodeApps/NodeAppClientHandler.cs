@@ -65,7 +65,7 @@ public sealed partial class NodeAppClientHandler(
         }
         catch (FormatException exception)
         {
-            // Any FormatException thrown while decoding a body becomes Invalid with its message;
+            // Any FormatException thrown while decoding a body becomes BadRequest with its message;
             // other exceptions pass on to the caller.
             return Status(ClientStatus.BadRequest, exception.Message);
         }

@@ -31,7 +31,7 @@ public sealed partial class NodeAppGateway(
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         engine.UseLocalApps(app => store.Get(app) is not null, (delivery, replyKey) => AnswerAsync(delivery, replyKey, stoppingToken));
-        var changed = new SemaphoreSlim(0);
+        using var changed = new SemaphoreSlim(0);
         void OnChanged() => changed.Release();
         store.ListingChanged += OnChanged;
         try
