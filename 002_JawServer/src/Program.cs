@@ -203,6 +203,8 @@ builder.Services.AddSingleton<HandleClientHandler>();
 builder.Services.AddSingleton<BotClientHandler>();
 builder.Services.AddSingleton<RoomClientHandler>();
 builder.Services.AddSingleton<MailboxClientHandler>();
+builder.Services.AddSingleton<VoiceClientHandler>();
+builder.Services.AddSingleton<ForwarderClientHandler>();
 // Mailbox settings, read once from configuration.
 builder.Services.AddSingleton(MailboxOptions.From(builder.Configuration));
 // The runtime user settings, adjustable over the authenticated admin socket.
@@ -253,6 +255,9 @@ builder.Services.AddSingleton<HistoryOptions>(HistoryOptions.From(builder.Config
 builder.Services.AddSingleton<IRoomHistoryStore>(sp => RoomHistoryStores.Create(
     sp.GetRequiredService<HistoryOptions>(), sp.GetRequiredService<NodeDataPaths>()));
 builder.Services.AddSingleton<ObjectStore>();
+// The rooms the store hosts, their headers and its refusals, kept across a restart.
+builder.Services.AddSingleton<ObjectStoreState>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<ObjectStoreState>());
 builder.Services.AddHostedService<RoomHistoryMaintenance>();
 builder.Services.AddSingleton<RoomPurges>();
 // How a room leaves the network, by its author rather than by its forwarders: a delete dies with its signature, an
@@ -279,12 +284,13 @@ builder.Services.AddSingleton(sp =>
     var homeUsers = sp.GetRequiredService<HomeUsers>();
     return new TimelineStore(
         sp.GetRequiredService<TimelineOptions>(),
-        isOwner: user => witness.Status(user.ToString(), 0) is
-            { State: Jaw.Core.Naming.HandleState.Registered or Jaw.Core.Naming.HandleState.Contested, Holder: { } owner }
+        holdsHandle: user => witness.Status(user.ToString(), 0) is
+            { State: Jaw.Core.Naming.HandleState.Confirmed or Jaw.Core.Naming.HandleState.Locked
+                or Jaw.Core.Naming.HandleState.Contested, Holder: { } owner }
             && owner.Id == user,
-        devicesOf: user => devices.TryGet(user, out var list) ? list : null,
-        isHomeUser: homeUsers.Contains,
-        clock: sp.GetRequiredService<TimeProvider>(),
+        devices: user => devices.TryGet(user, out var list) ? list : null,
+        isLocal: homeUsers.Contains,
+        time: sp.GetRequiredService<TimeProvider>(),
         directory: Path.Combine(sp.GetRequiredService<NodeDataPaths>().StateDirectory, "timelines"));
 });
 builder.Services.AddSingleton(sp => new TimelineImages(
@@ -410,6 +416,8 @@ forwarding.UseAppIdSubmitter(claim => app.Services.GetRequiredService<AppIdNames
     claim, app.Services.GetRequiredService<PeerManager>()));
 // The node-app store before any advert goes out, so adverts carry the node apps already stored from a previous start.
 app.Services.GetRequiredService<NodeAppStore>().Load();
+// The rooms this node hosts and their headers, before anything syncs or posts to them.
+app.Services.GetRequiredService<ObjectStoreState>().Load();
 // The temporary rooms' store, before anything that enqueues to it comes up.
 app.Services.GetRequiredService<TemporaryStore>().Load();
 // The node record this process was configured with, before anything connects.
@@ -436,13 +444,13 @@ app.MapGet("/api/node", (LocalNode node, PeerManager peers,
         node.Identity.Id.ToString(),
         node.Identity.Key.PublicKey.Fingerprint(),
         ProtocolVersion: 1,
-        Implementation: $"jaw-server/{typeof(NodeInfo).Assembly.GetName().Version}",
+        Software: $"jaw-server/{typeof(NodeInfo).Assembly.GetName().Version}",
         ConnectedPeers: peers.ConnectedPeers.Count,
-        RecordDirectoryEntries: nodes.Count,
+        KnownNodes: nodes.Count,
         RegisteredUsers: users.Count,
-        MaxRegisteredUsers: clientOptions.MaxRegisteredUsers,
+        MaxUsers: clientOptions.MaxRegisteredUsers,
         UptimeSeconds: (long)(time.GetUtcNow() - startedAt).TotalSeconds,
-        MinProtocolVersion: 1,
+        MinimumProtocolVersion: 1,
         // What the node will serve when asked (section 12.6.5).
         Features: features.Offered,
         // The node's display name and a signed reference to its picture.
