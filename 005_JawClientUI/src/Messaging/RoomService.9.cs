@@ -171,11 +171,12 @@ public sealed partial class RoomService : IDisposable
 
     private void AnnounceSealedCopies(RoomEntry entry, RoomEvent e, bool isNew)
     {
-        // Only new, accepted copies from another device are announced; the last flag marks copies
+        // Only new, accepted copies from another device are announced, and none while the room is
+        // still a request: AcceptInviteAsync replays them once joined. The last flag marks copies
         // sent since this service started, as opposed to history catch-up.
         if (isNew && e.Kind == RoomEventKind.SealedCopies
             && e.AuthorDevice != Device.DeviceKey.PublicKey
-            && entry.State?.IsAccepted(e.Id) == true)
+            && entry.State?.IsAccepted(e.Id) == true && !IsDirectRequest(entry))
         {
             SealedCopiesReceived?.Invoke(entry, e, e.SentAt >= _startedAt.ToUnixTimeMilliseconds());
         }

@@ -12,8 +12,12 @@ public class MessengerTests
         Assert.Null(await ana.Messenger.SendAsync(ben.Id, "hi Ben"));
         // Someone new is a request until it's accepted.
         await Person.Until(() => ben.Messenger.Requests.Contains(ana.Id));
+        // Its messages come out once it's joined, not while the accept still syncs (an answer would accept it twice).
+        var early = false;
+        ben.Rooms.SealedCopiesReceived += (room, _, _) => early |= ben.Rooms.IsDirectRequest(room);
         Assert.Null(await ben.Messenger.AcceptRequestAsync(ana.Id));
         await Person.Until(() => ben.Messenger.Get(ana.Id)?.Messages.Any(m => m.Text == "hi Ben") == true);
+        Assert.False(early);
         var sent = ana.Messenger.Get(ben.Id)!.Messages.Single();
 
         Assert.Null(await ana.Messenger.EditAsync(ben.Id, sent.Id, "hi, Ben"));
