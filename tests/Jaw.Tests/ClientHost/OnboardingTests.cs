@@ -77,6 +77,9 @@ public sealed class OnboardingTests(ITestOutputHelper output) : IAsyncLifetime
         await browser.TypeAsync("Display name", "Ana");
         await browser.TypeAsync("New passphrase for this device", "a new passphrase");
         await browser.ClickAsync("Restore account");
+        // The restored account is a new device, whose key opens no home node remembered by the old one: choose it again.
+        if (node is not null)
+            await MakeHomeAsync(browser, node);
         await WaitForHomeAsync(browser, node is not null);
         await ShotAsync(browser, "5-restored");
     }
@@ -84,22 +87,33 @@ public sealed class OnboardingTests(ITestOutputHelper output) : IAsyncLifetime
     /// <summary>Connects to the node, trusts it (no other node knows it), makes it home and claims @ana.</summary>
     private static async Task MakeHomeAndClaimAsync(HeadlessChromium browser, Uri node)
     {
-        await browser.TypeAsync("chat.example.org or localhost:5070", node.Authority);
-        await browser.ClickAsync("Connect");
-        if (await browser.WaitForTextAsync("I trust this node", "Make this my home node") == "I trust this node")
-            await browser.ClickAsync("I trust this node");
-        if (await browser.WaitForTextAsync("Make this my home node", "Choose your @handle") == "Make this my home node")
-            await browser.ClickAsync("Make this my home node");
+        await MakeHomeAsync(browser, node);
         await browser.WaitForTextAsync("Choose your @handle");
         await browser.TypeAsync("Handle", "ana");
+        // Claim is enabled once the node has said the handle is free.
+        await browser.WaitForTextAsync("@ana is available");
         await browser.ClickAsync("Claim");
         await WaitForHomeAsync(browser, inShell: true);
         await ShotAsync(browser, "3-shell");
     }
 
+    /// <summary>Connects to the node directly and makes it home, trusting it (no other node knows it).</summary>
+    private static async Task MakeHomeAsync(HeadlessChromium browser, Uri node)
+    {
+        if (await browser.WaitForTextAsync("Connect through Tor?", "Connect to a node by address") == "Connect through Tor?")
+            await browser.ClickAsync("Connect directly");
+        await browser.WaitForTextAsync("Connect to a node by address");
+        await browser.TypeAsync("chat.example.org or localhost:5070", node.Authority);
+        await browser.ClickAsync("Connect");
+        if (await browser.WaitForTextAsync("I trust this node", "Make this my home node") == "I trust this node")
+            await browser.ClickAsync("I trust this node");
+        if (await browser.WaitForTextAsync("Make this my home node", "Choose your @handle", "Direct messages") == "Make this my home node")
+            await browser.ClickAsync("Make this my home node");
+    }
+
     /// <summary>Waits for the unlocked account: the shell, or the node screen before there is one.</summary>
     private static Task WaitForHomeAsync(HeadlessChromium browser, bool inShell) => inShell
-        ? browser.WaitForAsync("document.querySelector('.rail-item[title^=\"Settings\"]')", "the shell")
+        ? browser.WaitForAsync("!!document.querySelector('.rail-item[title^=\"Settings\"]')", "the shell")
         : browser.WaitForTextAsync("Choose your home node");
 
     /// <summary>Locks the account: from the settings in the shell, or on the node screen before there is one.</summary>
@@ -108,6 +122,8 @@ public sealed class OnboardingTests(ITestOutputHelper output) : IAsyncLifetime
         if (inShell)
         {
             await browser.RunAsync("document.querySelector('.rail-item[title^=\"Settings\"]').click()");
+            await browser.WaitForTextAsync("Security");
+            await browser.ClickAsync("Security");
             await browser.WaitForTextAsync("Lock Jaw");
             await browser.ClickAsync("Lock Jaw");
         }
