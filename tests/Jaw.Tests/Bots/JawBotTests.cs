@@ -16,11 +16,14 @@ public class JawBotTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>The echo bot, with the cheapest vault and handle work so the tests don't wait on them.</summary>
-    JawBot EchoBot(TestNode node, string handle = "echo", Action<IReadOnlyList<string>>? phrase = null)
+    JawBot EchoBot(TestNode node, string handle = "echo", Action<IReadOnlyList<string>>? phrase = null) =>
+        EchoBot(node.Endpoint, handle, phrase);
+
+    JawBot EchoBot(Uri node, string handle = "echo", Action<IReadOnlyList<string>>? phrase = null)
     {
         var bot = new JawBot(new JawBotOptions
         {
-            DataDirectory = Path.Combine(_dir, "echo"), Name = "Echo", Handle = handle, Node = node.Endpoint,
+            DataDirectory = Path.Combine(_dir, "echo"), Name = "Echo", Handle = handle, Node = node,
             OnRecoveryPhrase = phrase, Vault = new VaultParameters(MemoryKiB: 8, Iterations: 1, Parallelism: 1),
             MinimumHandleDifficulty = 1,
         });
@@ -134,6 +137,29 @@ public class JawBotTests : IDisposable
         await using var back = new TestNode(node.Key, node.Port);
         await Person.Until(() => bot.Connected);
         Assert.Contains(Asked(back, FrameType.Register, ClientMessages.DecodeRegister), r => r.User.Id == bot.Id);
+    }
+
+    [Fact]
+    public async Task OnARealNodeTheBotIsInTheDirectoryAnswersInARoomAndADirectMessage()
+    {
+        await using var node = new Jaw.Tests.Server.NodeStartTests.StartedNode(Path.Combine(_dir, "node"), []);
+        await using var bot = EchoBot(node.Endpoint);
+        await bot.StartAsync();
+        await using var ana = await Person.StartAsync(node.Endpoint, node.Id, "Ana");
+        var profile = Assert.Single(await ana.Connection.SearchBotsAsync("Echo"));
+        Assert.Equal((bot.Id, "echo"), (profile.Id, Assert.Single(profile.Commands).Name));
+
+        var room = await ana.Rooms.CreateAsync("Team", "", RoomKind.MultiChannel, RoomVisibility.Private);
+        RoomState State() => ana.Rooms.Get(room)!.State!;
+        Assert.Null(await ana.Rooms.ApproveBotAsync(room, profile, RoomPermissions.SendMessages));
+        await Person.Until(() => State().IsMember(bot.Id!));
+        Assert.Null(await ana.Rooms.SendAsync(room, "main", "hello bot"));
+        await Person.Until(() => State().Messages.Any(m => m.Author == bot.Id && m.Text == "hello bot"));
+        Assert.Null(await ana.Rooms.SendCommandAsync(room, "main", bot.Id!, "echo", "say this"));
+        await Person.Until(() => State().Messages.Any(m => m.Author == bot.Id && m.Text == "say this"));
+
+        Assert.Null(await ana.Messenger.SendAsync(bot.Id!, "hi bot"));
+        await Person.Until(() => ana.Messenger.Get(bot.Id!)?.Messages.Any(m => !m.Outgoing && m.Text == "hi bot") == true);
     }
 
     [Theory]
