@@ -35,7 +35,9 @@ public sealed class HandleCrossCheck(IBootstrapSource bootstrap, INodeProbe prob
         ArgumentNullException.ThrowIfNull(handle);
         ArgumentNullException.ThrowIfNull(holder);
 
-        var peers = SecondOpinions.Pick(await bootstrap.LoadAsync(cancellationToken), homeNode);
+        // A source with no usable list gives null: no peers to ask.
+        var list = await bootstrap.LoadAsync(cancellationToken);
+        var peers = list is null ? [] : SecondOpinions.Pick(list, homeNode);
         var answers = await SecondOpinions.AskAsync(peers,
             (http, ct) => probe.QueryHandleAsync(http, handle, ct), cancellationToken,
             probe.TimeoutFor);
