@@ -198,7 +198,7 @@ public sealed class AppChannelClient : IAsyncDisposable
         {
             // The previous epoch's key lives only to the end of this block.
             using var previous = RoomAppKeys.SessionKey(place.Entry.Id, place.Id, place.App, earlier);
-            var (last, _) = await SendAsync(place, epoch, AppRequestKind.TakeOverFrom, null, previous);
+            var (last, _) = await SendAsync(place, epoch, AppRequestKind.Continue, null, previous);
             // The marker is saved whether or not the carry produced a screen, so a failed or empty
             // carry is not retried on this epoch.
             await store.SaveAsync(carriedKey, System.Text.Encoding.UTF8.GetBytes(currentId));

@@ -8,6 +8,5 @@ public enum AppRequestKind
     /// </summary>
     Open,      // the member opened the app's surface
     Act,       // the member pressed a button or picked a select option
-    Continue,  // the member decided on a notice offer
-    TakeOverFrom // the session carries on from the previous epoch's session
+    Continue   // the member decided on a notice offer
 }
