@@ -84,7 +84,7 @@ public class SettingsView : ComponentBase
     }
 
     /// <summary>
-    /// Reads the state back after setting it instead of flipping _notifyOn, so the checkbox shows
+    /// Reads the state back after setting it rather than trusting the flip, so the checkbox shows
     /// what actually took effect when a change is refused. The result of SetEnabledAsync replaces
     /// any earlier error, so a null result clears the message.
     /// </summary>
@@ -94,7 +94,10 @@ public class SettingsView : ComponentBase
         // Disables the checkbox until the state has been read back, so a second click cannot
         // toggle from a stale value.
         _notifyBusy = true;
-        _notifyError = await _notify.SetEnabledAsync(!_notifyOn);
+        // The click already moved the box in the page; showing the asked-for state while the
+        // change is in flight makes the state read back below a change the page applies.
+        _notifyOn = !_notifyOn;
+        _notifyError = await _notify.SetEnabledAsync(_notifyOn);
         _notifyOn = await _notify.IsEnabledAsync();
         _notifyBusy = false;
     }
