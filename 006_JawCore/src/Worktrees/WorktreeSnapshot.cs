@@ -11,7 +11,7 @@ namespace Jaw.Core.Worktrees;
 /// <summary>
 /// An item as some member sees it: what assembling the log comes up to.
 /// </summary>
-/// <param name="Parent">Null at the root.</param>
+/// <param name="Parent">Empty at the root.</param>
 /// <param name="Deleted">The item's own flag.</param>
 public sealed record WorktreeSnapshotItem(
     byte[] Id,

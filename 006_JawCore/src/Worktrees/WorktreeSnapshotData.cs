@@ -92,7 +92,7 @@ public sealed record WorktreeSnapshotData(IReadOnlyList<WorktreeSnapshotItem> It
     }
 
     /// Reads a snapshot in the `Encode` layout (§5.1-6); FormatException on anything else. An
-    /// empty parent or deleting user reads as none.
+    /// empty deleting user reads as none; a top-level item keeps its empty parent.
     public static WorktreeSnapshotData Decode(ReadOnlyMemory<byte> data)
     {
         if (data.Length > MaxEncodedBytes) throw new FormatException("Snapshot too large.");
@@ -146,7 +146,7 @@ public sealed record WorktreeSnapshotData(IReadOnlyList<WorktreeSnapshotItem> It
                 }
                 r.ReadEndArray();
                 r.ReadEndArray();
-                items.Add(new WorktreeSnapshotItem(id, type, parent.Length == 0 ? null : parent, name, deleted,
+                items.Add(new WorktreeSnapshotItem(id, type, parent, name, deleted,
                     deletedBy.Length == 0 ? null! : new UserId(new Crypto.PublicKey(deletedBy)), locked, createdBy,
                     createdAt, changedAt, createdIn, current!, text!) { Labels = labels });
             }
