@@ -405,7 +405,7 @@ public sealed partial class RoomService : IDisposable
 
     public TimeSpan FirstSnapshotAfter { get; set; }
 
-    public TimeSpan KeepAliveAfter { get; set; }
+    public TimeSpan KeepAliveAfter { get; set; } = TimeSpan.FromDays(30);
 
     public TimeSpan MaintainEvery { get; set; }
 
