@@ -401,9 +401,9 @@ public sealed partial class RoomService : IDisposable
         }
     }
 
-    public TimeSpan SnapshotEvery { get; set; }
+    public TimeSpan SnapshotEvery { get; set; } = TimeSpan.FromDays(1);
 
-    public TimeSpan FirstSnapshotAfter { get; set; }
+    public TimeSpan FirstSnapshotAfter { get; set; } = TimeSpan.FromDays(1);
 
     public TimeSpan KeepAliveAfter { get; set; } = TimeSpan.FromDays(30);
 
