@@ -58,11 +58,7 @@ services.AddSingleton<ILocalStore>(new FileLocalStore(paths.Store));
 // Tor is the one on PATH (Debian's /usr/sbin/tor); it starts only when something first asks for the proxy.
 services.AddSingleton<ITorTransport>(_ => new ProcessTorTransport(paths.Tor, AppContext.BaseDirectory));
 services.AddSingleton<IDeviceWipe, WindowsDeviceWipe>();
-services.AddSingleton<IVoiceTransport>(sp => new NativeVoiceTransport(() => new HeadlessCallAudioDevices(tone), new SilentRingtone())
-{
-    // The transport's counters in the host's log, where a headless call can be seen to carry sound.
-    Diagnostics = line => sp.GetRequiredService<ILoggerFactory>().CreateLogger("Jaw.ClientHost.Call").LogInformation("{Line}", line),
-});
+services.AddSingleton<IVoiceTransport>(_ => new NativeVoiceTransport(() => new HeadlessCallAudioDevices(tone), new SilentRingtone()));
 // No IAppUpdater: this host can't replace itself, so the settings offer no app update (UpdateService.CanUpdate). Setup files for
 // other devices go to a folder in the data folder, which the page names.
 services.AddSingleton<ISetupFileFolder>(new FolderSetupFiles(Path.Combine(paths.Root, "setup-files"),
