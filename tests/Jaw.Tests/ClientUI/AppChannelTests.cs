@@ -10,12 +10,14 @@ using Jaw.Tests.Server;
 namespace Jaw.Tests.ClientUI;
 
 // An app channel against the node's own Program, with the owner's app installed and listed there.
-public sealed class AppChannelTests : IAsyncDisposable
+public sealed class AppChannelTests : IAsyncLifetime
 {
     private readonly string _root = Directory.CreateTempSubdirectory("jaw-appchannel-").FullName;
     private readonly List<IAsyncDisposable> _open = [];
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var open in Enumerable.Reverse(_open))
             await open.DisposeAsync();

@@ -28,7 +28,7 @@ namespace Jaw.Tests.Server;
 
 // The node as its own Program builds it (WebApplicationFactory over Program, Kestrel on a free 127.0.0.1 port, a data
 // directory of its own, Tor off), reached as people reach it: over HTTP, and with the client's own NodeConnection.
-public sealed class NodeStartTests : IAsyncDisposable
+public sealed class NodeStartTests : IAsyncLifetime
 {
     private const string Onion = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa.onion";
     private static readonly VaultParameters Fast = new(MemoryKiB: 8, Iterations: 1, Parallelism: 1);
@@ -36,7 +36,9 @@ public sealed class NodeStartTests : IAsyncDisposable
     private readonly List<IAsyncDisposable> _open = [];
     private readonly List<IDisposable> _identities = [];
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var open in Enumerable.Reverse(_open))
             await open.DisposeAsync();
