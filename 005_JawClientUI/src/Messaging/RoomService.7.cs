@@ -463,10 +463,10 @@ public sealed partial class RoomService : IDisposable
             await SnapshotIfDueAsync(entry, state, false);
             await PurgeDeletedAsync(entry, state);
 
-            // Keys are rotated when a removal is newer than the latest encryption epoch, so
-            // removed members can't read what follows; only someone who may manage roles does
-            // this.
-            if (state.LastRemovalLamport > (Latest(entry, EpochKind.Messages)?.Index ?? 0ul) &&
+            // Keys are rotated when a removal is newer than the latest group-state epoch (each
+            // rotation mints one), so removed members can't read what follows; only someone who
+            // may manage roles does this.
+            if (state.LastRemovalLamport > (Latest(entry, EpochKind.State)?.Index ?? 0ul) &&
                 state.Has(Me, RoomPermissions.ManageRoles, null))
             {
                 await RotateAsync(entry, state.Lamport);
