@@ -101,7 +101,8 @@ public sealed partial class RoomService : IDisposable
             // At most 16 hosts are taken from one grant, bounding what a single grant can add.
             entry.AddHosts(grant.Hosts.Take(16));
             AddVerified(entry, create);
-            if (isNew && create.Visibility == RoomVisibility.Private)
+            // A room still held after being removed from it is asked into again like a new one.
+            if ((isNew || entry.State?.IsMember(Me) != true) && create.Visibility == RoomVisibility.Private)
             {
                 entry.InvitedBy = grant.Granter;
                 // A direct room or a grant from this user's own device doesn't raise an invite
