@@ -628,9 +628,10 @@ public sealed class Messenger : IDisposable
             return problem;
         }
 
-        // Our other devices, leaving out this one and any already among the targets.
+        // Our other devices, leaving out this one and any already among the targets. Asked afresh
+        // as the partner's are, so a device linked since the last send gets its copy too.
         (UserRecord? _, DeviceList? ownDevices) =
-            await LookupAsync(device.UserId);
+            await LookupAsync(device.UserId, refresh: true);
         // Our own other devices, minus this one and any already in the targets, so no device gets
         // two copies.
         IEnumerable<DeviceCertificate> others = EncryptionTargets.For(device.UserId, ownDevices)
