@@ -143,18 +143,19 @@ public sealed class DeviceLinker
 
         var device = LocalDevice.CreateLinked(
             bundle.User, link.DeviceKey, link.Encryption, bundle.DisplayName);
+
+        // A home endpoint that doesn't parse as an absolute URI is skipped. The link still
+        // completes, just without a saved home node. Saved before filing: filing unlocks, and the
+        // page then looks for the home node at once.
+        if (Uri.TryCreate(bundle.HomeEndpoint, UriKind.Absolute, out var endpoint))
+        {
+            await _homeNode.SaveAsync(endpoint, bundle.HomeNode, device);
+        }
         await _identity.LinkAsync(device, passphrase);
 
         // After filing: the room import needs to know which account is ours.
         await _rooms.ImportAsync(bundle.Rooms);
         await _messenger.ImportHistoryAsync(bundle.DirectMessages);
-
-        // A home endpoint that doesn't parse as an absolute URI is skipped. The link still
-        // completes, just without a saved home node.
-        if (Uri.TryCreate(bundle.HomeEndpoint, UriKind.Absolute, out var endpoint))
-        {
-            await _homeNode.SaveAsync(endpoint, bundle.HomeNode);
-        }
     }
 
     // Old device: answer the code ----------------------------------------------

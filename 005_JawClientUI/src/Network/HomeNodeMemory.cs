@@ -53,15 +53,16 @@ public sealed class HomeNodeMemory
         }
     }
 
-    public async Task SaveAsync(Uri endpoint, NodeId node)
+    /// <summary>Remembers the home node for this identity, or for <paramref name="device"/> before it's filed.</summary>
+    public async Task SaveAsync(Uri endpoint, NodeId node, LocalDevice? device = null)
     {
         ArgumentNullException.ThrowIfNull(endpoint); ArgumentNullException.ThrowIfNull(node);
-        var user = _identity.UserId;
+        var user = device?.UserId ?? _identity.UserId;
         if (user is null) return;
         var writer = new CborWriter(CborConformanceMode.Canonical);
         writer.WriteStartArray(2); writer.WriteTextString(endpoint.ToString()); writer.WriteByteString(node.Key.Bytes); writer.WriteEndArray();
         // With no device, nothing is saved and no error is raised.
-        using var protector = Protector(); if (protector is null) return;
+        using var protector = Protector(device); if (protector is null) return;
         await _store.SaveAsync(Key(user), protector.Protect(writer.Encode()));
     }
 
@@ -76,12 +77,12 @@ public sealed class HomeNodeMemory
     /// </summary>
     private static string Key(UserId user) => "home-node:" + user;
 
-    private LocalDataProtector? Protector()
+    private LocalDataProtector? Protector(LocalDevice? device = null)
     {
-        if (_identity.Device is not { } device) return null;
+        if ((device ?? _identity.Device) is not { } own) return null;
         // The exported private key is wiped once the protector is built, even when construction
         // throws.
-        var seed = device.DeviceKey.ExportPrivateKey();
+        var seed = own.DeviceKey.ExportPrivateKey();
         try { return new LocalDataProtector(seed, Purpose); }
         finally { CryptographicOperations.ZeroMemory(seed); }
     }
