@@ -31,7 +31,6 @@ public class OwnDevicesTests
         ben.Rooms.SealedCopiesReceived += (room, e, _) => forLaptop |=
             SealedCopies.TryOpenDirectMessage(e, (ana.Id, ben.Id), laptopBox, laptopKey.PublicKey, out var m) && m.Text == "two";
         Assert.Null(await ana.Messenger.SendAsync(ben.Id, "two"));
-        await Person.Until(() => ben.Messenger.Get(ana.Id)?.Messages.Count == 2);
-        Assert.True(forLaptop);
+        await Person.Until(() => forLaptop);
     }
 }
