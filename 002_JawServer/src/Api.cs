@@ -24,10 +24,3 @@ internal sealed record RoomInfo(string Id, string Name, string Topic, string Kin
 /// listing who belongs to it.
 /// </summary>
 internal sealed record RoomSearchResult(string Id, string Name, string Topic, string Description, IReadOnlyList<string> Tags, string Kind, int Members);
-
-/// <summary>A bot as the public directory shows it: what its profile says, its permissions in words.</summary>
-internal sealed record BotInfo(string Id, string Name, string Description, string Developer, string Homepage,
-                               IReadOnlyList<string> Tags, IReadOnlyList<string> Permissions, IReadOnlyList<BotCommandInfo> Commands);
-
-/// <summary>One of a bot's commands.</summary>
-internal sealed record BotCommandInfo(string Name, string Description);

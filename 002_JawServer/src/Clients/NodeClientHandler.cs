@@ -47,14 +47,14 @@ public sealed class NodeClientHandler(
                     return Status(ClientStatus.Ok, "Saved.");
                 case FrameType.VoiceSettings:
                 {
-                    // An empty body asks; a body is an owner's change, answered with the state it leaves.
-                    if (frame.Body.Length > 0)
-                    {
-                        if (!isOwner)
-                            return Status(ClientStatus.Refused, "Only this node's owners can change its calls.");
-                        if (voice.Change(VoiceMessages.DecodeSettings(frame.Body)) is { } refused)
-                            return Status(ClientStatus.Refused, refused);
-                    }
+                    // An empty body asks, a body changes: both are the owners' alone; a change is answered with the
+                    // state it leaves.
+                    if (!isOwner)
+                        return Status(ClientStatus.Refused, frame.Body.Length > 0
+                            ? "Only this node's owners can change its calls."
+                            : "Only this node's owners see its calls.");
+                    if (frame.Body.Length > 0 && voice.Change(VoiceMessages.DecodeSettings(frame.Body)) is { } refused)
+                        return Status(ClientStatus.Refused, refused);
                     return new Frame(FrameType.VoiceSettingsInfo, body: VoiceMessages.Encode(voice.Info()));
                 }
                 default:

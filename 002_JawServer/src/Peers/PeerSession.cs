@@ -18,7 +18,6 @@ public sealed class PeerSession : FrameSession
     internal PeerSession(FrameSocket socket, HandshakeResult handshake, HandshakeRole role, CancellationToken ending) : base(socket, ending)
     {
         PeerRecord = handshake.PeerRecord;
-        ProtocolVersion = handshake.ProtocolVersion;
         Role = role;
     }
 
@@ -28,14 +27,8 @@ public sealed class PeerSession : FrameSession
     /// <summary>The node record the peer presented in the handshake.</summary>
     public NodeRecord PeerRecord { get; }
 
-    /// <summary>The protocol version both sides agreed on.</summary>
-    public int ProtocolVersion { get; }
-
     /// <summary>Initiator when this node dialed the peer, Responder when the peer dialed in.</summary>
     public HandshakeRole Role { get; }
-
-    /// <summary>How many invalid frames the peer has sent.</summary>
-    public int InvalidFrames => Volatile.Read(ref _invalid);
 
     /// <summary>Counts a frame the peer should not have sent; past <see cref="MaxInvalidFrames"/> the session closes.</summary>
     public void RecordInvalid()

@@ -198,12 +198,12 @@ public partial class AppShell : ComponentBase, IDisposable
         if (_open is { } partner) ShowProfile(partner, null, e);
     }
 
-    /// <summary>The menu of one of a room's messages: react, edit, pin, copy, delete.</summary>
+    /// <summary>The menu of one of a room's messages: edit, pin, copy, delete.</summary>
     private void RoomMessageMenu(RoomEntry r, RoomState state, MessageMenuRequest request)
     {
         var m = request.Line;
         var channel = RoomChannelOf(state);
-        List<MenuItem> items = [.. Reactions.Select(emoji => new MenuItem("React " + emoji, async () => _error = await Rooms.ReactAsync(r.Id, m.Id, emoji)))];
+        List<MenuItem> items = [];
         if (CanEditInRoom(state, channel, m)) items.Add(new("Edit", () => { StartEdit(m); return Task.CompletedTask; }));
         if (Rooms.CanPinMessages(state, channel))
             items.Add(new(m.Pinned ? "Unpin" : "Pin to channel", async () => _error = await Rooms.PinMessageAsync(r.Id, channel, m.Id, !m.Pinned)));
@@ -221,9 +221,6 @@ public partial class AppShell : ComponentBase, IDisposable
         if (m.Mine) items.AddRange([MenuItem.Separator, new("Delete", () => DeleteDirectAsync(m), Danger: true)]);
         ShowMenu(new MouseEventArgs { ClientX = request.X, ClientY = request.Y }, items);
     }
-
-    /// <summary>The quick reactions a message's menu offers.</summary>
-    private static readonly string[] Reactions = ["👍", "❤️", "😂"];
 
     private IEnumerable<MenuItem> CommonMessageItems(MessageLine m, MessageMenuRequest at, SealedObjectId? room, Func<Task>? removeLinks)
     {

@@ -372,9 +372,6 @@ public sealed class ClientHandshake
             throw new HandshakeException("The node failed to prove it holds its key.");
     }
 
-    /// <summary>The finish of a device that proves no key: the node serves it anonymously.</summary>
-    public static DeviceAuthFinish CreateAnonymousFinish() => DeviceAuthFinish.Anonymous;
-
     private static byte[] ConnectInput(byte[] nodeHello, byte[] clientNonce, int version)
     {
         var body = new CborWriter(CborConformanceMode.Canonical);

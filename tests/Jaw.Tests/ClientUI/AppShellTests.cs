@@ -72,7 +72,7 @@ public class AppShellTests
     }
 
     [Fact]
-    public async Task TheMessageListShowsSendsEditsReactsToAndDeletesMessages()
+    public async Task TheMessageListShowsSendsEditsAndDeletesMessages()
     {
         await using var node = new TestNode();
         await using var ben = await Person.StartAsync(node, "Ben");
@@ -87,7 +87,7 @@ public class AppShellTests
         Assert.Null(await ben.Messenger.SendAsync(ana, "hi Ana"));
         shell.WaitForAssertion(() => Assert.Contains(shell.FindAll(".message-text"), m => m.TextContent == "hi Ana"), Wait);
 
-        // In a room: send, edit, react, delete, each from the list and the composer.
+        // In a room: send, edit, delete, each from the list and the composer.
         Press(shell, ".rail-item.room");
         shell.WaitForElement("input[placeholder='Message #general']", Wait).Input("hello owls");
         shell.Find(".composer form").Submit();
@@ -101,14 +101,6 @@ public class AppShellTests
         shell.Find(".composer form").Submit();
         shell.WaitForAssertion(() => Assert.Contains("(edited)", shell.Find(".message-head").TextContent), Wait);
         Assert.Equal("hello night owls", shell.Find(".message-text").TextContent);
-
-        RoomEvent? reaction = null;
-        rooms.MessageSent += (_, e) => reaction = e.Kind == RoomEventKind.Reaction ? e : reaction;
-        Press(shell, "[title='More']");
-        Press(shell, "button:React 👍");
-        await Person.Until(() => reaction is not null);
-        Assert.True(State().IsAccepted(reaction!.Id));
-        Assert.Equal(State().Messages[0].Id, reaction.TargetEvent);
 
         Press(shell, "[title='Delete this message']");
         Press(shell, "button:Delete it");

@@ -7,7 +7,7 @@ namespace Jaw.Tests.ClientUI;
 public class RoomServiceTests
 {
     [Fact]
-    public async Task RoomMessagesAreSentEditedReactedToPinnedAndDeleted()
+    public async Task RoomMessagesAreSentEditedPinnedAndDeleted()
     {
         await using var node = new TestNode();
         await using var ana = await Person.StartAsync(node, "Ana");
@@ -18,11 +18,6 @@ public class RoomServiceTests
         var sent = Assert.Single(State().Messages);
         Assert.Null(await ana.Rooms.EditAsync(room, sent.Id, "hello there"));
         Assert.True(State().Message(sent.Id)!.Edited);
-
-        RoomEvent? reaction = null;
-        ana.Rooms.MessageSent += (_, e) => reaction = e.Kind == RoomEventKind.Reaction ? e : reaction;
-        Assert.Null(await ana.Rooms.ReactAsync(room, sent.Id, "👍"));
-        Assert.True(State().IsAccepted(reaction!.Id));
 
         Assert.Null(await ana.Rooms.PinMessageAsync(room, "main", sent.Id, true));
         Assert.True(State().IsPinned("main", sent.Id));

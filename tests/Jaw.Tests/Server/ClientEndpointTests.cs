@@ -133,6 +133,7 @@ public sealed class ClientEndpointTests : IAsyncLifetime
         Assert.Equal(budgets, node.Get<NodeSettings>().Current);
 
         Assert.Null((await other.SetVoiceSettingsAsync(false, false)).Settings);
+        Assert.Null(await other.GetVoiceSettingsAsync());
         Assert.True(node.Get<VoiceSettings>().Enabled);
         Assert.False((await owner.SetVoiceSettingsAsync(false, false)).Settings!.Enabled);
         Assert.False(node.Get<VoiceSettings>().Enabled);
@@ -156,7 +157,7 @@ public sealed class ClientEndpointTests : IAsyncLifetime
         Assert.Equal(ClientStatus.Refused, refused.Status);
         Assert.Contains("full", refused.Message);
         Assert.Equal(new[] { ana.UserId! }, node.Get<HomeUsers>().All);
-        Assert.Equal(WebSocketCloseStatus.EndpointUnavailable, await HandshakeByHandAsync(node, _ => ClientHandshake.CreateAnonymousFinish()));
+        Assert.Equal(WebSocketCloseStatus.EndpointUnavailable, await HandshakeByHandAsync(node, _ => DeviceAuthFinish.Anonymous));
         // Ana's device is hers here and needs no such place.
         await ConnectAsync(node, ana.Device!);
     }

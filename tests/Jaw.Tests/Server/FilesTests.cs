@@ -65,7 +65,7 @@ public sealed class FilesTests : IAsyncLifetime
 
         var down = await ConnectAsync(b, bo);
         Assert.Equal(data, await DownloadAsync(down, bo, file));
-        Assert.All(file.PieceHashes, h => Assert.True(b.Get<PieceStore>().Has(h)));
+        Assert.All(file.PieceHashes, h => Assert.NotNull(b.Get<PieceStore>().Get(h)));
         // A piece none of the hosts has is not found.
         Assert.Null(await down.GetPieceAsync(SHA256.HashData(data), file.Hosts));
     }
@@ -89,7 +89,8 @@ public sealed class FilesTests : IAsyncLifetime
         // What is held, and what isn't, stays so after a restart.
         await node.DisposeAsync();
         var again = (await _nodes.StartAsync(settings)).Get<PieceStore>();
-        Assert.Equal((true, false), (again.Has(SHA256.HashData(small)), again.Has(SHA256.HashData(large))));
+        Assert.Equal(small, again.Get(SHA256.HashData(small)));
+        Assert.Null(again.Get(SHA256.HashData(large)));
     }
 
     [Fact]

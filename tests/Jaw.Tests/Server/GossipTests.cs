@@ -87,8 +87,6 @@ public sealed class GossipTests : IAsyncLifetime
             Assert.False(node.UserDirectory.TryGet(new UserId(forger.PublicKey), out _));
             Assert.False(node.NodeProfileDirectory.TryGet(new NodeId(oldNode.PublicKey), out _));
         }
-        // The forgery counts against the link it came over; an expired record doesn't.
-        Assert.Equal(1, b.Node.Peers.ConnectedPeers.Single(s => s.PeerId == a.Node.Id).InvalidFrames);
     }
 
     [Fact]

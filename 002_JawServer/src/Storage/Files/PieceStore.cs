@@ -66,13 +66,6 @@ public sealed partial class PieceStore
         get { using var scope = _lock.EnterScope(); return _entries.Values.Sum(e => (long)e.Length); }
     }
 
-    /// <summary>Whether the piece is here.</summary>
-    public bool Has(byte[] hash)
-    {
-        using var scope = _lock.EnterScope();
-        return _entries.ContainsKey(Name(hash));
-    }
-
     /// <summary>
     /// Stores a piece an account uploaded, of a file of <paramref name="fileSize"/> bytes, and holds it for the
     /// retention that size earns; a piece already here is held again from now and counted for this account too.
