@@ -92,15 +92,20 @@ public class AppShellTests
         shell.WaitForElement("input[placeholder='Message #general']", Wait).Input("hello owls");
         shell.Find(".composer form").Submit();
         shell.WaitForAssertion(() => Assert.Equal("hello owls", shell.Find(".message-text").TextContent), Wait);
+        SendIsOver();
         var rooms = client.Services.GetRequiredService<RoomService>();
         RoomState State() => rooms.Get(room)!.State!;
+        // The message shows before its send ends, and the send's end closes an edit or delete begun meanwhile.
+        void SendIsOver() => shell.WaitForAssertion(() => Assert.Equal("Send", shell.Find(".composer button[type=submit]").TextContent), Wait);
         Assert.Equal("hello owls", Assert.Single(State().Messages).Text);
 
         Press(shell, "[title='Edit this message']");
+        shell.WaitForAssertion(() => Assert.Equal("Save", shell.Find(".composer button[type=submit]").TextContent), Wait);
         shell.Find(".composer input").Input("hello night owls");
         shell.Find(".composer form").Submit();
         shell.WaitForAssertion(() => Assert.Contains("(edited)", shell.Find(".message-head").TextContent), Wait);
         Assert.Equal("hello night owls", shell.Find(".message-text").TextContent);
+        SendIsOver();
 
         Press(shell, "[title='Delete this message']");
         Press(shell, "button:Delete it");

@@ -38,7 +38,8 @@ public sealed class NodeAppRuntimeTests : IDisposable
     }
 
     [Theory]
-    [InlineData("function onOpen() { while (true) {} }", "The app took too long.")]
+    // Few statements, each slow: the run time runs out long before the statement count.
+    [InlineData("function onOpen() { const s = 'x'.repeat(1000000); while (true) s.indexOf('y'); }", "The app took too long.")]
     [InlineData("function f(n) { return f(n + 1); } function onOpen() { return f(0); }", "The app went too deep.")]
     [InlineData("async function onOpen() { await http.get('https://api.example.com/'); }",
         "The app hit an error: This app's manifest asks for no network access (\"network\").")]
