@@ -100,9 +100,17 @@ public sealed class OnboardingTests(ITestOutputHelper output) : IAsyncLifetime
     /// <summary>Connects to the node directly and makes it home, trusting it (no other node knows it).</summary>
     private static async Task MakeHomeAsync(HeadlessChromium browser, Uri node)
     {
-        if (await browser.WaitForTextAsync("Connect through Tor?", "Connect to a node by address") == "Connect through Tor?")
+        // Now and then, under load, the page doesn't send a click made as the question appears: the question stays
+        // and is answered again.
+        while (await browser.WaitForTextAsync("Connect through Tor?", "Connect to a node by address") == "Connect through Tor?")
+        {
             await browser.ClickAsync("Connect directly");
-        await browser.WaitForTextAsync("Connect to a node by address");
+            await browser.RunAsync("""
+                new Promise(done => { const start = Date.now(); (function check() {
+                  if (!document.body.innerText.includes('Connect through Tor?') || Date.now() - start > 3000) done(true);
+                  else setTimeout(check, 100); })(); })
+                """);
+        }
         await browser.TypeAsync("chat.example.org or localhost:5070", node.Authority);
         await browser.ClickAsync("Connect");
         if (await browser.WaitForTextAsync("I trust this node", "Make this my home node") == "I trust this node")
