@@ -88,6 +88,8 @@ public class AppShellTests
         shell.WaitForAssertion(() => Assert.Contains(shell.FindAll(".message-text"), m => m.TextContent == "hi Ana"), Wait);
 
         // In a room: send, edit, delete, each from the list and the composer.
+        // The message shows before its send ends, and the send's end closes an edit or delete begun meanwhile.
+        void SendIsOver() => shell.WaitForAssertion(() => Assert.Equal("Send", shell.Find(".composer button[type=submit]").TextContent), Wait);
         Press(shell, ".rail-item.room");
         shell.WaitForElement("input[placeholder='Message #general']", Wait).Input("hello owls");
         shell.Find(".composer form").Submit();
@@ -95,8 +97,6 @@ public class AppShellTests
         SendIsOver();
         var rooms = client.Services.GetRequiredService<RoomService>();
         RoomState State() => rooms.Get(room)!.State!;
-        // The message shows before its send ends, and the send's end closes an edit or delete begun meanwhile.
-        void SendIsOver() => shell.WaitForAssertion(() => Assert.Equal("Send", shell.Find(".composer button[type=submit]").TextContent), Wait);
         Assert.Equal("hello owls", Assert.Single(State().Messages).Text);
 
         Press(shell, "[title='Edit this message']");
