@@ -260,6 +260,7 @@ public sealed partial class ForwarderRooms : IDisposable
         if (!_rooms.TryGetValue(room, out var r)) return "Not in that room.";
         SealedItem item;
         IReadOnlyList<byte[]> stored;
+        string? addedId = null;
 
         lock (r.Lock)
         {
@@ -317,7 +318,8 @@ public sealed partial class ForwarderRooms : IDisposable
 
             // Folded into the view before storing. When the store's ItemsAdded brings the same
             // item back, TryAdd finds the id and nothing changes.
-            r.Events.TryAdd(Convert.ToHexString(signed.Id), signed);
+            if (r.Events.TryAdd(Convert.ToHexString(signed.Id), signed))
+                addedId = Convert.ToHexString(signed.Id);
             r.LastActive = _time.GetUtcNow();
             TrimRelays(r);
         }
@@ -326,9 +328,21 @@ public sealed partial class ForwarderRooms : IDisposable
         // room in Open, don't run with it held.
         stored = _store.Add(
             room, [item.WithReceipt(_local.Identity.Key).Encode()], ItemSource.App);
-        // An empty result means the store kept nothing. The event then stays in the local view but
+        // An empty result means the store kept nothing. The event then leaves the local view and
         // is not forwarded.
-        if (stored.Count == 0) return "This node refused it.";
+        if (stored.Count == 0)
+        {
+            if (addedId is not null)
+            {
+                lock (r.Lock)
+                {
+                    r.Events.Remove(addedId);
+                    r.State = RoomState.Build(r.Id, [.. r.Events.Values]);
+                }
+                Changed?.Invoke(room);
+            }
+            return "This node refused it.";
+        }
         _sync.Forward(room, stored);
         return null;
     }
