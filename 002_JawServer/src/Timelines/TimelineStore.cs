@@ -105,6 +105,7 @@ public sealed class TimelineStore
 		{
 			var own = AcceptOwnLocked(entry, loading);
 			var copy = entry.Kind == TimelineEntryKind.Reply && entry.ReplyTo.Author != entry.Author
+				&& _timelines.GetValueOrDefault(entry.Author)?.Deleted.Contains(Key(entry.Id)) != true
 				? AcceptCopyLocked(entry, loading)
 				: TimelineAccept.Ignored;
 
