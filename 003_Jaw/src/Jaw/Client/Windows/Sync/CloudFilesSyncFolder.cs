@@ -208,7 +208,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
                     data = await fetch(id);
                 }
             }
-            catch (Exception ex) when (ex is IOException or InvalidOperationException or HttpRequestException)
+            catch (Exception)
             {
                 data = null;
             }
