@@ -127,6 +127,7 @@ internal sealed class WindowsAppUpdater(Func<MainForm> form) : IAppUpdater
         var system = Environment.SystemDirectory;
         File.WriteAllText(script, $"""
         @echo off
+        chcp 65001 >nul
         rem Written by Jaw to finish an update: wait for the app to close, copy the new version in, start it.
         :wait
         "{system}\tasklist.exe" /FI "PID eq {waitFor}" /NH 2>nul | "{system}\find.exe" " {waitFor} " >nul && ("{system}\timeout.exe" /t 1 /nobreak >nul & goto wait)
