@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using Jaw.Core.Files;
 using Jaw.Core.Identity;
 
@@ -193,8 +194,16 @@ public sealed class SignedFiles(Identity.IdentityService identity, Network.NodeC
             // A device without the identity key has to carry its account's device list inside the
             // container; with no registered connection, or a lookup that returns no list, signing
             // is refused rather than producing a container without it.
-            if (connection.State != Network.ConnectionState.Registered
-                || (list = (await connection.LookupAsync(device.UserId)).Lookup?.Devices) is null)
+            try
+            {
+                if (connection.State != Network.ConnectionState.Registered
+                    || (list = (await connection.LookupAsync(device.UserId)).Lookup?.Devices) is null)
+                {
+                    return (null, "Connect to your node first: this device needs your account's device list to sign.");
+                }
+            }
+            catch (Exception question) when (question is InvalidOperationException or TimeoutException or IOException
+                or OperationCanceledException or WebSocketException)
             {
                 return (null, "Connect to your node first: this device needs your account's device list to sign.");
             }
