@@ -88,7 +88,7 @@ public sealed class DeviceLinker
                 return (null, "That node isn't accepting device links right now.");
             }
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             link.Dispose();
             return (null, "Couldn't reach that node.");
@@ -127,7 +127,7 @@ public sealed class DeviceLinker
             link.Bundle = bundle;
             return true;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             return false;
         }
