@@ -415,6 +415,7 @@ public sealed class DisappearingMessages : IDisposable
     /// <summary>Records that the note has been seen, and saves it.</summary>
     public async Task AcknowledgeNoteAsync()
     {
+        await EnsureLoadedAsync();
         // Set before the gate, so a save already in progress may store it too.
         NoteSeen = true;
         await _gate.WaitAsync();
