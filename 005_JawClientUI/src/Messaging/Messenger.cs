@@ -314,7 +314,21 @@ public sealed class Messenger : IDisposable
         // once.
         _started = true;
 
-        await LoadHistoryAsync();
+        // A start after a lost connection loads the history again: arrivals wait for that load,
+        // and a batch already being taken finishes before it begins.
+        if (_historyLoaded.Task.IsCompleted)
+        {
+            _historyLoaded = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+        await _processing.WaitAsync();
+        try
+        {
+            await LoadHistoryAsync();
+        }
+        finally
+        {
+            _processing.Release();
+        }
         // Waiters are let go only now, after the history is back. RunContinuationsAsynchronously
         // keeps them from running inline inside this call.
         _historyLoaded.TrySetResult();
@@ -419,9 +433,17 @@ public sealed class Messenger : IDisposable
         }
 
         // The message is recorded only after delivery succeeded.
-        Add(message, outgoing: true, partnerName: recipient?.DisplayName);
+        await _processing.WaitAsync();
+        try
+        {
+            Add(message, outgoing: true, partnerName: recipient?.DisplayName);
 
-        await SaveHistoryAsync();
+            await SaveHistoryAsync();
+        }
+        finally
+        {
+            _processing.Release();
+        }
         Changed?.Invoke();
         MessageSent?.Invoke(to, message.Id, message.Text);
         return null;
@@ -489,8 +511,16 @@ public sealed class Messenger : IDisposable
             return send;
         }
 
-        Add(message, outgoing: true, partnerName: recipient?.DisplayName);
-        await SaveHistoryAsync();
+        await _processing.WaitAsync();
+        try
+        {
+            Add(message, outgoing: true, partnerName: recipient?.DisplayName);
+            await SaveHistoryAsync();
+        }
+        finally
+        {
+            _processing.Release();
+        }
         Changed?.Invoke();
         return null;
     }
@@ -531,8 +561,16 @@ public sealed class Messenger : IDisposable
 
         // Applying our own change marks its id seen, so the copy that comes back through the room
         // is ignored.
-        ApplyChange(change, outgoing: true, out _, out _);
-        await SaveHistoryAsync();
+        await _processing.WaitAsync();
+        try
+        {
+            ApplyChange(change, outgoing: true, out _, out _);
+            await SaveHistoryAsync();
+        }
+        finally
+        {
+            _processing.Release();
+        }
         Changed?.Invoke();
         return null;
     }
@@ -578,8 +616,16 @@ public sealed class Messenger : IDisposable
 
         // Same as for previews: the change id is marked seen here, so the change isn't applied a
         // second time when it echoes back.
-        ApplyChange(change, outgoing: true, out _, out _);
-        await SaveHistoryAsync();
+        await _processing.WaitAsync();
+        try
+        {
+            ApplyChange(change, outgoing: true, out _, out _);
+            await SaveHistoryAsync();
+        }
+        finally
+        {
+            _processing.Release();
+        }
         Changed?.Invoke();
         if (kind == DirectMessageKind.Edit)
         {
@@ -654,7 +700,8 @@ public sealed class Messenger : IDisposable
         _early.Clear();
         _started = false;
         // A new source means arrivals after a restart wait for the next load. The old source is
-        // never completed.
+        // cancelled, so whatever still waits on it lets the chain move on.
+        _historyLoaded.TrySetCanceled();
         _historyLoaded = new(TaskCreationOptions.RunContinuationsAsynchronously);
         Changed?.Invoke();
     }

@@ -27,5 +27,16 @@ public class MessengerTests
 
         // Only what you sent is yours to change.
         Assert.NotNull(await ben.Messenger.EditAsync(ana.Id, sent.Id, "hijacked"));
+
+        // A message arriving while stopped waits for the history; stopped again and started, it neither blocks the start nor later messages.
+        ben.Messenger.Stop();
+        var arrived = false;
+        ben.Rooms.SealedCopiesReceived += (_, _, _) => arrived = true;
+        Assert.Null(await ana.Messenger.SendAsync(ben.Id, "while away"));
+        await Person.Until(() => arrived);
+        ben.Messenger.Stop();
+        await ben.Messenger.StartAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Null(await ana.Messenger.SendAsync(ben.Id, "after"));
+        await Person.Until(() => ben.Messenger.Get(ana.Id)?.Messages.Any(m => m.Text == "after") == true);
     }
 }
