@@ -237,7 +237,7 @@ public sealed class ProfileService : IDisposable
         // saving or sending takes a while.
         MyChoice = choice;
         Changed?.Invoke();
-        if (_identity.UserId is { } me)
+        if (_identity.UserId is { } me && _store is not null)
             await _store.SaveAsync(ChoicePurpose + me, [(byte)choice]);
         if (_connection.State == ConnectionState.Registered)
             await _connection.SetPresenceAsync(choice);
@@ -713,7 +713,7 @@ public sealed class ProfileService : IDisposable
     {
         // The stored choice is one byte. Anything of another length, or above Invisible, is
         // ignored and the current MyChoice stands.
-        if (_identity.UserId is { } me
+        if (_identity.UserId is { } me && _store is not null
             && await _store.LoadAsync(ChoicePurpose + me) is { Length: 1 } bytes
             && bytes[0] <= (byte)PresenceChoice.Invisible)
             MyChoice = (PresenceChoice)bytes[0];
