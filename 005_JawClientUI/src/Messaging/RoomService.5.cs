@@ -46,13 +46,13 @@ public sealed partial class RoomService : IDisposable
         // Own items are recorded as seen before posting, so the echo from the node is not handled
         // as a new item. These records stay in place even if the post fails.
         entry.SeenItems.TryAdd(Convert.ToHexString(item.Id), 0);
-        entry.ItemOfEvent.TryAdd(Convert.ToHexString(signed.Id), item.Id);
+        entry.ItemOfEvent[Convert.ToHexString(signed.Id)] = item.Id;
         if (RoomSeal.IsMessageKind(signed.Kind))
         {
             // Pending and original copies are kept only for message kinds, keyed by the hex ids of
             // the item and the event.
             entry.PendingOwn[Convert.ToHexString(item.Id)] = Convert.ToHexString(signed.Id);
-            entry.Originals.TryAdd(Convert.ToHexString(signed.Id), item.Encode());
+            entry.Originals[Convert.ToHexString(signed.Id)] = item.Encode();
         }
 
         NodeReply reply = await _connection.PostRoomItemAsync(item);
