@@ -172,7 +172,7 @@ public sealed partial class RoomService : IDisposable
     private async Task LookUpNameAsync(UserId user)
     {
         // At most one lookup per user runs at a time, and only while registered with the node.
-        if (!_lookingUp.Add(user) || _connection.State != ConnectionState.Registered) return;
+        if (_connection.State != ConnectionState.Registered || !_lookingUp.Add(user)) return;
         try
         {
             await LookupAsync(user, refresh: true);
