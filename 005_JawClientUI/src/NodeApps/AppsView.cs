@@ -34,6 +34,7 @@ public class AppsView : ComponentBase, IAsyncDisposable
     private NodeAppAdvert? _chosen;       // open, trust question pending
     private NodeAppAdvert? _open;         // the app in use
     private RemoteAppSession? _session;
+    private int _opening;                 // bumped by each open, close and dispose
     private Screen? _screen;
     private bool _alwaysTrust;
     private bool _busy;
@@ -213,9 +214,12 @@ public class AppsView : ComponentBase, IAsyncDisposable
         _chosen = null;
         _open = app;
         _screen = null;
+        int mine = ++_opening;
         await RunAsync(async () =>
         {
             var (session, error) = await RemoteAppSession.OpenAsync(Connection, app);
+            // Closed or disposed while the path was being set up: this session is no longer wanted.
+            if (mine != _opening) { if (session is not null) await session.DisposeAsync(); return; }
             // If the session fails to open, the page returns to the list and shows the error.
             // _session is left unchanged.
             if (session is null) { _error = error; _open = null; return; }
@@ -257,6 +261,7 @@ public class AppsView : ComponentBase, IAsyncDisposable
 
     private async Task CloseAsync()
     {
+        _opening++;
         _open = null;
         _screen = null;
         _error = null;
@@ -280,6 +285,7 @@ public class AppsView : ComponentBase, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // The same clear-then-dispose order as CloseAsync, so a session is never disposed twice.
+        _opening++;
         if (_session is not null) { var session = _session; _session = null; await session.DisposeAsync(); }
     }
 
