@@ -802,6 +802,7 @@ public class NodePanel : ComponentBase, IDisposable
         await _privacy!.SetAlwaysTorAsync(tor);
         _askTor = false;
         StateHasChanged();
+        await AskServingNodeAsync();
         await FindNodesAsync();
     }
 
