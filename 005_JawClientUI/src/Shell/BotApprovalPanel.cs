@@ -37,6 +37,7 @@ public class BotApprovalPanel : ComponentBase
     /// checkbox adds or removes one flag.
     /// </summary>
     private RoomPermissions _granted;
+    private (UserId Bot, RoomPermissions Requested)? _grantedFor;   // the request _granted was last reset from
     private string _roomText = "";     // the picker, when no room was given
     private string? _error;
     private bool _busy;
@@ -62,11 +63,14 @@ public class BotApprovalPanel : ComponentBase
     private bool Joined => TargetState?.IsMember(Bot.Id) ?? false;
 
     /// <summary>
-    /// Blazor calls this each time the parent passes parameters, not only on first render. Each
-    /// call resets _granted to the full requested set and drops the user's checkbox changes.
+    /// Blazor calls this each time the parent passes parameters, not only on first render.
+    /// _granted is reset to the full requested set only when the bot or its request changes.
     /// </summary>
     protected override void OnParametersSet()
     {
+        var request = (Bot.Id, Bot.RequestedPermissions);
+        if (_grantedFor is { } last && last.Equals(request)) { return; }
+        _grantedFor = request;
         _granted = Bot.RequestedPermissions;
     }
 
