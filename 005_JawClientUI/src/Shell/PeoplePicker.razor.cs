@@ -491,7 +491,7 @@ public class PeoplePicker : ComponentBase, IDisposable
 
     private async Task StartAsync()
     {
-        if (_picked.Count == 0)
+        if (_picked.Count == 0 || _busy)
         {
             return;
         }
