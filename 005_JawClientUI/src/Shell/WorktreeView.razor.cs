@@ -748,6 +748,11 @@ public class WorktreeView:ComponentBase
 		// GetMultipleFiles throws if more than MaxFilesAtOnce files were picked. Files upload one
 		// after another, and the first read or upload error stops the rest, so files after it are
 		// not sent.
+		if(e.FileCount>MaxFilesAtOnce)
+		{
+			_error=$"Pick up to {MaxFilesAtOnce} files at once.";
+			return;
+		}
 		foreach(var file in e.GetMultipleFiles(MaxFilesAtOnce))
 		{
 			// ReadAsync returns null after setting _error when a file is over the size limit; the
