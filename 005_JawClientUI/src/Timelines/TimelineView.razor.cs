@@ -236,7 +236,11 @@ public class TimelineView : ComponentBase, IDisposable
     {
         // Inside a thread only the thread is re-read. If the post is gone meanwhile, ThreadAsync
         // gives null and the view falls back to the list.
-        if (_thread is { } t) _thread = await Timelines.ThreadAsync(t.Post.Entry.Ref);
+        if (_thread is { } t)
+        {
+            _thread = await Timelines.ThreadAsync(t.Post.Entry.Ref);
+            if (_thread is { } n) await LoadImagesAsync([n.Post, .. n.Replies, .. n.Hidden]);
+        }
         else await LoadAsync();
     }
 
