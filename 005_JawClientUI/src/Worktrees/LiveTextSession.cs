@@ -273,9 +273,13 @@ public sealed class LiveTextSession : IDisposable
             while (!cancellationToken.IsCancellationRequested)
             {
                 await Task.Delay(LiveInterval, cancellationToken);
-                await SendLiveAsync();
                 sinceStore += LiveInterval;
-                if (sinceStore >= StoreInterval) { sinceStore = TimeSpan.Zero; await StoreAsync(); await SplitIfDueAsync(); }
+                try
+                {
+                    await SendLiveAsync();
+                    if (sinceStore >= StoreInterval) { sinceStore = TimeSpan.Zero; await StoreAsync(); await SplitIfDueAsync(); }
+                }
+                catch (Exception) when (!cancellationToken.IsCancellationRequested) { }
             }
         }
         catch (OperationCanceledException) { }
@@ -295,8 +299,17 @@ public sealed class LiveTextSession : IDisposable
     public async Task StoreAsync()
     {
         if (Outdated) return;
-        foreach (var batch in Take(_unstored))
-            await _rooms.PostTextEditAsync(Room, Channel, Item, Generation, batch);
+        var batches = Take(_unstored);
+        for (var i = 0; i < batches.Count; i++)
+        {
+            try { await _rooms.PostTextEditAsync(Room, Channel, Item, Generation, batches[i]); }
+            catch
+            {
+                // Batches not yet stored go back to the front of the queue for the next round.
+                lock (_lock) _unstored.InsertRange(0, batches.Skip(i));
+                throw;
+            }
+        }
     }
 
     /// <summary>Cuts a part longer than 256 Ki characters once the file has been quiet for a while,
