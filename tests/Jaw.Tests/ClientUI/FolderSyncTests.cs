@@ -60,6 +60,32 @@ public class FolderSyncTests
     }
 
     [Fact]
+    public async Task AFolderRenamedInTheWorktreeIsRenamedHereWithItsFiles()
+    {
+        await using var node = new TestNode();
+        await using var ana = await Person.StartAsync(node, "Ana");
+        var room = await ana.Rooms.CreateAsync("Team", "", RoomKind.MultiChannel, RoomVisibility.Private);
+        Assert.Null(await ana.Rooms.CreateChannelAsync(room, "Files", ChannelKind.Worktree));
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var tree = () => ana.Rooms.Get(room)!.State!.Worktree("files")!;
+        using var sync = new FolderSyncService(ana.Identity, ana.Rooms, ana.Store, new DiskHost());
+        Assert.Null(await sync.TurnOnAsync(room, "files", Everything(dir)));
+        var session = sync.Session(room, "files")!;
+        Directory.CreateDirectory(Path.Combine(dir, "docs"));
+        File.WriteAllText(Path.Combine(dir, "docs", "a.txt"), "hi");
+        await session.SyncNowAsync();
+
+        var docs = Assert.Single(tree().Items, i => i.Name == "docs");
+        Assert.Null(await ana.Rooms.MoveWorktreeItemAsync(room, "files", docs.Id, [], "papers"));
+        await session.SyncNowAsync();
+        await session.SyncNowAsync();
+        Assert.Equal("hi", File.ReadAllText(Path.Combine(dir, "papers", "a.txt")));
+        Assert.Empty(session.PendingDeletes);
+        await sync.StopAsync();
+        Directory.Delete(dir, recursive: true);
+    }
+
+    [Fact]
     public async Task SyncIsRefusedForAChannelWithoutFilesAFolderTheHostRefusesAndWithoutAHost()
     {
         await using var node = new TestNode();

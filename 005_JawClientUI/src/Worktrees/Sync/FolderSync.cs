@@ -150,6 +150,9 @@ public sealed class FolderSync
                 MovePaths(item.Path, desired, local);
                 handled.Add(desired);
                 here = here with { Path = desired };
+                var old = item.Path;
+                foreach (var moved in _state.Items.Values.Where(i => i == item || i.Path.StartsWith(old + "/", StringComparison.OrdinalIgnoreCase)))
+                    moved.Path = desired + moved.Path[old.Length..];
             }
             if (!item.IsFolder)
                 await SyncFileAsync(item, remote, here, report);
