@@ -21,7 +21,7 @@ public sealed record LinkOffer(PublicKey DeviceKey, byte[] EncryptionKey, string
         writer.WriteByteString(EncryptionKey);
         // Labels longer than 64 characters are cut here, and Decode rejects longer ones, so every
         // encoded offer decodes again.
-        writer.WriteTextString(Label.Length <= MaxLabelLength ? Label : Label[..MaxLabelLength]);
+        writer.WriteTextString(Label.Length <= MaxLabelLength ? Label : Label[..(char.IsHighSurrogate(Label[MaxLabelLength - 1]) ? MaxLabelLength - 1 : MaxLabelLength)]);
         writer.WriteEndArray();
         return writer.Encode();
     }
@@ -50,6 +50,10 @@ public sealed record LinkOffer(PublicKey DeviceKey, byte[] EncryptionKey, string
             var encryptionKey = reader.ReadByteString();
             var label = reader.ReadTextString();
             reader.ReadEndArray();
+            if (reader.BytesRemaining != 0)
+            {
+                throw new FormatException("Trailing data after link offer.");
+            }
             var offer = new LinkOffer(deviceKey, encryptionKey, label);
             if (offer.Label.Length > MaxLabelLength)
             {
