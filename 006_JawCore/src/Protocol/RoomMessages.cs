@@ -22,8 +22,10 @@ public static class RoomMessages {
         return Write(w => {
             w.WriteStartArray(2);
             w.WriteByteString(m.Room.Bytes);
-            w.WriteStartArray(m.Hosts.Count);
-            foreach (var h in m.Hosts) w.WriteByteString(h.Key.Bytes);
+            // At most 16 keys are written, so DecodeHost on the other side never rejects the list.
+            var hosts = m.Hosts.Take(16).ToList();
+            w.WriteStartArray(hosts.Count);
+            foreach (var h in hosts) w.WriteByteString(h.Key.Bytes);
             w.WriteEndArray();
             w.WriteEndArray();
         });
