@@ -138,7 +138,8 @@ public sealed record RoomItem(
                 throw new FormatException("Bad epoch id or nonce.");
             return item;
         }
-        catch (Exception exc) when (exc is CborContentException or InvalidOperationException or ArgumentException)
+        catch (Exception exc) when (exc is CborContentException or InvalidOperationException or ArgumentException
+            or OverflowException)
         {
             throw new FormatException("Malformed room item.", exc);
         }
