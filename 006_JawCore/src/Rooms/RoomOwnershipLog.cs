@@ -179,6 +179,7 @@ public static class RoomOwnershipLog
 		var records_ = records.Where(r => r.Room == room
 				&& r.Creator == creator
 				&& r.Verify())
+			.DistinctBy(r => Convert.ToHexString(r.Id))
 			.Take(MaxRecords)
 			.ToList();
 		var byId = records_.ToDictionary(r => Convert.ToHexString(r.Id));
