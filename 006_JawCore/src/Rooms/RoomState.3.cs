@@ -266,7 +266,7 @@ public sealed partial class RoomState
         // happened after it.
         var owner = replay ? _ownerSet.Contains(author) : IsOwner(author);
         // The removal an Enact or a Cancel refers to.
-        var removal = record.Ref.Length == MaxControlKeys
+        var removal = record.Ref.Length > 0
             ? _ownerRemovals.GetValueOrDefault(Convert.ToHexString(record.Ref))
             : null;
         // Each change is judged only against state already applied. So the order of records
