@@ -212,6 +212,7 @@ public sealed partial class TextDocument
             // Register keeps its runs sorted.
             int i = list.Count; while (i > 0 && list[i - 1].First > alias.First) i--;
             list.Insert(i, new IdRun(alias.First, alias.Length, target));
+            doc._maxCounter[replica] = Math.Max(doc._maxCounter.GetValueOrDefault(replica, -1), alias.First + alias.Length - 1);
         }
         return doc;
     }

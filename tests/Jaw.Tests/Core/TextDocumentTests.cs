@@ -33,6 +33,17 @@ public class TextDocumentTests
     }
 
     [Fact]
+    public void TypingGoesOnAfterDeletedTextWasExportedTwice()
+    {
+        var a = new TextDocument("", Base);
+        a.Insert(0, "abc", A, Session); a.Delete(2, 1, Session);
+        // The second export keeps the deleted 'c' only as an alias; a new insert must not reuse its counter.
+        var copy = TextDocument.Import(TextDocument.Import(a.Export())!.Export())!;
+        Assert.NotEmpty(copy.Insert(2, "x", A, Session).Inserts);
+        Assert.Equal("abx", copy.Text);
+    }
+
+    [Fact]
     public void SplitsOnlyAtCleanCuts()
     {
         var a = new TextDocument("ab\ncd", Base);
