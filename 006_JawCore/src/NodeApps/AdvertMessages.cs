@@ -22,7 +22,7 @@ public static class AdvertMessages
     {
         ArgumentNullException.ThrowIfNull(query);
         var writer = RecordEncoding.NewWriter();
-        writer.WriteTextString(query.Length <= MaxQueryLength ? query : query[..MaxQueryLength]);
+        writer.WriteTextString(query.Length <= MaxQueryLength ? query : query[..(char.IsHighSurrogate(query[MaxQueryLength - 1]) ? MaxQueryLength - 1 : MaxQueryLength)]);
         return writer.Encode();
     }
     public static string DecodeQuery(byte[] body) => Read(body, r =>

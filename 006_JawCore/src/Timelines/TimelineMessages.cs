@@ -245,7 +245,7 @@ public static class TimelineMessages
         // Words longer than MaxWordLength are cut to 32 characters and only the first 10 are kept.
         // The decoder rejects outright anything beyond these limits, so the encoder must trim
         // first.
-        var words = suggest.Words.Select(static x => x.Length > MaxWordLength ? x[..MaxWordLength] : x).Take(MaxWords).ToList();
+        var words = suggest.Words.Select(static x => x.Length > MaxWordLength ? x[..(char.IsHighSurrogate(x[MaxWordLength - 1]) ? MaxWordLength - 1 : MaxWordLength)] : x).Take(MaxWords).ToList();
         writer.WriteStartArray(words.Count);
         foreach (string word in words)
         {
