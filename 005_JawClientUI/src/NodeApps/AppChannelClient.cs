@@ -28,6 +28,7 @@ public sealed class AppChannelClient : IAsyncDisposable
     private readonly ILocalStore store;
 
     private RemoteAppSession? _session;
+    private bool _disposed;
     private Place? _watching;
     private long _lastRefresh;
     /// <summary>
@@ -263,6 +264,8 @@ public sealed class AppChannelClient : IAsyncDisposable
             return "This app isn't advertised right now.";
 
         var (session, error) = await RemoteAppSession.OpenAsync(connection, advert);
+        // Disposed while the path was being set up: this session is no longer wanted.
+        if (_disposed) { if (session is not null) await session.DisposeAsync(); return "Closed."; }
         // The session is stored even when an error is returned with it.
         _session = session;
         return error;
@@ -304,6 +307,7 @@ public sealed class AppChannelClient : IAsyncDisposable
         // The handler is unsubscribed first, so no moment can schedule a refresh on a disposed
         // client.
         rooms.LiveReceived -= OnLive;
+        _disposed = true;
         if (_session is { } session)
         {
             // The field is cleared before disposal awaits, so a concurrent call sees no session
