@@ -89,7 +89,8 @@ public sealed class SignedFiles(Identity.IdentityService identity, Network.NodeC
                     checkedOnline = true;
                 }
             }
-            catch (Exception question) when (question is InvalidOperationException or TimeoutException or IOException)
+            catch (Exception question) when (question is InvalidOperationException or TimeoutException or IOException
+                or OperationCanceledException or WebSocketException)
             {
                 // Offline is not an error - the signature is still shown, just not vouched for
             }
