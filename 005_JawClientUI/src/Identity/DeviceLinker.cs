@@ -302,7 +302,7 @@ public sealed class DeviceLinker
                 ? null
                 : "The meeting node didn't accept the answer (the code may have expired).";
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             return "Couldn't reach the meeting node.";
         }
