@@ -190,20 +190,27 @@ public sealed class DisappearingMessages : IDisposable
             {
                 // _checkNow is set from the connection event on another thread, hence volatile;
                 // the loop clears it before checking.
-                if (_checkNow || _time.GetUtcNow() - lastCheck >= CheckEvery)
+                try
                 {
-                    _checkNow = false;
-                    lastCheck = _time.GetUtcNow();
-                    // Me is assumed signed in while running; only rooms this account belongs to
-                    // are checked.
-                    var rooms = _rooms.Rooms.Concat(_rooms.DirectRooms()).Where(r => r.IsMember(Me!))
-                        .Select(r => r.Id).ToList();
-                    foreach (var room in rooms)
+                    if (_checkNow || _time.GetUtcNow() - lastCheck >= CheckEvery)
                     {
-                        await CheckAsync(room);
+                        _checkNow = false;
+                        lastCheck = _time.GetUtcNow();
+                        // Me is assumed signed in while running; only rooms this account belongs to
+                        // are checked.
+                        var rooms = _rooms.Rooms.Concat(_rooms.DirectRooms()).Where(r => r.IsMember(Me!))
+                            .Select(r => r.Id).ToList();
+                        foreach (var room in rooms)
+                        {
+                            await CheckAsync(room);
+                        }
                     }
+                    await SweepAsync();
                 }
-                await SweepAsync();
+                // A check that fails, offline or on a timed-out request, is tried again next round.
+                catch (Exception) when (!token.IsCancellationRequested)
+                {
+                }
                 // Waiting through the time provider lets tests advance time; cancellation ends the
                 // wait with OperationCanceledException, which ends the loop.
                 await Task.Delay(TimeSpan.FromSeconds(1), _time, token);
