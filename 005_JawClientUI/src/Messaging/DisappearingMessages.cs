@@ -483,6 +483,7 @@ public sealed class DisappearingMessages : IDisposable
     /// <summary>Holds a message and saves; false if one with the same id is already held. The oldest go past <see cref="MaxHeld"/>.</summary>
     private async Task<bool> AddAsync(Held held)
     {
+        await EnsureLoadedAsync();
         var id = held.Message.Id;
         await _gate.WaitAsync();
         try
