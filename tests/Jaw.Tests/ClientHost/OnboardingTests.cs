@@ -146,7 +146,7 @@ public sealed class OnboardingTests(ITestOutputHelper output) : IAsyncLifetime
     /// <summary>The node from its own Program, on 127.0.0.1 with a data folder of its own; its client endpoint.</summary>
     private async Task<Uri> StartNodeAsync()
     {
-        var node = await StartAsync("002_JawServer/src/bin/{0}/net10.0/Jaw.Server.dll", "/api/node",
+        var node = await StartAsync("src/Jaw.Server/bin/{0}/net10.0/Jaw.Server.dll", "/api/node",
             ["--Jaw:DataDirectory", Path.Combine(_root, "node")], urls: true);
         return new UriBuilder(node) { Scheme = "ws", Path = "/ws/client" }.Uri;
     }

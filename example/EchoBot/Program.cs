@@ -3,7 +3,7 @@ using Jaw.Core.Bots;
 
 // An echo bot: it says back what it's told, in a room it's invited to, in a direct message, and
 // with /echo. Start it against a node with
-//   dotnet run --project 004_JawBots/example/EchoBot -- ws://127.0.0.1:5000 [data directory]
+//   dotnet run --project example/EchoBot -- ws://127.0.0.1:5000 [data directory]
 if (args.Length < 1)
 {
     Console.Error.WriteLine("Usage: EchoBot <node address> [data directory]");
