@@ -43,7 +43,7 @@ public sealed partial class ObjectStore
         _limits?.PostsPerMinuteFor(user) ?? _options.MaxPostsPerMinute;
     // Kept in step with the rooms themselves: if this fell behind, HeadersVersion would never say
     // "nothing new since you last looked", and signing in would rewrite the same header state to
-    // disk (#178, #187).
+    // disk.
     private long _headersVersion;
     /// <summary>
     /// The ForGroup value that marks a room kept only to carry writes for the forwarder. Such a
@@ -69,7 +69,7 @@ public sealed partial class ObjectStore
     private readonly Dictionary<SealedObjectId, Usage> _usage = new();
     private readonly Dictionary<UserId, Queue<DateTimeOffset>> _posts = new();
     // What each user stored here recently, so the protected state window can't be spent by one of
-    // them even before the room's own allowance is full (#201).
+    // them even before the room's own allowance is full.
     private readonly Dictionary<(UserId, SealedObjectId), Queue<(DateTimeOffset At, long Bytes)>>
         _stateByPoster = new();
     private readonly Lock _lock = new();
@@ -85,18 +85,18 @@ public sealed partial class ObjectStore
     private DateTimeOffset _lastRecentWarning = DateTimeOffset.MinValue;
     /// <summary>
     /// Headers are kept even for a room nobody asked us to host: the deletion rule needs the write
-    /// key, and we must be able to serve any header we hold (#140). Current version per room, plus
+    /// key, and we must be able to serve any header we hold. Current version per room, plus
     /// the older ones so a rotation elsewhere doesn't orphan items already in flight.
     /// </summary>
     private readonly Dictionary<SealedObjectId, ObjectHeaderSet> _headers = new();
 
     /// <summary>
-    /// When we dropped each room and why (#141). Bounded by pruning expired entries opportunistically
+    /// When we dropped each room and why. Bounded by pruning expired entries opportunistically
     /// rather than a separate timer — nothing reads this except our own refusal to re-host.
     /// </summary>
     private readonly Dictionary<SealedObjectId, DateTimeOffset> _dropped = new();
 
-    /// <summary>Rooms their owners deleted (#212), and until when we refuse to host them again.</summary>
+    /// <summary>Rooms their owners deleted, and until when we refuse to host them again.</summary>
     private readonly Dictionary<SealedObjectId, (RoomDelete Delete, DateTimeOffset At)> _deleted = new();
 
     public ObjectStore(
@@ -129,20 +129,20 @@ public sealed partial class ObjectStore
     public event Action<SealedObjectId, IReadOnlyList<byte[]>>? ItemsAdded;
 
     /// <summary>How much state this room may store before new state falls back to ordinary history:
-    /// its own agreed allowance when one is set, the default otherwise (#201, #204).</summary>
+    /// its own agreed allowance when one is set, the default otherwise.</summary>
     public long StateAllowance(SealedObjectId room)
     {
         lock (_lock)
             return _usage.TryGetValue(room, out var u) && u.Allowance is { } a ? a : _history.StateBytesPerRoom;
     }
     /// <summary>
-    /// Store a room's own state allowance, which only its permitted state items may set (#204). Takes
+    /// Store a room's own state allowance, which only its permitted state items may set. Takes
     /// effect for the next state item; an already stored room is left alone rather than trimmed.
     /// </summary>
     public void SetStateAllowance(SealedObjectId room, long? bytes)
     {
         // Stored before the in-memory copy changes: a restart between the two would otherwise revert
-        // a room to its old allowance while the journal already authorises the new one (#204).
+        // a room to its old allowance while the journal already authorises the new one.
         _store.SetStateAllowance(room, bytes);
         lock (_lock)
         {
@@ -155,7 +155,7 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// Rooms whose protected state window has nearly filled, so an operator can raise it before a
-    /// room starts losing its state to history instead of watching it happen (#204). Each entry is
+    /// room starts losing its state to history instead of watching it happen. Each entry is
     /// the room, its state bytes, and the allowance it's measured against.
     /// </summary>
     public IReadOnlyList<(SealedObjectId Room, long StateBytes, long Allowance)> RoomsNearStateLimit()
@@ -178,7 +178,7 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// The current header of a hosted object, or null when this node doesn't know it — used to show
-    /// whose object a hosted container is (#178).
+    /// whose object a hosted container is.
     /// </summary>
     public ObjectHeader? HeaderOf(SealedObjectId room)
     {
@@ -188,9 +188,9 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// The keys whose signature this node attributes to an object — current, superseded, or revoked,
-    /// so the journal keeps being readable across a rotation or a revocation (#140). This is what the
+    /// so the journal keeps being readable across a rotation or a revocation. This is what the
     /// write-key rule and the parties' own verification both trust; it is deliberately empty for an
-    /// object we hold no header for, so unknown objects are refused (#134) rather than guessed at.
+    /// object we hold no header for, so unknown objects are refused rather than guessed at.
     /// </summary>
     /// <param name="fresh">Nothing before the current key — the HTTP service's rule for acting on a
     /// peer's request, where trusting a key that signed an earlier version would let them undo it.</param>
@@ -241,9 +241,9 @@ public sealed partial class ObjectStore
     /// <summary>
     /// The current header of an object is part of the object: it says who may write it now, which is
     /// what lets us refuse the next unsigned item. Kept for non-hosted objects too, since the deletion
-    /// rule needs the key for everything and we should be able to answer for any header we hold (#140).
+    /// rule needs the key for everything and we should be able to answer for any header we hold.
     /// </summary>
-    /// <returns>True when it was taken — the same input twice isn't news and doesn't re-announce (#178).</returns>
+    /// <returns>True when it was taken — the same input twice isn't news and doesn't re-announce.</returns>
     private bool TakeHeader(SealedItem item)
     {
         var header = item.TryHeader();
@@ -265,7 +265,7 @@ public sealed partial class ObjectStore
         return true;
     }
 
-    /// <summary>Every header held, in major groups (the current version first) — to rebuild after a restart (#186).</summary>
+    /// <summary>Every header held, in major groups (the current version first) — to rebuild after a restart.</summary>
     public IReadOnlyList<IReadOnlyList<byte[]>> ExportHeaders()
     {
         lock (_lock)
@@ -282,7 +282,7 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// Restore headers saved before a restart, so the journal stops being refused for want of an
-    /// object key (#186). Each group is one object's headers, current version first; anything we
+    /// object key. Each group is one object's headers, current version first; anything we
     /// can't read or don't recognise is skipped — it is only a cache and will be re-acquired.
     /// </summary>
     public void ImportHeaders(IEnumerable<IReadOnlyList<byte[]>> saved)
@@ -350,7 +350,7 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>
-    /// Bytes a room may keep on someone else's behalf before its own history is trimmed to fit (#249).
+    /// Bytes a room may keep on someone else's behalf before its own history is trimmed to fit.
     /// A share of the <i>whole</i> budget — not of the room's own math, which is none — so a hundred
     /// shared-deed rooms can't add up to a hundred times what one of them may hold.
     /// </summary>
@@ -359,16 +359,16 @@ public sealed partial class ObjectStore
     /// <summary>
     /// Bytes this node holds for rooms it wasn't asked to host — relayed writes, deeds, listings for
     /// objects nobody here chose to keep. Counted apart from self-hosted rooms so a burst of these
-    /// can't push out a room's own history (#249).
+    /// can't push out a room's own history.
     /// </summary>
     private long ForOthersBytesLocked() =>
         _rooms.Where(r => !Wanted(r.Value)).Sum(r => _usage.TryGetValue(r.Key, out var u) ? u.MessageBytes + u.StateBytes : 0L);
 
     /// <summary>
     /// Host a room we aren't asked to for the asker, so a write reaching us can be relayed onward
-    /// even though we were never told to host it (#134). Counted per asker separately from rooms we
+    /// even though we were never told to host it. Counted per asker separately from rooms we
     /// were asked to host — one client writing to many rooms must not squeeze out another client's
-    /// (#96) — and under a hard cap.
+    /// — and under a hard cap.
     /// </summary>
     public bool TryHostForOthers(SealedObjectId room, NodeId asker, string? askerGroup = null)
     {
@@ -377,16 +377,16 @@ public sealed partial class ObjectStore
         {
             if (!_rooms.ContainsKey(room))
             {
-                // #192: a group id means one quota shared by all of that user's devices; without one the old per-node key applies.
+                // A group id means one quota shared by all of that user's devices; without one the old per-node key applies.
                 var group = askerGroup ?? "node:" + asker;
                 if (IsDeletedLocked(room, now)
                     || _rooms.Values.Count(r => r.ForGroup == group) >= _options.MaxRoomsForOthersPerGroup)
                     return false;                                              // refused by group, not the node as a whole
                 // Past the share above, accepting just trims our own rooms down to fit what we agreed to
-                // keep for everyone else — the reverse of the state we were created to protect (#249).
+                // keep for everyone else — the reverse of the state we were created to protect.
                 if (ForOthersBytesLocked() >= ForOthersBudget) return false;
                 if (_dropped.TryGetValue(room, out var dropped) && now - dropped < TombstoneFor)
-                    return false;                                              // just dropped — #141, #256
+                    return false;                                              // just dropped
                 _rooms[room] = new HostedRoom { CreatedAt = now, ForGroup = group };
                 _version++;
             }
@@ -403,19 +403,19 @@ public sealed partial class ObjectStore
             {
                 r.LastHeard.Remove(host);
                 r.SyncedAt.Remove(host);
-                // A room kept only for the forwarder (#210) isn't ours to find another host for.
+                // A room kept only for the forwarder isn't ours to find another host for.
                 r.Rehost = r.ForGroup != ForwarderGroup;
                 _version++;
             }
     }
 
     /// <summary>Whether any open room is viewing this one. Set by the service that knows about
-    /// rooms (#160); a room nobody is viewing is eligible to leave after weeks.</summary>
+    /// rooms; a room nobody is viewing is eligible to leave after weeks.</summary>
     public Func<SealedObjectId, bool>? IsWatched { get; set; }
 
     /// <summary>
     /// Rooms that have been silent for too long, or have held nothing here for a while and aren't
-    /// watched, are kept no longer (#141): dropped entirely — never trimmed, so what is kept is
+    /// watched, are kept no longer: dropped entirely — never trimmed, so what is kept is
     /// something this node said it would keep.
     /// </summary>
     public IReadOnlyList<(SealedObjectId Room, IReadOnlyList<NodeId> Hosts)> ExpireRooms()
@@ -438,7 +438,7 @@ public sealed partial class ObjectStore
                     dropped.Add((room, DropLocked(room, now)));
             }
             // Once the aging-out has happened, the note of why it happened isn't useful
-            // any longer (#141, #256).
+            // any longer.
             foreach (var room in _dropped.Where(d => now - d.Value >= TombstoneFor).Select(d => d.Key).ToList())
                 _dropped.Remove(room);
             if (dropped.Count > 0)
@@ -458,7 +458,7 @@ public sealed partial class ObjectStore
         return dropped;
     }
 
-    /// <summary>Must hold _lock. Returns who hosted the room, so they stop advertising it (#141).</summary>
+    /// <summary>Must hold _lock. Returns who hosted the room, so they stop advertising it.</summary>
     private IReadOnlyList<NodeId> DropLocked(SealedObjectId room, DateTimeOffset now)
     {
         var hosts = _rooms.Remove(room, out var r)
@@ -475,14 +475,14 @@ public sealed partial class ObjectStore
         return hosts;
     }
 
-    /// <summary>Drop everything and start over (#212).</summary>
+    /// <summary>Drop everything and start over.</summary>
     public int DropAllRooms()
     {
         List<SealedObjectId> hosted;
         lock (_lock)
         {
             // The store's rooms too, not just the in-memory ones: an idle file-backed handle is closed
-            // by now, so the index is what says which files are there (#212).
+            // by now, so the index is what says which files are there.
             hosted = [.. _rooms.Keys.Union(_store.Rooms())];
             _rooms.Clear();
             _headers.Clear();
@@ -512,22 +512,22 @@ public sealed partial class ObjectStore
         return hosts;
     }
 
-    /// <summary>Whether we dropped this room into a refusal period (#141, #256): telling our own
+    /// <summary>Whether we dropped this room into a refusal period: telling our own
     /// removal apart from "we never had it", which is where another node's ask for it lands.</summary>
     public bool WasDropped(SealedObjectId room)
     {
         lock (_lock) return _dropped.ContainsKey(room);
     }
 
-    /// <summary>How many notes of dropped rooms to keep at most (#256).</summary>
+    /// <summary>How many notes of dropped rooms to keep at most.</summary>
     public const int MaxTombstones = 10_000;
 
-    /// <summary>How long a dropped room is remembered, and refused, before it may be hosted again (#141, #256).</summary>
+    /// <summary>How long a dropped room is remembered, and refused, before it may be hosted again.</summary>
     public static readonly TimeSpan TombstoneFor = TimeSpan.FromDays(7);
 
     /// <summary>Our record that a room was dropped, in milliseconds — the one thing persisted,
     /// because the refusal to be asked again about a room dropped while we were still up is the
-    /// whole point of it (#256): a restart must not reset it.</summary>
+    /// whole point of it: a restart must not reset it.</summary>
     public IReadOnlyList<(SealedObjectId Room, long Dropped)> ExportTombstones()
     {
         lock (_lock)
@@ -543,8 +543,7 @@ public sealed partial class ObjectStore
         ArgumentNullException.ThrowIfNull(saved);
         var now = _time.GetUtcNow();
         lock (_lock)
-            // Bounded on the way in as well as out, for the same reason the housekeeping is bounded
-            // (#256).
+            // Bounded on the way in as well as out, for the same reason the housekeeping is bounded.
             foreach (var (room, ms) in saved.Take(MaxTombstones))
             {
                 // Stored in milliseconds, so a note comes back with millisecond precision.
@@ -557,7 +556,7 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>Routes through this node carry no hosting grant, so relaying can't depend on who
-    /// asked us a few minutes ago (#210) — but a room being forwarded is still kept. Returns false
+    /// asked us a few minutes ago — but a room being forwarded is still kept. Returns false
     /// when the room is refused.</summary>
     public bool HostForForwarder(SealedObjectId room, IEnumerable<NodeId> hosts, NodeId self)
     {
@@ -569,12 +568,12 @@ public sealed partial class ObjectStore
             if (!_rooms.TryGetValue(room, out var r))
             {
                 // Kept only while storing agreed state would still leave room for what people keep
-                // for themselves — the same share as rooms hosted for others (#249). Checked only
+                // for themselves — the same share as rooms hosted for others. Checked only
                 // for rooms that don't exist here yet.
                 refused = RefusalForForwarderLocked(room, now);
                 if (refused is not null)
                 {
-                    // Dropped into a refusal (#141, #256), or said less than a minute ago: nothing to log.
+                    // Dropped into a refusal, or said less than a minute ago: nothing to log.
                     if (refused.Length == 0 || now - _forwarderRefusalLogged < TimeSpan.FromMinutes(1))
                         return false;
                     _forwarderRefusalLogged = now;
@@ -601,8 +600,8 @@ public sealed partial class ObjectStore
         return true;
     }
 
-    /// <summary>The refusal to log when there is one, an empty string when the dropped-room refusal applies
-    /// (#141, #256), null when the room may be hosted.</summary>
+    /// <summary>The refusal to log when there is one, an empty string when the dropped-room refusal applies,
+    /// null when the room may be hosted.</summary>
     private string? RefusalForForwarderLocked(SealedObjectId room, DateTimeOffset now)
     {
         // The share is checked first, so a full share is reported even for a room that also has a
@@ -611,7 +610,7 @@ public sealed partial class ObjectStore
             return $"rooms hosted for others use their whole share of the history budget ({ForOthersBudget} bytes; Jaw:Storage:History:OthersShareOfBudget)";
 
         // A note left by EnforceBudget outlasts the flood of lookups that produced it — without this
-        // every one of them re-created the room locally and left the node answering for messages it was never meant to hold (#256).
+        // every one of them re-created the room locally and left the node answering for messages it was never meant to hold.
         return IsDeletedLocked(room, now) || (_dropped.TryGetValue(room, out var dropped) && now - dropped < TombstoneFor)
             ? "" : null;
     }
@@ -619,7 +618,7 @@ public sealed partial class ObjectStore
     /// <summary>
     /// Drop a room we kept only to carry writes to its host, when the hosts it was offered have all
     /// been replaced — otherwise every room a node ever forwarded for stayed held forever, so the
-    /// number of rooms kept grew with how many it had ever been sent writes to (#210).
+    /// number of rooms kept grew with how many it had ever been sent writes to.
     /// </summary>
     public IReadOnlyList<NodeId> ReleaseForForwarder(SealedObjectId room)
     {
@@ -647,8 +646,8 @@ public sealed partial class ObjectStore
         var due = now - _options.HostTtl / 2;
         lock (_lock)
             return _rooms
-                // Wanted rooms only (#141): one kept for the forwarder exists to carry writes to
-                // the host we already have (#210) — what it lacks isn't ours to fill in.
+                // Wanted rooms only: one kept for the forwarder exists to carry writes to
+                // the host we already have — what it lacks isn't ours to fill in.
                 .Where(r => Wanted(r.Value) || r.Value.Rehost)
                 .Where(r => now - r.Value.ActiveSince < _options.InactiveAfter - TimeSpan.FromDays(1))
                 .Where(r => r.Value.Hosts.Count(h => r.Value.LastHeard.GetValueOrDefault(h) >= due) + 1
@@ -659,7 +658,7 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>
-    /// Have we already asked this node about this room lately? (#145) The overlay layer caps how
+    /// Have we already asked this node about this room lately? The overlay layer caps how
     /// often it looks a node up; this is the higher-level rule — a node only costs a connection
     /// once per room per interval, whether it answers or not.
     /// </summary>
@@ -692,7 +691,7 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// Have we asked this node lately enough that a failed connect means the question isn't
-    /// settled for those who asked (#150)? Purely informational — MarkAsked decides who gets
+    /// settled for those who asked? Purely informational — MarkAsked decides who gets
     /// connected to.
     /// </summary>
     public bool WasAsked(SealedObjectId room, NodeId node)
@@ -704,8 +703,8 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>A question is only in flight for a while; past that, a failure is someone else's.
-    /// Kept well under the (#150) wait for the reply, so a peer whose first listing was lost is
-    /// forgotten about before that wait has to end, not after every retry has also been lost (#252).</summary>
+    /// Kept well under the wait for the reply, so a peer whose first listing was lost is
+    /// forgotten about before that wait has to end, not after every retry has also been lost.</summary>
     public static readonly TimeSpan AnswerWithin = TimeSpan.FromMinutes(2);
 
     public bool IsAskPending(SealedObjectId room, NodeId node)
@@ -717,7 +716,7 @@ public sealed partial class ObjectStore
                 && !r.Answered.Contains(node);
     }
 
-    /// <summary>The room answered (#150): whatever happens with its hosts now, no one who asked
+    /// <summary>The room answered: whatever happens with its hosts now, no one who asked
     /// is left waiting and watching for it.</summary>
     public void MarkAnswered(SealedObjectId room, NodeId node)
     {
@@ -726,22 +725,22 @@ public sealed partial class ObjectStore
                 r.Answered.Add(node);
     }
 
-    /// <summary>How often a candidate that keeps failing is asked about again (#141). Well above
-    /// the number of tries it gets at once, so one question doesn't turn into a burst (#208).</summary>
+    /// <summary>How often a candidate that keeps failing is asked about again. Well above
+    /// the number of tries it gets at once, so one question doesn't turn into a burst.</summary>
     public static readonly TimeSpan AskAgainAfter = TimeSpan.FromHours(1);
 
     /// <summary>A host is only replaced for a newcomer when it has been silent at least this long,
     /// so a room we already know isn't moved to an untried host that timed out enough times to be
-    /// swept to the back; a dead room never wins this comparison — its last sync is old too (#208).</summary>
+    /// swept to the back; a dead room never wins this comparison — its last sync is old too.</summary>
     public static readonly TimeSpan ReplaceQuietAfter = TimeSpan.FromHours(1);
 
-    /// <summary>Whether we host this room ourselves. The overlay layer wants rooms it doesn't (#134) —
+    /// <summary>Whether we host this room ourselves. The overlay layer wants rooms it doesn't —
     /// they just don't get to keep as much of it as ones we chose.</summary>
     public bool IsHosted(SealedObjectId room) { lock (_lock) return _rooms.ContainsKey(room); }
 
     /// <summary>Whether this room is being kept of the node's own choosing, as opposed to being held
     /// for a hosting or relaying request — which lends no allowance of its own, so a node keeps
-    /// no more than it decided to when it was a neighbour hosting for a thousand people (#134).</summary>
+    /// no more than it decided to when it was a neighbour hosting for a thousand people.</summary>
     public bool IsWantedHere(SealedObjectId room)
     {
         lock (_lock) return _rooms.TryGetValue(room, out var r) && Wanted(r);
@@ -763,9 +762,9 @@ public sealed partial class ObjectStore
             return _rooms.TryGetValue(room, out var r) ? [.. r.Hosts] : [];
     }
 
-    /// <summary>Hosts of a room we've heard from recently enough to still believe exist (#113) —
+    /// <summary>Hosts of a room we've heard from recently enough to still believe exist —
     /// for deciding whether we do our own hosting, as opposed to Hosts, which is what others are
-    /// told (#77) and where a failed sync doesn't remove anyone (#322).</summary>
+    /// told and where a failed sync doesn't remove anyone.</summary>
     public IReadOnlyList<NodeId> LiveHosts(SealedObjectId room)
     {
         var since = _time.GetUtcNow() - _options.HostTtl / 2;
@@ -774,7 +773,7 @@ public sealed partial class ObjectStore
                 ? [.. r.Hosts.Where(h => r.LastHeard.GetValueOrDefault(h) >= since)] : [];
     }
 
-    /// <summary>Add another host of a room we already host, learned from a query or state pull (#76).</summary>
+    /// <summary>Add another host of a room we already host, learned from a query or state pull.</summary>
     public void AddHost(SealedObjectId room, NodeId host)
     {
         var now = _time.GetUtcNow();
@@ -783,7 +782,7 @@ public sealed partial class ObjectStore
             if (!_rooms.TryGetValue(room, out var r)) return;
             if (r.Hosts.Contains(host))
             {
-                r.LastHeard[host] = now;                    // evidence it's still there (#113)
+                r.LastHeard[host] = now;                    // evidence it's still there
                 r.Failures.Remove(host);
                 r.RetryAfter.Remove(host);
                 return;
@@ -806,8 +805,8 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>
-    /// Drop hosts we no longer believe exist (#113). LastHeard is updated whenever a query or
-    /// status mentions the room (#76), so anything that hasn't been for longer than HostTtl has been lost.
+    /// Drop hosts we no longer believe exist. LastHeard is updated whenever a query or
+    /// status mentions the room, so anything that hasn't been for longer than HostTtl has been lost.
     /// </summary>
     public int ExpireHosts()
     {
@@ -828,7 +827,7 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// A host someone suspects is gone: backed off without waiting for it to be swept a host-TTL
-    /// later (#322), each failure doubling the wait up to a cap.
+    /// later, each failure doubling the wait up to a cap.
     /// </summary>
     public void MarkUnreachable(SealedObjectId room, NodeId host)
     {
@@ -842,7 +841,7 @@ public sealed partial class ObjectStore
             r.Failures[host] = strikes;
             r.RetryAfter[host] = _time.GetUtcNow() + _options.SyncInterval * Math.Min(1 << (strikes - 1), MaxRetryIntervals);
             // Clearing SyncedAt makes the host due again once its backoff ends.
-            r.SyncedAt.Remove(host);                        // whatever we had from it is no good any more (#322)
+            r.SyncedAt.Remove(host);                        // whatever we had from it is no good any more
         }
     }
 
@@ -856,8 +855,8 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>Remember other nodes that claim to host a room we host, to ask later about replacing
-    /// a dead host (#114). A known host is never a candidate; the total is capped, and the caller
-    /// must have bounded the set already (#76: a query carries up to 16 hosts, and every query may).</summary>
+    /// a dead host. A known host is never a candidate; the total is capped, and the caller
+    /// must have bounded the set already (a query carries up to 16 hosts, and every query may).</summary>
     public void AddCandidates(SealedObjectId room, IEnumerable<NodeId> hosts, NodeId self)
     {
         ArgumentNullException.ThrowIfNull(hosts);
@@ -897,11 +896,11 @@ public sealed partial class ObjectStore
 
     /// <summary>Which hosts each room has already been copied from since it last gained objects, so a
     /// new host gets copies instead of nothing — the alternative was every host holding the same
-    /// everything (#98). The same host may come back once the room has changed since (#206).</summary>
+    /// everything. The same host may come back once the room has changed since.</summary>
     public IReadOnlyList<(SealedObjectId Room, NodeId Host)> DueForSync(int maxRooms, int hostsPerRoom)
     {
         var now = _time.GetUtcNow();
-        // A host we haven't heard from in a while is due again even when nothing changed (#206).
+        // A host we haven't heard from in a while is due again even when nothing changed.
         var quiet = now - _options.HostTtl / 4;
         lock (_lock)
         {
@@ -936,7 +935,7 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// The rooms another node hosts for us — what this node asks it about when it leaves, so
-    /// another host of each picks up the object instead of it being lost (#166).
+    /// another host of each picks up the object instead of it being lost.
     /// </summary>
     public IReadOnlyList<SealedObjectId> RoomsSharedWith(NodeId host)
     {
@@ -965,11 +964,11 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// Add items to a hosted room. Unknown items go back for relaying. Any room this node hosts is
-    /// accepted — the signature rule is the same as for one it was asked to host (#134).
+    /// accepted — the signature rule is the same as for one it was asked to host.
     /// </summary>
     public IReadOnlyList<byte[]> Add(SealedObjectId room, IEnumerable<byte[]> items, ItemSource source,
         UserId? poster = null) => Store(room, items, source, poster: poster);
-    /// <summary>Put back items recovered from our own storage after a restart (#186).</summary>
+    /// <summary>Put back items recovered from our own storage after a restart.</summary>
     public IReadOnlyList<byte[]> AddRestored(SealedObjectId room, IEnumerable<byte[]> items)
         => Store(room, items, ItemSource.Restore);
 
@@ -986,9 +985,9 @@ public sealed partial class ObjectStore
             : (IReadOnlyList<byte[]>)[];
 
     /// <summary>
-    /// The items from another node's list that we don't already have — what a sync round fetches
-    /// (#35). Lookups are batched on the store's side, so the question costs disk reads rather than
-    /// holding every item we have in memory just to ask it (#295).
+    /// The items from another node's list that we don't already have — what a sync round fetches.
+    /// Lookups are batched on the store's side, so the question costs disk reads rather than
+    /// holding every item we have in memory just to ask it.
     /// </summary>
     public IReadOnlyList<byte[]> Missing(SealedObjectId room, IEnumerable<byte[]> theirIds)
     {
@@ -1004,31 +1003,31 @@ public sealed partial class ObjectStore
 
     /// <summary>
     /// The bytes of these items from this room, in whatever form we hold them — which is not
-    /// necessarily the same as what SyncState returns once newer state has overtaken them (#191).
+    /// necessarily the same as what SyncState returns once newer state has overtaken them.
     /// </summary>
     public IReadOnlyList<byte[]> Find(SealedObjectId room, IReadOnlyCollection<byte[]> ids)
         => IsHosted(room) ? _store.Find(room, ids)
             : (IReadOnlyList<byte[]>)[];
 
 
-    /// <summary>Newest messages that were removed to fit the history budget (#209).</summary>
+    /// <summary>Newest messages that were removed to fit the history budget.</summary>
     public (IReadOnlyList<byte[]> Ids, long Total) Dropped(SealedObjectId room, int max)
         => IsHosted(room) ? (max > 0 ? _store.DroppedIds(room, max) : [], _store.Stats(room).Dropped)
             : (Array.Empty<byte[]>(), 0L);
 
     /// <summary>Integrity ticks managed objects would have received since they last heard
-    /// (#191) — a managed object's state isn't advertised over gossip (#48), so a sync is the
+    /// — a managed object's state isn't advertised over gossip, so a sync is the
     /// only way to hear.</summary>
     public long LastSequence(SealedObjectId room) => _store.LastSequence(room);
 
     /// <summary>
-    /// A managed object's current state, in the newest available form (#191): its newest ticks,
+    /// A managed object's current state, in the newest available form: its newest ticks,
     /// from whichever window still holds them.
     /// </summary>
     public IReadOnlyList<byte[]> StateItemsAfter(SealedObjectId room, IReadOnlyCollection<byte[]> ids, long sequence)
         => _store.StateItemsAfter(room, ids, sequence);
 
-    /// <summary>Forget messages another object's own say-so withdrew (#207). Non-hosted objects have
+    /// <summary>Forget messages another object's own say-so withdrew. Non-hosted objects have
     /// nothing stored here, so there is nothing to do.</summary>
     public PurgeResult? Purge(RoomPurge purge)
     {
@@ -1040,7 +1039,7 @@ public sealed partial class ObjectStore
         if (r.Removed > 0)
         {
             // Re-read rather than subtracted, so the usage figures can't drift out of step with
-            // what the store actually holds (#254).
+            // what the store actually holds.
             var u = _store.Stats(purge.Room);
             lock (_lock)
             {
@@ -1057,17 +1056,17 @@ public sealed partial class ObjectStore
         return r;
     }
 
-    /// <summary>Stored as given — validity is checked where dates are read (#55). Returns false if older (#116).</summary>
+    /// <summary>Stored as given — validity is checked where dates are read. Returns false if older.</summary>
     public bool SetListing(RoomListing listing)
     {
         ArgumentNullException.ThrowIfNull(listing);
         // Signature first, so an unverified listing never touches the lock.
-        if (!listing.VerifySignature()) return false;   // only the object's write key can say what it's called (#55)
+        if (!listing.VerifySignature()) return false;   // only the object's write key can say what it's called
         lock (_lock)
         {
             if (!_rooms.TryGetValue(listing.Id, out var r)) return false;
             // Checked by version rather than by who sent it, so a listing can reach an object
-            // through any neighbour that holds a newer one (#247).
+            // through any neighbour that holds a newer one.
             if (r.Listing is { } current && current.Sequence >= listing.Sequence) return false;
             r.Listing = listing;
             _version++;
@@ -1086,9 +1085,9 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>
-    /// Order listings by recent activity and membership (#270). The room's activity is what we
+    /// Order listings by recent activity and membership. The room's activity is what we
     /// know that someone says — posts and joins here — never anything the objects themselves
-    /// choose to do (#29): a room busy months ago sinks.
+    /// choose to do: a room busy months ago sinks.
     /// </summary>
     public IReadOnlyList<RoomListing> RankByActivity(IEnumerable<RoomListing> listings)
     {
@@ -1102,12 +1101,12 @@ public sealed partial class ObjectStore
                 .Select(x => x.Listing)];
     }
 
-    /// <summary>Hosted rooms including their items, for saving to disk (#16).</summary>
+    /// <summary>Hosted rooms including their items, for saving to disk.</summary>
     public IReadOnlyList<SavedRoom> Export()
     {
         // Message counts aren't kept: the store is the persistent form of those now, and
         // Import recounts what the store reads back rather than trusting a number written
-        // while the two weren't kept apart (#152) — so an old state file loads the same way a
+        // while the two weren't kept apart — so an old state file loads the same way a
         // new one does.
         lock (_lock)
         {
@@ -1130,7 +1129,7 @@ public sealed partial class ObjectStore
         {
             foreach (var saved in rooms)
             {
-                // A room kept only for the forwarder (#210) isn't carried over a restart: nothing
+                // A room kept only for the forwarder isn't carried over a restart: nothing
                 // would ever release it, so keeping it would be the same unbounded accumulation —
                 // just persisted.
                 if (saved.ForGroup == ForwarderGroup && saved.WantedAt == 0)
@@ -1152,8 +1151,8 @@ public sealed partial class ObjectStore
                 // Restored hosts count as just heard, so they get a full HostTtl to show up before
                 // ExpireHosts removes them.
                 foreach (var h in saved.Hosts) r.LastHeard.TryAdd(h, _time.GetUtcNow());
-                // A listing named by its bytes (#247): state saved before that, or tampered with,
-                // is dropped rather than trusted — the next one we're handed replaces it (#126).
+                // A listing named by its bytes: state saved before that, or tampered with,
+                // is dropped rather than trusted — the next one we're handed replaces it.
                 if (saved.Listing is { } l && l.Id == saved.Room && l.VerifySignature())
                     r.Listing = l;
                 _rooms[saved.Room] = r;
@@ -1170,8 +1169,8 @@ public sealed partial class ObjectStore
             Interlocked.Increment(ref _version);
         }
         // Old state files kept items in the state file; those move into the store on the next start,
-        // where they age out under the same rules as anything else (#9). Nothing tells them apart
-        // afterwards — it's all ordinary history now, recounted from what the store reads back (#152).
+        // where they age out under the same rules as anything else. Nothing tells them apart
+        // afterwards — it's all ordinary history now, recounted from what the store reads back.
         foreach (var (room, items) in idle)
         {
             // Migration items don't raise ItemsAdded, so moving old files isn't broadcast as news.
@@ -1193,7 +1192,7 @@ public sealed partial class ObjectStore
                 long excess;
                 lock (_lock)
                 {
-                    // Rooms kept for others first, because that is what the share applies to (#249);
+                    // Rooms kept for others first, because that is what the share applies to;
                     // once those are down, what is left over is the same whether the share exists at all.
                     excess = ForOthersBytesLocked() - ForOthersBudget;
                     // OrderBy is stable, so among rooms with the same OldestArrived the first in
@@ -1220,7 +1219,7 @@ public sealed partial class ObjectStore
         }
     }
 
-    /// <summary>The periodic work: drop what's too old (#253) and what's over budget (#249).</summary>
+    /// <summary>The periodic work: drop what's too old and what's over budget.</summary>
     public void Maintain()
     {
         // Age expiry runs first, so whatever it frees counts before the budget trims anything
@@ -1229,12 +1228,12 @@ public sealed partial class ObjectStore
         EnforceBudget();
         PruneStateWindows();
         _store.ReleaseIdle(_history.IdleAfter); // queries read file sizes and the index only, but
-        // every window adds up across the rooms one node keeps (#249).
+        // every window adds up across the rooms one node keeps.
     }
 
-    /// <summary>Forget what is older than the oldest age the history is kept for (#253) — for rooms with
+    /// <summary>Forget what is older than the oldest age the history is kept for — for rooms with
     /// something old in them, which the sweep consults the index for rather than rescanning month-old
-    /// rooms (#263) when there is nothing there that could have aged out.</summary>
+    /// rooms when there is nothing there that could have aged out.</summary>
     public long ExpireOld()
     {
         var now = _time.GetUtcNow().ToUnixTimeMilliseconds();
@@ -1242,7 +1241,7 @@ public sealed partial class ObjectStore
         // since the epoch.
         var cutoff = now - (long)Math.Min(_history.MaxAge.TotalMilliseconds, now);
         long forgotten = 0;
-        lock (_trimLock) // take turns with trimming, so the two don't race over the same index (#259)
+        lock (_trimLock) // take turns with trimming, so the two don't race over the same index
         {
             List<SealedObjectId> due;
             lock (_lock)
@@ -1282,12 +1281,12 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>Messages removed per store call, so the files are never locked for one large
-    /// sweep (#253). Returned per call too, so the bookkeeping goes with the batches rather
+    /// sweep. Returned per call too, so the bookkeeping goes with the batches rather
     /// than with however many accumulated in one place.</summary>
     private const int ExpireBatch = 1000;
 
     /// <summary>How many messages a single sweep pass may forget, across a whole overloaded node: the
-    /// pass takes turns with trimming (#259), so an unbounded catch-up after a long outage would
+    /// pass takes turns with trimming, so an unbounded catch-up after a long outage would
     /// hold that lock for everyone's room for as long as the node was down.</summary>
     private const int MaxExpiredPerCall = 50_000;
 
@@ -1302,7 +1301,7 @@ public sealed partial class ObjectStore
         List<NewItem> fresh = [];
         HashSet<string> offered = [];
         // Fixed for the whole call rather than read per item, so admitting a burst of state items
-        // can't slip past the bound between checks — the same reason MaxItemsPerRoom is fixed (#201).
+        // can't slip past the bound between checks — the same reason MaxItemsPerRoom is fixed.
         var allowance = StateAllowance(room);
         // Counted in doubles so a large budget times its share can't overflow. It is capped at
         // long.MaxValue.
@@ -1317,21 +1316,21 @@ public sealed partial class ObjectStore
             totalState = _usage.Values.Sum(x => x.StateBytes);
             // This account's own state rate is the one thing a single writer can be charged for: the
             // node-wide pool is shared with forwarded and relayed items, so a busy account elsewhere
-            // could park its state as refused without ever attacking this one (#198).
+            // could park its state as refused without ever attacking this one.
             poolState = poster is null ? 0 : RecentStateBy(poster, room, now);
         }
         var budget = _history.StateBytesPerAccountPerHour;
         int stateRefusedByRate = 0;
         // The age rule is checked here rather than at the wire, so every item — local or relayed,
-        // restored from our own files, imported from a migration — is held to it (#122).
+        // restored from our own files, imported from a migration — is held to it.
         int refusedByAge = 0;
         int refusedByWriteKey = 0;
-        // The time each stored item speaks for, which is how active the room has been (#112).
+        // The time each stored item speaks for, which is how active the room has been.
         Dictionary<string, long> activity = new(StringComparer.Ordinal);
 
         // A header may arrive in the same batch as the items it governs — a client that took a
         // room over sends both at once, and the announcement it owes everyone comes from whichever
-        // items got accepted (#178). Headers first, in version order, so their own items below have
+        // items got accepted. Headers first, in version order, so their own items below have
         // one to check against.
         foreach (var (header, _) in items.Select(b => TryDecodeFor(room, b)).OfType<SealedItem>()
             .Where(i => i.Type == SealedItemType.Header)
@@ -1358,7 +1357,7 @@ public sealed partial class ObjectStore
             if (rule == -1) { refusedByAge++; continue; }
             bool state = item.IsState
                 // The object's own allowance, not the node's default, is what bounds what this room may
-                // protect (#204): a configured raise by the object author authorises storing state beyond
+                // protect: a configured raise by the object author authorises storing state beyond
                 // the default for this room, instead of having it to fall back to ordinary history.
                 && (allowance == 0 || roomState + b.Length <= allowance)
                 && totalState + b.Length <= worldBytes
@@ -1391,12 +1390,12 @@ public sealed partial class ObjectStore
                 // Changes moves on, so every host is due for sync again.
                 ar.Changes++;
                 // Item times are checked, so the newest of them is as good an answer to how
-                // active the room has been as the wall clock we would otherwise use (#112).
+                // active the room has been as the wall clock we would otherwise use.
                 var seen = accepted.Select(a => activity.GetValueOrDefault(Convert.ToHexString(a.Id))).DefaultIfEmpty(0).Max();
                 if (seen > 0)
                 {
                     // Never past what this node saw itself — a timestamp ahead of the clock is exactly
-                    // what an object chooses, and the ranking says it doesn't decide its own standing (#270).
+                    // what an object chooses, and the ranking says it doesn't decide its own standing.
                     var t = DateTimeOffset.FromUnixTimeMilliseconds(Math.Min(seen, now.ToUnixTimeMilliseconds()));
                     // LastActive only moves forward.
                     if (t > ar.LastActive) ar.LastActive = t;
@@ -1404,7 +1403,7 @@ public sealed partial class ObjectStore
             }
         if (poster is not null)
         {
-            // What the store actually kept, not what arrived (#201): refused and superseded state
+            // What the store actually kept, not what arrived: refused and superseded state
             // costs the sender nothing, or the window was the limit in name only.
             var stateBytes = accepted.Where(i => i.State).Sum(i => (long)i.Data.Length);
             if (stateBytes > 0)
@@ -1469,7 +1468,7 @@ public sealed partial class ObjectStore
     {
         var now = _time.GetUtcNow();
         // The store does the measuring and the removals — this node's whole history was being
-        // read back into memory, item for item, once every thirty seconds (#254); now only what
+        // read back into memory, item for item, once every thirty seconds; now only what
         // is removed is read again, and that once.
         var r = _store.TrimOldest(
             room, bytes, keepCount, _history.MaxDroppedPerRoom, now.ToUnixTimeMilliseconds());
@@ -1489,7 +1488,7 @@ public sealed partial class ObjectStore
         if (r.Count > 0)
         {
             LogTrimmed(room, r.Count, r.Bytes);
-            // Said at most once an hour — the dropping that follows is normal (#208).
+            // Said at most once an hour — the dropping that follows is normal.
             if (r.NewestRemovedArrived > 1
                 && now - DateTimeOffset.FromUnixTimeMilliseconds(r.NewestRemovedArrived) < _history.KeepRecent
                 && now - _lastRecentWarning > TimeSpan.FromHours(1))
@@ -1501,7 +1500,7 @@ public sealed partial class ObjectStore
         return r;
     }
 
-    /// <summary>Decode an item that has already been verified (#99), or null if it belongs elsewhere.</summary>
+    /// <summary>Decode an item that has already been verified, or null if it belongs elsewhere.</summary>
     private static SealedItem? TryDecodeFor(SealedObjectId room, byte[] bytes)
     {
         try
@@ -1514,7 +1513,7 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>
-    /// What a user stored here in the last hour, in bytes (#201). Called under _lock.
+    /// What a user stored here in the last hour, in bytes. Called under _lock.
     /// </summary>
     private long RecentStateBy(UserId user, SealedObjectId room, DateTimeOffset now)
     {
@@ -1524,7 +1523,7 @@ public sealed partial class ObjectStore
     }
 
     /// <summary>Forget rates that have aged out everywhere, so an account that stops writing doesn't
-    /// leave an empty window behind (#201).</summary>
+    /// leave an empty window behind.</summary>
     private void PruneStateWindows()
     {
         var now = _time.GetUtcNow();
@@ -1533,14 +1532,14 @@ public sealed partial class ObjectStore
                 if (RecentStateBy(key.Item1, key.Item2, now) == 0) _stateByPoster.Remove(key);
     }
 
-    /// <summary>The room's state bytes, for measuring it against its agreed allowance (#204).</summary>
+    /// <summary>The room's state bytes, for measuring it against its agreed allowance.</summary>
     internal long StateBytesOf(SealedObjectId room)
     {
         lock (_lock) return _usage.TryGetValue(room, out var u) ? u.StateBytes : 0;
     }
 
     /// <summary>The room is mostly filled with state, so a node owner may want to raise it before it
-    /// silently falls back to history-only state (#204).</summary>
+    /// silently falls back to history-only state.</summary>
     [LoggerMessage(Level = LogLevel.Warning, Message = "Room {Room} is near its protected state allowance ({StateBytes} of {Allowance} bytes); a node owner may want to raise it")]
     private partial void LogStateNearLimit(SealedObjectId room, long stateBytes, long allowance);
 
@@ -1577,11 +1576,11 @@ public sealed partial class ObjectStore
     [LoggerMessage(Level = LogLevel.Information, Message = "Refused {Count} items for object {Room} from {Source}: bad header, or not signed by its write key (#140)")]
     private partial void LogRefusedByWriteKey(SealedObjectId room, int count, ItemSource source);
 
-    /// <summary>A room's owner deleted it (#212): drop everything about it and remember that we did.</summary>
+    /// <summary>A room's owner deleted it: drop everything about it and remember that we did.</summary>
     public event Action<RoomDelete>? Deleted;
 
     /// <summary>Apply a signed deletion, and spread what we learned (or drop what we hold): our hosts
-    /// stopped being asked about a room they already left (#212).</summary>
+    /// stopped being asked about a room they already left.</summary>
     public (DeleteOutcome Outcome, IReadOnlyList<NodeId> Hosts) Delete(RoomDelete delete)
     {
         ArgumentNullException.ThrowIfNull(delete);
@@ -1591,9 +1590,9 @@ public sealed partial class ObjectStore
         {
             // Already deleted here, and the received copy is still being refreshed — extend the
             // refusal so every node that drops it within its own retention window learns of it
-            // before that window is up (#243). Refreshed whatever else happened to the room since:
+            // before that window is up. Refreshed whatever else happened to the room since:
             // otherwise a node that had dropped its own copy when this arrived would relearn of it
-            // no sooner than the pass that times out and asks again (#256).
+            // no sooner than the pass that times out and asks again.
             if (_deleted.TryGetValue(delete.Room, out var known) && known.At > now)
             {
                 // A repeat of a known deletion only extends the refusal. The copy first stored is
@@ -1626,9 +1625,9 @@ public sealed partial class ObjectStore
         return (DeleteOutcome.Deleted, hosts);
     }
 
-    /// <summary>The proof to tell whoever asks about the room (#212), and the chance to remind
+    /// <summary>The proof to tell whoever asks about the room, and the chance to remind
     /// anyone who still holds the object that it's gone. Its clock restarts with every ask that
-    /// draws a reminder (#252).</summary>
+    /// draws a reminder.</summary>
     public RoomDelete? Remind(SealedObjectId room)
     {
         var now = _time.GetUtcNow();
@@ -1645,7 +1644,7 @@ public sealed partial class ObjectStore
         }
     }
 
-    /// <summary>Whether this room has been deleted and the refusal not yet aged out (#212).</summary>
+    /// <summary>Whether this room has been deleted and the refusal not yet aged out.</summary>
     public bool IsDeleted(SealedObjectId room)
     {
         lock (_lock) return IsDeletedLocked(room, _time.GetUtcNow());
@@ -1654,14 +1653,14 @@ public sealed partial class ObjectStore
     private bool IsDeletedLocked(SealedObjectId room, DateTimeOffset now) =>
         _deleted.TryGetValue(room, out var d) && d.At > now;
 
-    /// <summary>Drop refusals that have aged out, to keep the table bounded (#212).</summary>
+    /// <summary>Drop refusals that have aged out, to keep the table bounded.</summary>
     private void ForgetExpiredDeletesLocked(DateTimeOffset now)
     {
         foreach (var room in _deleted.Where(d => d.Value.At <= now).Select(d => d.Key).ToList())
             _deleted.Remove(room);
     }
 
-    /// <summary>Current deletions as (bytes, milliseconds) for the state file (#212).</summary>
+    /// <summary>Current deletions as (bytes, milliseconds) for the state file.</summary>
     public IReadOnlyList<(byte[] Delete, long DeletedFor)> ExportDeletes()
     {
         lock (_lock)
@@ -1678,7 +1677,7 @@ public sealed partial class ObjectStore
         var now = _time.GetUtcNow();
         lock (_lock)
             // Bounded when read as well as when kept, so a file can't hold more refusals than a
-            // node will itself keep (#243).
+            // node will itself keep.
             foreach (var (bytes, ms) in saved.Take(MaxDeleted))
             {
                 var at = DateTimeOffset.FromUnixTimeMilliseconds(ms);
@@ -1737,14 +1736,14 @@ public sealed partial class ObjectStore
         public HashSet<NodeId> Candidates { get; } = new();      // other nodes that claim to host it
         public Dictionary<NodeId, DateTimeOffset> LastHeard { get; } = new();
         /// <summary>Syncs that failed outright, counted so a host that keeps failing backs off
-        /// instead of being retried every interval (#98). Cleared when it succeeds or is forgotten.</summary>
+        /// instead of being retried every interval. Cleared when it succeeds or is forgotten.</summary>
         public Dictionary<NodeId, int> Failures { get; } = new();
         public Dictionary<NodeId, DateTimeOffset> RetryAfter { get; } = new();
         /// <summary>Nodes we've sent a query to about this room, so each is only asked once a
-        /// reasonable while rather than on every tick (#145). DateTimeOffset so it can be bounded by age.</summary>
+        /// reasonable while rather than on every tick. DateTimeOffset so it can be bounded by age.</summary>
         public Dictionary<NodeId, DateTimeOffset> Asked { get; } = new();
         /// <summary>Who has answered a query about this room since it was set by a neighbour — whether
-        /// or not we then connected to them (#150). Checked alongside Asked, because a failed connect
+        /// or not we then connected to them. Checked alongside Asked, because a failed connect
         /// only means the question isn't settled for those who asked, not for the node that raised it.</summary>
         public HashSet<NodeId> Answered { get; } = new();
     }

@@ -75,7 +75,7 @@ public sealed partial class ObjectSyncLoop(
             LogExpired(expired);
 
         // Rooms silent too long, or empty here and watched by nobody, are kept no longer, and their
-        // hosts hear so (#141).
+        // hosts hear so.
         foreach (var (room, hosts) in store.ExpireRooms())
             forwarder.AnnounceDropped(room, hosts);
 

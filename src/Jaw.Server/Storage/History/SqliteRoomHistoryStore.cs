@@ -20,7 +20,7 @@ internal sealed class SqliteRoomHistoryStore : IRoomHistoryStore, IDisposable
         " size INTEGER NOT NULL, state INTEGER NOT NULL, time INTEGER NOT NULL, arrived INTEGER NOT NULL);" +
         "CREATE INDEX IF NOT EXISTS items_by_arrival ON items (state, arrived, seq);" +
         "CREATE INDEX IF NOT EXISTS items_by_time ON items (state, time, seq);" +
-        // Messages trimmed to fit the budget (#209), and items their room's owners withdrew (#207).
+        // Messages trimmed to fit the budget, and items their room's owners withdrew.
         "CREATE TABLE IF NOT EXISTS dropped (id BLOB PRIMARY KEY, arrived INTEGER NOT NULL, at INTEGER NOT NULL) WITHOUT ROWID;" +
         "CREATE TABLE IF NOT EXISTS purged (id BLOB PRIMARY KEY, at INTEGER NOT NULL) WITHOUT ROWID;" +
         // The last position given out, the room's own state allowance, and how many messages were ever dropped.
@@ -221,7 +221,7 @@ internal sealed class SqliteRoomHistoryStore : IRoomHistoryStore, IDisposable
             List<NewItem> accepted = [];
             foreach (var item in items)
             {
-                // What the room's owners withdrew never comes back (#207).
+                // What the room's owners withdrew never comes back.
                 if (Exists(c, tx, "SELECT 1 FROM purged WHERE id = $id", item.Id)) continue;
                 // A message trimmed for the budget comes back only when asked for: relayed in again as new, it would
                 // push out the next-oldest and be offered back once more on the next sync.
