@@ -336,8 +336,9 @@ public sealed class RemoteAppSession : IAsyncDisposable
 		// Neither the forwarder that just failed nor any other recently failed one is picked.
 		var candidates = (await CandidatesAsync(_connection, Home, _path[2].Node, now))
 			.Where(n => n != _path[1].Node && !RecentlyFailed(n, now)).ToList();
-		// The first forwarder is excluded so a path never repeats a node. When no candidate yields
-		// keys, _path[0] comes back and the check below turns it down.
+		// The first forwarder is not picked as a replacement. When no candidate yields keys, _path[0]
+		// comes back and opens the next layer itself, as in OpenAsync; the check below turns it down
+		// only when it already was the second hop.
 		var next = await PickAsync(_connection, candidates, _path[0].Node) ?? _path[0];
 
 		// False ends the retry loop early: with no usable replacement, a second attempt would only

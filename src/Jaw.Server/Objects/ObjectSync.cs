@@ -93,8 +93,8 @@ public sealed class ObjectSync : IPeerProtocol
                 if (!_store.IsHosted(have.Room)) return true;
                 // The sender offers the have, so it is a host of this room.
                 _store.AddHost(have.Room, session.PeerId);
-                // Missing gives the ids the sender listed that this node lacks. They are fetched
-                // back as announces, in batches so one frame never grows too large.
+                // Missing gives the items this node holds that the sender didn't list. They are sent
+                // to it as announces, in batches so one frame never grows too large.
                 foreach (var ids in RoomMessages.Batches(_store.Missing(have.Room, have.Ids)))
                 {
                     session.Send(ItemsFrame(have.Room, ids));

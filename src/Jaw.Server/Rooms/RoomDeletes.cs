@@ -18,10 +18,9 @@ namespace Jaw.Server.Rooms;
 public sealed partial class RoomDeletes
 {
     /// <summary>
-    /// The tolerated difference between a delete's own clock and this node's: the size of
-    /// the window a captured delete can still be replayed within. <see cref="RoomDelete.IssuedAt"/>
-    /// must lie within it, which is what later lets the store forget a tombstone outright rather
-    /// than keep it forever - no frame older than the window survives to be replayed.
+    /// How far ahead of this node's clock a delete's <see cref="RoomDelete.IssuedAt"/> may lie.
+    /// An older delete is still taken: a removed room's hosts remind peers of the removal with the
+    /// original signed delete for as long as they keep its tombstone.
     /// </summary>
     public static readonly TimeSpan MaxSkew = TimeSpan.FromMinutes(10);
 
