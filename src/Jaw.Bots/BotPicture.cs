@@ -21,7 +21,7 @@ public static class BotPicture
     /// image's own pixels; <see langword="null"/> takes the largest square, centred.
     /// </summary>
     /// <param name="side">Pixel size of the output. 96 for room pictures, 128 for node and profile pictures.</param>
-    public static byte[] FromImage(byte[] image, (int X, int Y, int Size)? crop = null, int side = 128)
+    public static byte[] FromImage(byte[] image, (int X, int Y, int Size)? crop = null, int side = ProfilePicture.Side)
     {
         ArgumentNullException.ThrowIfNull(image);
         if (image.Length > MaxInputBytes || image.Length == 0)
@@ -45,7 +45,7 @@ public static class BotPicture
         }
 
         // Side is checked only after decoding, so a bad image is reported before a bad side.
-        if (side != 96 && side != 128) throw new ArgumentOutOfRangeException(nameof(side), "Pictures are 128 (people, nodes) or 96 (rooms) pixels.");
+        if (side != RoomPicture.Side && side != ProfilePicture.Side) throw new ArgumentOutOfRangeException(nameof(side), "Pictures are 128 (people, nodes) or 96 (rooms) pixels.");
         var size = Math.Min(decoded.Width, decoded.Height);
         var (x, y, length) = crop ?? ((decoded.Width - size) / 2, (decoded.Height - size) / 2, size);
         if (length <= 0 || x < 0 || y < 0 || x + length > decoded.Width || y + length > decoded.Height)
@@ -56,7 +56,7 @@ public static class BotPicture
         var output = EncodePng(Scale(decoded.Data, decoded.Width, x, y, length, side), side);
         // The result is checked against the same rules the profile or room picture applies, 96 for
         // rooms and 128 otherwise.
-        if (!(side == 96 ? RoomPicture.IsAcceptable(output) : ProfilePicture.IsAcceptable(output)))
+        if (!(side == RoomPicture.Side ? RoomPicture.IsAcceptable(output) : ProfilePicture.IsAcceptable(output)))
             throw new BotException("The picture couldn't be made.");
         return output;
     }

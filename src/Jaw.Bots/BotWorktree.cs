@@ -264,7 +264,7 @@ public sealed class BotWorktree
         // and "b".
         var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // A path must have 1 to 32 parts, each a name the worktree accepts.
-        if (parts.Length == 0 || parts.Length > 32 || parts.Any(p => !WorktreeChange.IsValidName(p)))
+        if (parts.Length == 0 || parts.Length > Worktree.MaxDepth || parts.Any(p => !WorktreeChange.IsValidName(p)))
             throw new BotException("That path can't be used in a worktree.");
         return parts;
     }

@@ -166,8 +166,8 @@ public sealed class CallConnection : IAsyncDisposable
     {
         var host = _host;
         if (_send is null || host is null || payload.Length > 1200) return;
-        var datagram = new byte[RtpHeader + payload.Length + 10];
-        int sealed_;
+        var datagram = new byte[RtpHeader + payload.Length + SrtpContext.TagLength];
+        int protectedLength;
         // One gate for the sequence index and the cipher state.
         lock (_sendGate)
         {
@@ -178,9 +178,9 @@ public sealed class CallConnection : IAsyncDisposable
             BinaryPrimitives.WriteUInt32BigEndian(datagram.AsSpan(4), (uint)(n * SamplesPerFrame));
             BinaryPrimitives.WriteUInt32BigEndian(datagram.AsSpan(8), _ssrc);
             payload.CopyTo(datagram.AsSpan(RtpHeader));
-            sealed_ = _send.Protect(datagram, RtpHeader + payload.Length, n);
+            protectedLength = _send.Protect(datagram, RtpHeader + payload.Length, n);
         }
-        if (sealed_ > 0) Send(datagram.AsSpan(0, sealed_), host);
+        if (protectedLength > 0) Send(datagram.AsSpan(0, protectedLength), host);
     }
 
     private void ReadAnswer(string answer)
@@ -236,8 +236,7 @@ public sealed class CallConnection : IAsyncDisposable
                     var message = Stun.Parse(datagram);
                     if (message is null) continue;
                     if (!source.Equals(to) || !message.TransactionId.AsSpan().SequenceEqual(transaction)) continue;
-                    // 0x0101: a binding success response.
-                    if (message.Type == 0x0101
+                    if (message.Type == Stun.BindingSuccess
                         && message.FingerprintValid
                         && Stun.VerifyIntegrity(datagram, message, _hostPwd))
                         return true;
@@ -323,8 +322,7 @@ public sealed class CallConnection : IAsyncDisposable
         {
             var extensions = TlsExtensionsUtilities.EnsureExtensionsInitialised(base.GetClientExtensions());
             TlsSrtpUtilities.AddUseSrtpExtension(extensions, new UseSrtpData(
-                // SRTP_AES128_CM_HMAC_SHA1_80.
-                protectionProfiles: [0x0001], mki: []));
+                protectionProfiles: [SrtpProtectionProfile.SRTP_AES128_CM_HMAC_SHA1_80], mki: []));
             return extensions;
         }
         public override void ProcessServerExtensions(IDictionary<int, byte[]> serverExtensions)
@@ -338,7 +336,7 @@ public sealed class CallConnection : IAsyncDisposable
         {
             base.NotifyHandshakeComplete();
             KeyingMaterial = m_context.ExportKeyingMaterial(
-                ExporterLabel.dtls_srtp, context_value: null, 2 * (16 + 14));
+                ExporterLabel.dtls_srtp, context_value: null, DtlsSrtpKeys.Length);
         }
 
         private sealed class Authentication(DtlsSrtpClient owner) : TlsAuthentication

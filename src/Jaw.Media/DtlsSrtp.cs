@@ -150,8 +150,8 @@ internal sealed class DtlsSrtpServer(BcTlsCrypto crypto, DtlsIdentity identity, 
     {
         base.NotifyHandshakeComplete();
         // 60 bytes: two 16-byte master keys then two 14-byte master salts, the layout
-        // DtlsSrtpKeys.Split expects. The sizes must stay equal to DtlsSrtpKeys.Length.
-        KeyingMaterial = m_context.ExportKeyingMaterial("EXTRACTOR-dtls_srtp", null, 2 * (16 + 14));
+        // DtlsSrtpKeys.Split expects.
+        KeyingMaterial = m_context.ExportKeyingMaterial("EXTRACTOR-dtls_srtp", null, DtlsSrtpKeys.Length);
     }
 }
 

@@ -208,7 +208,7 @@ internal sealed record SrtpKeys(byte[] CipherKey, byte[] CipherSalt, byte[] Auth
 
     public static SrtpKeys Derive(ReadOnlySpan<byte> masterKey, ReadOnlySpan<byte> masterSalt)
     {
-        if (masterKey.Length != 16 || masterSalt.Length != 14)
+        if (masterKey.Length != SrtpContext.MasterKeyLength || masterSalt.Length != SrtpContext.MasterSaltLength)
         {
             throw new ArgumentException("SRTP_AES128_CM_HMAC_SHA1_80 needs a 16-byte master key and a 14-byte master salt.");
         }

@@ -30,7 +30,7 @@ public sealed class WindowsDeviceWipe(AppPaths paths, ITorTransport? tor = null)
     {
         (tor as IDisposable)?.Dispose();
         Wipe(paths.Root);
-        var torFolder = Path.Combine(paths.Root, "tor");
+        var torFolder = paths.Tor;
         // There are at most four retries, 500 ms apart, so the wipe waits about two seconds longer
         // at most.
         for (int attempt = 0; attempt < 4 && Directory.Exists(torFolder); attempt++)

@@ -96,9 +96,8 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
         // Only the return status matters; the 64-byte buffer just gives the call somewhere to
         // write.
         var info = stackalloc byte[64];
-        var returned = 0u;
         // A successful lookup on the parent means the parent already lies inside a sync root.
-        return CloudFilesNative.CfGetSyncRootInfoByPath(parent, 0, info, 64, out returned) >= 0;
+        return CloudFilesNative.CfGetSyncRootInfoByPath(parent, 0, info, 64, out _) >= 0;
     }
 
     /// <summary>Registration has to happen before connecting.</summary>
@@ -121,11 +120,12 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
             var policies = new CloudFilesNative.SyncPolicies
             {
                 StructSize = (uint)sizeof(CloudFilesNative.SyncPolicies),
-                HydrationPrimary = 2,
-                PopulationPrimary = 3,
+                HydrationPrimary = CloudFilesNative.HydrationFull,
+                PopulationPrimary = CloudFilesNative.PopulationAlwaysFull,
             };
             return CloudFilesNative.CfRegisterSyncRoot(
-                full, &registration, &policies, 5u) >= 0;
+                full, &registration, &policies,
+                CloudFilesNative.RegisterFlagUpdate | CloudFilesNative.RegisterFlagMarkInSyncOnRoot) >= 0;
         }
     }
 
@@ -228,7 +228,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
         var operation = new CloudFilesNative.OperationInfo
         {
             StructSize = (uint)sizeof(CloudFilesNative.OperationInfo),
-            Type = 0u,
+            Type = CloudFilesNative.OperationTransferData,
             ConnectionKey = request.Connection,
             TransferKey = request.Transfer,
             RequestKey = request.RequestKey,
@@ -239,8 +239,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
             var failure = new CloudFilesNative.TransferDataParameters
             {
                 ParamSize = (uint)sizeof(CloudFilesNative.TransferDataParameters),
-                // STATUS_UNSUCCESSFUL
-                CompletionStatus = -1073741823,
+                CompletionStatus = CloudFilesNative.StatusUnsuccessful,
                 Offset = request.Offset,
                 Length = request.Length,
             };
@@ -257,7 +256,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
                 var chunk = new CloudFilesNative.TransferDataParameters
                 {
                     ParamSize = (uint)sizeof(CloudFilesNative.TransferDataParameters),
-                    CompletionStatus = 0,
+                    CompletionStatus = CloudFilesNative.StatusSuccess,
                     Buffer = ptr + at,
                     Offset = at,
                     Length = length,
@@ -334,7 +333,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
                 FileSize = size,
                 FileIdentity = idPtr,
                 FileIdentityLength = (uint)(identity.Length * 2),
-                Flags = 2u,
+                Flags = CloudFilesNative.PlaceholderCreateMarkInSync,
             };
             if (CloudFilesNative.CfCreatePlaceholders(
                     Path.GetDirectoryName(full)!, &info, 1, 0u, out var processed) < 0
@@ -362,7 +361,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
                 FileShare.ReadWrite | FileShare.Delete, FileOptions.None, 0);
             // Errors from the conversion are not checked; the write itself has already succeeded.
             CloudFilesNative.CfConvertToPlaceholder(
-                handle.DangerousGetHandle(), null, 0, 1u, out _, 0);
+                handle.DangerousGetHandle(), null, 0, CloudFilesNative.ConvertMarkInSync, out _, 0);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -373,7 +372,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
     {
         // Offline or recall on data access (0x400000): the contents are not downloaded.
         return new LocalEntry(path, false, file.Length, file.LastWriteTimeUtc.Ticks,
-            (file.Attributes & (FileAttributes.Offline | (FileAttributes)0x400000)) != 0);
+            (file.Attributes & (FileAttributes.Offline | CloudFilesNative.RecallOnDataAccess)) != 0);
     }
 
     /// <summary>Anything that is not a link counts as this folder's own placeholder.</summary>
@@ -390,7 +389,7 @@ internal sealed partial class CloudFilesSyncFolder : DiskSyncFolder, IRemovableS
             {
                 // Only files whose contents are not on disk are deleted; downloaded and edited
                 // files stay after the folder is removed.
-                if ((file.Attributes & (FileAttributes.Offline | (FileAttributes)0x400000)) != 0)
+                if ((file.Attributes & (FileAttributes.Offline | CloudFilesNative.RecallOnDataAccess)) != 0)
                 {
                     file.Delete();
                 }

@@ -160,7 +160,7 @@ internal sealed class WasapiCallDevices : ICallAudioDevices
         /// <summary>
         /// Render must fill the buffer in this format: 48 kHz, float, two interleaved channels.
         /// </summary>
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(CallAudioEngine.Rate, CallAudioEngine.OutputChannels);
 
         public int Read(float[] buffer, int offset, int count)
         {
@@ -245,8 +245,8 @@ internal sealed class WasapiRingtone : IRingtone
                     continue;
                 }
                 // Zero means the end of the sound: rewind, then feed silence before the next ring.
-                var count0 = reader.Read(buffer, offset + written, count - written);
-                if (count0 == 0)
+                var read = reader.Read(buffer, offset + written, count - written);
+                if (read == 0)
                 {
                     reader.Position = 0;
                     // AverageBytesPerSecond is one second of silence. For example, 44.1 kHz 16-bit
@@ -255,7 +255,7 @@ internal sealed class WasapiRingtone : IRingtone
                 }
                 else
                 {
-                    written += count0;
+                    written += read;
                 }
             }
             // Always equals count, because the loop only ends when the buffer is full.
