@@ -210,7 +210,7 @@ public sealed class BotAppSession : IAsyncDisposable
         HeadingElement heading => new[] { heading.Text },
         TextElement text => new[] { string.Concat(text.Spans.Select(s => s.Text)) },
         ListElement list => list.Items,
-        TableElement table => table.Rows.SelectMany(r => (IEnumerable<string>)r),
+        TableElement table => table.Rows.SelectMany(r => r),
         _ => Array.Empty<string>(),
     };
 

@@ -160,9 +160,9 @@ public sealed class BotRoom
 	public async Task<BotAppSession> OpenAppAsync(string channel)
 	{
 		var entry = _bot.RoomsOrThrow.Get(Id) ?? throw new BotException("The bot isn't in this room.");
-		var room = entry.State?.Channels.FirstOrDefault(c => c.Id == channel)
+		var appChannel = entry.State?.Channels.FirstOrDefault(c => c.Id == channel)
 			?? throw new BotException("There's no such channel.");
-		if (room.Kind != ChannelKind.App || room.App is not { } app)
+		if (appChannel.Kind != ChannelKind.App || appChannel.App is not { } app)
 			throw new BotException("This isn't an app channel.");
 		// The client is handed to the session as its owned disposable; the session disposes it,
 		// and on a failed open OpenAsync disposes it at once.
@@ -170,8 +170,8 @@ public sealed class BotRoom
 		// A null action opens the session and any other action acts on it; one delegate covers
 		// both so BotAppSession can hold a single entry point.
 		return await OpenAsync(app, action => action is null
-			? client.OpenAsync(entry, room)
-			: client.ActAsync(entry, room, action), client).ConfigureAwait(false);
+			? client.OpenAsync(entry, appChannel)
+			: client.ActAsync(entry, appChannel, action), client).ConfigureAwait(false);
 	}
 
 	/// <summary>Open the session of an app embedded in a message.</summary>
@@ -185,12 +185,12 @@ public sealed class BotRoom
 			?? throw new BotException("That message doesn't embed an app.");
 		// The embed names the app by its text id; the public key the session needs comes from a
 		// lookup, and a null result means no key is found for that id.
-		var app = await _bot.ConnectionOrThrow.LookupAppIdAsync(embed.Item1).ConfigureAwait(false)
-			?? throw new BotException($"Nobody holds nodeapp://{embed.Item1}.");
+		var app = await _bot.ConnectionOrThrow.LookupAppIdAsync(embed.Handle).ConfigureAwait(false)
+			?? throw new BotException($"Nobody holds nodeapp://{embed.Handle}.");
 		var client = new AppChannelClient(_bot.ConnectionOrThrow, _bot.RoomsOrThrow, _bot.AppClient, _bot.StoreOrThrow);
 		return await OpenAsync(app, action => action is null
-			? client.OpenEmbedAsync(entry, channel, message, app, embed.Item2)
-			: client.ActEmbedAsync(entry, channel, message, app, embed.Item2, action), client)
+			? client.OpenEmbedAsync(entry, channel, message, app, embed.Mode)
+			: client.ActEmbedAsync(entry, channel, message, app, embed.Mode, action), client)
 			.ConfigureAwait(false);
 	}
 

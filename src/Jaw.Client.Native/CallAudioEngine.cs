@@ -461,11 +461,11 @@ public sealed class CallAudioEngine : IDisposable
                 }
                 try
                 {
-                    var frame2 = new float[FrameSamples * OutputChannels];
+                    var concealed = new float[FrameSamples * OutputChannels];
                     // An empty packet asks the decoder to conceal a lost frame from its state.
                     // Anything but a full frame is treated as no audio.
-                    return _decoder.Decode(ReadOnlySpan<byte>.Empty, frame2, FrameSamples) == FrameSamples
-                        ? frame2
+                    return _decoder.Decode(ReadOnlySpan<byte>.Empty, concealed, FrameSamples) == FrameSamples
+                        ? concealed
                         : null;
                 }
                 catch (Exception ex) when (ex is OpusException or ArgumentException or InvalidOperationException or IndexOutOfRangeException)

@@ -228,7 +228,7 @@ internal static class Stun
         if (value.Length < 8)
             return null;
         // The port is XORed with the top 16 bits of the cookie, 0x2112.
-        var portMask = (ushort)(BinaryPrimitives.ReadUInt16BigEndian(value[2..]) ^ (MagicCookie >> 16));
+        var port = (ushort)(BinaryPrimitives.ReadUInt16BigEndian(value[2..]) ^ (MagicCookie >> 16));
         // IPv4 uses only the first 4 mask bytes (the cookie); IPv6 uses cookie plus transaction
         // id.
         Span<byte> mask = stackalloc byte[16];
@@ -242,12 +242,12 @@ internal static class Stun
                 var v4 = new byte[4];
                 for (var i = 0; i < 4; i++)
                     v4[i] = (byte)(value[4 + i] ^ mask[i]);
-                return new IPEndPoint(new IPAddress(v4), portMask);
+                return new IPEndPoint(new IPAddress(v4), port);
             case 0x02 when value.Length == 20:
                 var v6 = new byte[16];
                 for (var i = 0; i < 16; i++)
                     v6[i] = (byte)(value[4 + i] ^ mask[i]);
-                return new IPEndPoint(new IPAddress(v6), portMask);
+                return new IPEndPoint(new IPAddress(v6), port);
             default:
                 return null;
         }

@@ -19,15 +19,13 @@ public class App : ComponentBase
         // HeadOutlet and Routes both render interactively on the server, so page events run over
         // the circuit.
         __builder.OpenComponent<HeadOutlet>(7);
-        Microsoft.AspNetCore.Components.IComponentRenderMode __typeRenderMode = RenderMode.InteractiveServer;
-        __builder.AddComponentRenderMode(__typeRenderMode);
+        __builder.AddComponentRenderMode(RenderMode.InteractiveServer);
         __builder.CloseComponent();
         __builder.CloseElement();
         __builder.AddMarkupContent(8, "\r\n");
         __builder.OpenElement(9, "body");
         __builder.OpenComponent<Routes>(10);
-        Microsoft.AspNetCore.Components.IComponentRenderMode __typeRenderMode1 = RenderMode.InteractiveServer;
-        __builder.AddComponentRenderMode(__typeRenderMode1);
+        __builder.AddComponentRenderMode(RenderMode.InteractiveServer);
         __builder.CloseComponent();
         // The Blazor script loads last, after the body content it attaches to.
         __builder.AddMarkupContent(11, "\r\n    <script src=\"_framework/blazor.web.js\"></script>");

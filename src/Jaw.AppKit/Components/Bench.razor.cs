@@ -76,8 +76,8 @@ public class Bench : ComponentBase, IDisposable
         __builder.AddMarkupContent(17, "Mode\r\n            ");
         __builder.OpenElement(18, "select");
         __builder.AddAttribute(19, "value", BindConverter.FormatValue(_mode));
-        // Parsing the option value back into a SessionMode relies on the enum names written at
-        // 422.
+        // Parsing the option value back into a SessionMode relies on the enum names written as the
+        // option values below.
         __builder.AddAttribute(20, "onchange", EventCallback.Factory.CreateBinder<SessionMode>(this, async value =>
         {
             _mode = value;
