@@ -112,7 +112,7 @@ public sealed class BotRoom
 
 	/// <summary>The room's picture from an image.</summary>
 	public async Task SetPictureAsync(byte[] image, (int Left, int Top, int Side)? crop = null)
-		=> JawBot.Check(await _bot.RoomsOrThrow.SetPictureAsync(Id, BotPicture.FromImage(image, crop)).ConfigureAwait(false));
+		=> JawBot.Check(await _bot.RoomsOrThrow.SetPictureAsync(Id, BotPicture.FromImage(image, crop, Core.Profiles.RoomPicture.Side)).ConfigureAwait(false));
 
 	/// <summary>
 	/// The cast to byte[]? picks the byte-array overload of SetPictureAsync; a null picture removes
