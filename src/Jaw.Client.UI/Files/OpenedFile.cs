@@ -124,7 +124,7 @@ public sealed class SignedFiles(Identity.IdentityService identity, Network.NodeC
         var files = scanned.Where(entry => !entry.IsFolder).ToList();
         // Both caps use the sizes the scan reports, before any file is read; folders are left out
         // of the count.
-        if (files.Count > 1000 || files.Sum(entry => entry.Size) > 64L * 1024 * 1024)
+        if (files.Count > PackageArchive.MaxFiles || files.Sum(entry => entry.Size) > PackageArchive.MaxTotalBytes)
         {
             return (null, "A package holds at most 1000 files and 64 MB.");
         }
@@ -139,7 +139,7 @@ public sealed class SignedFiles(Identity.IdentityService identity, Network.NodeC
             }
             // A single file over 16 MB is never read and is reported the same way as a file that
             // can't be read.
-            byte[]? body = file.Size > 16L * 1024 * 1024
+            byte[]? body = file.Size > PackageArchive.MaxFileBytes
                 ? null
                 : await folder.ReadAsync(file.Path);
             if (body is null)

@@ -196,9 +196,9 @@ public sealed class LinkPreviewer {
 
         LinkPreview card = new(
             url,
-            LinkPreview.Clip(site,             100),
-            LinkPreview.Clip(meta.Title,       200),
-            LinkPreview.Clip(meta.Description, 300),
+            LinkPreview.Clip(site,             LinkPreview.MaxSiteNameLength),
+            LinkPreview.Clip(meta.Title,       LinkPreview.MaxTitleLength),
+            LinkPreview.Clip(meta.Description, LinkPreview.MaxDescriptionLength),
             thumbnail,
             thumbnailWidth,
             thumbnailHeight);
@@ -219,13 +219,13 @@ public sealed class LinkPreviewer {
     private async Task<(byte[] Webp, int Width, int Height)> ThumbnailAsync(byte[] image, string mimeType) {
 
         (byte[] Webp, int Width, int Height) small = media is not null
-            && await media.SmallPreviewAsync(image, mimeType, ThumbnailSide, 8192) is (_, _, _) size
+            && await media.SmallPreviewAsync(image, mimeType, ThumbnailSide, LinkPreview.MaxThumbnailBytes) is (_, _, _) size
                 ? size
                 : ([], 0, 0);
 
         // The 8192-byte limit is checked again whatever the media tools return. A missing or
         // oversized thumbnail only drops the image; the card is still built.
-        if (small.Webp.Length is 0 or > 8192)
+        if (small.Webp.Length is 0 or > LinkPreview.MaxThumbnailBytes)
             return ([], 0, 0);
 
         return small;

@@ -411,9 +411,9 @@ public sealed class Messenger : IDisposable
         // The text is trimmed before the length check, so all-whitespace is rejected and 4000
         // counts after trimming.
         text = (text ?? "").Trim();
-        if (text.Length is > 4000 or 0)
+        if (text.Length is > DirectMessage.MaxTextLength or 0)
         {
-            return $"Messages are 1-{4000} characters.";
+            return $"Messages are 1-{DirectMessage.MaxTextLength} characters.";
         }
 
         (UserRecord? recipient, DeviceList? devices) = await LookupAsync(to, refresh: true);
@@ -473,9 +473,9 @@ public sealed class Messenger : IDisposable
             return "Messages aren't ready yet.";
         }
         caption = (caption ?? "").Trim();
-        if (caption.Length > 4000)
+        if (caption.Length > DirectMessage.MaxTextLength)
         {
-            return $"Captions are at most {4000} characters.";
+            return $"Captions are at most {DirectMessage.MaxTextLength} characters.";
         }
 
         (UserRecord? recipient, DeviceList? devices) = await LookupAsync(to, refresh: true);
@@ -599,9 +599,9 @@ public sealed class Messenger : IDisposable
             return "You can only change your own messages.";
         }
         // A deletion carries empty text, so only edits are length-checked.
-        if (kind == DirectMessageKind.Edit && text.Length is > 4000 or 0)
+        if (kind == DirectMessageKind.Edit && text.Length is > DirectMessage.MaxTextLength or 0)
         {
-            return $"Messages are 1-{4000} characters.";
+            return $"Messages are 1-{DirectMessage.MaxTextLength} characters.";
         }
 
         (UserRecord? _, DeviceList? devices) = await LookupAsync(partner, refresh: true);
@@ -1013,9 +1013,9 @@ public sealed class Messenger : IDisposable
         from.Messages.Sort((a, b) => a.SentAt.CompareTo(b.SentAt));
         // Each conversation keeps at most 5000 messages, oldest first out; at 5003 the first 3 go.
         // Their ids stay in _seen, so a redelivered copy is not added again during this session.
-        if (from.Messages.Count > 5000)
+        if (from.Messages.Count > Conversation.MaxKeptMessages)
         {
-            from.Messages.RemoveRange(0, from.Messages.Count - 5000);
+            from.Messages.RemoveRange(0, from.Messages.Count - Conversation.MaxKeptMessages);
         }
         return entry;
     }

@@ -262,9 +262,9 @@ public sealed class ProfileService : IDisposable
         var name = displayName.Trim();
         // The same rules the wire commits to — one plain line under a cap — so a string the form
         // accepted can't be turned away by the node.
-        if (name.Length == 0 || !UserProfile.IsPlainLine(name, 64))
+        if (name.Length == 0 || !UserProfile.IsPlainLine(name, UserProfile.MaxDisplayNameLength))
             return "A display name is one line of 1 to 64 characters.";
-        if (!UserProfile.IsPlainLine(statusMessage.Trim(), 128))
+        if (!UserProfile.IsPlainLine(statusMessage.Trim(), UserProfile.MaxStatusLength))
             return "A status message is one line of at most 128 characters.";
 
         if (picture is not null && !ProfilePicture.IsAcceptable(picture))

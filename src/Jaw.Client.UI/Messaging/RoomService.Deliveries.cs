@@ -114,7 +114,7 @@ public sealed partial class RoomService : IDisposable
         ArgumentNullException.ThrowIfNull(member);
         ArgumentNullException.ThrowIfNull(node);
         // Bounded: past its size, only a member already in it is updated
-        if (_forwarderLinks.Count < 1024 || _forwarderLinks.ContainsKey(member))
+        if (_forwarderLinks.Count < MaxForwarderLinks || _forwarderLinks.ContainsKey(member))
         {
             // With the map full, new members are dropped while known members can still change
             // node, so the map never grows past 1024 entries.
@@ -161,7 +161,7 @@ public sealed partial class RoomService : IDisposable
 
     /// <summary>The room's state events, as signed bundles for a device of the user, each within
     /// the given size.</summary>
-    private List<RoomStateBundle> StateBundles(RoomEntry entry, UserId user, PublicKey device, int maxBytes = 48 * 1024)
+    private List<RoomStateBundle> StateBundles(RoomEntry entry, UserId user, PublicKey device, int maxBytes = RoomStateBundle.MaxPayloadBytes)
     {
         // In the order they were made, so earlier grants go first
         var bytes = entry.Events.Values
@@ -392,7 +392,7 @@ public sealed partial class RoomService : IDisposable
 
             // Lookups stop after three picks, and members with no usable device are passed over
             // without counting.
-            if (picked.Count == 3)
+            if (picked.Count == OlderHistoryResponders)
             {
                 break;
             }
@@ -508,7 +508,7 @@ public sealed partial class RoomService : IDisposable
 
             // Both limits are checked before counting, so a refused request does not use up quota;
             // an asker's seventh answer within a minute is refused.
-            if (_answered.Count >= AnswersPerHour || _answered.Count(a => a.Item1 == asker && now - a.Item2 < TimeSpan.FromMinutes(1)) >= 6)
+            if (_answered.Count >= AnswersPerHour || _answered.Count(a => a.Item1 == asker && now - a.Item2 < TimeSpan.FromMinutes(1)) >= AnswersPerAskerPerMinute)
             {
                 return false;
             }

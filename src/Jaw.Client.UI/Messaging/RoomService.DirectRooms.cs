@@ -220,7 +220,7 @@ public sealed partial class RoomService : IDisposable
         ArgumentNullException.ThrowIfNull(key);
         ArgumentNullException.ThrowIfNull(value);
         // Keys must be 1 to 64 characters and values at most 16384 bytes.
-        if (key.Length is 0 or > 64 || value.Length > 16384)
+        if (key.Length is 0 or > RoomEvent.MaxSettingKeyLength || value.Length > RoomEvent.MaxSettingLength)
         {
             return "That setting is too big.";
         }

@@ -58,7 +58,7 @@ public sealed partial class RoomService
 
             if (sendState)
             {
-                foreach (var bundle in StateBundles(entry, user, user.Key, 49152))
+                foreach (var bundle in StateBundles(entry, user, user.Key, RoomStateBundle.MaxPayloadBytes))
                     await DeliverToKeyAsync(entry.Id, user, bundle.Seal(user.Key, member.EncryptionKey));
             }
             return;

@@ -60,7 +60,7 @@ public sealed partial class RoomService : IDisposable
         // Each rejection branch is allowed while attempt is below 3, so one event is posted at
         // most four times. The header chain is restated because the node it was just hosted on may
         // lack it.
-        if (!reply.Ok && reply.Message == "Ask this node to host the room first." && attempt < 3)
+        if (!reply.Ok && reply.Message == "Ask this node to host the room first." && attempt < MaxHeaderRetries)
         {
             await _connection.HostRoomAsync(entry.Id, entry.Hosts);
             if (entry.Header is not null) await PostHeaderChainAsync(entry);
@@ -68,7 +68,7 @@ public sealed partial class RoomService : IDisposable
         }
 
         // After three tries the rejection is the answer.
-        if (!reply.Ok && attempt < 3 && reply.Message == "Not signed by this object's current write key.")
+        if (!reply.Ok && attempt < MaxHeaderRetries && reply.Message == "Not signed by this object's current write key.")
         {
             // The header is restated before syncing in case the node holds an older head than this
             // side.
@@ -85,7 +85,7 @@ public sealed partial class RoomService : IDisposable
             return await PostAsync(entry, signed, attempt + 1, sealWith);
         }
 
-        if (!reply.Ok && attempt < 3 && reply.Message == "This node doesn't have this object's header yet.")
+        if (!reply.Ok && attempt < MaxHeaderRetries && reply.Message == "This node doesn't have this object's header yet.")
         {
             if (entry.Header is not null)
             {

@@ -247,7 +247,7 @@ public sealed partial class RoomService : IDisposable
 		}
 		// The length check comes after the membership checks, so an existing member gets that
 		// message even when the key is also wrong.
-		if (encryptionKey.Length != 1216 || label.Length > 64)
+		if (encryptionKey.Length != XWing.PublicKeyLength || label.Length > 64)
 		{
 			return "That isn't a usable key.";
 		}

@@ -171,7 +171,7 @@ public sealed partial class RoomService : IDisposable
         }
         // Checked after the node's own limit, so this flat 200 MB cap applies even when the node
         // allows more or sets no limit (MaxFileBytes of zero).
-        if (data.LongLength > 200L * 1024 * 1024)
+        if (data.LongLength > FileAttachment.MaxFileSize)
         {
             return (null, "Files can be at most 200 MB for now.");
         }
@@ -195,9 +195,9 @@ public sealed partial class RoomService : IDisposable
         var safe = Path.GetFileName((name ?? "").Trim());
         // The thumbnail is kept only up to 24576 bytes, otherwise an empty one is sent. The node
         // list holds the home node's id when there is one, else it is empty.
-        var file = new FileAttachment(safe.Length > 0 ? safe[..Math.Min(safe.Length, 200)] : "file",
-            (mimeType ?? "")[..Math.Min((mimeType ?? "").Length, MaxDirectRequests)], data.LongLength,
-            key, [.. pieces.Select(SHA256.HashData)], thumbnail.Length <= 24576 ? thumbnail : [], width, height,
+        var file = new FileAttachment(safe.Length > 0 ? safe[..Math.Min(safe.Length, FileAttachment.MaxNameLength)] : "file",
+            (mimeType ?? "")[..Math.Min((mimeType ?? "").Length, FileAttachment.MaxMimeLength)], data.LongLength,
+            key, [.. pieces.Select(SHA256.HashData)], thumbnail.Length <= FileAttachment.MaxThumbnailBytes ? thumbnail : [], width, height,
             [.. (_connection.Node is { } node ? [node.Id] : Array.Empty<NodeId>())]);
         // The plain bytes are kept locally under the attachment's first piece hash plus piece
         // count, so the sender can show the file without fetching it back.

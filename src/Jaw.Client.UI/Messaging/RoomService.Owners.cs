@@ -20,7 +20,7 @@ public sealed partial class RoomService : IDisposable
         if (!s.state.IsMember(user)) return "They aren't in this room.";
         string? error = await PostOwnershipAsync(s.entry, s.state, s.pair, OwnershipChange.Grant, user);
         // As with removals, the state after posting tells whether the room took it.
-        return error ?? (s.entry.State is { } s2 && s2.IsOwner(user) ? null : "You can't make them an owner.");
+        return error ?? (s.entry.State is { } after && after.IsOwner(user) ? null : "You can't make them an owner.");
     }
 
     /// <summary>Asks the room to take someone else off the owners list. Stepping yourself down goes through <see cref="StepDownAsync"/> instead.</summary>
@@ -38,7 +38,7 @@ public sealed partial class RoomService : IDisposable
         string? error = await PostOwnershipAsync(entry, state, pair, OwnershipChange.Remove, owner, null, AppointeesOf(state, owner));
         // A successful post only counts if the updated state now shows a pending removal for that
         // owner; otherwise the room declined it.
-        return error ?? (entry.State is { } s2 && s2.PendingRemovals.Any(r => r.Record.Target == owner) ? null : "You can't remove them.");
+        return error ?? (entry.State is { } after && after.PendingRemovals.Any(r => r.Record.Target == owner) ? null : "You can't remove them.");
     }
 
     /// <summary>Steps down from ownership — only ever to yourself, and never when that would leave nobody able to tend the room.</summary>
@@ -53,7 +53,7 @@ public sealed partial class RoomService : IDisposable
         if (state.Owners.Count <= 1) return "You're the only owner: appoint another before stepping down.";
         string? error = await PostOwnershipAsync(entry, state, pair, OwnershipChange.StepDown, Me, null, AppointeesOf(state, Me));
         // Success is judged from the state after posting: Me must have left the owners list.
-        return error ?? (entry.State is { } s2 && !s2.Owners.Contains(Me) ? null : "You can't step down right now.");
+        return error ?? (entry.State is { } after && !after.Owners.Contains(Me) ? null : "You can't step down right now.");
     }
 
     /// <summary>Snapshots a channel's worktree if the room has changed enough to be worth it.

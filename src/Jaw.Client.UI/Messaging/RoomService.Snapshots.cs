@@ -24,7 +24,7 @@ public sealed partial class RoomService : IDisposable
         var loaded = false;
         HashSet<string> wanted = new(StringComparer.Ordinal);
         foreach (var c in entry.Maintained.Keys)
-            foreach (var snapshot in state.WorktreeSnapshots(c).TakeLast(3))
+            foreach (var snapshot in state.WorktreeSnapshots(c).TakeLast(SnapshotsLoaded))
             {
                 var hex = Convert.ToHexString(snapshot.Id);
                 wanted.Add(hex);

@@ -82,7 +82,7 @@ public sealed partial class RoomService : IDisposable
         => candidates.OrderBy(u =>
                 SHA256.HashData([.. u.Key.Bytes, .. request.Signature]),
                 ByteOrder.Instance)
-           .Take(3).Contains(Me!);
+           .Take(Responders).Contains(Me!);
 
     /// <summary>
     /// Publishes the signed listing of a listed room this user owns.

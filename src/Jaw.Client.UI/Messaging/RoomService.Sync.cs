@@ -209,7 +209,7 @@ public sealed partial class RoomService : IDisposable
         // time, so a room whose gaps the node can't fill doesn't trigger a restore on every sync.
         if (entry.Epochs.Count > 0 && HasGaps(entry) && _restoreAsked.TryAdd(entry.Id, true))
         {
-            await _connection.RestoreRoomHistoryAsync(entry.Id, 1024);
+            await _connection.RestoreRoomHistoryAsync(entry.Id, RestoreOnMissingStart);
         }
     }
 
@@ -274,7 +274,7 @@ public sealed partial class RoomService : IDisposable
 
         // Keep going while taking deliveries brings in something new: it may
         // have made locked items openable.
-        for (int round = 0; round < 4 && await TakeDeliveryAsync(); round++)
+        for (int round = 0; round < MaxDeliveryRounds && await TakeDeliveryAsync(); round++)
         {
             await _processing.WaitAsync();
             try

@@ -115,18 +115,18 @@ public static class SlashCommands
         problem = null;
         // Trimmed here but not in Suggest, so "  /poll" parses as a command even though it never
         // showed a dropdown.
-        var text2 = (text ?? "").Trim();
+        var trimmed = (text ?? "").Trim();
         // With no commands advertised, any leading slash goes out as ordinary text and no problem
         // is reported.
-        if (!text2.StartsWith('/') || text2.StartsWith("//", StringComparison.Ordinal) || available.Count == 0)
+        if (!trimmed.StartsWith('/') || trimmed.StartsWith("//", StringComparison.Ordinal) || available.Count == 0)
         {
             return null; // "//" is the send-it-literally escape; no commands means the slash is just a slash
         }
-        var space = text2.IndexOf(' ', StringComparison.Ordinal);
+        var space = trimmed.IndexOf(' ', StringComparison.Ordinal);
         // "/Poll Lunch" gives name "poll" and arguments "Lunch"; "/poll" alone gives empty
         // arguments.
-        var name = (space < 0 ? text2.Substring(1) : text2.Substring(1, space - 1)).ToLowerInvariant();
-        var arguments = space < 0 ? "" : text2.Substring(space + 1).Trim();
+        var name = (space < 0 ? trimmed.Substring(1) : trimmed.Substring(1, space - 1)).ToLowerInvariant();
+        var arguments = space < 0 ? "" : trimmed.Substring(space + 1).Trim();
         var matching = available.Where(c => c.Command.Name == name).ToList();
         if (matching.Count == 0)
         {

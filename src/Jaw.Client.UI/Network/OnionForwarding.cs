@@ -117,7 +117,7 @@ public sealed class OnionForwarding
             : System.Text.Encoding.ASCII.GetString(bytes)
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries)
                 .Where(OnionAddress.IsV3).Take(MaxAllowed);
-        using var _2 = _lock.EnterScope();
+        using var scope = _lock.EnterScope();
         // Another ask may have loaded the set while this one awaited the store; ??= keeps the
         // first set so every caller shares one instance and no allowance is lost.
         return _allowed ??= new HashSet<string>(loaded, StringComparer.Ordinal);

@@ -305,8 +305,8 @@ public sealed class RemoteAppSession : IAsyncDisposable
 						var inner = ForwardReply.ReadContent(answer);
 						// Replies for other kinds of forwarding, or with no readable content, are
 						// skipped; only an App reply answers this request.
-						if (inner is not ({ } kind2, var payload)) continue;
-						if (kind2 != ForwardKind.App) continue;
+						if (inner is not ({ } replyKind, var payload)) continue;
+						if (replyKind != ForwardKind.App) continue;
 						return Read(payload, request);
 					}
 					await changed.WaitAsync(_time);

@@ -70,7 +70,7 @@ public class LinkDeviceForm : ComponentBase, IDisposable
             __builder.OpenElement(23, "div");
             __builder.AddAttribute(24, "class", "link-code");
             __builder.OpenComponent<Jaw.Client.UI.Shell.QrCode>(25);
-            __builder.AddComponentParameter(26, "Text", (string)RuntimeHelpers.TypeCheck<string>((_link.Code.Uri)));
+            __builder.AddComponentParameter(26, "Text", _link.Code.Uri);
             __builder.CloseComponent();
             __builder.AddMarkupContent(27, "\r\n        ");
             __builder.OpenElement(28, "div");

@@ -114,7 +114,7 @@ public class RestoreForm : ComponentBase
         {
             // OpenReadStream throws IOException once the file exceeds 8192 bytes, which the catch
             // below reports as too big.
-            using var reader = new StreamReader(e.File.OpenReadStream(maxAllowedSize: 8192));
+            using var reader = new StreamReader(e.File.OpenReadStream(maxAllowedSize: RecoveryFile.MaxBytes));
             if (RecoveryFile.TryExtract(await reader.ReadToEndAsync(), out var phrase))
             {
                 // The extracted words overwrite anything already typed in the phrase box.

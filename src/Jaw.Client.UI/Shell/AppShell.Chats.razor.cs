@@ -251,7 +251,7 @@ public partial class AppShell : ComponentBase, IDisposable
         if (limits is null) { _error = "Your node doesn't accept files yet."; return; }
 
         // Never more than 200 MB, whatever the node says.
-        var cap = limits.MaxFileBytes > 0 ? Math.Min(limits.MaxFileBytes, 200L * 1024 * 1024) : 200L * 1024 * 1024;
+        var cap = limits.MaxFileBytes > 0 ? Math.Min(limits.MaxFileBytes, Core.Files.FileAttachment.MaxFileSize) : Core.Files.FileAttachment.MaxFileSize;
         if (file.Size > cap) { _error = $"That file is {Megabytes(file.Size)}; your node takes files up to {Megabytes(cap)}."; return; }
 
         try

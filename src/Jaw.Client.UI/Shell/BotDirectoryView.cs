@@ -134,54 +134,53 @@ public class BotDirectoryView : ComponentBase
             builder.AddAttribute(34, "class", "bot-list");
             foreach (var bot in bots)
             {
-                var captured = bot;
                 // Compared by Id against the current featured list, so a featured bot found by
                 // search also offers Unfeature.
-                var isFeatured = _featured.Any(f => f.Id == captured.Id);
+                var isFeatured = _featured.Any(f => f.Id == bot.Id);
                 builder.OpenElement(35, "li");
                 // Keyed by Id so Blazor matches rows to bots when a list changes. Blazor rejects
                 // duplicate keys among siblings, so Ids must be unique within one list.
-                builder.SetKey(captured.Id.ToString());
+                builder.SetKey(bot.Id.ToString());
                 builder.OpenElement(36, "div");
                 builder.AddAttribute(37, "class", "row");
                 builder.AddAttribute(38, "style", "align-items: flex-start");
                 builder.OpenComponent<Avatar>(39);
-                builder.AddComponentParameter(40, nameof(Avatar.User), captured.Id);
-                builder.AddComponentParameter(41, nameof(Avatar.Name), captured.Name);
+                builder.AddComponentParameter(40, nameof(Avatar.User), bot.Id);
+                builder.AddComponentParameter(41, nameof(Avatar.Name), bot.Name);
                 builder.AddComponentParameter(42, nameof(Avatar.Size), 40);
                 builder.CloseComponent();
                 builder.AddMarkupContent(43, "\n                        ");
                 builder.OpenElement(44, "div");
                 builder.AddAttribute(45, "style", "flex: 1; min-width: 0");
                 builder.OpenElement(46, "strong");
-                builder.AddContent(47, captured.Name);
+                builder.AddContent(47, bot.Name);
                 builder.CloseElement();
                 builder.AddContent(48, " ");
                 builder.AddMarkupContent(49, "<span class=\"bot-tag\">BOT</span>");
-                if (captured.Developer.Length > 0)
+                if (bot.Developer.Length > 0)
                 {
                     builder.OpenElement(50, "small");
                     builder.AddAttribute(51, "class", "muted");
                     builder.AddContent(52, " by ");
-                    builder.AddContent(53, captured.Developer);
+                    builder.AddContent(53, bot.Developer);
                     builder.CloseElement();
                 }
 
-                if (captured.Description.Length > 0)
+                if (bot.Description.Length > 0)
                 {
                     builder.OpenElement(54, "div");
                     builder.OpenElement(55, "small");
-                    builder.AddContent(56, captured.Description);
+                    builder.AddContent(56, bot.Description);
                     builder.CloseElement();
                     builder.CloseElement();
                 }
 
-                if (captured.Commands.Count > 0)
+                if (bot.Commands.Count > 0)
                 {
                     builder.OpenElement(57, "div");
                     builder.AddAttribute(58, "class", "bot-commands");
                     // Shows at most 8 commands. Example: 11 commands show 8 and "+3 more".
-                    foreach (var command in captured.Commands.Take(8))
+                    foreach (var command in bot.Commands.Take(8))
                     {
                         builder.OpenElement(59, "code");
                         builder.AddAttribute(60, "title", command.Description);
@@ -190,12 +189,12 @@ public class BotDirectoryView : ComponentBase
                         builder.CloseElement();
                     }
 
-                    if (captured.Commands.Count > 8)
+                    if (bot.Commands.Count > 8)
                     {
                         builder.OpenElement(63, "small");
                         builder.AddAttribute(64, "class", "muted");
                         builder.AddContent(65, "+");
-                        builder.AddContent(66, captured.Commands.Count - 8);
+                        builder.AddContent(66, bot.Commands.Count - 8);
                         builder.AddContent(67, " more");
                         builder.CloseElement();
                     }
@@ -207,20 +206,20 @@ public class BotDirectoryView : ComponentBase
                 builder.OpenElement(69, "small");
                 builder.AddAttribute(70, "class", "muted");
                 builder.AddContent(71, "Asks to: ");
-                builder.AddContent(72, string.Join(", ", PermissionWords.Describe(captured.RequestedPermissions)));
+                builder.AddContent(72, string.Join(", ", PermissionWords.Describe(bot.RequestedPermissions)));
                 // Always added, whatever the bot requests.
                 builder.AddMarkupContent(73, " · reads the rooms it's in");
                 builder.CloseElement();
                 builder.CloseElement();
 
-                if (captured.Tags.Count > 0)
+                if (bot.Tags.Count > 0)
                 {
                     builder.OpenElement(74, "div");
                     builder.OpenElement(75, "small");
                     builder.AddAttribute(76, "class", "muted");
                     builder.AddContent(77, "#");
                     // Example: tags ["games", "trivia"] render as "#games #trivia".
-                    builder.AddContent(78, string.Join(" #", captured.Tags));
+                    builder.AddContent(78, string.Join(" #", bot.Tags));
                     builder.CloseElement();
                     builder.CloseElement();
                 }
@@ -229,7 +228,7 @@ public class BotDirectoryView : ComponentBase
                 builder.OpenElement(80, "small");
                 builder.AddAttribute(81, "class", "mono");
                 builder.AddAttribute(82, "title", "The bot's account id: compare it with what its developer publishes");
-                builder.AddContent(83, captured.Id.Key.Fingerprint());
+                builder.AddContent(83, bot.Id.Key.Fingerprint());
                 builder.CloseElement();
                 builder.CloseElement();
 
@@ -243,14 +242,14 @@ public class BotDirectoryView : ComponentBase
                     builder.AddAttribute(88, "type", "button");
                     builder.AddAttribute(89, "class", "ghost");
                     // Acts on the featured state as of this render.
-                    builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => FeatureAsync(captured, !isFeatured)));
+                    builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => FeatureAsync(bot, !isFeatured)));
                     builder.AddContent(91, isFeatured ? "Unfeature" : "Feature");
                     builder.CloseElement();
                 }
 
                 builder.OpenElement(92, "button");
                 builder.AddAttribute(93, "type", "button");
-                builder.AddAttribute(94, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _adding = captured));
+                builder.AddAttribute(94, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _adding = bot));
                 builder.AddContent(95, "Add to a room");
                 builder.CloseElement();
                 builder.CloseElement();

@@ -83,7 +83,7 @@ public class MailboxSettingsPanel : ComponentBase
     /// gives "1.5 MB".
     /// </summary>
     private static string Size(long bytes) =>
-        bytes < Mb ? $"{bytes / 1024.0:0} KB" : $"{bytes / 1048576.0:0.#} MB";
+        bytes < Mb ? $"{bytes / 1024.0:0} KB" : $"{bytes / (double)Mb:0.#} MB";
 
     /// <summary>
     /// Sequence numbers are fixed per element so the renderer can diff between renders; keep them

@@ -152,7 +152,7 @@ public class ProfilePanel : ComponentBase, IDisposable
         builder.OpenElement(40, "label");
         builder.AddAttribute(41, "class", "field");
         builder.AddMarkupContent(42, "<span>Display name</span>");
-        TextInput(builder, 50, 64, "What people see", null, null, _name, v => _name = v);
+        TextInput(builder, 50, UserProfile.MaxDisplayNameLength, "What people see", null, null, _name, v => _name = v);
         builder.AddMarkupContent(60, "<small class=\"muted\">Change it whenever you like. It doesn't have to be unique (your @handle is).</small>");
         builder.CloseElement();
 
@@ -165,7 +165,7 @@ public class ProfilePanel : ComponentBase, IDisposable
         builder.AddAttribute(81, "class", "field");
         builder.AddAttribute(82, "style", "margin-top: 1rem");
         builder.AddMarkupContent(83, "<span>Status message</span>");
-        TextInput(builder, 90, 128, "What are you up to?", null, null, _status, v => _status = v);
+        TextInput(builder, 90, UserProfile.MaxStatusLength, "What are you up to?", null, null, _status, v => _status = v);
         builder.CloseElement();
 
         builder.OpenElement(100, "label");
@@ -196,12 +196,12 @@ public class ProfilePanel : ComponentBase, IDisposable
         builder.AddAttribute(126, "class", "muted");
         builder.AddContent(127, _bio.Length);
         builder.AddContent(128, " / ");
-        builder.AddContent(129, 300);
+        builder.AddContent(129, UserProfile.MaxBioLength);
         builder.CloseElement();
         builder.CloseElement();
         builder.OpenElement(130, "textarea");
         // This matches the 300 shown in the counter above.
-        builder.AddAttribute(131, "maxlength", 300);
+        builder.AddAttribute(131, "maxlength", UserProfile.MaxBioLength);
         builder.AddAttribute(132, "rows", "4");
         builder.AddAttribute(133, "placeholder", "A few lines about you");
         builder.AddAttribute(134, "disabled", _busy);
@@ -225,8 +225,8 @@ public class ProfilePanel : ComponentBase, IDisposable
             builder.OpenComponent<ProfileLinkIcon>(145);
             builder.AddComponentParameter(146, "Url", link.Url);
             builder.CloseComponent();
-            TextInput(builder, 150, 32, "Label (YouTube, My site…)", "Link label", null, link.Label, v => link.Label = v);
-            TextInput(builder, 160, 200, "https://…", "Link address", "url", link.Url, v => link.Url = v);
+            TextInput(builder, 150, ProfileLink.MaxLabelLength, "Label (YouTube, My site…)", "Link label", null, link.Label, v => link.Label = v);
+            TextInput(builder, 160, ProfileLink.MaxUrlLength, "https://…", "Link address", "url", link.Url, v => link.Url = v);
             builder.OpenElement(170, "button");
             builder.AddAttribute(171, "type", "button");
             builder.AddAttribute(172, "class", "ghost");

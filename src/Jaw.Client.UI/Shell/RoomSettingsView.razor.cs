@@ -1052,15 +1052,14 @@ public class RoomSettingsView : ComponentBase
             b.OpenElement(8, "div"); b.AddAttribute(9, "class", "swatches"); b.AddAttribute(10, "role", "radiogroup"); b.AddAttribute(11, "aria-label", "Name colour");
             foreach (var color in Palette)
             {
-                var c = color;
                 b.OpenElement(12, "button");
                 b.AddAttribute(13, "type", "button");
-                b.AddAttribute(16, "class", "swatch " + (c == _roleColor ? "on" : null));
-                b.AddAttribute(17, "style", DotStyle(c));
-                b.AddAttribute(18, "title", c == 0 ? "No colour" : $"#{c:X6}");
-                b.AddAttribute(19, "aria-pressed", c == _roleColor);
-                b.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _roleColor = c));
-                b.AddContent(21, c == 0 ? "∅" : "");
+                b.AddAttribute(16, "class", "swatch " + (color == _roleColor ? "on" : null));
+                b.AddAttribute(17, "style", DotStyle(color));
+                b.AddAttribute(18, "title", color == 0 ? "No colour" : $"#{color:X6}");
+                b.AddAttribute(19, "aria-pressed", color == _roleColor);
+                b.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _roleColor = color));
+                b.AddContent(21, color == 0 ? "∅" : "");
                 b.CloseElement();
             }
             b.CloseElement();

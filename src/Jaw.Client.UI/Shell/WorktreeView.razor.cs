@@ -54,12 +54,12 @@ public class WorktreeView:ComponentBase
 		if(_open is string opened && tree.Items.FirstOrDefault(i => i.Hex==opened) is {} openedItem)
 		{
 			__builder.OpenComponent<Jaw.Client.UI.Worktrees.TextEditorView>(1);
-			__builder.AddComponentParameter(2, "Room", (object)(Room));
-			__builder.AddComponentParameter(3, "Channel", (object)(Channel));
-			__builder.AddComponentParameter(4, "Item", (object)(openedItem.Id));
-			__builder.AddComponentParameter(5, "Name", (object)(tree.DisplayName(openedItem)));
-			__builder.AddComponentParameter(6, "NameOf", (object)(NameOf));
-			__builder.AddComponentParameter(7, "OnClose", (object)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ()=>_open=null)));
+			__builder.AddComponentParameter(2, "Room", Room);
+			__builder.AddComponentParameter(3, "Channel", Channel);
+			__builder.AddComponentParameter(4, "Item", openedItem.Id);
+			__builder.AddComponentParameter(5, "Name", tree.DisplayName(openedItem));
+			__builder.AddComponentParameter(6, "NameOf", NameOf);
+			__builder.AddComponentParameter(7, "OnClose", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ()=>_open=null));
 			// The key is the item's hex id, so opening another file builds a fresh editor instead
 			// of reusing the state of the previous one.
 			__builder.SetKey(opened);
@@ -70,12 +70,12 @@ public class WorktreeView:ComponentBase
 		if(_history is string shown && tree.Items.FirstOrDefault(i => i.Hex==shown) is {} historyItem)
 		{
 			__builder.OpenComponent<Jaw.Client.UI.Worktrees.TextHistoryView>(8);
-			__builder.AddComponentParameter(9, "Room", (object)(Room));
-			__builder.AddComponentParameter(10, "Channel", (object)(Channel));
-			__builder.AddComponentParameter(11, "Item", (object)(historyItem.Id));
-			__builder.AddComponentParameter(12, "Name", (object)(tree.DisplayName(historyItem)));
-			__builder.AddComponentParameter(13, "NameOf", (object)(NameOf));
-			__builder.AddComponentParameter(14, "OnClose", (object)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ()=>_history=null)));
+			__builder.AddComponentParameter(9, "Room", Room);
+			__builder.AddComponentParameter(10, "Channel", Channel);
+			__builder.AddComponentParameter(11, "Item", historyItem.Id);
+			__builder.AddComponentParameter(12, "Name", tree.DisplayName(historyItem));
+			__builder.AddComponentParameter(13, "NameOf", NameOf);
+			__builder.AddComponentParameter(14, "OnClose", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ()=>_history=null));
 			// Keyed by item the same way, so each history view starts fresh.
 			__builder.SetKey(shown);
 			__builder.CloseComponent();
@@ -90,7 +90,7 @@ public class WorktreeView:ComponentBase
 		__builder.AddAttribute(18, "class", "worktree-bar");
 		__builder.OpenElement(19, "nav");
 		__builder.AddAttribute(20, "class", "worktree-path");
-		__builder.AddAttribute(21, "aria-label", (string)("Folder"));
+		__builder.AddAttribute(21, "aria-label", "Folder");
 		__builder.OpenElement(22, "button");
 		__builder.AddAttribute(23, "type", "button");
 		__builder.AddAttribute(24, "class", "ghost");
@@ -134,13 +134,13 @@ public class WorktreeView:ComponentBase
 			__builder.OpenElement(46, "label");
 			// Without a button element, the label gets a "disabled" class to look inactive while
 			// _busy is set, and the InputFile itself is disabled.
-			__builder.AddAttribute(47, "class", (string)("button secondary " + ((_busy is null ? "" : "disabled"))));
+			__builder.AddAttribute(47, "class", "button secondary " + ((_busy is null ? "" : "disabled")));
 			__builder.AddMarkupContent(48, "\r\n                    Upload files\r\n                    ");
 			__builder.OpenComponent<Microsoft.AspNetCore.Components.Forms.InputFile>(49);
-			__builder.AddComponentParameter(50, "OnChange", (object)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs>(this, (InputFileChangeEventArgs e) => UploadAsync(folder, e))));
-			__builder.AddComponentParameter(51, "multiple", (object)(true));
-			__builder.AddComponentParameter(52, "disabled", (object)(_busy is not null));
-			__builder.AddComponentParameter(53, "class", (object)("visually-hidden"));
+			__builder.AddComponentParameter(50, "OnChange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs>(this, (InputFileChangeEventArgs e) => UploadAsync(folder, e)));
+			__builder.AddComponentParameter(51, "multiple", true);
+			__builder.AddComponentParameter(52, "disabled", _busy is not null);
+			__builder.AddComponentParameter(53, "class", "visually-hidden");
 			__builder.CloseComponent();
 			__builder.CloseElement();
 		}
@@ -176,15 +176,15 @@ public class WorktreeView:ComponentBase
 			if(_syncPanel)
 			{
 				__builder.OpenComponent<Jaw.Client.UI.Worktrees.FolderSyncPanel>(65);
-				__builder.AddComponentParameter(66, "Room", (object)(Room));
-				__builder.AddComponentParameter(67, "Channel", (object)(Channel));
-				__builder.AddComponentParameter(68, "OnClose", (object)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ()=>_syncPanel=false)));
+				__builder.AddComponentParameter(66, "Room", Room);
+				__builder.AddComponentParameter(67, "Channel", Channel);
+				__builder.AddComponentParameter(68, "OnClose", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ()=>_syncPanel=false));
 				__builder.CloseComponent();
 			}
 
 			__builder.OpenComponent<Jaw.Client.UI.Worktrees.FolderSyncDeletes>(69);
-			__builder.AddComponentParameter(70, "Room", (object)(Room));
-			__builder.AddComponentParameter(71, "Channel", (object)(Channel));
+			__builder.AddComponentParameter(70, "Room", Room);
+			__builder.AddComponentParameter(71, "Channel", Channel);
 			__builder.CloseComponent();
 		}
 
@@ -240,7 +240,7 @@ public class WorktreeView:ComponentBase
 				{
 					__builder.OpenElement(98, "p");
 					__builder.AddAttribute(99, "class", "notice error worktree-status");
-					__builder.AddAttribute(100, "role", (string)("alert"));
+					__builder.AddAttribute(100, "role", "alert");
 					__builder.AddMarkupContent(101, "\r\n                    ⚠ ");
 					__builder.AddContent(102, (object)(NameOf(standing.Snapshot.Author)));
 					__builder.AddContent(103, "\'s snapshot of these files (");
@@ -277,15 +277,14 @@ public class WorktreeView:ComponentBase
 
 			__builder.OpenElement(117, "ul");
 			__builder.AddAttribute(118, "class", "worktree-list");
-			foreach(var item in files)
+			foreach(var it in files)
 			{
-				var it = item;
 				var current = it.Current;
 				__builder.OpenElement(119, "li");
 				__builder.AddAttribute(120, "class", "worktree-item");
 				__builder.OpenElement(121, "span");
 				__builder.AddAttribute(122, "class", "attachment-icon");
-				__builder.AddAttribute(123, "aria-hidden", (string)("true"));
+				__builder.AddAttribute(123, "aria-hidden", "true");
 				__builder.AddContent(124, (object)(it.Type==WorktreeItemType.Folder?"📁":"📄"));
 				__builder.CloseElement();
 				__builder.AddMarkupContent(125, "\r\n                    ");
@@ -387,13 +386,13 @@ public class WorktreeView:ComponentBase
 				if(LiveTextSession.IsEditable(it) && May(new(WorktreeOp.SetContent, it.Id, WorktreeItemType.None, [],"", Probe)))
 				{
 					__builder.OpenElement(169, "label");
-					__builder.AddAttribute(170, "class", (string)("button ghost " + ((_busy is null ? "" : "disabled"))));
-					__builder.AddAttribute(171, "title", (string)("Replace it with a new version; the old one stays in its versions"));
+					__builder.AddAttribute(170, "class", "button ghost " + ((_busy is null ? "" : "disabled")));
+					__builder.AddAttribute(171, "title", "Replace it with a new version; the old one stays in its versions");
 					__builder.AddMarkupContent(172, "\r\n                                New version\r\n                                ");
 					__builder.OpenComponent<Microsoft.AspNetCore.Components.Forms.InputFile>(173);
-					__builder.AddComponentParameter(174, "OnChange", (object)(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs>(this, (InputFileChangeEventArgs e) => UploadVersionAsync(it, e))));
-					__builder.AddComponentParameter(175, "disabled", (object)(_busy is not null));
-					__builder.AddComponentParameter(176, "class", (object)("visually-hidden"));
+					__builder.AddComponentParameter(174, "OnChange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs>(this, (InputFileChangeEventArgs e) => UploadVersionAsync(it, e)));
+					__builder.AddComponentParameter(175, "disabled", _busy is not null);
+					__builder.AddComponentParameter(176, "class", "visually-hidden");
 					__builder.CloseComponent();
 					__builder.CloseElement();
 				}
@@ -466,7 +465,7 @@ public class WorktreeView:ComponentBase
 					foreach(var folderChoice in FoldersFor(tree, it))
 					{
 						__builder.OpenElement(216, "option");
-						__builder.AddAttribute(217, "value", (string)(folderChoice.Hex));
+						__builder.AddAttribute(217, "value", folderChoice.Hex);
 						__builder.AddContent(218, (object)(PathText(tree, folderChoice)));
 						__builder.CloseElement();
 					}
@@ -490,9 +489,8 @@ public class WorktreeView:ComponentBase
 					__builder.OpenElement(226, "ol");
 					__builder.AddAttribute(227, "reversed");
 					// Newest first. The ol is reversed, so numbering still counts the oldest as 1.
-					foreach(var each in it.Versions.Reverse())
+					foreach(var version in it.Versions.Reverse())
 					{
-						var version = each;
 						__builder.OpenElement(228, "li");
 						__builder.OpenElement(229, "span");
 						__builder.AddContent(230, (object)(Size(version.Content.Size)));
@@ -545,7 +543,7 @@ public class WorktreeView:ComponentBase
 				__builder.AddAttribute(254, "class", "worktree-item");
 				__builder.OpenElement(255, "span");
 				__builder.AddAttribute(256, "class", "attachment-icon");
-				__builder.AddAttribute(257, "aria-hidden", (string)("true"));
+				__builder.AddAttribute(257, "aria-hidden", "true");
 				__builder.AddContent(258, (object)(gone.Type==WorktreeItemType.Folder?"📁":"📄"));
 				__builder.CloseElement();
 				__builder.AddMarkupContent(259, "\r\n                        ");
@@ -789,7 +787,7 @@ public class WorktreeView:ComponentBase
 		// Uses the node's limit, capped at 200 MB (209715200 bytes). A node limit of 0 or less
 		// counts as no limit and gives 200 MB; a node limit of 50 MB gives 50 MB; 500 MB gives 200
 		// MB.
-		return limits.MaxFileBytes>0?Math.Min(limits.MaxFileBytes,209715200L):209715200L;
+		return limits.MaxFileBytes>0?Math.Min(limits.MaxFileBytes,Core.Files.FileAttachment.MaxFileSize):Core.Files.FileAttachment.MaxFileSize;
 	}
 
 	private async Task<byte[]> ReadAsync(IBrowserFile file,long max)

@@ -262,7 +262,7 @@ public class TimelineView : ComponentBase, IDisposable
                 await source.CopyToAsync(buffer);
                 original = buffer.ToArray();
             }
-            (byte[] Data, int, int)? seen = await Media.SmallPreviewAsync(original, file.ContentType, 1600, 1048576);
+            (byte[] Data, int, int)? seen = await Media.SmallPreviewAsync(original, file.ContentType, TimelineImage.MaxSide, TimelineImage.MaxBytes);
             if (seen is not { } preview || !TimelineImage.IsAcceptable(preview.Data))
             {
                 _error = "That image can't be used."; return;

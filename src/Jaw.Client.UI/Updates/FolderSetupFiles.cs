@@ -134,7 +134,7 @@ public sealed class FolderSetupFiles : ISetupFileFolder
         {
             FileInfo file = new(path);
             // Anything over 80 KB is taken as not a signature file and never read into memory.
-            return file.Exists && file.Length <= 81920
+            return file.Exists && file.Length <= ReleaseBundle.MaxEncodedLength
                 ? ReleaseBundle.Decode(File.ReadAllBytes(path))
                 : null;
         }

@@ -627,17 +627,17 @@ public sealed class FolderSync
         // A placeholder isn't sent, nor a file that can't be read.
         if (here.IsPlaceholder || await _folder.ReadAsync(here.Path) is not { } bytes)
             return;
-        var (id2, error2) = await _remote.CreateFileAsync(parent?.Id, name, bytes);
-        if (id2 is null)
+        var (fileId, fileError) = await _remote.CreateFileAsync(parent?.Id, name, bytes);
+        if (fileId is null)
         {
-            Fail(report, here.Path, error2 ?? "Couldn't add the file.");
+            Fail(report, here.Path, fileError ?? "Couldn't add the file.");
             return;
         }
-        var item = new SyncedItem { Id = id2, Path = here.Path };
+        var item = new SyncedItem { Id = fileId, Path = here.Path };
         // A file new here has no worktree entry to say whether it is text, so the extension
         // decides whether its text is kept as a merge base.
         Remember(item, bytes, here, LooksLikeText(name) ? Text(bytes) : null);
-        _state.Items[id2] = item;
+        _state.Items[fileId] = item;
         report.Uploaded++;
     }
 
@@ -760,13 +760,13 @@ public sealed class FolderSync
         ArgumentNullException.ThrowIfNull(name);
         // Blank or whitespace-only names become "me", e.g. ConflictName("a.txt", " ") gives "a
         // (conflict, me).txt".
-        var who2 = LocalNames.Safe(string.IsNullOrWhiteSpace(who) ? "me" : who.Trim());
+        var safeWho = LocalNames.Safe(string.IsNullOrWhiteSpace(who) ? "me" : who.Trim());
         // dot > 0 keeps a name like ".env" whole: it becomes ".env (conflict, me)" rather than
         // getting the suffix before its leading dot.
         var dot = name.LastIndexOf('.');
         return LocalNames.Safe(dot > 0
-            ? name[..dot] + " (conflict, " + who2 + ")" + name[dot..]
-            : name + " (conflict, " + who2 + ")");
+            ? name[..dot] + " (conflict, " + safeWho + ")" + name[dot..]
+            : name + " (conflict, " + safeWho + ")");
     }
 
     private static string ParentPath(string path)
