@@ -56,10 +56,10 @@ public sealed class NodeIdentity : IDisposable
 
             // Checked before import so a truncated or padded file stops startup instead of
             // becoming a different identity.
-            if (encoded.Length != 32)
+            if (encoded.Length != SigningKeyPair.PrivateKeyLength)
             {
                 throw new InvalidDataException(
-                    $"Node key file {path} is {encoded.Length} bytes, expected 32. " +
+                    $"Node key file {path} is {encoded.Length} bytes, expected {SigningKeyPair.PrivateKeyLength}. " +
                     $"Restore it from a backup, or move it aside to create a new node identity.");
             }
 

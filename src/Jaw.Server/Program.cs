@@ -152,7 +152,7 @@ builder.Services.AddSingleton<NodeAppSessions>();
 // keep the cache finite.
 builder.Services.AddSingleton(sp => new RecordDirectory<
     Jaw.Core.Crypto.PublicKey, Jaw.Core.NodeApps.NodeAppAdvert>(
-    builder.Configuration.GetValue("Jaw:NodeApps:MaxAdverts", 10_000),
+    builder.Configuration.GetValue("Jaw:NodeApps:MaxAdverts", NodeAppAdvertGossip.DefaultMaxAdverts),
     new Jaw.Core.Records.RecordExpiry(
         sp.GetRequiredService<TimeProvider>(), Jaw.Core.NodeApps.NodeAppAdvert.Lifetime, peerOptions.MaxClockSkew)));
 // The node-app advert gossip: a node's own processes are collected and signed into one advert and published, adverts arrive
@@ -481,9 +481,9 @@ app.MapGet("/api/nodes/export", (RecordDirectory<Jaw.Core.Identity.NodeId, Jaw.C
         // Newest first, at most 1000 records.
         var page = nodes.All
             .OrderByDescending(static r => r.IssuedAt)
-            .Take(1000).ToArray();
+            .Take(BootstrapList.MaxNodes).ToArray();
         var bytes = new Jaw.Core.Records.BootstrapList(time.GetUtcNow(), page).Encode();
-        return Results.File(bytes, "application/octet-stream", "bootstrap.jaw");
+        return Results.File(bytes, "application/octet-stream", BootstrapList.FileName);
     })
     .RequireCors("public-read");
 
@@ -503,17 +503,17 @@ app.MapGet("/api/nodes/{id}", (string id, LocalNode node,
     {
         // A node id is the Base32 form of a 32-byte public key. Anything that fails to decode, or
         // decodes to another length, is 400 rather than 404.
-        if (!Jaw.Core.Encoding.Base32.TryDecode(id, out var raw) || raw.Length != 32)
+        if (!Jaw.Core.Encoding.Base32.TryDecode(id, out var raw) || raw.Length != Jaw.Core.Crypto.PublicKey.Length)
             return Results.BadRequest();
         var target = new Jaw.Core.Identity.NodeId(new Jaw.Core.Crypto.PublicKey(raw));
         var self = target == node.Identity.Id;
-        var heldForRelay = peers.ConnectedPeers.Any(p => p.PeerId == target);
+        var connected = peers.ConnectedPeers.Any(p => p.PeerId == target);
         // A node counts as known when it is this node, a connected peer, or one held in the record
         // directory. Only an id matching none of these is 404, so the response's known flag is
         // always true.
-        if (!self && !heldForRelay && !nodes.TryGet(target, out _))
+        if (!self && !connected && !nodes.TryGet(target, out _))
             return Results.NotFound();
-        return Results.Ok(new KnownNodeInfo(target.ToString(), true, heldForRelay, self));
+        return Results.Ok(new KnownNodeInfo(target.ToString(), true, connected, self));
     }).RequireCors("public-read");
 
 // The node's own view of a handle: its state, holder and the witnesses backing it, as this node's registry sees it.
@@ -535,7 +535,7 @@ app.MapGet("/api/rooms", (ObjectStore rooms, NodeOwners owners) =>
         // pins, so a room in both is reported from its own listing while still marked pinned. The
         // ordering puts pinned rooms first, then the most members, and caps the list at 512.
         return rooms.Listings().Concat(pins).DistinctBy(l => l.Id.ToString())
-            .OrderByDescending(l => pinned.Contains(l.Id.ToString())).ThenByDescending(l => l.Members).Take(512)
+            .OrderByDescending(l => pinned.Contains(l.Id.ToString())).ThenByDescending(l => l.Members).Take(Jaw.Core.Protocol.RoomMessages.MaxListings)
             .Select(l => new RoomInfo(l.Id.ToString(), l.Name, l.Topic,
                 l.Kind == Jaw.Core.Rooms.RoomKind.MultiChannel ? "multi" : "single", l.Members,
                 pinned.Contains(l.Id.ToString())));
@@ -560,7 +560,7 @@ app.MapGet("/api/link/{id}/reply", (string id, LinkMailboxes links) =>
 
 // Room search: local directory only. Same rules as the client, for browsers.
 app.MapGet("/api/rooms/search", (string? q, RecordDirectory<Jaw.Core.Objects.SealedObjectId, Jaw.Core.Rooms.RoomListing> listings) =>
-    Jaw.Core.Protocol.RoomMessages.Search(listings.All, q ?? "", 50)
+    Jaw.Core.Protocol.RoomMessages.Search(listings.All, q ?? "", Jaw.Core.Protocol.RoomMessages.MaxSearchResults)
         .Select(l => new RoomSearchResult(l.Id.ToString(), l.Name, l.Topic, l.Description, l.Tags,
             l.Kind == Jaw.Core.Rooms.RoomKind.MultiChannel ? "multi" : "single", l.Members)))
     .RequireCors("public-read");
@@ -586,7 +586,7 @@ app.MapPost("/api/releases", async (HttpContext context, Jaw.Server.Updates.Rele
     await context.Request.Body.CopyToAsync(body, context.RequestAborted);
     // Bundles over 81920 bytes are refused with the same "refused" shape as a malformed one, so
     // clients have a single error format to handle.
-    if (body.Length > 81920)
+    if (body.Length > Jaw.Core.Updates.ReleaseBundle.MaxEncodedLength)
         return Results.BadRequest(new ReleasePublishResult("refused", "Bundle too large.", []));
     Jaw.Core.Updates.ReleaseBundle bundle;
     try

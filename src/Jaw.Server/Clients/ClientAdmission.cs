@@ -77,14 +77,14 @@ public sealed class ClientAdmission
 
         while (true)
         {
-            var now = CountOf(source);
-            if (now >= limit) return null;
+            var count = CountOf(source);
+            if (count >= limit) return null;
             // A count of zero means no entry, so the first admission must add the key; if another
             // thread adds or changes it first, TryAdd or TryUpdate fails and the loop rereads the
             // count rather than overshooting the limit.
-            var ok = now == 0
+            var ok = count == 0
                 ? _bySource.TryAdd(source, 1)
-                : _bySource.TryUpdate(source, now + 1, now);
+                : _bySource.TryUpdate(source, count + 1, count);
             if (ok) return new Lease(() => Release(source));
         }
     }
@@ -108,13 +108,13 @@ public sealed class ClientAdmission
     {
         while (true)
         {
-            if (!_bySource.TryGetValue(source, out var now)) return;
+            if (!_bySource.TryGetValue(source, out var count)) return;
             // Removing with the exact pair only succeeds if the count is still the one read, so a
             // concurrent admission is never erased; dropping the key at one keeps the map limited
             // to sources with live connections.
-            var ok = now <= 1
-                ? _bySource.TryRemove(new KeyValuePair<string, int>(source, now))
-                : _bySource.TryUpdate(source, now - 1, now);
+            var ok = count <= 1
+                ? _bySource.TryRemove(new KeyValuePair<string, int>(source, count))
+                : _bySource.TryUpdate(source, count - 1, count);
             if (ok) return;
         }
     }

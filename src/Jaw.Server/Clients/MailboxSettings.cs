@@ -225,11 +225,11 @@ public sealed partial class MailboxSettings
         var current         = this.Current();
         // A fixed setting keeps the value in force, so the saved file and the log show what is
         // actually used. Apply skips fixed settings on its own as well.
-        var perDevice       = this.Fixed.Contains(nameof(wanted.ItemsPerDevice)) ? current.ItemsPerDevice : wanted.ItemsPerDevice;
+        var itemsPerDevice  = this.Fixed.Contains(nameof(wanted.ItemsPerDevice)) ? current.ItemsPerDevice : wanted.ItemsPerDevice;
         var bytesPerDevice  = this.Fixed.Contains(nameof(wanted.BytesPerDevice)) ? current.BytesPerDevice : wanted.BytesPerDevice;
-        var bounds          = this.Fixed.Contains(nameof(wanted.Retention)) ? current.Retention : wanted.Retention;
+        var retention       = this.Fixed.Contains(nameof(wanted.Retention)) ? current.Retention : wanted.Retention;
 
-        var applied = new MailboxSettingsMessages.Limits(perDevice, bytesPerDevice, bounds);
+        var applied = new MailboxSettingsMessages.Limits(itemsPerDevice, bytesPerDevice, retention);
 
         // Apply runs before Save. If writing the file throws, the new limits are already in use
         // until the next start-up, and the exception reaches the caller.

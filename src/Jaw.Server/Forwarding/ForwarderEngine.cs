@@ -54,7 +54,7 @@ public sealed partial class ForwarderEngine : IDisposable
     /// capacity should change together.
     /// </summary>
     private readonly ReplayGuards _guards = new(
-        perRoom: 60 * (int)ReplayGuard.MaxLifetime.TotalMinutes + 16, maxRooms: 1000);
+        perRoom: MaxRequestsPerRoomPerMinute * (int)ReplayGuard.MaxLifetime.TotalMinutes + 16, maxRooms: 1000);
     // A relay room per (upstream room, next node): an onion tree shares its used prefixes, and a second request over an
     // established path shouldn't mint another room.
     private readonly Dictionary<(SealedObjectId Upstream, NodeId Next), SealedObjectId> _downstream = new();
@@ -166,7 +166,7 @@ public sealed partial class ForwarderEngine : IDisposable
             _rates[room] = (since, count);
             // A room carrying a hosted app gets the node's advertised per-minute rate, but never
             // less than the default 60.
-            var limit = _apps.ContainsValue(room) ? Math.Max(60, _identity.Info.MaxRequestsPerMinute) : MaxRequestsPerRoomPerMinute;
+            var limit = _apps.ContainsValue(room) ? Math.Max(MaxRequestsPerRoomPerMinute, _identity.Info.MaxRequestsPerMinute) : MaxRequestsPerRoomPerMinute;
             return count <= limit;
         }
     }
@@ -258,12 +258,12 @@ public sealed partial class ForwarderEngine : IDisposable
     {
         // A layer whose next hop is this node is opened again right here, in the request's own room; any other next
         // hop gets a relay room of its own.
-        if (layer.Next is { } same)
+        if (layer.Next is { } next)
         {
             // Recursion happens only with sameNode set, so a chain of layers for this node is
             // opened back to back without adding any delay.
-            if (same.Node == _local.Identity.Id) { await HandleRequestAsync(upstream, layer.Inner, sameNode: true); return; }
-            var passed = await RelayRoomAsync(upstream, same);
+            if (next.Node == _local.Identity.Id) { await HandleRequestAsync(upstream, layer.Inner, sameNode: true); return; }
+            var passed = await RelayRoomAsync(upstream, next);
             if (passed is not null) { LogTrace("passed on", upstream, passed); Relay(passed, layer.Inner, layer.Bucket); }
             return;
         }
@@ -451,7 +451,7 @@ public sealed partial class ForwarderEngine : IDisposable
         var self = _local.Identity.Id;
         // This node is added to the candidate set so placement is computed over the whole network,
         // then removed from the hosts it returns.
-        var candidates = ObjectPlacement.CandidatesFor(room, _nodes.All.Where(n => n.Id != self).Append(_local.Record), 5).Where(n => n != self);
+        var candidates = ObjectPlacement.CandidatesFor(room, _nodes.All.Where(n => n.Id != self).Append(_local.Record), ObjectPlacement.Target).Where(n => n != self);
         if (!_store.HostForForwarder(room, candidates, self)) return false;
         _sync.Reconcile(room);
         return true;

@@ -77,7 +77,7 @@ public sealed class ForwarderKeyExchange : IPeerProtocol
 
             case FrameType.ForwarderDelivery:
                 // Accepted only up to a size limit and within the sending peer's rate.
-                if (frame.Body.Length <= 49152
+                if (frame.Body.Length <= ForwarderMessages.MaxDeliveryLength
                     && Allow(session.PeerId))
                 {
                     // Resolved only when needed, not held from construction.

@@ -54,7 +54,7 @@ public sealed class ForwarderOptions
         var nodeDelayMax = section.GetValue("NodeAppDelayMax", defaults.NodeAppDelayMax);
 
         // Each value is checked on its own, so an Overlap longer than RotateEvery is kept.
-        var options = new ForwarderOptions
+        return new ForwarderOptions
         {
             Enabled = enabled,
             MaxRequestsPerMinute = maxRequestsPerMinute,
@@ -63,6 +63,5 @@ public sealed class ForwarderOptions
             NodeAppDelayMin = nodeDelayMin >= TimeSpan.Zero ? nodeDelayMin : defaults.NodeAppDelayMin,
             NodeAppDelayMax = nodeDelayMax >= TimeSpan.Zero ? nodeDelayMax : defaults.NodeAppDelayMax,
         };
-        return options;
     }
 }

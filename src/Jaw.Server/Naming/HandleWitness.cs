@@ -78,7 +78,7 @@ public sealed partial class HandleWitness
     /// <summary>A user id's text form: the Base32 of a 32-byte key.</summary>
     private static bool TryParseUser(string text, out UserId user)
     {
-        var ok = Jaw.Core.Encoding.Base32.TryDecode(text.Trim(), out var raw) && raw.Length == 32;
+        var ok = Jaw.Core.Encoding.Base32.TryDecode(text.Trim(), out var raw) && raw.Length == Jaw.Core.Crypto.PublicKey.Length;
         user = ok ? new UserId(new Jaw.Core.Crypto.PublicKey(raw)) : null!;
         return ok;
     }

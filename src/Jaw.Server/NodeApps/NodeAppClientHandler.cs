@@ -91,7 +91,7 @@ public sealed partial class NodeAppClientHandler(
             return new Frame(FrameType.NodeAppAdvertList, 0, AdvertMessages.EncodeAdverts(
                 adverts.TryGet(key, out var advert) ? [advert] : []));
         return new Frame(FrameType.NodeAppAdvertList, 0, AdvertMessages.EncodeAdverts(
-            query.Trim().Length == 0 ? Featured() : AdvertMessages.Search(adverts.All, query, 50)));
+            query.Trim().Length == 0 ? Featured() : AdvertMessages.Search(adverts.All, query, AdvertMessages.MaxResults)));
     }
 
     /// <summary>The featured apps that still have their advert.</summary>
@@ -121,7 +121,7 @@ public sealed partial class NodeAppClientHandler(
         // A random pick of at most 64 forwarders; OrderBy with Random.Shared shuffles the whole
         // set on every call, so repeated queries spread over different nodes.
         forwarders.AddRange(profiles.All.Where(p => p.Forwarder is { On: true }).Select(p => p.Id)
-            .OrderBy(_ => Random.Shared.Next()).Take(64));
+            .OrderBy(_ => Random.Shared.Next()).Take(AdvertMessages.MaxForwarders));
         return new Frame(FrameType.ForwarderList, 0, AdvertMessages.EncodeNodes(forwarders));
     }
 
@@ -206,7 +206,7 @@ public sealed partial class NodeAppClientHandler(
     {
         // The 900 KiB cap is checked here before the store parses anything; the same limit guards
         // updates.
-        if (package.Length > 900 * 1024)
+        if (package.Length > NodeAppMessages.MaxUploadBytes)
             return Status(ClientStatus.BadRequest, "That package is too large to upload from the app.");
         var (app, problem) = store.Install(package);
         return app is null ? Status(ClientStatus.BadRequest, problem ?? "That package can't be installed.")
@@ -215,7 +215,7 @@ public sealed partial class NodeAppClientHandler(
 
     private Frame Update((PublicKey App, byte[] Package) update)
     {
-        if (update.Package.Length > 900 * 1024)
+        if (update.Package.Length > NodeAppMessages.MaxUploadBytes)
             return Status(ClientStatus.BadRequest, "That package is too large to upload from the app.");
         var (app, problem) = store.Update(update.App, update.Package);
         if (app is null)

@@ -89,8 +89,8 @@ public sealed class NodeAppSessions(TimeProvider time)
         // _lock is taken before each record's _screensLock. Fits and Shown take only _screensLock,
         // so the locks are never nested the other way.
         lock (_lock)
-            foreach (var ((screen, _), live) in _live)
-                if (screen == app) live.ForgetScreens();
+            foreach (var ((appKey, _), live) in _live)
+                if (appKey == app) live.ForgetScreens();
     }
 
     /// <summary>Forgets all live conversations of an app.</summary>

@@ -341,7 +341,7 @@ public sealed partial class NodeAppStore(NodeDataPaths paths, TimeProvider time,
         catch (FormatException e) { return (opened.Header, null, null, e.Message); }
         PackageEntry? mainEntry = entries.FirstOrDefault(f => f.Path == manifest.Main);
         // The main script limit is 512 × 1024 = 524,288 bytes.
-        if (mainEntry is null || mainEntry.Data.Length > 512 * 1024)
+        if (mainEntry is null || mainEntry.Data.Length > NodeAppRuntime.MaxScriptBytes)
             return (opened.Header, manifest, null, $"The package needs {manifest.Main}, at most {512} KB.");
         string script = Encoding.UTF8.GetString(mainEntry.Data);
         string? syntaxError = NodeAppRuntime.CheckSyntax(script);

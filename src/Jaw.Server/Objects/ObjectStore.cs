@@ -651,7 +651,7 @@ public sealed partial class ObjectStore
                 .Where(r => Wanted(r.Value) || r.Value.Rehost)
                 .Where(r => now - r.Value.ActiveSince < _options.InactiveAfter - TimeSpan.FromDays(1))
                 .Where(r => r.Value.Hosts.Count(h => r.Value.LastHeard.GetValueOrDefault(h) >= due) + 1
-                    < 5)
+                    < ObjectPlacement.Target)
                 .Take(max)
                 .Select(r => (r.Key, (IReadOnlySet<NodeId>)r.Value.Hosts.ToHashSet()))
                 .ToList();
@@ -977,11 +977,11 @@ public sealed partial class ObjectStore
     /// Returns nothing for a room we don't host.
     /// </summary>
     public (IReadOnlyList<byte[]> Items, ulong Next) Page(SealedObjectId room, ulong from, int max)
-        => IsHosted(room) ? _store.Page(room, from, max, 900 * 1024) : ([], from);
+        => IsHosted(room) ? _store.Page(room, from, max, Jaw.Core.Protocol.RoomMessages.MaxItemBytesPerFrame) : ([], from);
 
     /// <summary>The ids of the newest items we hold, up to 20,000 — for copying one node's room to another.</summary>
     public IReadOnlyList<byte[]> Ids(SealedObjectId room)
-        => IsHosted(room) ? _store.NewestIds(room, 20_000)
+        => IsHosted(room) ? _store.NewestIds(room, Jaw.Core.Protocol.RoomMessages.MaxHaveIds)
             : (IReadOnlyList<byte[]>)[];
 
     /// <summary>
@@ -1123,7 +1123,7 @@ public sealed partial class ObjectStore
     public void Import(IEnumerable<SavedRoom> rooms)
     {
         ArgumentNullException.ThrowIfNull(rooms);
-        List<(SealedObjectId, IReadOnlyList<byte[]>)> idle = [];
+        List<(SealedObjectId, IReadOnlyList<byte[]>)> toMigrate = [];
         List<SealedObjectId> hopDropped = [];
         lock (_lock)
         {
@@ -1158,7 +1158,7 @@ public sealed partial class ObjectStore
                 _rooms[saved.Room] = r;
                 // Collected so they can be stored after the lock is released, because Store takes
                 // the lock itself.
-                if (saved.Items.Count > 0) idle.Add((saved.Room, saved.Items));
+                if (saved.Items.Count > 0) toMigrate.Add((saved.Room, saved.Items));
             }
         }
         foreach (var id in hopDropped)
@@ -1171,13 +1171,13 @@ public sealed partial class ObjectStore
         // Old state files kept items in the state file; those move into the store on the next start,
         // where they age out under the same rules as anything else. Nothing tells them apart
         // afterwards — it's all ordinary history now, recounted from what the store reads back.
-        foreach (var (room, items) in idle)
+        foreach (var (room, items) in toMigrate)
         {
             // Migration items don't raise ItemsAdded, so moving old files isn't broadcast as news.
             var accepted = Store(room, items, ItemSource.Migration, notify: false);
             LogMigrated(room, accepted.Count);
         }
-        if (idle.Count > 0) Interlocked.Increment(ref _version);
+        if (toMigrate.Count > 0) Interlocked.Increment(ref _version);
     }
 
     public void EnforceBudget()
@@ -1320,7 +1320,7 @@ public sealed partial class ObjectStore
             poolState = poster is null ? 0 : RecentStateBy(poster, room, now);
         }
         var budget = _history.StateBytesPerAccountPerHour;
-        int stateRefusedByRate = 0;
+        int stateStoredAsHistory = 0;
         // The age rule is checked here rather than at the wire, so every item — local or relayed,
         // restored from our own files, imported from a migration — is held to it.
         int refusedByAge = 0;
@@ -1332,12 +1332,12 @@ public sealed partial class ObjectStore
         // room over sends both at once, and the announcement it owes everyone comes from whichever
         // items got accepted. Headers first, in version order, so their own items below have
         // one to check against.
-        foreach (var (header, _) in items.Select(b => TryDecodeFor(room, b)).OfType<SealedItem>()
+        foreach (var (headerItem, _) in items.Select(b => TryDecodeFor(room, b)).OfType<SealedItem>()
             .Where(i => i.Type == SealedItemType.Header)
             .Select(i => (Item: i, Header: i.TryHeader()))
             .Where(x => x.Header is not null)
             .OrderBy(x => x.Header!.Sequence))
-            TakeHeader(header);
+            TakeHeader(headerItem);
         // Header items ahead of the rest, so the items below are checked against a header that came
         // in the same batch.
         foreach (var b in items.OrderBy(b => b.Length > 1 && b[1] == (byte)SealedItemType.Header ? 0 : 1))
@@ -1354,7 +1354,7 @@ public sealed partial class ObjectStore
                 : CheckWrite(item, source == ItemSource.App) is not null) { refusedByWriteKey++; continue; }
             var rule = ObjectItemAge.Check(item, source, now, _history);
             // -1 is the refusal value. Any other result is stored with the item as its rule.
-            if (rule == -1) { refusedByAge++; continue; }
+            if (rule == ObjectItemAge.Refused) { refusedByAge++; continue; }
             bool state = item.IsState
                 // The object's own allowance, not the node's default, is what bounds what this room may
                 // protect: a configured raise by the object author authorises storing state beyond
@@ -1363,7 +1363,7 @@ public sealed partial class ObjectStore
                 && totalState + b.Length <= worldBytes
                 && (poster is null || budget == 0 || poolState + b.Length <= budget);
             // State that didn't fit is still kept, as ordinary history; counted for the warning below.
-            if (item.IsState && !state) stateRefusedByRate++;
+            if (item.IsState && !state) stateStoredAsHistory++;
             // The running totals go up as items are admitted, so later items in the batch see the
             // earlier ones.
             if (state) { roomState += b.Length; totalState += b.Length; poolState += b.Length; }
@@ -1450,7 +1450,7 @@ public sealed partial class ObjectStore
         }
         // StateBytesOf re-reads under the lock, so it may include a concurrent batch.
         if (reachedNearLimit) LogStateNearLimit(room, StateBytesOf(room), allowance);
-        if (stateRefusedByRate > 0) LogStateOverAllowance(room, stateRefusedByRate, allowance);
+        if (stateStoredAsHistory > 0) LogStateOverAllowance(room, stateStoredAsHistory, allowance);
         var stored = accepted.Select(i => i.Data).ToList();
         if (notify)
             ItemsAdded?.Invoke(room, stored);

@@ -95,9 +95,9 @@ public sealed class ObjectSync : IPeerProtocol
                 _store.AddHost(have.Room, session.PeerId);
                 // Missing gives the items this node holds that the sender didn't list. They are sent
                 // to it as announces, in batches so one frame never grows too large.
-                foreach (var ids in RoomMessages.Batches(_store.Missing(have.Room, have.Ids)))
+                foreach (var batch in RoomMessages.Batches(_store.Missing(have.Room, have.Ids)))
                 {
-                    session.Send(ItemsFrame(have.Room, ids));
+                    session.Send(ItemsFrame(have.Room, batch));
                 }
                 // Answer the opening have with our own, without expecting another back.
                 if (have.WantReply)
@@ -215,7 +215,7 @@ public sealed class ObjectSync : IPeerProtocol
             body: RoomMessages.Encode(new RoomMessages.Have(
                 room,
                 wantReply,
-                new System.Collections.Generic.List<byte[]>(store.Ids(room).Take(20000)))));
+                new System.Collections.Generic.List<byte[]>(store.Ids(room).Take(RoomMessages.MaxHaveIds)))));
     }
 
     /// <summary>The hosts frame carrying this node's live hosts for a room.</summary>

@@ -4,13 +4,13 @@ using Microsoft.Extensions.Configuration;
 
 /// <summary>
 /// How much a node is willing to cache for other nodes' rooms — the tier below the
-/// free allowance (SMP-007).
+/// free allowance.
 ///
 /// A node forwards every sealed object it is handed into the room: its Members
 /// verify the signature and key before caching, and forward only objects valid
 /// against their own copy of the roster, so a node cannot spend one MB forwarded
 /// per member that joins and never settles. Bandwidth is the node's choice — the
-/// operator picks how much, or none (SMP-177), and the room budget (SMP-176) then
+/// operator picks how much, or none, and the room budget then
 /// decides how big a room can get on that node's view.
 ///
 /// Keys are Jaw:Storage:Temporary:* in config.json.
@@ -20,7 +20,7 @@ public sealed record TemporaryOptions
     /// <summary>
     /// Most bytes a single room may cache on this node, or <c>null</c> — the default —
     /// for Jaw.Server's own built-in value. <c>0</c> means none at all: this node
-    /// neither caches nor forwards for rooms it does not reside in (SMP-177).
+    /// neither caches nor forwards for rooms it does not reside in.
     /// </summary>
     public long? BytesPerRoom { get; init; }
 

@@ -95,7 +95,7 @@ public sealed partial class TemporaryStore
             // never skips or repeats an entry.
             room.Entries[id] = (entry, bytes, room.Next++);
             Count(room, bytes.Length);
-            Save(entry.Room, room);
+            MarkDirty(entry.Room, room);
         }
 
         // Raised outside the lock so handlers can call back into the store without waiting on it.
@@ -152,13 +152,13 @@ public sealed partial class TemporaryStore
             {
                 // The room may already have changed in Sweep, so it is still marked for the next
                 // flush before refusing.
-                Save(pickup.Room, room);
+                MarkDirty(pickup.Room, room);
                 return Refused<TemporaryPickup>("This room's space for temporary entries on this node is full.");
             }
 
             room.Pickups[pickup.Key] = (pickup, bytes, until);
             Count(room, bytes.Length);
-            Save(pickup.Room, room);
+            MarkDirty(pickup.Room, room);
         }
 
         return new(TemporaryResult.Added, pickup);
@@ -185,11 +185,11 @@ public sealed partial class TemporaryStore
             // order even after others were removed.
             foreach (var (_, item, index) in held.Entries.Values.Where(e => e.Index > after).OrderBy(e => e.Index))
             {
-                if (entries.Count >= 512)
+                if (entries.Count >= TemporaryMessages.MaxBatchCount)
                     break;
                 // A single entry bigger than the byte cap stops the page at that entry, and when
                 // it comes first the page is empty with cursor 0, the same as caught up.
-                if (bytes + item.Length > 512 * 1024)
+                if (bytes + item.Length > TemporaryMessages.MaxBatchBytes)
                     break;
                 entries.Add(item);
                 bytes += item.Length;
@@ -342,8 +342,8 @@ public sealed partial class TemporaryStore
     {
         // A room without its own cap falls back to the node's per-room cap, or no room limit when
         // that is unset.
-        var roomOf = _budgets.TryGetValue(id, out var own) ? own : _options.BytesPerRoom ?? long.MaxValue;
-        return room.Bytes + bytes <= roomOf
+        var roomCap = _budgets.TryGetValue(id, out var own) ? own : _options.BytesPerRoom ?? long.MaxValue;
+        return room.Bytes + bytes <= roomCap
             && _bytes + bytes <= (_options.Bytes ?? long.MaxValue)
             && _rooms.TotalBytes + _bytes + bytes <= _history.Bytes
             && room.Entries.Count < _rooms.MaxItemsPerRoom;
@@ -454,13 +454,13 @@ public sealed partial class TemporaryStore
             dropped++;
         }
         if (dropped > 0)
-            Save(id, room);
+            MarkDirty(id, room);
         return dropped;
     }
 
     /// <summary>Marks a room's file for the next flush, entries or pickups to write, nothing to delete it;
     /// the caller holds the lock.</summary>
-    private void Save(SealedObjectId id, RoomEntries room) => _dirty.Add(id);
+    private void MarkDirty(SealedObjectId id, RoomEntries room) => _dirty.Add(id);
 
     /// <summary>Brings the disk to what the store holds for the rooms that changed since the last flush;
     /// returns how many rooms it wrote or deleted.</summary>

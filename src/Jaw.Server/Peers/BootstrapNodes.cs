@@ -19,7 +19,7 @@ public sealed partial class BootstrapNodes
         var configured = configuration["Jaw:BootstrapFile"];
         // A relative configured path resolves against the process working directory, not the
         // content root.
-        var path = configured ?? Path.Combine(environment.ContentRootPath, "bootstrap.jaw");
+        var path = configured ?? Path.Combine(environment.ContentRootPath, BootstrapList.FileName);
         if (!File.Exists(path))
         {
             // Only an explicitly configured path warns when absent; a missing default file is

@@ -69,7 +69,7 @@ public sealed partial class PictureStore
 
             // Only what this store could have written itself: anything empty or larger than
             // any accepted picture is skipped.
-            if (name.Length != 64 || file.Length is <= 0 or > 73_728)
+            if (name.Length != 64 || file.Length is <= 0 or > ProfilePicture.MaxBytes)
             {
                 continue;
             }

@@ -47,7 +47,7 @@ public sealed partial class RoomForwarder
         {
             // A host is marked unreachable for a room only after a failed object send, not after a
             // record or want.
-            foreach (var ids in RoomMessages.Batches(items)) SendForRoomAsync(room, host, ItemsFrame(room, ids));
+            foreach (var batch in RoomMessages.Batches(items)) SendForRoomAsync(room, host, ItemsFrame(room, batch));
         }
     }
 
@@ -71,7 +71,7 @@ public sealed partial class RoomForwarder
         {
             // 256 ids per want frame; for example, 600 ids go out as three frames of 256, 256 and
             // 88 to each host.
-            foreach (var batch in ids.Chunk(256))
+            foreach (var batch in ids.Chunk(RoomMessages.MaxItemsPerFrame))
             {
                 SendTo(host, new Frame(FrameType.RoomWant, body: RoomMessages.Encode(new RoomMessages.Want(room, batch))));
             }
@@ -131,8 +131,7 @@ public sealed partial class RoomForwarder
     public async Task<bool> Reconcile(SealedObjectId room, NodeId host)
     {
         // Each host is handled on its own, so the caller learns whether this one host was reached.
-        bool sent = await SendForRoomAsync(room, host, HaveFrame(room, wantReply: true));
-        return sent;
+        return await SendForRoomAsync(room, host, HaveFrame(room, wantReply: true));
     }
 
     /// <summary>Tells every host of a room that this node has dropped co-hosting it, so nobody

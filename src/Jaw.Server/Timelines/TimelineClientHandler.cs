@@ -279,7 +279,7 @@ public sealed partial class TimelineClientHandler
 		bool candidate(UserId author) => author != user && !follows.Contains(author) && !_store.IsBlocked(author);
 		// People asked for by name who aren't held yet are fetched from their nodes; if any is still missing,
 		// the answer waits a little for them.
-		foreach (var person in suggest.People.Where(candidate).Take(50))
+		foreach (var person in suggest.People.Where(candidate).Take(TimelineMessages.MaxPeople))
 		{
 			if (!_store.Holds(person) && MayFetch(user, person))
 			{
@@ -300,7 +300,7 @@ public sealed partial class TimelineClientHandler
 		// Words shorter than three letters are dropped, so "a" or "to" never count as matches.
 		var words = suggest.Words.Select(w => w.Trim().ToLowerInvariant()).Where(w => w.Length >= 3).Distinct().ToList();
 		// Posts by the sources or mentioning one of the words, drawn from what's already held.
-		var posts = _store.AllPosts(100, user, e => candidate(e.Author) && (sources.Contains(e.Author)
+		var posts = _store.AllPosts(TimelineMessages.MaxPostsPerAnswer, user, e => candidate(e.Author) && (sources.Contains(e.Author)
 			|| (words.Count > 0 && Matches(e.Text, words))));
 		return Page(posts);
 	}

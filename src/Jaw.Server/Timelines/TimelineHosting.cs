@@ -57,7 +57,7 @@ public sealed partial class TimelineHosting : BackgroundService
     /// <summary>The five nodes closest to the author. Computable by anyone, which is
     /// what makes placement without a directory of directories work.</summary>
     public IReadOnlyList<NodeId> ComputedHosts(UserId author)
-        => TimelinePlacement.CandidatesFor(author, _nodes.All, 5);
+        => TimelinePlacement.CandidatesFor(author, _nodes.All, TimelinePlacement.Target);
 
     /// <summary>Computed hosts and assigned homes alike — when my home computer is
     /// down, the computed hosts still speak for its followers.</summary>
@@ -391,8 +391,8 @@ public sealed partial class TimelineHosting : BackgroundService
     {
         if (!follow.On)
         {
-            if (_followers.TryGetValue(follow.Author, out var goners))
-                lock (goners) goners.Remove(node);
+            if (_followers.TryGetValue(follow.Author, out var followers))
+                lock (followers) followers.Remove(node);
             return;
         }
         // An unfollow is honored from any node. A follow is recorded only by a host of an author
@@ -496,8 +496,8 @@ public sealed partial class TimelineHosting : BackgroundService
         // The timer ticks at SyncInterval or every 30 seconds, whichever is shorter, so the store
         // is saved at least that often even when SyncInterval is long. With a 5-minute interval, a
         // round runs about every tenth tick and the other nine only save.
-        var half = _options.SyncInterval < TimeSpan.FromSeconds(30) ? _options.SyncInterval : TimeSpan.FromSeconds(30);
-        using var timer = new PeriodicTimer(half, _time);
+        var tick = _options.SyncInterval < TimeSpan.FromSeconds(30) ? _options.SyncInterval : TimeSpan.FromSeconds(30);
+        using var timer = new PeriodicTimer(tick, _time);
         do
         {
             try

@@ -364,7 +364,7 @@ public sealed class TimelineStore
 			var entries = _timelines.GetValueOrDefault(author)?.Entries.Values ?? Enumerable.Empty<TimelineEntry>();
 			// The newest thousand entries at most go into a digest; older entries are never
 			// offered through it.
-			return new Summary(author, [.. entries.OrderByDescending(e => e.CreatedAt).Take(1000).Select(e => (e.Id, e.CreatedAt))]);
+			return new Summary(author, [.. entries.OrderByDescending(e => e.CreatedAt).Take(MaxSummary).Select(e => (e.Id, e.CreatedAt))]);
 		}
 	}
 
@@ -396,7 +396,7 @@ public sealed class TimelineStore
 				.OrderByDescending(e => e.CreatedAt).Take(200).ToList();
 
 			var replies = entries.SelectMany(e => timeline.Replies.GetValueOrDefault(Key(e.Id))?.Values ?? Enumerable.Empty<TimelineEntry>()).Take(200);
-			var likes = entries.SelectMany(e => timeline.Likes.GetValueOrDefault(Key(e.Id))?.Values ?? Enumerable.Empty<TimelineLike>()).Take(400);
+			var likes = entries.SelectMany(e => timeline.Likes.GetValueOrDefault(Key(e.Id))?.Values ?? Enumerable.Empty<TimelineLike>()).Take(MaxItems);
 
 			return new Items([.. entries, .. replies], [.. likes]);
 		}
@@ -422,7 +422,7 @@ public sealed class TimelineStore
 		{
 			// Only the first 500 follows are kept, and duplicates collapse; the old set is
 			// replaced whole.
-			var list = new HashSet<UserId>(); foreach (var f in follows.Take(500)) list.Add(f);
+			var list = new HashSet<UserId>(); foreach (var f in follows.Take(MaxFollows)) list.Add(f);
 			_follows[user] = list;
 			_nodeDirty = true;
 		}
@@ -655,8 +655,8 @@ public sealed class TimelineStore
 		w.WriteEndArray();
 		// Featured and blocked are cut to 500 on save although up to 200 and 2000 are allowed in
 		// memory, so blocks past 500 do not survive a restart.
-		w.WriteByteString(TimelineMessages.EncodeUsers([.. _featured.Take(500)]));
-		w.WriteByteString(TimelineMessages.EncodeUsers([.. _blocked.Take(500)]));
+		w.WriteByteString(TimelineMessages.EncodeUsers([.. _featured.Take(MaxFollows)]));
+		w.WriteByteString(TimelineMessages.EncodeUsers([.. _blocked.Take(MaxFollows)]));
 		w.WriteEndArray();
 		return w.Encode();
 	}

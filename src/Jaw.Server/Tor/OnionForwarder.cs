@@ -81,8 +81,8 @@ public sealed partial class OnionForwarder : IDisposable
 
                 // One linked token drives the handshake, both pumps and the watchdog. Cancelling
                 // it stops all of them, and server shutdown cancels it too.
-                using var dialing = CancellationTokenSource.CreateLinkedTokenSource(stopping);
-                var authenticated = await RelayVerifiedHandshakeAsync(browser, upstream, host, dialing.Token).ConfigureAwait(false);
+                using var session = CancellationTokenSource.CreateLinkedTokenSource(stopping);
+                var authenticated = await RelayVerifiedHandshakeAsync(browser, upstream, host, session.Token).ConfigureAwait(false);
                 if (authenticated is null)
                 {
                     LogNotVerified(target.Id);
@@ -98,13 +98,13 @@ public sealed partial class OnionForwarder : IDisposable
                 target = authenticated;
                 LogForwarding(target.Id);
                 var activity = new Activity(_options.IdleTimeout);
-                var downstream = PumpAsync(browser, upstream, activity, dialing.Token);
-                var upward = PumpAsync(upstream, browser, activity, dialing.Token);
-                var watchdog = activity.WatchAsync(dialing.Token);
+                var downstream = PumpAsync(browser, upstream, activity, session.Token);
+                var upward = PumpAsync(upstream, browser, activity, session.Token);
+                var watchdog = activity.WatchAsync(session.Token);
                 // Whichever ends first decides: either direction closing or failing, or the idle
                 // watchdog firing. The rest is then cancelled and both sockets are closed.
                 await Task.WhenAny(downstream, upward, watchdog);
-                await dialing.CancelAsync();
+                await session.CancelAsync();
                 await CloseQuietlyAsync(browser);
                 await CloseQuietlyAsync(upstream);
                 LogEnded(target.Id);

@@ -148,7 +148,7 @@ public sealed partial class VoiceHost : BackgroundService
             return new VoiceJoin(null, "no address to offer");
 
         var limit = Math.Min(maxParticipants, _options.MaxParticipants);
-        var refusal = Room(callName, limit);
+        var refusal = Refusal(callName, limit);
 
         if (refusal is not null)
             return refusal;
@@ -160,7 +160,7 @@ public sealed partial class VoiceHost : BackgroundService
         lock (_gate) {
             // Re-check under the lock: two simultaneous joins must not
             // both squeeze through a one-participant ceiling.
-            var again = Room(callName, limit);
+            var again = Refusal(callName, limit);
 
             if (again is not null)
                 return again;
@@ -187,7 +187,7 @@ public sealed partial class VoiceHost : BackgroundService
     // Nothing if there's a seat for one more. Tried again under the
     // call lock: two simultaneous joins must not both squeeze
     // through a one-participant ceiling.
-    VoiceJoin? Room(string callName, int limit) {
+    VoiceJoin? Refusal(string callName, int limit) {
         lock (_gate)
             return _calls.TryGetValue(callName, out var existing)
                 ? existing.Participants.Length >= limit ? new VoiceJoin(null, "full") : null
@@ -867,19 +867,19 @@ public sealed partial class VoiceHost : BackgroundService
         // A 12-byte header, the payload and room for the 80-bit SRTP auth tag.
         var outPacket = new byte[12 + payload.Length + 10];
 
-        foreach (var q in call.Participants) {
-            if (q == sender || q.Media is not { ToClient: var leg } || q.Endpoint is not { } at)
+        foreach (var receiver in call.Participants) {
+            if (receiver == sender || receiver.Media is not { ToClient: var leg } || receiver.Endpoint is not { } at)
                 continue;
 
             // The receiver's slot for this sender; none free means no forward.
-            if (q.SlotFor(sender) is not { } slot) continue;
+            if (receiver.SlotFor(sender) is not { } slot) continue;
 
             // Each receiver's slot keeps its own index, so a drop for one receiver doesn't affect
             // another.
             if (slot.NextOutIndex(sourceSsrc, index) is not { } outIndex) continue;
 
             outPacket[0] = (byte)(0x80 | padding);
-            outPacket[1] = (byte)(marker | q.Offer.OpusPayloadType);
+            outPacket[1] = (byte)(marker | receiver.Offer.OpusPayloadType);
             // The RTP sequence number is the low 16 bits of the slot's index; the full index still
             // goes to Protect, so rollover is counted there.
             BinaryPrimitives.WriteUInt16BigEndian(outPacket.AsSpan(2), (ushort)outIndex);
@@ -980,11 +980,7 @@ public sealed partial class VoiceHost : BackgroundService
     ///</para>
     ///</summary>
     IReadOnlyList<IPEndPoint> Candidates(int port) {
-        List<IPEndPoint> result = [..
-            Addresses(out _).Take(8).Select(a => new IPEndPoint(a, port))
-        ];
-
-        return result;
+        return Addresses(out _).Take(8).Select(a => new IPEndPoint(a, port)).ToList();
     }
 
     ///<summary>
@@ -1016,9 +1012,7 @@ public sealed partial class VoiceHost : BackgroundService
 
         // Configured addresses go through the same IPv4 and deduplication filter, so configuring
         // only IPv6 leaves the list empty.
-        List<IPAddress> result = [.. addresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Distinct()];
-
-        return result;
+        return addresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Distinct().ToList();
     }
 
     // Replaces the interface listing, so tests can supply known addresses.

@@ -39,8 +39,9 @@ public sealed class VoiceOptions
         // Each numeric setting is forced into range here rather than rejected: UdpPort to
         // 0..65535, MaxWebSockets to 1..5000, MaxSessions to at least 1, MaxParticipants to
         // 2..ParticipantLimit. A configured MaxParticipants of 500 becomes 100, one of 1 becomes
-        // 2.
-        var options = new VoiceOptions
+        // 2. Entries in PublicAddresses that don't parse as IP addresses are dropped, without a
+        // warning; the timeouts are taken as configured, with no bounds.
+        return new VoiceOptions
         {
             Enabled = section.GetValue("Enabled", defaults.Enabled),
             // Voice is TCP only while the node runs everything through Tor: an onion address
@@ -63,9 +64,6 @@ public sealed class VoiceOptions
             HandshakeTimeout = section.GetValue("HandshakeTimeout", defaults.HandshakeTimeout),
             IdleTimeout = section.GetValue("IdleTimeout", defaults.IdleTimeout),
         };
-        // Entries in PublicAddresses that don't parse as IP addresses have already been dropped,
-        // without a warning; the timeouts are taken as configured, with no bounds.
-        return options;
     }
 
     /// <summary>
