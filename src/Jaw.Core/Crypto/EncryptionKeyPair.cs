@@ -24,7 +24,7 @@ public sealed class EncryptionKeyPair : IDisposable
     /// <summary>Rebuilds a key pair from its private key.</summary>
     public static EncryptionKeyPair Import(ReadOnlySpan<byte> privateKey)
     {
-        if (privateKey.Length != 32)
+        if (privateKey.Length != XWing.PrivateKeyLength)
         {
             throw new ArgumentException("X-Wing private keys are 32 bytes.", nameof(privateKey));
         }

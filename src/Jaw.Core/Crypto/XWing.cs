@@ -239,22 +239,22 @@ public static class XWing
         try
         {
             byte[] seedM = expanded[..64];
-            byte[] skM = expanded[64..96];
+            byte[] skX = expanded[64..96];
 
             var priv = MLKemPrivateKeyParameters.FromSeed(MLKemParameters.ml_kem_768, seedM);
             var pkX = new byte[SharedSecretLength];
             // X25519 clamps the scalar itself, so the raw 32 bytes are used.
-            X25519.ScalarMultBase(skM, pkX);
+            X25519.ScalarMultBase(skX, pkX);
 
             return new Expanded(
                 priv,
-                skM, // skX
+                skX,
                 priv.GetPublicKeyEncoded(),
                 pkX);
         }
         finally
         {
-            // skM is a separate copy from the range slice, so clearing the buffer leaves the
+            // skX is a separate copy from the range slice, so clearing the buffer leaves the
             // returned scalar intact.
             CryptographicOperations.ZeroMemory(expanded);
         }

@@ -1,3 +1,4 @@
+using Jaw.Core.Crypto;
 using Jaw.Core.Objects;
 using Jaw.Core.Records;
 using System.Formats.Cbor;
@@ -47,7 +48,7 @@ public sealed record ForwardOperation(ForwardKind Kind, SealedObjectId Room, byt
             reader.ReadEndArray();
             // Kinds outside the enum and reply keys that are not 1216 bytes are refused here, so
             // the exit node never seals an answer to a key of the wrong size.
-            if (!Enum.IsDefined(kind) || key.Length != 1216)
+            if (!Enum.IsDefined(kind) || key.Length != XWing.PublicKeyLength)
                 throw new FormatException("Bad operation.");
             return new ForwardOperation(kind, room, payload, key);
         }

@@ -74,7 +74,7 @@ public sealed record ForwarderKeys(
             r.ReadEndArray();
             // Length is checked after the array is fully read, so a short key throws
             // FormatException.
-            if (encryption.Length != 1216)
+            if (encryption.Length != XWing.PublicKeyLength)
                 throw new FormatException(
                     "A forwarder's encryption key is an X-Wing key.");
             return new ForwarderKeys(signing, encryption, expiresAt);

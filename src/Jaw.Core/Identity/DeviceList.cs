@@ -35,7 +35,7 @@ public sealed record DeviceCertificate
         ArgumentNullException.ThrowIfNull(deviceKey);
         // The same length is required again in VerifySignature, so a decoded certificate with a
         // key of any other length is rejected there rather than by Decode.
-        if (encryptionKey.Length != 1216)
+        if (encryptionKey.Length != XWing.PublicKeyLength)
             throw new ArgumentException("Encryption keys are X-Wing public keys (1216 bytes).", nameof(encryptionKey));
 
         // The payload leaves out Signature, so the bytes signed here are the same bytes
@@ -52,7 +52,7 @@ public sealed record DeviceCertificate
 
     /// <summary>Verifies the certificate against <see cref="User"/>'s key.</summary>
     public bool VerifySignature() =>
-        EncryptionKey.Length == 1216
+        EncryptionKey.Length == XWing.PublicKeyLength
         && SigningKeyPair.Verify(User.Key, Records.RecordEncoding.SigningInput(Domain, EncodePayload()), Signature);
 
     /// <summary>Serializes the certificate.</summary>

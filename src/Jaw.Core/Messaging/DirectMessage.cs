@@ -166,7 +166,7 @@ public sealed partial record DirectMessage
         // The caption may be empty here, unlike plain message text, but one to four valid files
         // are required.
         if (caption.Length > MaxTextLength
-            || files.Count is 0 or > 4
+            || files.Count is 0 or > FileAttachment.MaxPerMessage
             || !files.All(f => f.IsValid))
             throw new ArgumentException(
                 $"A file message has 1-4 valid files and a caption of at most {MaxTextLength} characters.", nameof(files));
@@ -207,7 +207,7 @@ public sealed partial record DirectMessage
                 Text.Length == 0 && Target.Length == IdLength && LinkPreview.AreValid(Links),
             DirectMessageKind.File =>
                 Text.Length <= MaxTextLength && Target.Length == 0
-                && Files.Count is > 0 and <= 4
+                && Files.Count is > 0 and <= FileAttachment.MaxPerMessage
                 && Files.All(f => f.IsValid),
             _ => false,
         }
@@ -264,7 +264,7 @@ public sealed partial record DirectMessage
                 r.ReadEndArray();
                 var count = RecordEncoding.ReadArrayLength(r);
                 // Checked before reading, as CreateFile allows at most four files.
-                if (count > 4) throw new FormatException("Too many files.");
+                if (count > FileAttachment.MaxPerMessage) throw new FormatException("Too many files.");
                 for (var i = 0; i < count; i++) files.Add(FileAttachment.Read(r));
                 r.ReadEndArray();
             }
@@ -321,7 +321,7 @@ public sealed partial record DirectMessage
             w.WriteStartArray(0);
             w.WriteEndArray();
             w.WriteStartArray(Files.Count);
-            foreach (var face in Files) face.Write(w);
+            foreach (var file in Files) file.Write(w);
             w.WriteEndArray();
         }
         w.WriteEndArray();

@@ -98,7 +98,7 @@ public sealed class HandleRegistry
             }
             // The cap of 32 applies only to new witnesses. Replacing an existing witness's
             // statement with an earlier one is still allowed when full.
-            if (byWitness.Count >= 32) return MergeResult.Full;
+            if (byWitness.Count >= HandleRules.MaxStatementsPerClaim) return MergeResult.Full;
             byWitness[statement.Witness] = statement;
             _statementVersion++;
             return MergeResult.Added;
@@ -183,9 +183,9 @@ public sealed class HandleRegistry
             if (!Index().TryGetValue(key, out var ids)) return [];
             // The index can hold claims that have since expired or changed key. The claim is
             // re-read and its key and issue time are checked again.
-            var now = Time.GetUtcNow() - HandleClaim.Lifetime;
+            var oldestIssued = Time.GetUtcNow() - HandleClaim.Lifetime;
             var claims = ids.Select(u => Claims.TryGet(u, out var c) ? c : null).OfType<HandleClaim>()
-                .Where(c => c.Key == key && DateTimeOffset.FromUnixTimeSeconds(c.IssuedAt) >= now);
+                .Where(c => c.Key == key && DateTimeOffset.FromUnixTimeSeconds(c.IssuedAt) >= oldestIssued);
             return [.. claims];
         }
     }
@@ -207,7 +207,7 @@ public sealed class HandleRegistry
         return [.. nodes.Distinct()
             .Select(n => (n, dist: Xor(point, n.Key.Bytes)))
             .OrderBy(x => x.dist, ByteOrder.Instance)
-            .Take(7)
+            .Take(HandleRules.WitnessCount)
             .Select(x => x.n)];
     }
 

@@ -41,15 +41,15 @@ public sealed record WitnessStatement
 
         // The resolved family is used both for signing and for the record, so
         // Family.StatementDomain always matches the domain that was signed.
-        var family2 = family ?? NameFamily.Handles;
+        var resolvedFamily = family ?? NameFamily.Handles;
         var unsigned = new WitnessStatement
         {
             Witness = new NodeId(nodeKey.PublicKey), HandleKey = handleKey, Claimant = claimant, FirstSeenAt = firstSeenAt.ToUnixTimeMilliseconds(),
-            Family = family2,
+            Family = resolvedFamily,
         };
         // Records are immutable, so the signature is attached with a copy; the unsigned copy
         // carries the same fields that were signed.
-        return unsigned with { Signature = nodeKey.Sign(RecordEncoding.SigningInput(family2.StatementDomain, unsigned.EncodePayload())) };
+        return unsigned with { Signature = nodeKey.Sign(RecordEncoding.SigningInput(resolvedFamily.StatementDomain, unsigned.EncodePayload())) };
     }
 
     /// <summary>Checks the signature. No network.</summary>

@@ -142,8 +142,8 @@ public static class AdvertMessages
             System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(adverts,
                 a =>
                 {
-                    var parts = a.Description.ToLowerInvariant();
-                    var shown = 0;
+                    var description = a.Description.ToLowerInvariant();
+                    var total = 0;
                     foreach (var word in words)
                     {
                         // A word scores by its best match against either the name or the handle;
@@ -152,16 +152,16 @@ public static class AdvertMessages
                             a.AppId.Length > 0 ? SearchMatch.Name(a.AppId, word) : 0);
                         // A description hit adds one point on top of any name score, so a word
                         // found in both ranks higher.
-                        if (!nameOnly && parts.Contains(word, StringComparison.Ordinal)) score++;
+                        if (!nameOnly && description.Contains(word, StringComparison.Ordinal)) score++;
                         // Any word that matches nowhere discards the advert, because every word
                         // must match.
-                        if (score == 0) return (A: a, Score: 0);
-                        shown += score;
+                        if (score == 0) return (Advert: a, Score: 0);
+                        total += score;
                     }
-                    return (A: a, Score: shown);
+                    return (Advert: a, Score: total);
                 }),
                 r => r.Score > 0),
-            r => r.Score), r => r.A.IssuedAt), max), r => r.A)];
+            r => r.Score), r => r.Advert.IssuedAt), max), r => r.Advert)];
     }
 
     public static byte[] EncodeFeature(PublicKey app, bool featured)

@@ -77,7 +77,7 @@ public sealed record AppManifest(
 		ArgumentNullException.ThrowIfNull(json);
 		if (json.Length > MaxJsonBytes)
 		{
-			throw new FormatException($"The manifest is at most {DefaultMemoryMegabytes} KB.");
+			throw new FormatException($"The manifest is at most {MaxJsonBytes / 1024} KB.");
 		}
 
 		try

@@ -157,7 +157,7 @@ public static class AppRoomMessages
             // Tokens and reply keys are fixed-width — reject bad ones here.
             return message switch
             {
-                AppCall { Token: var t } c when t.Length != TokenLength || c.ReplyKey.Length != 1216 => null,
+                AppCall { Token: var t } c when t.Length != TokenLength || c.ReplyKey.Length != XWing.PublicKeyLength => null,
                 Answer { Token: var t } when t.Length != TokenLength => null,
                 _ => message,
             };

@@ -207,7 +207,7 @@ public sealed record NodeAppAdvert : ISignedRecord<PublicKey>
     /// </summary>
     private bool IsWithinLimits() => Name.Length > 0 && Profiles.UserProfile.IsPlainLine(Name, MaxNameLength)
         && Profiles.UserProfile.IsPlainLine(Description, MaxDescriptionLength)
-        && EncryptionKey.Length == 1216
+        && EncryptionKey.Length == XWing.PublicKeyLength
         && (AppId.Length == 0 || Naming.Handle.IsNormalized(AppId));
 
     private byte[] EncodePayload()

@@ -108,10 +108,10 @@ public static class NodeAppMessages
             var version = r.ReadTextString();
             var author = new PublicKey(r.ReadByteString());
             var modes = new List<SessionMode>();
-            var mn = RecordEncoding.ReadArrayLength(r);
+            var modeCount = RecordEncoding.ReadArrayLength(r);
             // Reads at most 3 modes even if the array declares more; a fourth entry is left
             // unread, so ReadEndArray throws and Read turns that into a FormatException.
-            for (var k = 0; k < mn && k < 3; k++) modes.Add((SessionMode)r.ReadInt32());
+            for (var k = 0; k < modeCount && k < 3; k++) modes.Add((SessionMode)r.ReadInt32());
             r.ReadEndArray();
             var abilities = ReadStrings(r);
             // Entry counts below 8 mean the fields are absent and listed stays false; the && skips

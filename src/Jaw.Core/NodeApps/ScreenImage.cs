@@ -64,8 +64,8 @@ public static class ScreenImage
     public static bool IsAcceptable(ReadOnlySpan<byte> data)
     {
         // The byte limit is checked first, so a file over 64 KB is never scanned for its size.
-        if (data.Length > 65536 || SizeOf(data) is not (var width, var height)) return false;
+        if (data.Length > Screen.MaxImageBytes || SizeOf(data) is not (var width, var height)) return false;
         // A negative or zero width or height is refused as well as an oversized one.
-        return width is > 0 and <= 1024 && height is > 0 and <= 1024;
+        return width is > 0 and <= Screen.MaxImageSide && height is > 0 and <= Screen.MaxImageSide;
     }
 }

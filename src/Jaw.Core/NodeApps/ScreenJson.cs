@@ -69,8 +69,8 @@ public static class ScreenJson
     {
         // The count goes up before the depth is checked, so every element counts toward 500, the
         // rejected one too.
-        if (++count > 500 || depth > 8)
-            throw new FormatException($"A screen has at most {500} elements, {8} deep.");
+        if (++count > Screen.MaxElements || depth > Screen.MaxDepth)
+            throw new FormatException($"A screen has at most {Screen.MaxElements} elements, {Screen.MaxDepth} deep.");
         if (e.ValueKind != JsonValueKind.Object) throw new FormatException("Each element is an object with a \"type\".");
         var kind = Str(e, "type");
         switch (kind)

@@ -215,18 +215,18 @@ public sealed partial record ObjectHeader
     private static (uint Tier, ObjectHeader Header) Best(ObjectHeader node, Dictionary<ObjectHeader, List<ObjectHeader>> children)
     {
         // A leaf reports uint.MaxValue so it never outranks a real signer tier.
-        if (!children.TryGetValue(node, out List<ObjectHeader>? named))
+        if (!children.TryGetValue(node, out List<ObjectHeader>? nodeChildren))
             return (uint.MaxValue, node);
 
         (uint Tier, ObjectHeader Child, ObjectHeader Header)? winner = null;
-        foreach (ObjectHeader child in named)
+        foreach (ObjectHeader child in nodeChildren)
         {
             (uint below, ObjectHeader end) = Best(child, children);
             // A branch ranks by the strongest tier anywhere along its path. Example: a tier-2
             // child whose own child was signed at tier 0 ranks 0 and beats a tier-1 sibling.
             uint tier = Math.Min(node.TierOf(child.Signer) ?? uint.MaxValue, below);
-            if (winner is not (uint best, ObjectHeader heard, _) ||
-                tier < best || tier == best && child.Beats(heard, node))
+            if (winner is not (uint best, ObjectHeader bestChild, _) ||
+                tier < best || tier == best && child.Beats(bestChild, node))
                 winner = (tier, child, end);
         }
         return (winner!.Value.Tier, winner.Value.Header);

@@ -165,7 +165,7 @@ public sealed record SealedItem(SealedItemType Type, SealedObjectId Room,
         if (sentAt <= 0) throw new FormatException("A timed item needs a timestamp.");
         var writeSignature = signed ? r.ReadByteString() : [];
         // Receipts use the same 64-byte signature length, checked in ReadFrom.
-        if (signed && writeSignature.Length != 64) throw new FormatException("Bad write signature length.");
+        if (signed && writeSignature.Length != Crypto.SigningKeyPair.SignatureLength) throw new FormatException("Bad write signature length.");
         return new SealedItem(type, room, epoch, nonce, body)
         {
             SentAt = sentAt,
@@ -378,7 +378,7 @@ public sealed record SealedItemReceipt(Identity.NodeId Node, byte[] Signature)
         r.ReadEndArray();
         // This length check runs after the array is closed, so a wrong-length signature is still
         // rejected before a receipt is built.
-        if (signature.Length != 64) throw new FormatException("Bad receipt signature length.");
+        if (signature.Length != Crypto.SigningKeyPair.SignatureLength) throw new FormatException("Bad receipt signature length.");
         return new SealedItemReceipt(node, signature);
     }
 }

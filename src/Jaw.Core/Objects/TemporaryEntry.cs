@@ -129,7 +129,7 @@ public sealed record TemporaryEntry(
             reader.ReadEndArray();
             var signature = reader.ReadByteString();
             reader.ReadEndArray();
-            if (reader.BytesRemaining != 0 || signature.Length != 64) throw new FormatException("Bad entry.");
+            if (reader.BytesRemaining != 0 || signature.Length != SigningKeyPair.SignatureLength) throw new FormatException("Bad entry.");
             return new TemporaryEntry(room, pickup, sentAt, expiresAt, boxes) { WriteSignature = signature };
         }
         catch (Exception failure) when (failure is CborContentException or

@@ -111,7 +111,7 @@ public sealed record TemporaryPickup(
         // Checks run after the whole array is read, so shape errors surface first. On a valid
         // decode the entry id is always 32 bytes, the signature 64 bytes and the expiry positive.
         if (reader.BytesRemaining != 0 || entryId.Length != 32 ||
-            signature.Length != 64 || expires <= 0)
+            signature.Length != SigningKeyPair.SignatureLength || expires <= 0)
             throw new FormatException("Bad collection.");
         return new TemporaryPickup(room, entryId, pickup, expires, signature);
         }

@@ -542,7 +542,7 @@ namespace Jaw.Core.Profiles
             {
                 // Since last starts at 0, the first key must be at least 1. Each later key must
                 // exceed the previous one, so duplicates are rejected too.
-                if (key <= last || key > MaxFieldKey || hash.Length != MaxFields) return false;
+                if (key <= last || key > MaxFieldKey || hash.Length != SHA256.HashSizeInBytes) return false;
                 last = key;
             }
             return true;

@@ -52,10 +52,10 @@ public static class BotMessages
             var profiles = new List<BotProfile>(count);
             for (var i = 0; i < count; i++)
             {
-                var one = r.ReadByteString();
+                var encoded = r.ReadByteString();
                 try
                 {
-                    var profile = BotProfile.Decode(one);
+                    var profile = BotProfile.Decode(encoded);
                     // Only profiles signed by their own bot reach the caller; a page may come back
                     // shorter than its count.
                     if (profile is not null && profile.VerifySignature()) profiles.Add(profile);

@@ -34,7 +34,7 @@ public static class HandleMessages
         var clean = new string(raw.Where(c => (c >= 'a' && c <= 'z')
                                               || (c >= '0' && c <= '9')
                                               || c == '_' || c == '.')
-                                  .Take(32).ToArray());
+                                  .Take(Handle.MaxLength).ToArray());
         // Any character outside a-z, 0-9, '_' and '.', or more than 32 characters, yields an empty
         // string rather than a shortened prefix: "bo b" gives "".
         return clean.Length == raw.Length ? clean : "";
@@ -190,7 +190,7 @@ public static class HandleMessages
         var difficulty = r.ReadInt32();
         var n = RecordEncoding.ReadArrayLength(r);
         // At most 32 statements are decoded per result, which bounds signature checks in Verify.
-        if (n > 32)
+        if (n > HandleRules.MaxStatementsPerClaim)
         {
             throw new FormatException("Too many statements.");
         }
@@ -212,7 +212,7 @@ public static class HandleMessages
     /// result — at least the quorum.
     /// Returns false on any doubt.
     /// </summary>
-    public static bool Verify(Result result, int minimumDifficulty = 10)
+    public static bool Verify(Result result, int minimumDifficulty = HandleRules.DefaultDifficulty)
     {
         ArgumentNullException.ThrowIfNull(result);
         var holder = result.Holder;

@@ -258,7 +258,7 @@ public static class ReleaseMessages
 
         // File must be in 0..99 and Offset must not be negative, so 0 and 99 are accepted and 100
         // or -1 are rejected.
-        return result.File is < 0 or >= 100 || result.Offset < 0
+        return result.File is < 0 or >= ReleaseManifest.MaxFiles || result.Offset < 0
             ? throw new FormatException("Bad chunk reference.")
             : result;
     }

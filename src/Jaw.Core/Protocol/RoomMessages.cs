@@ -78,7 +78,7 @@ public static class RoomMessages {
             entries[i] = r.ReadByteString();
             // Each entry is capped at 49,152 bytes on decode, in addition to the per-frame item
             // count.
-            if (entries[i].Length > 49152)
+            if (entries[i].Length > SealedItem.MaxEncodedLength)
                 throw new FormatException("Item too large.");
         }
 

@@ -89,7 +89,7 @@ public static class VoiceMessages
         r.ReadEndArray();
         // The session id must be exactly 16 bytes. The offer may be up to MaxSdpLength chars
         // (16,384).
-        if (value.OfferSdp.Length > MaxSdpLength || value.Session.Length != 16)
+        if (value.OfferSdp.Length > MaxSdpLength || value.Session.Length != VoiceSession.IdLength)
         {
             throw new FormatException("Bad join request.");
         }
@@ -308,7 +308,7 @@ public static class VoiceMessages
             join = join with { ExpiresAt = r.ReadInt64(), Proof = r.ReadByteString() };
             // The token must be exactly 64 bytes. Any other length is rejected at decode time
             // instead of later failing verification.
-            if (join.Proof!.Length != 64) // Ed25519
+            if (join.Proof!.Length != SigningKeyPair.SignatureLength) // Ed25519
             {
                 throw new FormatException("Bad join proof.");
             }
@@ -379,7 +379,7 @@ public static class VoiceMessages
         var channelChars = value.Channel.Length;
         // A release carries the raw 16-byte session id, not an encoded VoiceSession as a claim
         // does.
-        if (channelChars is <= 0 or > 16 || value.Session.Length != 16)
+        if (channelChars is <= 0 or > 16 || value.Session.Length != VoiceSession.IdLength)
         {
             throw new FormatException("Bad release.");
         }
@@ -461,7 +461,7 @@ public static class VoiceMessages
         var declared = RecordEncoding.ReadArrayLength(r);
         // Both checks run before the entries array is sized from the declared count, so a large
         // count never allocates.
-        if (session.Length != 16 || declared > VoiceMessages.MaxRoster)
+        if (session.Length != VoiceSession.IdLength || declared > VoiceMessages.MaxRoster)
         {
             throw new FormatException("Bad roster.");
         }
@@ -496,7 +496,7 @@ public static class VoiceMessages
     {
         // The body is a bare byte string with no surrounding array.
         var session = r.ReadByteString();
-        if (session.Length != 16)
+        if (session.Length != VoiceSession.IdLength)
         {
             throw new FormatException("Bad session id.");
         }

@@ -317,7 +317,7 @@ public sealed record RoomEvent
     {
         if (Prev.Count > MaxPrev || !Prev.All(p => p.Length == 32)
             || Name.Length > MaxNameLength || Topic.Length > MaxTopicLength
-            || Description.Length > 1000
+            || Description.Length > RoomTags.MaxDescriptionLength
             || !RoomTags.AreValid(Tags)
             || Text.Length > MaxTextLength) return false;
 
@@ -347,7 +347,7 @@ public sealed record RoomEvent
         // Kind and the attachments agreeing is what the separate event types
         // were for, and a file with no file message is unreachable.
         if (Kind == RoomEventKind.FileMessage
-            && (Files.Count < 1 || Files.Count > 4
+            && (Files.Count < 1 || Files.Count > FileAttachment.MaxPerMessage
                 || !Files.All(f => f.IsValid))) return false;
         if (Files.Count > 0 && Kind != RoomEventKind.FileMessage) return false;
         if (Links.Count > 0 && Kind != RoomEventKind.LinkPreview) return false;
@@ -362,13 +362,13 @@ public sealed record RoomEvent
         // fewer rules than it gave its author, under the same signature.
         if (Roles.Count > MaxChannels) return false;
         // Each role id must be 1 to 16 chars, the same bound that RoleId and Channel use below.
-        if (!Roles.All(id => id.Length is > 0 and <= 16)) return false;
+        if (!Roles.All(id => id.Length is > 0 and <= RoomRoleDefinition.MaxIdLength)) return false;
         if (Kind == RoomEventKind.UpsertRole && RoleDefinition?.IsValid != true) return false;
         // Unknown versions are a decode boundary, not a convention every
         // applier has to remember: otherwise one applier could read a field
         // and the next would count the same bytes as something else.
         if (Kind == RoomEventKind.UpsertRole && RoleFormat is not (1 or 2)) return false;
-        if (RoleId.Length > 16) return false;
+        if (RoleId.Length > RoomRoleDefinition.MaxIdLength) return false;
         // Allow and Deny may only use bits in the mask for this case. A room-wide user grant,
         // where Channel is empty, is checked against UnassignableChannel, and everything else
         // against Supported. A bit set in both Allow and Deny is refused, so no permission is ever
@@ -421,7 +421,7 @@ public sealed record RoomEvent
         if (Kind == RoomEventKind.ControlKey && (Target is null || ControlKey is null)) return false;
         if (Kind != RoomEventKind.ControlKey && ControlKey is not null) return false;
         // The member key must be exactly 1216 bytes, which is what an InviteKey carries.
-        if (Kind == RoomEventKind.InviteKey && (Target is null || MemberKey.Length != 1216)) return false;
+        if (Kind == RoomEventKind.InviteKey && (Target is null || MemberKey.Length != XWing.PublicKeyLength)) return false;
         if (Kind != RoomEventKind.InviteKey && MemberKey.Length != 0) return false;
         // Only these five kinds may carry a Payload, each with its own bounds. Relay sizes must be
         // one of ForwardPadding's buckets, so a relay's length shows no more than its bucket.
@@ -450,7 +450,7 @@ public sealed record RoomEvent
         // An ownership record must be 1 to 2048 bytes for Ownership, and empty for every other
         // kind.
         if (Kind == RoomEventKind.Ownership
-                ? OwnershipRecord.Length is <= 0 or > 2048
+                ? OwnershipRecord.Length is <= 0 or > RoomOwnershipRecord.MaxEncodedLength
                 : OwnershipRecord.Length != 0) return false;
         // For a snapshot, Begin and End carry no data and part 0. Each Data part carries 1 to
         // 30720 bytes with index 0 to Parts-1, and Parts is at most 64. A 30720-byte part fits
@@ -461,11 +461,11 @@ public sealed record RoomEvent
                    ? SnapshotPart < 0 || SnapshotPart >= SnapshotParts || SnapshotData.Length is <= 0 or > 30720
                    : SnapshotPart != 0 || SnapshotData.Length != 0)
                : SnapshotId.Length != 0 || SnapshotData.Length != 0 || SnapshotStage != SnapshotStage.None) return false;
-        if (Channel.Length > 16 || Channels.Count > MaxChannels
-            || !Channels.All(c => c.Id.Length is > 0 and <= 16 && c.Name.Length <= MaxNameLength)) return false;
+        if (Channel.Length > RoomChannel.MaxIdLength || Channels.Count > MaxChannels
+            || !Channels.All(c => c.Id.Length is > 0 and <= RoomChannel.MaxIdLength && c.Name.Length <= MaxNameLength)) return false;
         // Create carries a 48-byte nonce, so two rooms created with the same other fields still
         // hash to different ids.
-        if (Kind == RoomEventKind.Create && Nonce.Length != 48) return false;
+        if (Kind == RoomEventKind.Create && Nonce.Length != SealedObjectId.NonceLength) return false;
         // This is checked last, so an unknown kind fails here even when every field check above
         // passed.
         return Enum.IsDefined(Kind);
@@ -926,7 +926,7 @@ public sealed record RoomEvent
                 var fileCount = RecordEncoding.ReadArrayLength(reader);
                 // Matches the at-most-4 file rule in IsWithinLimits, applied here before
                 // allocation.
-                if (fileCount > 4) throw new FormatException("Too many files.");
+                if (fileCount > FileAttachment.MaxPerMessage) throw new FormatException("Too many files.");
                 var files = new FileAttachment[fileCount];
                 for (var i = 0; i < fileCount; i++) files[i] = FileAttachment.Read(reader);
                 reader.ReadEndArray();

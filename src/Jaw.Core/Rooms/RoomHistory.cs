@@ -149,7 +149,7 @@ public sealed record RoomHistoryAnswer
     /// RequestId is fixed at 16 bytes. The per-item and total limits here match Split's default, so
     /// every part produced by Split passes this check.
     /// </summary>
-    private bool IsWellFormed() => RequestId.Length == 16 && Parts is >= 1 and <= MaxParts && Part >= 0 && Part < Parts && Items.Count <= MaxItems && Items.All(item => item.Length <= MaxPayloadBytes - 8192) && Items.Sum(item => (long)item.Length) <= MaxPayloadBytes;
+    private bool IsWellFormed() => RequestId.Length == RoomHistoryRequest.RequestIdLength && Parts is >= 1 and <= MaxParts && Part >= 0 && Part < Parts && Items.Count <= MaxItems && Items.All(item => item.Length <= MaxPayloadBytes - 8192) && Items.Sum(item => (long)item.Length) <= MaxPayloadBytes;
 
     private byte[] EncodePayload()
     {

@@ -114,7 +114,7 @@ public sealed partial record RoomListing : ISignedRecord<SealedObjectId>
     {
         // Bounds are checked before any hashing or signature verification, so oversized listings
         // are rejected cheaply.
-        if (Name.Length > 64 || Topic.Length > 256 || Description.Length > 1000 ||
+        if (Name.Length > RoomEvent.MaxNameLength || Topic.Length > RoomEvent.MaxTopicLength || Description.Length > RoomTags.MaxDescriptionLength ||
             !RoomTags.AreValid(Tags) || Hosts.Count > MaxHosts || Proof.Count > MaxProof)
             return false;
 

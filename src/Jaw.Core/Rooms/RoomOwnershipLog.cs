@@ -116,9 +116,9 @@ public static class RoomOwnershipLog
 			&& !overruled.Contains(key))
 			return false;
 		// After a return, grants older than the return count only if kept.
-		return !returned.TryGetValue(grant.Author, out var comes)
-			|| comes.Keep.Contains(key)
-			|| grant.At >= comes.Since;
+		return !returned.TryGetValue(grant.Author, out var comeback)
+			|| comeback.Keep.Contains(key)
+			|| grant.At >= comeback.Since;
 	}
 
 	/// <summary>A keyholder being returned their seniority, from a
@@ -176,17 +176,17 @@ public static class RoomOwnershipLog
 		ArgumentNullException.ThrowIfNull(firstSeen);
 		// Only verified records for this room and creator are used, capped at MaxRecords in the
 		// order given, so callers must supply records in the same order to agree.
-		var records_ = records.Where(r => r.Room == room
+		var usable = records.Where(r => r.Room == room
 				&& r.Creator == creator
 				&& r.Verify())
 			.DistinctBy(r => Convert.ToHexString(r.Id))
 			.Take(MaxRecords)
 			.ToList();
-		var byId = records_.ToDictionary(r => Convert.ToHexString(r.Id));
-		var grants = records_.Where(r => r.Change == OwnershipChange.Grant
+		var byId = usable.ToDictionary(r => Convert.ToHexString(r.Id));
+		var grants = usable.Where(r => r.Change == OwnershipChange.Grant
 				&& !IsReturn(r))
 			.ToList();
-		var returning = records_
+		var returning = usable
 			.Where(IsReturn)
 			.OrderBy(r => r.At)
 			.ThenBy(r => r.Id, ByteOrder.Instance)
@@ -195,20 +195,20 @@ public static class RoomOwnershipLog
 		var rank = Ranks(creator, grants);
 		// Users with no rank sort last and can never cancel anyone ranked.
 		int RankOf(UserId u) => rank.GetValueOrDefault(u, int.MaxValue);
-		var cancels = records_.Where(c => c.Change == OwnershipChange.Cancel)
-			.Select(c => (Cancel: c, Me: byId.GetValueOrDefault(
+		var cancels = usable.Where(c => c.Change == OwnershipChange.Cancel)
+			.Select(c => (Cancel: c, Removal: byId.GetValueOrDefault(
 				Convert.ToHexString(c.Ref))))
-			.Where(x => x.Me?.Change == OwnershipChange.Remove)
+			.Where(x => x.Removal?.Change == OwnershipChange.Remove)
 			.ToList();
-		var enacts = records_
+		var enacts = usable
 			.Where(r => r.Change == OwnershipChange.Enact)
-			.Select(e => (Enact: e, Me: byId.GetValueOrDefault(
+			.Select(e => (Enact: e, Removal: byId.GetValueOrDefault(
 				Convert.ToHexString(e.Ref))))
-			.Where(x => x.Me is not null
-				&& x.Me.Change == OwnershipChange.Remove
-				&& now - firstSeen(x.Me) >= RemovalWait)
+			.Where(x => x.Removal is not null
+				&& x.Removal.Change == OwnershipChange.Remove
+				&& now - firstSeen(x.Removal) >= RemovalWait)
 			.ToList();
-		var stepDowns = records_.Where(r => r.Change == OwnershipChange.StepDown)
+		var stepDowns = usable.Where(r => r.Change == OwnershipChange.StepDown)
 			.ToList();
 		var removed = new Dictionary<UserId, HashSet<string>>();
 		var returns = new Dictionary<UserId, RoomOwnershipRecord>();
@@ -217,17 +217,17 @@ public static class RoomOwnershipLog
 		var keepers = Reachable(creator, grants, removed, backs);
 		// Applying a change can change reach and rank, so passes repeat until one changes nothing,
 		// at most one per record plus one.
-		for (var pass = 0; pass <= records_.Count; pass++)
+		for (var pass = 0; pass <= usable.Count; pass++)
 		{
 			var changed = false;
 			// Cancellations are recomputed each pass because returns change rank.
 			var cancelled = cancels.Where(x => RankOf(x.Cancel.Author)
-					< RankOf(x.Me!.Author))
-				.Select(x => Convert.ToHexString(x.Me!.Id))
+					< RankOf(x.Removal!.Author))
+				.Select(x => Convert.ToHexString(x.Removal!.Id))
 				.ToHashSet();
 			var candidates = enacts.Where(x => rank.ContainsKey(x.Enact.Author)
-					&& !cancelled.Contains(Convert.ToHexString(x.Me!.Id)))
-				.Select(x => x.Me!)
+					&& !cancelled.Contains(Convert.ToHexString(x.Removal!.Id)))
+				.Select(x => x.Removal!)
 				.Concat(stepDowns)
 				.DistinctBy(r => Convert.ToHexString(r.Id));
 			// Removals apply most senior author first, ties by id, so the outcome is independent
@@ -263,7 +263,7 @@ public static class RoomOwnershipLog
 				// A return applies only to the exact record that removed its target.
 				if (!keepers.Contains(grant.Author)
 					|| !returns.TryGetValue(grant.Target, out var removal)
-					|| !removed.TryGetValue(grant.Target, out var grants1)
+					|| !removed.TryGetValue(grant.Target, out var kept)
 					|| !removal.Id.AsSpan().SequenceEqual(grant.Ref))
 					continue;
 				// A return from someone other than the remover must come from a senior, unless the
@@ -275,7 +275,7 @@ public static class RoomOwnershipLog
 				// The return keeps the grants the removal kept, and dates seniority from the
 				// return.
 				backs[grant.Target] = new Comeback(
-					grants1, grant.At);
+					kept, grant.At);
 				removed.Remove(grant.Target);
 				grants.Add(grant);
 				done.Add(Convert.ToHexString(grant.Id));

@@ -38,11 +38,11 @@ public sealed partial class RoomState
             return false;
         }
 
-        var others = PermissionsOf(actor,
+        var held = PermissionsOf(actor,
             e.Channel == "" ? null : e.Channel);
         // The actor may only grant bits it holds itself in the same scope. Deny bits are not
         // limited.
-        return (e.Allow & ~others) == 0;
+        return (e.Allow & ~held) == 0;
     }
 
     // A format-1 everyone definition is read with the own-message and

@@ -31,7 +31,7 @@ public sealed partial class RoomState
         writer.WriteStartArray(keyMembers ? 27 : controlKeys ? 26 : pins ? 25 : 24);
         // The format version rises with the newest feature present: 2 is base only, 3 adds pins, 4
         // control keys, 5 key members, 6 app channels.
-        writer.WriteInt32(appChannels ? 6 : keyMembers ? 5 : controlKeys ? 4 : pins ? 3 : 2);
+        writer.WriteInt32(appChannels ? SnapshotFormat : keyMembers ? SnapshotFormatWithKeyMembers : controlKeys ? SnapshotFormatWithControls : pins ? SnapshotFormatWithPins : SnapshotFormatWithoutPins);
         writer.WriteUInt64(Lamport);
         writer.WriteTextString(Name);
         writer.WriteTextString(Topic);

@@ -70,7 +70,7 @@ public sealed partial class RoomState
         {
             // The cache holds at most 8 entries and is emptied completely when full, not trimmed
             // one entry at a time.
-            if (Assembled.Count >= 8) Assembled.Clear();
+            if (Assembled.Count >= MaxAssembled) Assembled.Clear();
             Assembled[key] = ok ? bytes : null;
         }
         return ok ? (bytes, begin, parts) : null;

@@ -39,12 +39,12 @@ public sealed partial class RoomState
     private readonly HashSet<string> _deletedChannels = new(StringComparer.Ordinal);  // a deleted channel stays deleted
     private readonly Dictionary<string, ulong> _viewLoss = new(StringComparer.Ordinal);   // per text channel: a miss at or above gets through
     private readonly Dictionary<string, Worktree> _worktrees = new(StringComparer.Ordinal);
-    // Pass 5.5: the accepted worktree records, by channel. The convergence value is the pure function of the set (§8.26.1).
+    // The accepted worktree records, by channel. The convergence value is the pure function of the set (§8.26.1).
     private readonly Dictionary<string, List<WorktreeLogEntry>> _worktreeLog = new(StringComparer.Ordinal);
 
-    // Pass 7.11: the worktree snapshot claims, by channel. The claim is concurrent; the resolution below is the pure function of the set (§8.26).
+    // The worktree snapshot claims, by channel. The claim is concurrent; the resolution below is the pure function of the set (§8.26).
     private readonly Dictionary<string, List<RoomEvent>> _worktreeSnapshots = new(StringComparer.Ordinal);
-    // Pass 7.17: the anchors, by channel. Concurrent; the pure resolution is the function of what they cover (§8.26.9).
+    // The anchors, by channel. Concurrent; the pure resolution is the function of what they cover (§8.26.9).
     private readonly Dictionary<string, List<RoomEvent>> _snapshotChecks = new(StringComparer.Ordinal);
     // The anchors already used to cut a record. Canceled at fold, in scan order, so a replica missing the later anchor still cuts at the earlier one (§8.26.9).
     private readonly Dictionary<string, RoomEvent> _worktreeBase = new(StringComparer.Ordinal);
@@ -57,19 +57,19 @@ public sealed partial class RoomState
     private readonly Dictionary<string, List<RoomPin>> _pins = new(StringComparer.Ordinal);
     private readonly HashSet<UserId> _banned = [];
 
-    // Pass 7 (§8.33): control keys as their holders announced them this epoch. A dictionary, so a second claim is local to every holder rather than racing.
+    // §8.33: control keys as their holders announced them this epoch. A dictionary, so a second claim is local to every holder rather than racing.
     private readonly Dictionary<UserId, PublicKey> _controlKeys = [];
 
-    // Pass 7.6 (§8.35): the key membership, by epoch. Every members-only send names its epoch, and the reader finds the authorising set at that epoch here rather than at "now": a retroactive invite or removal does not change an old message, because its key never existed.
+    // §8.35: the key membership, by epoch. Every members-only send names its epoch, and the reader finds the authorising set at that epoch here rather than at "now": a retroactive invite or removal does not change an old message, because its key never existed.
     private readonly Dictionary<UserId, KeyMember> _keyMembers = [];
 
     public const int MaxKeyMembers = 4096;
     public const int MaxControlKeys = 32;
 
-    // Pass 7.15 / 7.19: every applied change-carrier, in application order — settings (7.12), channels (7.14), and the 7.19 bound-set opens — each with the change-set it carries, for the end-of-fold operator (§8.26.6). A fixture reshapes the room (7.15), so its replay candidates enter this walk when applied.
+    // Every applied change-carrier, in application order — settings, channels, and the bound-set opens — each with the change-set it carries, for the end-of-fold operator (§8.26.6). A fixture reshapes the room, so its replay candidates enter this walk when applied.
     private readonly List<AppliedSnapshot> _applied = [];
 
-    // Pass 3.7: the accepted graph, by hash, so the positions can be recomputed when it grows.
+    // The accepted graph, by hash, so the positions can be recomputed when it grows.
     private readonly List<Node> _accepted = [];
     private readonly HashSet<string> _acceptedIds = new(StringComparer.Ordinal);
 

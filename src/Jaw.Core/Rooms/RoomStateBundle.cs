@@ -96,7 +96,7 @@ public sealed partial record RoomStateBundle
         // An event longer than 40_960 bytes, or than maxBytes if smaller, is skipped before any
         // part is built, so it never reaches a part; a smaller maxBytes lowers this cap too.
         foreach (var encoded in encodedEvents.Where(encoded => encoded.Length <= Math.Min(
-            40_960, maxBytes)))
+            RoomEvent.MaxEncodedLength, maxBytes)))
         {
             // A part closes before the event that would push it past MaxEvents entries or maxBytes
             // bytes. The Count > 0 check means an event is never put alone into a closed part, so

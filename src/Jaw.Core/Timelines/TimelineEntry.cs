@@ -141,7 +141,7 @@ public sealed record TimelineEntry : ISignedRecord<TimelineRef>
             // Reached only by posts and replies whose text and references passed. Images are
             // capped at 1,048,576 bytes and need a 32-byte hash.
             case TimelineEntryKind.Post or TimelineEntryKind.Reply:
-                if (Image is { } image && (image.Length is <= 0 or > 1_048_576 || image.Hash is { Length: not 32 }))
+                if (Image is { } image && (image.Length is <= 0 or > TimelineImage.MaxBytes || image.Hash is { Length: not 32 }))
                     return "Bad image.";
                 break;
             case TimelineEntryKind.Delete

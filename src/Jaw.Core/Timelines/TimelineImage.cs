@@ -6,7 +6,7 @@ namespace Jaw.Core.Timelines;
 /// The decode-hostile parts of a timeline attachment's referent: a JPEG, at most
 /// 1600px on a side and ~1 MiB (<c>TimelinePosts</c> re-encodes before it's ever published).
 /// Kept separate from Skia so the safety rules are unit-tested without the UI stack. Not used for
-/// <c>jaw/profile/v1</c> avatars (1024, one per identity — that's M15's parser, unchanged).
+/// <c>jaw/profile/v1</c> avatars (1024, one per identity).
 /// </summary>
 public static class TimelineImage
 {

@@ -2,7 +2,7 @@ namespace Jaw.Core.Timelines;
 
 /// <summary>
 /// A signed <b>like</b> (or its retraction) of a <see cref="TimelinePost"/> — a
-/// <c>jaw/timeline-like/v1</c> record (M20). Deliberately tiny: a like names <i>who</i>, <i>the
+/// <c>jaw/timeline-like/v1</c> record. Deliberately tiny: a like names <i>who</i>, <i>the
 /// post</i>, <i>on/off</i>, <i>when</i> — never a comment (that would need <c>jaw/group/v1</c>,
 /// i.e. Social Plus).
 ///
@@ -70,7 +70,7 @@ public sealed record TimelineLike
 
     /// <summary>Does the signature over the domain-separated payload hold — under <see cref="Signer"/> itself?</summary>
     public bool VerifySignature() =>
-        Post.Id.Length == 16 && CreatedAt >= 0
+        Post.Id.Length == TimelineEntry.IdLength && CreatedAt >= 0
         && Jaw.Core.Crypto.SigningKeyPair.Verify(Signer, Jaw.Core.Records.RecordEncoding.SigningInput(Domain, EncodePayload()), Signature);
 
     /// <summary>Is <see cref="Signer"/> the liker's profile key or one of its current device keys (on its resolved device list)?</summary>

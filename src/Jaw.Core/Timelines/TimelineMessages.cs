@@ -71,10 +71,10 @@ public static class TimelineMessages
         Expect(reader, 2);
         // The entry in a publish is opened but not verified here, unlike the entries in pages,
         // threads and items.
-        var entry = TimelineEntry.Decode((ReadOnlyMemory<byte>)reader.ReadByteString().AsMemory());
+        var entry = TimelineEntry.Decode(reader.ReadByteString());
         // A picture with a publish may be absent or up to 1 MiB. Anything larger fails the whole
         // publish.
-        var image = ReadOptionalBytes(reader, 1048576);
+        var image = ReadOptionalBytes(reader, TimelineImage.MaxBytes);
         reader.ReadEndArray();
         return new Publish(entry, image);
     });
@@ -227,7 +227,7 @@ public static class TimelineMessages
         reader.ReadEndArray();
         // The hash must be 32 bytes, and the declared length must be from 1 byte to 1 MiB
         // (1048576), the same ceiling DecodePublish and DecodeImage apply to picture bytes.
-        if (hash.Length != 32 || length <= 0 || length > 1048576)
+        if (hash.Length != 32 || length <= 0 || length > TimelineImage.MaxBytes)
         {
             throw new FormatException("Bad image request.");
         }
@@ -415,7 +415,7 @@ public static class TimelineMessages
             reader.ReadEndArray();
             // Entry ids are exactly 16 bytes. A single wrong id fails the whole summary, unlike
             // bad posts, which are only dropped.
-            if (id.Length != 16)
+            if (id.Length != TimelineEntry.IdLength)
             {
                 throw new FormatException("Bad entry id.");
             }
@@ -464,7 +464,7 @@ public static class TimelineMessages
         for (int i = 0; i < count; i++)
         {
             var id = reader.ReadByteString();
-            if (id.Length != 16)
+            if (id.Length != TimelineEntry.IdLength)
             {
                 throw new FormatException("Bad entry id.");
             }
@@ -526,7 +526,7 @@ public static class TimelineMessages
             // loop and reach Read, which turns the whole answer into an error.
             try
             {
-                var entry = TimelineEntry.Decode((ReadOnlyMemory<byte>)encoded.AsMemory());
+                var entry = TimelineEntry.Decode(encoded);
                 if (entry.VerifySignature())
                 {
                     entries.Add(entry);
@@ -552,7 +552,7 @@ public static class TimelineMessages
             var encoded = reader.ReadByteString();
             try
             {
-                var like = TimelineLike.Decode((ReadOnlyMemory<byte>)encoded.AsMemory());
+                var like = TimelineLike.Decode(encoded);
                 if (like.VerifySignature())
                 {
                     likes.Add(like);
@@ -616,7 +616,7 @@ public static class TimelineMessages
         reader.ReadEndArray();
         // An empty data array passes this check, because only the upper bound of 1 MiB is
         // enforced. Whether the data matches the hash is not checked here.
-        if (hash.Length != 32 || data.Length > 1048576)
+        if (hash.Length != 32 || data.Length > TimelineImage.MaxBytes)
         {
             throw new FormatException("Bad image.");
         }
@@ -668,7 +668,7 @@ public static class TimelineMessages
             r.ReadEndArray();
             try
             {
-                var entry = TimelineEntry.Decode((ReadOnlyMemory<byte>)encoded.AsMemory());
+                var entry = TimelineEntry.Decode(encoded);
                 if (entry.IsPost && entry.VerifySignature())
                 {
                     // Negative counts from the wire are raised to zero. A sender giving -5 likes
@@ -786,7 +786,7 @@ public static class TimelineMessages
         ArgumentNullException.ThrowIfNull(body);
         try
         {
-            var reader = RecordEncoding.NewReader((ReadOnlyMemory<byte>)body.AsMemory());
+            var reader = RecordEncoding.NewReader(body);
             T result = read(reader);
             // Leftover bytes after a complete message make the whole body malformed, even if the
             // message itself read cleanly.

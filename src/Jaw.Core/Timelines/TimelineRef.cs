@@ -42,7 +42,7 @@ public sealed record TimelineRef(UserId Author, byte[] Id)
         var id = r.ReadByteString();
         r.ReadEndArray();
         // Only 16-byte ids are accepted, the same as TimelineEntry.IdLength.
-        if (id.Length != 16) throw new FormatException("Bad post id.");
+        if (id.Length != TimelineEntry.IdLength) throw new FormatException("Bad post id.");
         return new TimelineRef(author, id);
     }
 }

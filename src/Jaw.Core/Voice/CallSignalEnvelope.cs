@@ -43,7 +43,7 @@ public static class CallSignalEnvelope
         ArgumentNullException.ThrowIfNull(ownDeviceKey);
         signal = null;
         // The length check runs first, so oversized input is rejected without any decryption work.
-        if (envelope.Length > MaxEnvelopeLength || !SealedBox.TryOpen(ownEncryption, envelope, Info, ownDeviceKey.Bytes, out var sealed_))
+        if (envelope.Length > MaxEnvelopeLength || !SealedBox.TryOpen(ownEncryption, envelope, Info, ownDeviceKey.Bytes, out var plaintext))
         {
             return false;
         }
@@ -52,7 +52,7 @@ public static class CallSignalEnvelope
         // of escaping.
         try
         {
-            var candidate = CallSignal.Decode(sealed_);
+            var candidate = CallSignal.Decode(plaintext);
             // A signal that decrypts but fails its own signature check is rejected, and the out
             // value stays null.
             if (!candidate.VerifySignature())
@@ -68,6 +68,6 @@ public static class CallSignalEnvelope
         {
             return false;
         }
-        finally { CryptographicOperations.ZeroMemory(sealed_); }
+        finally { CryptographicOperations.ZeroMemory(plaintext); }
     }
 }

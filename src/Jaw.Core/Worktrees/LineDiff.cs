@@ -104,13 +104,12 @@ public static class LineDiff
         {
             // One side is empty, no path was found within MaxSteps, or the input is too
             // large to be worth the search. Report everything differing as one replacing hunk.
-            List<LineHunk> hunks = [new(prefix, n, b.Skip(prefix).Take(m).ToList())];
-            return hunks;
+            return [new(prefix, n, b.Skip(prefix).Take(m).ToList())];
         }
 
         // The common subsequence between prefix and suffix, then the runs between
         // matched lines, which are the hunks.
-        var out_ = new List<LineHunk>();
+        var hunks = new List<LineHunk>();
         var x = 0;
         var y = 0;
         // The sentinel (n, m) sits one past both ends, so the run after the last match is flushed
@@ -121,7 +120,7 @@ public static class LineDiff
             // Adjacent matches leave no gap on either side and produce no hunk.
             if (mx > x || my > y)
             {
-                out_.Add(new LineHunk(prefix + x, mx - x,
+                hunks.Add(new LineHunk(prefix + x, mx - x,
                     Enumerable.Range(prefix + y, my - y).Select(i => b[i]).ToList()));
             }
             // Resume one past the matched pair; matches are relative to the prefix, hence the
@@ -129,7 +128,7 @@ public static class LineDiff
             x = mx + 1;
             y = my + 1;
         }
-        return out_;
+        return hunks;
     }
 
     /// <summary>

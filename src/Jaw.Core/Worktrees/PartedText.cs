@@ -63,7 +63,7 @@ public sealed class PartedText
     /// <summary>
     /// The session operations forwarded to a single part are applied under.
     /// </summary>
-    static readonly byte[] InternalSession = new byte[16];
+    static readonly byte[] InternalSession = new byte[TextEdit.SessionLength];
 
     public PartedText(TextDocument first)
     {
@@ -129,7 +129,7 @@ public sealed class PartedText
         ArgumentNullException.ThrowIfNull(authorReplica);
         // Writer ids are exactly 32 bytes; anything else rejects the whole edit before any part
         // changes.
-        if (!edit.IsValid || authorReplica.Length != 32)
+        if (!edit.IsValid || authorReplica.Length != TextRef.ReplicaLength)
         {
             return false;
         }
@@ -140,7 +140,6 @@ public sealed class PartedText
             // reports whether all did.
             accepted &= TryInsert(insert, authorReplica);
         }
-        var replica = authorReplica;
         foreach (var delete in edit.Deletes)
         {
             var writer = Convert.ToHexString(delete.Replica);
@@ -155,9 +154,9 @@ public sealed class PartedText
                     part.Apply(new TextEdit(
                         InternalSession,
                         [],
-                        [new TextDelete(delete.Replica, counter, 1)]), replica);
+                        [new TextDelete(delete.Replica, counter, 1)]), authorReplica);
                 }
-                else if (_earlyDeletes.Count < 100_000)
+                else if (_earlyDeletes.Count < TextDocument.MaxEarlyDeletes)
                 {
                     // No part holds this address yet — remember it against the writer
                     // that declared it, so the text is deleted once its insert lands.
@@ -291,7 +290,7 @@ public sealed class PartedText
         foreach (var group in handles.Select(Resolve).Where(h => h.Part is not null).GroupBy(h => h.Part!))
         {
             // The cap is shared across groups, each part being told how many deletes are left.
-            var remaining = 256 - deletes.Count;
+            var remaining = TextEdit.MaxDeletes - deletes.Count;
             if (remaining <= 0)
             {
                 break;

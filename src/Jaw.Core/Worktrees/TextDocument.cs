@@ -50,7 +50,7 @@ public sealed partial class TextDocument
     public TextDocument(string baseText, byte[] baseReplica)
     {
         ArgumentNullException.ThrowIfNull(baseText); ArgumentNullException.ThrowIfNull(baseReplica);
-        if (baseReplica.Length != 32) throw new ArgumentException("A replica id is 32 bytes.", nameof(baseReplica));
+        if (baseReplica.Length != TextRef.ReplicaLength) throw new ArgumentException("A replica id is 32 bytes.", nameof(baseReplica));
         if (baseText.Length > MaxLength) throw new ArgumentException("Too long to edit live.", nameof(baseText));
 
         NewNode(-1, 0, -1, TextSide.Right, '\0');
@@ -201,7 +201,7 @@ public sealed partial class TextDocument
         }
         foreach (var alias in structure.Aliases)
         {
-            if (alias.Replica.Length != 32 || alias.First < 0 || alias.Length is <= 0 or > 65536 || !alias.Target.IsValid) return null;
+            if (alias.Replica.Length != TextRef.ReplicaLength || alias.First < 0 || alias.Length is <= 0 or > 65536 || !alias.Target.IsValid) return null;
             int target = doc.FindOrAlias(alias.Target);
             // An alias may not cover counters that are already characters or aliases, or one
             // identity would resolve two ways.
@@ -365,7 +365,7 @@ public sealed partial class TextDocument
     public bool Apply(TextEdit edit, byte[] authorReplica)
     {
         ArgumentNullException.ThrowIfNull(edit); ArgumentNullException.ThrowIfNull(authorReplica);
-        if (!edit.IsValid || authorReplica.Length != 32) return false;
+        if (!edit.IsValid || authorReplica.Length != TextRef.ReplicaLength) return false;
         int author = Replica(authorReplica);
         bool valid = true;
         foreach (var insert in edit.Inserts) valid &= TryInsert(insert, author);
@@ -439,7 +439,7 @@ public sealed partial class TextDocument
     /// replica into one tombstone run; already-deleted nodes are skipped. At
     /// most maxRuns runs are made: the handles past that are left alone.</summary>
     public TextEdit DeleteHandles(IEnumerable<int> handles, byte[] session)
-        => DeleteHandles(handles, session, 256);
+        => DeleteHandles(handles, session, TextEdit.MaxDeletes);
 
     public TextEdit DeleteHandles(IEnumerable<int> handles, byte[] session, int maxRuns)
     {
@@ -648,8 +648,8 @@ public sealed partial class TextDocument
         if (_keys.TryGetValue(a, out long ka) | _keys.TryGetValue(b, out long kb))
         {
             // A keyed node sorts before an unkeyed one.
-            bool ka2 = _keys.ContainsKey(a), kb2 = _keys.ContainsKey(b);
-            return ka2 && kb2 ? ka.CompareTo(kb) : ka2 ? -1 : 1;
+            bool aKeyed = _keys.ContainsKey(a), bKeyed = _keys.ContainsKey(b);
+            return aKeyed && bKeyed ? ka.CompareTo(kb) : aKeyed ? -1 : 1;
         }
         int order = _replicas[_replica[a]].AsSpan().SequenceCompareTo(_replicas[_replica[b]]);
         return order != 0 ? order : _counter[a].CompareTo(_counter[b]);

@@ -1,4 +1,5 @@
 using System.Formats.Cbor;
+using System.Security.Cryptography;
 using Jaw.Core.Files;
 using Jaw.Core.Identity;
 using Jaw.Core.Rooms;
@@ -261,10 +262,10 @@ public sealed class Worktree
                 || item.Type is not (WorktreeItemType.Folder or WorktreeItemType.File)
                 || item.Parent.Length is not (0 or 16)
                 || !WorktreeChange.IsValidName(item.Name)
-                || item.CreatedIn.Length != MaxDepth
+                || item.CreatedIn.Length != SHA256.HashSizeInBytes
                 || item.Current is { } current
                     && (item.Type != WorktreeItemType.File
-                        || !current.Content.IsValid || current.EventId.Length != MaxDepth)
+                        || !current.Content.IsValid || current.EventId.Length != SHA256.HashSizeInBytes)
                 || (item.Text is not null && item.Type != WorktreeItemType.File)
                 || worktree._items.ContainsKey(Convert.ToHexString(item.Id)))
             {
@@ -290,7 +291,7 @@ public sealed class Worktree
             // characters.
             if (item.Labels.Count > MaxLabels
                 || item.Labels.Any(static l => l.Name.Length is 0 or > 64
-                    || l.Target.Length != MaxDepth))
+                    || l.Target.Length != SHA256.HashSizeInBytes))
             {
                 return null;
             }
