@@ -52,6 +52,7 @@ public sealed class ClientHandshake
     private UserId? _peerUser;
     private PublicKey? _peerDeviceKey;
     private NodeRecord? _peerNodeRecord;
+    private IReadOnlyList<int>? _peerVersions;
     private int _version;
 
     private ClientHandshake(ClientHandshakeRole role, SigningKeyPair ownKey,
@@ -131,6 +132,7 @@ public sealed class ClientHandshake
             var b = r.ReadByteString();
             _peerNonce = r.ReadByteString();
             r.ReadEndArray();
+            _peerVersions = versions;
             if (_role == ClientHandshakeRole.Node)
             {
                 _peerUser = new UserId(new PublicKey(a));
@@ -180,8 +182,8 @@ public sealed class ClientHandshake
             };
         }
 
-        // The signature covers the agreed version and both nonces, so a downgraded version list or
-        // a replayed auth fails verification.
+        // The signature covers both offered version lists, the agreed version and both nonces, so a
+        // downgraded version list or a replayed auth fails verification.
         var sig = _ownKey.Sign(SigningInput(_role));
         var w = new CborWriter(CborConformanceMode.Canonical);
         w.WriteStartArray(1);
@@ -254,7 +256,7 @@ public sealed class ClientHandshake
             var sig = r.ReadByteString();
             r.ReadEndArray();
             var input = BuildSigningInput(ClientHandshakeRole.Node, new UserId(new PublicKey(user)),
-                new PublicKey(device), record.Id, cNonce, nNonce, version);
+                new PublicKey(device), record.Id, cNonce, nNonce, version, cVersions, nVersions);
             // Only the node's signature is checked here; the client's auth is not part of a
             // relayed proof.
             return SigningKeyPair.Verify(record.Id.Key, input, sig) ? record : null;
@@ -271,8 +273,9 @@ public sealed class ClientHandshake
     //   node -> client  DeviceAuthHello: see DeviceAuthHello (always sent; a client with no key to
     //                                    prove answers without waiting for it)
     //   client -> node  ClientAuth:      a DeviceAuthFinish (anonymous: no device, no signature)
-    // The node signs, under its record's key, the role "node", its record, the client's nonce and
-    // the version it chose, so the proof answers this one connection and no other.
+    // The node signs, under its record's key, the role "node", its record, the client's hello (its
+    // versions and nonce) and the version it chose, so the proof answers this one connection and no
+    // other, and a hello whose versions were cut on the way fails it.
 
     /// <summary>Domain of the node's proof in the connection flow.</summary>
     public const string ConnectDomain = "jaw/client-connect/v1";
@@ -324,7 +327,7 @@ public sealed class ClientHandshake
     {
         ArgumentNullException.ThrowIfNull(nodeKey);
         ArgumentNullException.ThrowIfNull(nodeHello);
-        var (versions, nonce) = ReadClientHello(clientHello);
+        var (versions, _) = ReadClientHello(clientHello);
         var version = ProtocolVersion.Supported.Intersect(versions).DefaultIfEmpty(-1).Max();
         if (version < 0)
             throw new HandshakeException(ProtocolVersion.Mismatch(ProtocolVersion.Supported, versions, weAreClient: false))
@@ -334,7 +337,7 @@ public sealed class ClientHandshake
         var w = new CborWriter(CborConformanceMode.Canonical);
         w.WriteStartArray(2);
         w.WriteInt32(version);
-        w.WriteByteString(nodeKey.Sign(ConnectInput(nodeHello, nonce, version)));
+        w.WriteByteString(nodeKey.Sign(ConnectInput(nodeHello, clientHello, version)));
         w.WriteEndArray();
         return w.Encode();
     }
@@ -348,7 +351,7 @@ public sealed class ClientHandshake
         ArgumentNullException.ThrowIfNull(nodeHello);
         ArgumentNullException.ThrowIfNull(finish);
         ArgumentNullException.ThrowIfNull(nodeKey);
-        var (versions, nonce) = ReadClientHello(clientHello);
+        var (versions, _) = ReadClientHello(clientHello);
         int version;
         byte[] signature;
         try
@@ -368,17 +371,17 @@ public sealed class ClientHandshake
         // The node may only pick a version the client offered.
         if (!versions.Contains(version))
             throw new HandshakeException("The node chose a protocol version this app didn't offer.") { IsVersionMismatch = true };
-        if (!SigningKeyPair.Verify(nodeKey, ConnectInput(nodeHello, nonce, version), signature))
+        if (!SigningKeyPair.Verify(nodeKey, ConnectInput(nodeHello, clientHello, version), signature))
             throw new HandshakeException("The node failed to prove it holds its key.");
     }
 
-    private static byte[] ConnectInput(byte[] nodeHello, byte[] clientNonce, int version)
+    private static byte[] ConnectInput(byte[] nodeHello, byte[] clientHello, int version)
     {
         var body = new CborWriter(CborConformanceMode.Canonical);
         body.WriteStartArray(4);
         body.WriteTextString("node");
         body.WriteByteString(nodeHello);
-        body.WriteByteString(clientNonce);
+        body.WriteByteString(clientHello);
         body.WriteInt32(version);
         body.WriteEndArray();
         return RecordEncoding.SigningInput(ConnectDomain, body.Encode());
@@ -417,17 +420,18 @@ public sealed class ClientHandshake
 
     private byte[] SigningInput(ClientHandshakeRole signer)
     {
-        var (user, device, node, clientNonce, nodeNonce) = _role == ClientHandshakeRole.Client
-            ? (_user!, _ownKey.PublicKey, _peerNodeRecord!.Id, _ownNonce, _peerNonce!)
-            : (_peerUser!, _peerDeviceKey!, _ownNodeRecord!.Id, _peerNonce!, _ownNonce);
-        return BuildSigningInput(signer, user, device, node, clientNonce, nodeNonce, _version);
+        var (user, device, node, clientNonce, nodeNonce, clientVersions, nodeVersions) = _role == ClientHandshakeRole.Client
+            ? (_user!, _ownKey.PublicKey, _peerNodeRecord!.Id, _ownNonce, _peerNonce!, _versions, _peerVersions!)
+            : (_peerUser!, _peerDeviceKey!, _ownNodeRecord!.Id, _peerNonce!, _ownNonce, _peerVersions!, _versions);
+        return BuildSigningInput(signer, user, device, node, clientNonce, nodeNonce, _version, clientVersions, nodeVersions);
     }
 
     private static byte[] BuildSigningInput(ClientHandshakeRole signer, UserId user, PublicKey device,
-        NodeId node, byte[] clientNonce, byte[] nodeNonce, int version)
+        NodeId node, byte[] clientNonce, byte[] nodeNonce, int version, IReadOnlyList<int> clientVersions,
+        IReadOnlyList<int> nodeVersions)
     {
         var body = new CborWriter(CborConformanceMode.Canonical);
-        body.WriteStartArray(7);
+        body.WriteStartArray(9);
         // The role text makes a client signature and a node signature over the same fields differ.
         body.WriteTextString(signer == ClientHandshakeRole.Client ? "client" : "node");
         body.WriteByteString(user.Key.Bytes);
@@ -436,6 +440,12 @@ public sealed class ClientHandshake
         body.WriteByteString(clientNonce);
         body.WriteByteString(nodeNonce);
         body.WriteInt32(version);
+        foreach (var versions in new[] { clientVersions, nodeVersions })
+        {
+            body.WriteStartArray(versions.Count);
+            foreach (var v in versions) body.WriteInt32(v);
+            body.WriteEndArray();
+        }
         body.WriteEndArray();
         // The domain string separates these signatures from any other signed by the same keys.
         return RecordEncoding.SigningInput(Domain, body.Encode());
