@@ -660,8 +660,10 @@ app.Map("/ws/client", async (HttpContext context, Jaw.Server.Clients.ClientEndpo
     if (!context.WebSockets.IsWebSocketRequest)
         return Results.BadRequest("WebSocket required.");
     // Counts a socket from admission to close, so even a lost handshake cannot leak the place it held (SPEC section 18.4.9).
-    var source = Jaw.Server.Clients.ClientAdmission.SourceOf(
-        context.Connection.RemoteIpAddress, context.Request.Headers["X-Forwarded-For"].ToString());
+    // Tor hands the onion service's clients to the same loopback listener with no forwarding header
+    // of its own, so on a node offering one the header would be the client's own word.
+    var source = Jaw.Server.Clients.ClientAdmission.SourceOf(context.Connection.RemoteIpAddress,
+        onionOptions.Hosts ? null : context.Request.Headers["X-Forwarded-For"].ToString());
     // The admission slot is taken before the upgrade, and the using declarations are disposed in
     // reverse order (token, then socket, then place). The slot is therefore freed only after the
     // socket is closed, even when the handshake or RunAsync throws.
