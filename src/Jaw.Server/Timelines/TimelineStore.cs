@@ -642,7 +642,8 @@ public sealed class TimelineStore
 	private byte[] EncodeNodeLocked()
 	{
 		var w = new CborWriter(CborConformanceMode.Canonical);
-		w.WriteStartArray(4);
+		var blocked = _blocked.Chunk(MaxFollows).ToArray();
+		w.WriteStartArray(3 + blocked.Length);
 		w.WriteTextString(NodeFileDomain);
 		w.WriteStartArray(_follows.Count);
 		foreach (var (user, follows) in _follows)
@@ -653,10 +654,9 @@ public sealed class TimelineStore
 			w.WriteEndArray();
 		}
 		w.WriteEndArray();
-		// Featured and blocked are cut to 500 on save although up to 200 and 2000 are allowed in
-		// memory, so blocks past 500 do not survive a restart.
+		// A list holds at most 500, so the up to 2000 blocked are written as as many lists as they fill.
 		w.WriteByteString(TimelineMessages.EncodeUsers([.. _featured.Take(MaxFollows)]));
-		w.WriteByteString(TimelineMessages.EncodeUsers([.. _blocked.Take(MaxFollows)]));
+		foreach (var part in blocked) w.WriteByteString(TimelineMessages.EncodeUsers(part));
 		w.WriteEndArray();
 		return w.Encode();
 	}
@@ -678,7 +678,8 @@ public sealed class TimelineStore
 		}
 		r.ReadEndArray();
 		var featured = TimelineMessages.DecodeUsers(r.ReadByteString());
-		var blocked = TimelineMessages.DecodeUsers(r.ReadByteString());
+		var blocked = new List<UserId>();
+		while (r.PeekState() != CborReaderState.EndArray) blocked.AddRange(TimelineMessages.DecodeUsers(r.ReadByteString()));
 		r.ReadEndArray();
 
 		lock (_lock)

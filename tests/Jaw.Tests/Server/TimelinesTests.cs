@@ -27,4 +27,23 @@ public class TimelinesTests
         store.Accept(reply);
         Assert.Empty(store.Thread(post.Ref, null)!.Replies);
     }
+
+    [Fact]
+    public void EveryBlockedTimelineIsStillBlockedAfterARestart()
+    {
+        var directory = Directory.CreateTempSubdirectory("jaw-timelines-").FullName;
+        try
+        {
+            TimelineStore Start() => new(new TimelineOptions(), _ => true, _ => null!, _ => true, TimeProvider.System, directory);
+            var store = Start();
+            var blocked = Enumerable.Range(0, 600).Select(_ => new UserId(SigningKeyPair.Generate().PublicKey)).ToList();
+            foreach (var user in blocked) Assert.Null(store.SetBlocked(user, true));
+            store.Save();
+
+            var again = Start();
+            again.Load();
+            Assert.Equal(blocked.ToHashSet(), again.Blocked.ToHashSet());
+        }
+        finally { Directory.Delete(directory, recursive: true); }
+    }
 }
