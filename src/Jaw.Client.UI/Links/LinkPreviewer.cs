@@ -209,11 +209,17 @@ public sealed class LinkPreviewer {
     // Linked images pass through the same downscale as fetched ones.
     private async Task<(byte[], int, int)> FetchThumbnailAsync(Uri image, CancellationToken cancellation) {
 
-        (byte[]? body, MediaTypeHeaderValue? type) = await GetAsync(image, "image/*", MaxImageBytes, cancellation);
-        return body is { } && type?.MediaType is { } kind
-                                     && kind.StartsWith("image/", StringComparison.OrdinalIgnoreCase)
-            ? await ThumbnailAsync(body, kind)
-            : ([], 0, 0);
+        // An image that can't be fetched in time drops only the image; the card is still built.
+        try {
+            (byte[]? body, MediaTypeHeaderValue? type) = await GetAsync(image, "image/*", MaxImageBytes, cancellation);
+            return body is { } && type?.MediaType is { } kind
+                                         && kind.StartsWith("image/", StringComparison.OrdinalIgnoreCase)
+                ? await ThumbnailAsync(body, kind)
+                : ([], 0, 0);
+        }
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException or IOException) {
+            return ([], 0, 0);
+        }
     }
 
     private async Task<(byte[] Webp, int Width, int Height)> ThumbnailAsync(byte[] image, string mimeType) {
