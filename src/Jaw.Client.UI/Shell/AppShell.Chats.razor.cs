@@ -170,7 +170,7 @@ public partial class AppShell : ComponentBase, IDisposable
     /// <summary>Every conversation — direct or group — most recent first, with each
     /// one's key so a leave for either kind can find the other's slot.</summary>
     private IEnumerable<ChatItem> AllChats =>
-        GroupChats.Select(r => new ChatItem(ClosedChats.Group(r.Id), null, r, 0))
+        GroupChats.Select(r => new ChatItem(ClosedChats.Group(r.Id), null, r, r.State.Messages.LastOrDefault()?.SentAt ?? 0))
             .Concat(Messenger.Conversations.Select(c =>
                 new ChatItem(ClosedChats.Dm(c.Partner), c, null, LastAt(c))))
             .OrderByDescending(c => c.LastAt);
