@@ -125,6 +125,8 @@ public partial class AudioSettingsPanel : ComponentBase, IAsyncDisposable
             return;
         }
         _problem = null;
+        // Set before the start is awaited, so the buttons are locked while it is pending.
+        _recording = true;
         try
         {
             var started = await _audio.StartRecordingAsync(_meter);
@@ -133,7 +135,6 @@ public partial class AudioSettingsPanel : ComponentBase, IAsyncDisposable
                 _problem = started;
                 return;
             }
-            _recording = true;
             // Each step renders explicitly, because otherwise the count would not update between
             // the delays.
             for (_countdown = 3; _countdown > 0; _countdown--)
