@@ -72,6 +72,38 @@ public class AppShellTests
     }
 
     [Fact]
+    public async Task AGroupChatWithANewerMessageIsListedAboveAnOlderChat()
+    {
+        await using var node = new TestNode();
+        await using var ben = await Person.StartAsync(node, "Ben");
+        var (client, shell, _) = await ShellAsync(node, ben);
+        await using var _ = client;
+        var rooms = client.Services.GetRequiredService<RoomService>();
+        var club = await rooms.CreateAsync("Book Club", "", RoomKind.SingleChannel, RoomVisibility.Private);
+        Assert.Null(await rooms.SendAsync(club, "main", "first chapter tonight"));
+
+        Press(shell, ".rail-item.home");
+        shell.WaitForAssertion(() => Assert.Contains("Book Club", shell.FindAll(".home-list .chat-row")[0].TextContent), Wait);
+    }
+
+    [Fact]
+    public async Task WhileATestRecordingStartsNeitherTheMeterNorASecondRecordingCan()
+    {
+        await using var client = HomeTests.Client(new Person.MemoryKeyStore());
+        var audio = client.JSInterop.SetupModule("./_content/Jaw.Client.UI/jaw-audio.js");
+        audio.Setup<bool>("canRecord").SetResult(true);
+        audio.Setup<string>("devices", _ => true).SetResult("null");
+        audio.Setup<string>("start", _ => true); // the browser hasn't answered yet
+        var panel = client.Render<AudioSettingsPanel>();
+        AngleSharp.Dom.IElement Button(string text) => panel.FindAll("button").Single(b => b.TextContent.StartsWith(text, StringComparison.Ordinal));
+
+        panel.WaitForAssertion(() => Button("Record 3 seconds").Click(), Wait);
+        Assert.True(Button("Test microphone").HasAttribute("disabled"));
+        Button("Recording").Click();
+        Assert.Single(audio.Invocations["start"]);
+    }
+
+    [Fact]
     public async Task TheMessageListShowsSendsEditsAndDeletesMessages()
     {
         await using var node = new TestNode();
