@@ -133,9 +133,10 @@ public sealed class UpdateService : IDisposable
         // The stored value is read once per service; after that the field is the only copy that is
         // updated.
         if (_loaded) return;
-        _loaded = true;
         var bytes = await _store.LoadAsync(HighestKey);
         if (bytes is { Length: 8 }) _highest = System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(bytes);
+        // Only a load that got through counts, so a failed one is tried again on the next check.
+        _loaded = true;
     }
 
     private void OnConnectionChanged()

@@ -118,8 +118,25 @@ public sealed class ReleaseTests : IDisposable
         Assert.Null(await ana.Connection.GetNodeUpdateAsync());
     }
 
-    /// <summary>A one-file server release, certified by <paramref name="root"/>.</summary>
-    private static ReleaseBundle Bundle(SigningKeyPair root)
+    [Fact]
+    public async Task AReleaseBelowTheHighestVerifiedIsRefusedAfterTheFirstLoadFailed()
+    {
+        using var root = SigningKeyPair.Generate();
+        var offer = Bundle(root, "windows-x64");
+        await using var node = new TestNode { Features = [.. new TestNode().Features, NodeFeatures.Updates] };
+        node.Answer = f => f.Type == FrameType.GetUpdate ? new Frame(FrameType.UpdateOffer, body: offer.Encode()) : node.Serve(f);
+        await using var ana = await Person.StartAsync(node, "Ana");
+        var store = new MemoryStore { FailLoads = 1 };
+        await store.SaveAsync("updates:highest-verified", [0, 0, 0, 0, 0, 0x89, 0x54, 0x41]); // 9,000,001
+        using var updates = new UpdateService(ana.Connection, store, new NoInstall(), roots: [root.PublicKey]) { Running = 1 };
+
+        await Assert.ThrowsAsync<IOException>(() => updates.CheckAsync(force: true));
+        await updates.CheckAsync(force: true);
+        Assert.Null(updates.Available);
+    }
+
+    /// <summary>A one-file release of <paramref name="product"/>, certified by <paramref name="root"/>.</summary>
+    private static ReleaseBundle Bundle(SigningKeyPair root, string product = "server")
     {
         using var key = SigningKeyPair.Generate();
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -129,7 +146,7 @@ public sealed class ReleaseTests : IDisposable
         }, root);
         var manifest = ReleaseManifest.Sign(new ReleaseManifest
         {
-            Product = "server", Version = "9.0.0", Release = 9_000_000, ReleasedAt = now, ProtocolMin = 1, ProtocolMax = 1,
+            Product = product, Version = "9.0.0", Release = 9_000_000, ReleasedAt = now, ProtocolMin = 1, ProtocolMax = 1,
             Files = [new ReleaseFile("jaw-server.zip", Content.Length, SHA256.HashData(Content))], SigningKey = key.PublicKey,
         }, key);
         return new ReleaseBundle(certificate, manifest, null);
@@ -150,7 +167,10 @@ public sealed class ReleaseTests : IDisposable
     private sealed class MemoryStore : Jaw.Client.UI.Messaging.ILocalStore
     {
         private readonly ConcurrentDictionary<string, byte[]> _items = new();
-        public ValueTask<byte[]?> LoadAsync(string key) => ValueTask.FromResult(_items.TryGetValue(key, out var v) ? v : null);
+        public int FailLoads { get; set; }
+        public ValueTask<byte[]?> LoadAsync(string key) => FailLoads-- > 0
+            ? throw new IOException("The store couldn't be read.")
+            : ValueTask.FromResult(_items.TryGetValue(key, out var v) ? v : null);
         public ValueTask SaveAsync(string key, byte[] data) { _items[key] = data; return ValueTask.CompletedTask; }
         public ValueTask DeleteAsync(string key) { _items.TryRemove(key, out _); return ValueTask.CompletedTask; }
     }
