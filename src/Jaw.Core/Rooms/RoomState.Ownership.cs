@@ -155,7 +155,7 @@ public sealed partial class RoomState
         Has(e.Author, RoomPermissions.ManageChannels)
             && Kind == RoomKind.MultiChannel
             && e.Channel.Length > 0
-            && _channels.Count < MaxPinsPerChannel
+            && _channels.Count < RoomEvent.MaxChannels
             && _channels.All(c => c.Id != e.Channel)
             && !_deletedChannels.Contains(e.Channel);
 

@@ -252,8 +252,8 @@ public sealed partial class ObjectStore
         {
             if (!_headers.TryGetValue(header.Room, out var set)) set = new ObjectHeaderSet(null);
             var before = set.Current;
-            // Add returns false for a header the set already holds or won't take, so a duplicate
-            // doesn't bump the version or re-announce anything.
+            // Add returns false for a header the set won't take, and true for one it already holds,
+            // which leaves the version alone below.
             if (!set.Add(header)) return false;
             _headers[header.Room] = set;
             // HeadersVersion moves only when the current header actually changes, by hash. Storing
